@@ -1,0 +1,22 @@
+using Game;
+
+namespace LanriZo.Engine;
+
+/// <summary>Skips native creature spawning while the coordinator suppresses it; otherwise runs it under the remote simulation view.</summary>
+public sealed class SuCreatureSpawnSubsystem : SubsystemCreatureSpawn, IUpdateable
+{
+    public CreatureWorldAdapter Coordinator { get; set; }
+
+    void IUpdateable.Update(float dt)
+    {
+        var w = Coordinator;
+        // Suppression only applies when a coordinator is set; otherwise native creature spawning
+        // always runs.
+        if (w != null && w.SuppressNativeSpawning)
+            return;
+        // A null coordinator gives a null scope; using skips disposal and base spawning still
+        // runs.
+        using (w?.BeginRemoteSimulationViewScope())
+            base.Update(dt);
+    }
+}

@@ -1,0 +1,20 @@
+using Game;
+
+namespace LanriZo.Engine;
+
+/// <summary>Skips native spawning while the coordinator suppresses it; otherwise runs it under despawn protection.</summary>
+public sealed class SuSpawnSubsystem : SubsystemSpawn, IUpdateable
+{
+    public CreatureWorldAdapter Coordinator { get; set; }
+
+    void IUpdateable.Update(float dt)
+    {
+        // Read the property once so the suppression check and the scope use the same coordinator.
+        var w = Coordinator;
+        if (w != null && w.SuppressNativeSpawning)
+            return;
+        // With no coordinator the using gets null, so spawning runs unprotected.
+        using (w?.BeginRemoteDespawnProtectionScope())
+            base.Update(dt);
+    }
+}
