@@ -221,7 +221,7 @@ public sealed class AtomMerger
         // eviction is counted as dropped; a full reliable bucket refuses the new sample instead.
         if (bucket.Samples.Count >= m_options.MaxSamplesPerBucket)
         {
-            if (descriptor.Delivery == AtomDelivery.Unreliable)
+            if (descriptor.Delivery == AtomDelivery.Replaceable)
             {
                 // 不可靠：丢最老的，保住最新状态。
                 bucket.Samples.RemoveAt(0);

@@ -1482,7 +1482,7 @@ namespace LanriZo.Creatures
             public Vector3 Velocity;
             public float Health = 1f;
             public CreatureActivity LastActivity;
-            public Engine.Vector2 LookAngles;
+            public global::Engine.Vector2 LookAngles;
             public bool FeedOrder;
             public bool Shapeshifting;
         }

@@ -533,14 +533,14 @@ namespace LanriZo.Engine
         /// EnsureWorld 中重建。</summary>
         private sealed class TerrainCellSource : IAmbientCellSource
         {
-            private readonly Terrain m_terrain;
+            private readonly Game.Terrain m_terrain;
 
-            public TerrainCellSource(Terrain terrain)
+            public TerrainCellSource(Game.Terrain terrain)
             {
                 m_terrain = terrain ?? throw new ArgumentNullException(nameof(terrain));
             }
 
-            public Terrain Terrain
+            public Game.Terrain Terrain
             {
                 get { return m_terrain; }
             }

@@ -258,7 +258,7 @@ namespace LanriZo.Engine
         {
             if (itemValue == 0)
                 return HeldItemAimKind.None;
-            int blockId = Terrain.ExtractContents(itemValue);
+            int blockId = Game.Terrain.ExtractContents(itemValue);
             // Ids outside the block table are treated as no aim kind instead of indexing past the
             // array.
             if (blockId < 0 || blockId >= BlocksManager.Blocks.Length)
@@ -281,7 +281,7 @@ namespace LanriZo.Engine
         {
             if (itemValue == 0)
                 return false;
-            int blockId = Terrain.ExtractContents(itemValue);
+            int blockId = Game.Terrain.ExtractContents(itemValue);
             if (blockId < 0 || blockId >= BlocksManager.Blocks.Length)
                 return false;
             return BlocksManager.Blocks[blockId] is FoodBlock;

@@ -63,7 +63,7 @@ public sealed class BlockEffectReplicaEngine : IBlockEffectSink
             return false;
         }
 
-        int contents = Terrain.ExtractContents(oldValue);
+        int contents = Game.Terrain.ExtractContents(oldValue);
         Block? block = contents > 0
             && BlocksManager.Blocks != null
             && contents < BlocksManager.Blocks.Length
@@ -150,8 +150,8 @@ public sealed class BlockEffectReplicaEngine : IBlockEffectSink
     /// </summary>
     public static uint Classify(int oldValue, int newValue)
     {
-        int oldContents = Terrain.ExtractContents(oldValue);
-        int newContents = Terrain.ExtractContents(newValue);
+        int oldContents = Game.Terrain.ExtractContents(oldValue);
+        int newContents = Game.Terrain.ExtractContents(newValue);
         if (oldContents == 0
             || BlocksManager.Blocks == null
             || oldContents >= BlocksManager.Blocks.Length)
@@ -168,7 +168,7 @@ public sealed class BlockEffectReplicaEngine : IBlockEffectSink
         uint flags = 0;
 
         // 内容 ID 不变时只改了方块数据，不算拆除：不出碎屑。
-        int newData = Terrain.ExtractData(newValue);
+        int newData = Game.Terrain.ExtractData(newValue);
         // A data-only change produces leaves only when the new data marks deciduous leaves as
         // shaken.
         if (oldContents == newContents)

@@ -56,7 +56,7 @@ namespace LanriZo.Engine
 			{
 				return true;
 			}
-			int contents = Terrain.ExtractContents(value);
+			int contents = Game.Terrain.ExtractContents(value);
 			if (contents != Contents)
 			{
 				LogProblem("contents:" + contents, "真值表编辑入口的 contents=" + contents
@@ -164,7 +164,7 @@ namespace LanriZo.Engine
 				int value = terrain.Terrain.GetCellValue(x, y, z);
 				// The cell may have changed since the edit was sent. If it is no longer this
 				// block, the stored content stays but nothing is queued.
-				if (Terrain.ExtractContents(value) != Contents)
+				if (Game.Terrain.ExtractContents(value) != Contents)
 				{
 					return;
 				}
@@ -242,11 +242,11 @@ namespace LanriZo.Engine
 				return true;
 			}
 			int value = inventory.GetSlotValue(slotIndex);
-			if (Terrain.ExtractContents(value) != Contents)
+			if (Game.Terrain.ExtractContents(value) != Contents)
 			{
 				return true;
 			}
-			int dataId = Terrain.ExtractData(value);
+			int dataId = Game.Terrain.ExtractData(value);
 			TruthTableData current = GetItemData(dataId);
 			byte[] baseData = EditableEngineContent.EncodeTruthTable(current ?? new TruthTableData());
 			// A null current gives a fresh table, matching the empty base encoded just above.
@@ -272,7 +272,7 @@ namespace LanriZo.Engine
 						}
 						// 发出后把已有物品 id 的本地副本乐观换成新值（不分配新 id）。
 						itemBridge.ApplyClientOptimisticItemAtExistingId(1,
-							Terrain.ExtractData(value), desired);
+							Game.Terrain.ExtractData(value), desired);
 						return;
 					}
 					itemBridge.TryApplyHostLocalItemEdit(1, inventory,
@@ -445,7 +445,7 @@ namespace LanriZo.Engine
 			{
 				return true;
 			}
-			int contents = Terrain.ExtractContents(value);
+			int contents = Game.Terrain.ExtractContents(value);
 			if (contents != Contents)
 			{
 				LogProblem("contents:" + contents, "内存条编辑入口的 contents=" + contents
@@ -530,7 +530,7 @@ namespace LanriZo.Engine
 					return;
 				}
 				int value = terrain.Terrain.GetCellValue(x, y, z);
-				if (Terrain.ExtractContents(value) != Contents)
+				if (Game.Terrain.ExtractContents(value) != Contents)
 				{
 					return;
 				}
@@ -602,11 +602,11 @@ namespace LanriZo.Engine
 				return true;
 			}
 			int value = inventory.GetSlotValue(slotIndex);
-			if (Terrain.ExtractContents(value) != Contents)
+			if (Game.Terrain.ExtractContents(value) != Contents)
 			{
 				return true;
 			}
-			int dataId = Terrain.ExtractData(value);
+			int dataId = Game.Terrain.ExtractData(value);
 			MemoryBankData current = GetItemData(dataId);
 			byte[] baseData = EditableEngineContent.EncodeMemoryBank(current ?? new MemoryBankData());
 			MemoryBankData draft = current is MemoryBankData currentBank
@@ -627,7 +627,7 @@ namespace LanriZo.Engine
 						}
 						// 同真值表：发出后把已有物品 id 的本地副本乐观换成新值。
 						itemBridge.ApplyClientOptimisticItemAtExistingId(2,
-							Terrain.ExtractData(value), desired);
+							Game.Terrain.ExtractData(value), desired);
 						return;
 					}
 					itemBridge.TryApplyHostLocalItemEdit(2, inventory,

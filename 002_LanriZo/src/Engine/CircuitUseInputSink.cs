@@ -58,7 +58,7 @@ namespace LanriZo.Engine {
             int value = terrain.GetCellValue(circuitRequest.X, circuitRequest.Y, circuitRequest.Z);
             // Only the block contents are compared, not the data bits. A lever that was toggled,
             // or a part that was rotated, after the client sampled the cell is still accepted.
-            if (Terrain.ExtractContents(value) != Terrain.ExtractContents(circuitRequest.ExpectedCellValue)) { reason = "target-block-changed"; return false; }
+            if (Game.Terrain.ExtractContents(value) != Game.Terrain.ExtractContents(circuitRequest.ExpectedCellValue)) { reason = "target-block-changed"; return false; }
             var electricity = project?.FindSubsystem<SubsystemElectricity>(false);
             ElectricElement? element = null;
             int actualFace = -1;
@@ -69,7 +69,7 @@ namespace LanriZo.Engine {
             var hitPosition = ray.Position;
             // The position of the ray origin is sent as the hit position. Reach is never less than
             // 0.25.
-            useRequest = new BlockUseRequestData(circuitRequest.RequestId, circuitRequest.X, circuitRequest.Y, circuitRequest.Z, result.Value.CellFace.Face, Terrain.ExtractContents(value), 0, hitPosition.X, hitPosition.Y, hitPosition.Z, ray.Direction.X, ray.Direction.Y, ray.Direction.Z, true, Math.Max(0.25f, circuitRequest.Reach));
+            useRequest = new BlockUseRequestData(circuitRequest.RequestId, circuitRequest.X, circuitRequest.Y, circuitRequest.Z, result.Value.CellFace.Face, Game.Terrain.ExtractContents(value), 0, hitPosition.X, hitPosition.Y, hitPosition.Z, ray.Direction.X, ray.Direction.Y, ray.Direction.Z, true, Math.Max(0.25f, circuitRequest.Reach));
             return true;
         }
 
@@ -185,7 +185,7 @@ namespace LanriZo.Engine {
             m_project = null;
         }
 
-        private int GetPresentationBase(CircuitCellKey key, Terrain terrain, int currentValue) {
+        private int GetPresentationBase(CircuitCellKey key, Game.Terrain terrain, int currentValue) {
             return m_authoritativeValues.TryGetValue(key, out int authoritative) ? authoritative : currentValue;
         }
 
@@ -208,8 +208,8 @@ namespace LanriZo.Engine {
             int desired = authoritativeValue;
             for (int index = 0; index < operations.Count; index++) {
                 var operation = operations[index];
-                int contents = Terrain.ExtractContents(desired);
-                int data = Terrain.ExtractData(desired);
+                int contents = Game.Terrain.ExtractContents(desired);
+                int data = Game.Terrain.ExtractData(desired);
                 // Each pending operation is replayed in request order over the authoritative
                 // value, so the preview shows every unconfirmed click stacked. For example, two
                 // pending toggles on a lever leave it in its authoritative state. Only a lever
@@ -218,7 +218,7 @@ namespace LanriZo.Engine {
                 else if (operation.Kind == CircuitInteractionKind.FurnitureSwitch) {
                     // 保存型要素の ReplaceState は保存・近接通知を行うため pending 中は触らない。
                 }
-                else if (operation.Kind == CircuitInteractionKind.Rotate) desired = Terrain.ReplaceData(desired, RotateableMountedElectricElementBlock.SetRotation(data, RotateableMountedElectricElementBlock.GetRotation(data) + 1));
+                else if (operation.Kind == CircuitInteractionKind.Rotate) desired = Game.Terrain.ReplaceData(desired, RotateableMountedElectricElementBlock.SetRotation(data, RotateableMountedElectricElementBlock.GetRotation(data) + 1));
             }
             var terrain = project?.FindSubsystem<SubsystemTerrain>(false)?.Terrain;
             // Skip the write when the cell already shows the desired value, so the chunk is not

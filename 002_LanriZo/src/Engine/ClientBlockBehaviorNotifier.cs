@@ -59,8 +59,8 @@ namespace LanriZo.Engine
             }
             // Light bits are cleared on both values before comparing, so a light-only change
             // returns early and is neither notified nor counted in Cells.
-            oldValue = Terrain.ReplaceLight(oldValue, 0);
-            newValue = Terrain.ReplaceLight(newValue, 0);
+            oldValue = Game.Terrain.ReplaceLight(oldValue, 0);
+            newValue = Game.Terrain.ReplaceLight(newValue, 0);
             if (oldValue == newValue) return; // 仅光照变化
             SubsystemBlockBehaviors behaviors = ResolveBehaviors(terrain);
             if (behaviors == null)
@@ -69,8 +69,8 @@ namespace LanriZo.Engine
                 MaybeLog();
                 return;
             }
-            int oldContents = Terrain.ExtractContents(oldValue);
-            int newContents = Terrain.ExtractContents(newValue);
+            int oldContents = Game.Terrain.ExtractContents(oldValue);
+            int newContents = Game.Terrain.ExtractContents(newValue);
             BlockBehaviorNotifyKind kind = BlockBehaviorNotifyPolicy.Classify(oldContents, newContents);
             // Cells counts only cells whose contents really changed and whose subsystem resolved,
             // even if no behaviour ends up being notified.

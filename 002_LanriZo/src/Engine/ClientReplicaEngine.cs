@@ -380,7 +380,7 @@ namespace LanriZo.Engine
                     if (!SetMember(weather, "m_precipitationStartTime", now, typeof(SubsystemWeather))) failed++;
                     if (!SetMember(weather, "m_precipitationEndTime", double.PositiveInfinity, typeof(SubsystemWeather))) failed++;
                 }
-                else if (!SetMember(weather, "m_precipitationEndTime", now + 1, typeof(SubsystemWeather))) failed++;
+                else if (!SetMember(weather, "m_precipitationEndTime", now + pRamp, typeof(SubsystemWeather))) failed++;
                 // The intensity is copied only on a new project; after that it moves by the local
                 // ramp and is corrected by ReconcileWeatherDrift.
                 if (newProject && !SetMember(weather, "PrecipitationIntensity", snapshot.PrecipitationIntensity, typeof(SubsystemWeather))) failed++;

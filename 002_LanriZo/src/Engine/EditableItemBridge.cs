@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Game;
 using GameEntitySystem;
 using LanriZo.Net;
+using EditableItemKind = LanriZo.Protocol.EditableKind;
 
 namespace LanriZo.Engine
 {
@@ -244,9 +245,9 @@ namespace LanriZo.Engine
             int expected = inventory.GetSlotValue(slot);
             // The slot must still hold exactly the client's expected value, and its block must
             // match the requested kind, so a stale or mismatched edit is refused.
-            if (expected != request.ExpectedValue || Terrain.ExtractContents(expected) != EditableKinds.BlockContents(request.Kind)) { reason = "slot-value-changed"; return false; }
+            if (expected != request.ExpectedValue || Game.Terrain.ExtractContents(expected) != EditableKinds.BlockContents(request.Kind)) { reason = "slot-value-changed"; return false; }
 
-            int oldId = Terrain.ExtractData(expected);
+            int oldId = Game.Terrain.ExtractData(expected);
             int newId;
             // Data values 1 through 999 mean the item already owns a record, which is mutated in
             // place. Zero or out-of-range values allocate a fresh id.
@@ -266,7 +267,7 @@ namespace LanriZo.Engine
             // Ids of 1000 or more would not fit the 0–999 range that every cache and apply path
             // accepts, so they are treated as a failed store.
             if (newId < 0 || newId >= 1000) { reason = "store-failed"; return false; }
-            authoritativeValue = Terrain.ReplaceData(expected, newId);
+            authoritativeValue = Game.Terrain.ReplaceData(expected, newId);
             // The whole stack is replaced by a single item carrying the new data id. Removing
             // int.MaxValue clears the slot whatever count it held.
             inventory.RemoveSlotItems(slot, int.MaxValue); inventory.AddSlotItems(slot, authoritativeValue, 1);
@@ -281,7 +282,7 @@ namespace LanriZo.Engine
             // This does not check that the slot contents match the kind, and it assumes both
             // subsystems are present.
             if (inventory == null || slotIndex < 0 || slotIndex >= inventory.SlotsCount || inventory.GetSlotCount(slotIndex) <= 0 || inventory.GetSlotValue(slotIndex) != expectedValue) { reason = "local-slot-changed"; return false; }
-            int oldId = Terrain.ExtractData(expectedValue);
+            int oldId = Game.Terrain.ExtractData(expectedValue);
             int newId;
             if (oldId > 0 && oldId < 1000)
                 newId = (kind == (int)EditableItemKind.TruthTable
@@ -294,7 +295,7 @@ namespace LanriZo.Engine
             // Unlike the client path, there is no upper bound here, and a failure returns false
             // without setting a reason.
             if (newId < 0) return false;
-            authoritativeValue = Terrain.ReplaceData(expectedValue, newId);
+            authoritativeValue = Game.Terrain.ReplaceData(expectedValue, newId);
             inventory.RemoveSlotItems(slotIndex, int.MaxValue);
             inventory.AddSlotItems(slotIndex, authoritativeValue, 1);
             dataId = newId;

@@ -341,16 +341,16 @@ namespace LanriZo.Engine
 
             if (request.Kind == 1)
             {
-                int x = Terrain.ToCell(request.Position.X);
-                int y = Terrain.ToCell(request.Position.Y);
-                int z = Terrain.ToCell(request.Position.Z);
+                int x = Game.Terrain.ToCell(request.Position.X);
+                int y = Game.Terrain.ToCell(request.Position.Y);
+                int z = Game.Terrain.ToCell(request.Position.Z);
                 var center = new Vector3(x + 0.5f, y + 0.5f, z + 0.5f);
                 if (!m_reachGate.TryCheckDistance(request.HasReach, request.Reach, EngineReach.IsCreative(project), Vector3.Distance(actorPosition, center), out reason))
                 {
                     return false;
                 }
 
-                int targetContents = Terrain.ExtractContents(terrain.Terrain.GetCellValue(x, y, z));
+                int targetContents = Game.Terrain.ExtractContents(terrain.Terrain.GetCellValue(x, y, z));
                 Block target = (targetContents > 0 && BlocksManager.Blocks != null && targetContents < BlocksManager.Blocks.Length)
                     ? BlocksManager.Blocks[targetContents]
                     : null;
@@ -360,7 +360,7 @@ namespace LanriZo.Engine
                     return false;
                 }
 
-                int itemContents = Terrain.ExtractContents(request.ItemValue);
+                int itemContents = Game.Terrain.ExtractContents(request.ItemValue);
                 Block item = (itemContents > 0 && BlocksManager.Blocks != null && itemContents < BlocksManager.Blocks.Length)
                     ? BlocksManager.Blocks[itemContents]
                     : null;
@@ -390,7 +390,7 @@ namespace LanriZo.Engine
 
             if (request.Kind == 2)
             {
-                int itemContents = Terrain.ExtractContents(request.ItemValue);
+                int itemContents = Game.Terrain.ExtractContents(request.ItemValue);
                 Block item = (itemContents > 0 && BlocksManager.Blocks != null && itemContents < BlocksManager.Blocks.Length)
                     ? BlocksManager.Blocks[itemContents]
                     : null;

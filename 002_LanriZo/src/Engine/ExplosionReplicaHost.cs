@@ -6,6 +6,7 @@ using Engine;
 using Game;
 using GameEntitySystem;
 using LanriZo.Net;
+using SuAPI;
 
 namespace LanriZo.Engine;
 
@@ -520,7 +521,7 @@ internal sealed class ExplosionReplicaHost
             return;
         }
 
-        int contents = Terrain.ExtractContents(blockValue);
+        int contents = Game.Terrain.ExtractContents(blockValue);
         // Contents 0 and anything outside the block table map to null, which falls through to Kind
         // 1.
         Block block = contents > 0 && BlocksManager.Blocks != null && contents < BlocksManager.Blocks.Length

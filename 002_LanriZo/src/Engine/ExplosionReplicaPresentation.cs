@@ -74,9 +74,9 @@ internal sealed class ExplosionReplicaPresentation
         // 1) 爆炸粒子：以爆炸中心为球心，按距离衰减，最多 MaxParticleCells 格。
         int rInt = (int)MathUtils.Ceiling(r);
         int cellCount = 0;
-        int cx0 = Terrain.ToCell(explosion.Position.X);
-        int cy0 = Terrain.ToCell(explosion.Position.Y);
-        int cz0 = Terrain.ToCell(explosion.Position.Z);
+        int cx0 = Game.Terrain.ToCell(explosion.Position.X);
+        int cy0 = Game.Terrain.ToCell(explosion.Position.Y);
+        int cz0 = Game.Terrain.ToCell(explosion.Position.Z);
         // The cap is tested in every loop level, so at most 800 cells are set even when the radius
         // is large.
         for (int dx = -rInt; dx <= rInt && cellCount < MaxParticleCells; dx++)
@@ -156,7 +156,7 @@ internal sealed class ExplosionReplicaPresentation
         SubsystemParticles particles)
     {
         int blockValue = (int)explosion.BlockValue;
-        int contents = Terrain.ExtractContents(blockValue);
+        int contents = Game.Terrain.ExtractContents(blockValue);
         // Contents 0 and out-of-range values produce no debris, and the event still counts as
         // presented.
         if (contents <= 0 || BlocksManager.Blocks == null || contents >= BlocksManager.Blocks.Length)
@@ -172,7 +172,7 @@ internal sealed class ExplosionReplicaPresentation
     private static bool PresentFirework(in ExplosionEventData explosion, SubsystemParticles particles,
         SubsystemAudio audio, out string reason)
     {
-        int metadata = Terrain.ExtractData((int)explosion.BlockValue);
+        int metadata = Game.Terrain.ExtractData((int)explosion.BlockValue);
         var shape = FireworksBlock.GetShape(metadata);
         int colorIdx = FireworksBlock.GetColor(metadata);
         // A colour index outside the palette rejects the whole event instead of picking a fallback

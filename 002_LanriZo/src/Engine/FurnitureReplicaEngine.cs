@@ -616,7 +616,7 @@ namespace LanriZo.Engine
             }
 
             int heldValue = miner.Inventory.GetSlotValue(activeSlot);
-            int heldContents = Terrain.ExtractContents(heldValue);
+            int heldContents = Game.Terrain.ExtractContents(heldValue);
             if (heldContents >= BlocksManager.Blocks.Length || !(BlocksManager.Blocks[heldContents] is HammerBlock))
             {
                 reason = "not-holding-hammer:" + heldContents.ToString(CultureInfo.InvariantCulture);
@@ -820,7 +820,7 @@ namespace LanriZo.Engine
                 return Reject(request, reason, out result, out reason);
             }
 
-            int heldContents = Terrain.ExtractContents(miner.Inventory.GetSlotValue(activeSlot));
+            int heldContents = Game.Terrain.ExtractContents(miner.Inventory.GetSlotValue(activeSlot));
             if (heldContents >= BlocksManager.Blocks.Length || !(BlocksManager.Blocks[heldContents] is HammerBlock))
             {
                 reason = "not-holding-hammer:" + heldContents.ToString(CultureInfo.InvariantCulture);
@@ -899,12 +899,12 @@ namespace LanriZo.Engine
             }
 
             int targetValue = terrain.Terrain.GetCellValue(x, y, z);
-            if (Terrain.ExtractContents(targetValue) != FurnitureBlock.Index)
+            if (Game.Terrain.ExtractContents(targetValue) != FurnitureBlock.Index)
             {
                 reason = "target-not-furniture";
                 return Reject(request, reason, out result, out reason);
             }
-            int targetData = Terrain.ExtractData(targetValue);
+            int targetData = Game.Terrain.ExtractData(targetValue);
 
             // The host compares the design index it reads from its own terrain with the one the
             // client saw. If the cell changed in between, the request is rejected instead of
@@ -932,7 +932,7 @@ namespace LanriZo.Engine
             }
 
             int actualHeldValue = miner.Inventory.GetSlotValue(actualActiveSlot);
-            int actualHeldContents = Terrain.ExtractContents(actualHeldValue);
+            int actualHeldContents = Game.Terrain.ExtractContents(actualHeldValue);
             bool paintBucket = actualHeldContents >= 0 && actualHeldContents < BlocksManager.Blocks.Length
                                && BlocksManager.Blocks[actualHeldContents] is PaintBucketBlock;
             if (!paintBucket)
@@ -945,7 +945,7 @@ namespace LanriZo.Engine
             // uses in the request, so both sides can be compared directly.
             int actualColor = actualHeldContents == PaintStripperBucketIndex
                 ? -1
-                : PaintBucketBlock.GetColor(Terrain.ExtractData(actualHeldValue));
+                : PaintBucketBlock.GetColor(Game.Terrain.ExtractData(actualHeldValue));
             if (actualColor != request.PaintColor)
             {
                 reason = "paint-color-mismatch:" + request.PaintColor.ToString(CultureInfo.InvariantCulture) + "!="
@@ -980,7 +980,7 @@ namespace LanriZo.Engine
             m_hostPaintApplied++;
             int newData = FurnitureBlock.SetDesignIndex(targetData, result2.Index, result2.ShadowStrengthFactor,
                 result2.IsLightEmitter);
-            int newValue = Terrain.ReplaceData(targetValue, newData);
+            int newValue = Game.Terrain.ReplaceData(targetValue, newData);
             // If painting resolves to the same design and data, the cell is left unchanged and the
             // tool is not damaged, but the paint effect still plays.
             if (newValue != targetValue)
@@ -1026,7 +1026,7 @@ namespace LanriZo.Engine
                 // its shadow and light-emitter bits. The item count is resolution clamped to 4..8.
                 int designValueBase = FurnitureBlock.SetDesignIndex(0, design.Index, design.ShadowStrengthFactor,
                     design.IsLightEmitter);
-                int value = Terrain.MakeBlockValue(FurnitureBlock.Index, 0, designValueBase);
+                int value = Game.Terrain.MakeBlockValue(FurnitureBlock.Index, 0, designValueBase);
                 int count = MathUtils.Clamp(design.Resolution, 4, 8);
                 Matrix m = player.ComponentBody.Matrix;
                 // The item is dropped one unit in front of the player and one unit up.
@@ -2158,9 +2158,9 @@ namespace LanriZo.Engine
             for (int i = 0; i < slots.Count; i++)
             {
                 int value = slots[i];
-                if (Terrain.ExtractContents(value) != FurnitureBlock.Index)
+                if (Game.Terrain.ExtractContents(value) != FurnitureBlock.Index)
                     continue;
-                int designIndex = FurnitureBlock.GetDesignIndex(Terrain.ExtractData(value));
+                int designIndex = FurnitureBlock.GetDesignIndex(Game.Terrain.ExtractData(value));
                 if (FurnitureDesignStore.IsValidIndex(designIndex) && present.Add(designIndex))
                     indices.Add(designIndex);
             }
@@ -2496,7 +2496,7 @@ namespace LanriZo.Engine
                 return false;
 
             int heldValue = componentMiner.Inventory.GetSlotValue(slot);
-            int heldContents = Terrain.ExtractContents(heldValue);
+            int heldContents = Game.Terrain.ExtractContents(heldValue);
             if (heldContents != PaintStripperBucketIndex && heldContents != PaintBucketIndex)
                 return false;
 
@@ -2507,7 +2507,7 @@ namespace LanriZo.Engine
 
             CellFace face = raycast.Value.CellFace;
             int cellValue = m_subsystemTerrain?.Terrain?.GetCellValue(face.X, face.Y, face.Z) ?? 0;
-            if (Terrain.ExtractContents(cellValue) != FurnitureBlock.Index)
+            if (Game.Terrain.ExtractContents(cellValue) != FurnitureBlock.Index)
                 return false;
 
             // 只有合法的家具上色才拦截，其余情况交回原生流程。
@@ -2518,8 +2518,8 @@ namespace LanriZo.Engine
 
             int color = heldContents == PaintStripperBucketIndex
                 ? -1
-                : PaintBucketBlock.GetColor(Terrain.ExtractData(heldValue));
-            int targetData = Terrain.ExtractData(cellValue);
+                : PaintBucketBlock.GetColor(Game.Terrain.ExtractData(heldValue));
+            int targetData = Game.Terrain.ExtractData(cellValue);
             int baseDesignIndex = FurnitureBlock.GetDesignIndex(targetData);
             var request = new FurnitureDesignRequestData(0L, OpPaint, face.X, face.Y, face.Z, face.Face, 0,
                 string.Empty, 0, Array.Empty<int>(), Array.Empty<int>(), Array.Empty<int>(), Array.Empty<int>(),
@@ -2672,7 +2672,7 @@ namespace LanriZo.Engine
             public bool TryReadCell(int x, int y, int z, out int value)
             {
                 value = 0;
-                Terrain? world = m_terrain?.Terrain;
+                Game.Terrain? world = m_terrain?.Terrain;
                 if (world == null || !world.IsCellValid(x, y, z))
                     return false;
                 // A cell in an unloaded chunk counts as unreadable, not as an empty cell.

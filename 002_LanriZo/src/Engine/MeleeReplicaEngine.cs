@@ -842,7 +842,7 @@ public sealed class MeleeReplicaEngine : IMeleeWorldPort, IHitInputSink
         float blockProbability = 0f;
         if (used)
         {
-            int id = Terrain.ExtractContents(held);
+            int id = Game.Terrain.ExtractContents(held);
             if (id >= 0 && id < BlocksManager.Blocks.Length)
             {
                 var block = BlocksManager.Blocks[id];
@@ -1111,22 +1111,22 @@ public sealed class MeleeReplicaEngine : IMeleeWorldPort, IHitInputSink
         bool friendlyFireOff = targetPlayer is null
             || (project.FindSubsystem<SubsystemGameInfo>(false)?.WorldSettings.IsFriendlyFireEnabled ?? true);
         var inputs = new MeleeAdjudicationInputs(
-            AttackerResolved: attackerKnown,
-            AttackerAlive: attackerAlive,
-            TargetResolved: targetResolved,
-            TargetAlive: targetAlive,
-            TargetIsAttacker: targetIsAttacker,
-            TargetInvulnerable: targetInvulnerable,
-            CooldownReady: cooldownReady,
-            ToolLevelOk: toolOk,
-            FriendlyFireOff: friendlyFireOff,
-            InCone: coneOk,
-            LineOfSight: losOk,
-            HasBlocker: hasBlocker,
-            MeasuredMeters: distance,
-            ServerMaxReach: maxReach,
-            HostEngineReach: engineReach,
-            Creative: creative);
+            attackerKnown: attackerKnown,
+            attackerAlive: attackerAlive,
+            targetExists: targetResolved,
+            targetAlive: targetAlive,
+            targetIsSelf: targetIsAttacker,
+            targetInvulnerable: targetInvulnerable,
+            cooldownReady: cooldownReady,
+            toolLevelSufficient: toolOk,
+            friendlyFireAllowed: friendlyFireOff,
+            aimInCone: coneOk,
+            aimRayHitsTarget: losOk,
+            aimRayHitsOtherBody: hasBlocker,
+            measuredMeters: distance,
+            serverMaxMeters: maxReach,
+            engineReachMeters: engineReach,
+            hostCreative: creative);
 
         var verdict = MeleeAdjudicator.Evaluate(request, inputs);
 
@@ -1239,7 +1239,7 @@ public sealed class MeleeReplicaEngine : IMeleeWorldPort, IHitInputSink
         var activeValue = attackerMiner!.ActiveBlockValue;
         if (activeValue != 0)
         {
-            int id = Terrain.ExtractContents(activeValue);
+            int id = Game.Terrain.ExtractContents(activeValue);
             if (id >= 0 && id < BlocksManager.Blocks.Length)
             {
                 var block = BlocksManager.Blocks[id];
@@ -1692,7 +1692,7 @@ public sealed class MeleeReplicaEngine : IMeleeWorldPort, IHitInputSink
             return true;
         }
 
-        int id = Terrain.ExtractContents(miner.ActiveBlockValue);
+        int id = Game.Terrain.ExtractContents(miner.ActiveBlockValue);
         if (id < 0 || id >= BlocksManager.Blocks.Length)
         {
             return true;

@@ -149,7 +149,8 @@ namespace LanriZo.Engine
 				{
 					string[] p = file.Split('-');
 					if (p.Length == 4 && p[0] == "LanriZo" && p[1].Length == 8 &&
-						p[2].Length == 6 && p[3].EndsWith(".log", StringComparison.Ordinal))
+						p[2].Length == 6 &&
+						long.TryParse(p[2], NumberStyles.None, CultureInfo.InvariantCulture, out _) && p[3].EndsWith(".log", StringComparison.Ordinal))
 						legacy.Add(file);
 				}
 				if (legacy.Count <= 10) return;
@@ -177,7 +178,7 @@ namespace LanriZo.Engine
 				{
 					if (!file.StartsWith("LanriZo-", StringComparison.Ordinal) || file.Length < 24) continue;
 					DateTime fileDate;
-					if (!DateTime.TryParseExact(file.Substring(14, 8), "yyyyMMdd", CultureInfo.InvariantCulture,
+					if (!DateTime.TryParseExact(file.Substring(8, 8), "yyyyMMdd", CultureInfo.InvariantCulture,
 						DateTimeStyles.None, out fileDate)) continue;
 					if (fileDate >= cutoff) continue;
 					try { Storage.DeleteFile(Storage.CombinePaths(directory, file)); } catch (Exception) { }

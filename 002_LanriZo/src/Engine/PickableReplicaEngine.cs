@@ -602,6 +602,42 @@ namespace LanriZo.Engine
         }
 
         /// <summary>
+        /// Host only. Every live projectile with its stable id and owner; a projectile that has
+        /// come to rest is flagged stuck so clients hold it in place instead of extrapolating.
+        /// </summary>
+        public bool TryCaptureHostProjectiles(List<ProjectileStateData> target, out string reason)
+        {
+            target.Clear();
+            if (m_clientReplica)
+            {
+                reason = "client-replica";
+                return false;
+            }
+            if (m_projectiles == null)
+            {
+                reason = "no-projectiles-subsystem";
+                return false;
+            }
+            m_projectileGeneration++;
+            ReadOnlyList<Game.Projectile> list = m_projectiles.Projectiles;
+            for (int i = 0; i < list.Count; i++)
+            {
+                Game.Projectile projectile = list[i];
+                if (projectile == null || projectile.ToRemove)
+                {
+                    continue;
+                }
+                int replicaId = EnsureProjectileId(projectile);
+                bool stuck = projectile.Velocity.LengthSquared() < RestingPositionEpsilonSquared;
+                target.Add(new ProjectileStateData(replicaId, 0, projectile.Value, projectile.Position, projectile.Velocity, projectile.Rotation, projectile.AngularVelocity, ResolveOwnerClientId(projectile), stuck, projectile.IsIncendiary, projectile.TrailOffset));
+            }
+            // As with pickables, only projectiles skipped this capture lose their ids.
+            PruneProjectileKeys();
+            reason = null;
+            return true;
+        }
+
+        /// <summary>
         /// Stable id per Pickable object. An existing key only has its generation refreshed. A new
         /// object gets a fresh id that is not currently in use.
         /// </summary>
@@ -860,7 +896,7 @@ namespace LanriZo.Engine
                 reason = reachReason;
                 return false;
             }
-            int contents = Terrain.ExtractContents(pickable.Value);
+            int contents = Game.Terrain.ExtractContents(pickable.Value);
             // Contents outside the block table, or zero, are refused before anything touches the
             // inventory.
             if (contents <= 0 || BlocksManager.Blocks == null || contents >= BlocksManager.Blocks.Length)
@@ -1217,6 +1253,64 @@ namespace LanriZo.Engine
         }
 
         /// <summary>
+        /// Client safety net for UI drags the widget did not intercept: a pickable the engine adds
+        /// locally (not a replica being applied) that matches an item missing from the local
+        /// inventory since the snapshot is cancelled, the item goes back to its slot, and the drop
+        /// goes to the host as a UI drop request. A snapshot answers one pickable.
+        /// </summary>
+        public bool TryHandleLocalPickableAdded(Game.Pickable pickable)
+        {
+            if (!m_clientReplica || m_applyingNetworkPickable || pickable == null || !m_localInventorySnapshotValid)
+            {
+                return false;
+            }
+            m_localInventorySnapshotValid = false;
+            PlayerData localData;
+            string localReason;
+            IInventory inventory = null;
+            if (m_spawner != null && m_spawner.TryGetLocalPlayer(m_project, out localData, out localReason))
+            {
+                inventory = localData?.ComponentPlayer?.ComponentMiner?.Inventory;
+            }
+            int slot = -1;
+            for (int i = 0; inventory != null && i < m_localInventorySnapshotValues.Length && i < inventory.SlotsCount; i++)
+            {
+                if (m_localInventorySnapshotValues[i] == pickable.Value
+                    && m_localInventorySnapshotCounts[i] - inventory.GetSlotCount(i) == pickable.Count)
+                {
+                    slot = i;
+                    break;
+                }
+            }
+            if (slot < 0)
+            {
+                m_uiDropPhantomUnmatched++;
+                LogRateLimited("ui-drop-phantom-unmatched", "客户端本地出现的拾取物对不上 UI 拖出前的背包快照（累计 " + m_uiDropPhantomUnmatched + "）→ 交给外来拾取物清理");
+                return false;
+            }
+            pickable.ToRemove = true;
+            List<Game.Pickable> liveList;
+            if (TryGetPickableList(out liveList))
+            {
+                liveList.Remove(pickable);
+            }
+            try
+            {
+                inventory.AddSlotItems(slot, pickable.Value, pickable.Count);
+            }
+            catch (Exception e)
+            {
+                LogRateLimited("ui-drop-restore", "UI 拖出物品放回背包失败（" + e.GetType().Name + "）");
+            }
+            m_uiDropLocalPickableCancelled++;
+            global::Engine.Vector3 direction = pickable.Velocity.LengthSquared() > 0f ? global::Engine.Vector3.Normalize(pickable.Velocity) : global::Engine.Vector3.UnitY;
+            PickableDropIntent intent = new PickableDropIntent(slot, pickable.Value, pickable.Count, pickable.Position, direction, 1);
+            string reason;
+            SubmitUiDropRequest(in intent, out reason);
+            return true;
+        }
+
+        /// <summary>
         /// Client only. The fire is sent to the host, and nothing is spawned or consumed locally. A
         /// false result means the caller should not play the fire either.
         /// </summary>
@@ -1333,7 +1427,7 @@ namespace LanriZo.Engine
             }
             // Only the contents part has to match. Data bits may lag one round trip behind, so the
             // host's slot value is what gets dropped.
-            if (slotValue == 0 || request.ItemValue == 0 || Terrain.ExtractContents(slotValue) != Terrain.ExtractContents(request.ItemValue))
+            if (slotValue == 0 || request.ItemValue == 0 || Game.Terrain.ExtractContents(slotValue) != Game.Terrain.ExtractContents(request.ItemValue))
             {
                 reason = "slot-mismatch";
                 return false;
@@ -1535,7 +1629,7 @@ namespace LanriZo.Engine
                 BlockDropValue drop = m_dropScratch[i];
                 if (drop.Count > 0)
                 {
-                    int contents = Terrain.ExtractContents(drop.Value);
+                    int contents = Game.Terrain.ExtractContents(drop.Value);
                     SubsystemBlockBehavior[] behaviors = m_blockBehaviors.GetBlockBehaviors(contents);
                     for (int j = 0; j < behaviors.Length; j++)
                     {
@@ -1556,7 +1650,7 @@ namespace LanriZo.Engine
                     }
                     // A behavior may zero out a drop. Only drops that still have a count and
                     // non-zero contents are kept.
-                    if (drop.Count > 0 && Terrain.ExtractContents(drop.Value) != 0)
+                    if (drop.Count > 0 && Game.Terrain.ExtractContents(drop.Value) != 0)
                     {
                         prepared.Drops.Add(drop);
                     }
@@ -1670,7 +1764,7 @@ namespace LanriZo.Engine
             {
                 return false;
             }
-            return m_ownDropPredictions.TryClaim(Terrain.ExtractContents(state.Value), state.Position, global::Engine.Time.RealTime, 9f);
+            return m_ownDropPredictions.TryClaim(Game.Terrain.ExtractContents(state.Value), state.Position, global::Engine.Time.RealTime, 9f);
         }
 
         /// <summary>
@@ -1753,7 +1847,7 @@ namespace LanriZo.Engine
                 return false;
             }
             int localValue = inventory.GetSlotValue(slot);
-            if (localValue == 0 || request.ItemValue == 0 || Terrain.ExtractContents(localValue) != Terrain.ExtractContents(request.ItemValue))
+            if (localValue == 0 || request.ItemValue == 0 || Game.Terrain.ExtractContents(localValue) != Game.Terrain.ExtractContents(request.ItemValue))
             {
                 reason = "slot-mismatch";
                 return false;
@@ -1923,7 +2017,7 @@ namespace LanriZo.Engine
             }
             // Draw is clamped to 0..15. Speed is 28·(draw/15)^0.75. Example: draw 15 gives 28,
             // draw 4 gives about 10.6.
-            int data = Terrain.ExtractData(itemValue);
+            int data = Game.Terrain.ExtractData(itemValue);
             int draw = MathUtils.Clamp(BowBlock.GetDraw(data), 0, 15);
             ArrowBlock.ArrowType? arrowType = BowBlock.GetArrowType(data);
             Game.Projectile projectile = null;
@@ -1956,7 +2050,7 @@ namespace LanriZo.Engine
                 global::Engine.Vector3 velocity = body.Velocity + (direction + spread) * speed;
                 // The fired arrow is a fresh arrow value carrying only the arrow type. The bow's
                 // own data loses that type only if spawning worked.
-                int arrowValue = Terrain.MakeBlockValue(192, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
+                int arrowValue = Game.Terrain.MakeBlockValue(192, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
                 projectile = FireHostProjectile(arrowValue, origin, velocity, global::Engine.Vector3.Zero, player);
                 if (projectile != null)
                 {
@@ -1969,7 +2063,7 @@ namespace LanriZo.Engine
             // Wear grows with draw: 2 at full draw, 1 from draw 4 up, otherwise 0. It also applies
             // when there was no arrow.
             int wear = draw >= 15 ? 2 : (draw >= 4 ? 1 : 0);
-            int newValue = Terrain.MakeBlockValue(191, 0, BowBlock.SetDraw(data, 0));
+            int newValue = Game.Terrain.MakeBlockValue(191, 0, BowBlock.SetDraw(data, 0));
             // The bow is always reset to draw 0, even when nothing was fired. If the swap fails,
             // the projectile is withdrawn so the inventory and the world stay consistent.
             if (!TryReplaceHeldStack(inventory, slot, newValue, out reason))
@@ -1997,7 +2091,7 @@ namespace LanriZo.Engine
                 reason = "item-not-crossbow";
                 return false;
             }
-            int data = Terrain.ExtractData(itemValue);
+            int data = Game.Terrain.ExtractData(itemValue);
             int draw = CrossbowBlock.GetDraw(data);
             ArrowBlock.ArrowType? arrowType = CrossbowBlock.GetArrowType(data);
             Game.Projectile projectile = null;
@@ -2009,7 +2103,7 @@ namespace LanriZo.Engine
                 ComponentCreatureModel model = player.ComponentCreatureModel;
                 global::Engine.Vector3 origin = model.EyePosition + body.Matrix.Right * 0.3f - body.Matrix.Up * 0.2f;
                 global::Engine.Vector3 velocity = body.Velocity + 38f * direction;
-                int firedArrowValue = Terrain.MakeBlockValue(192, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
+                int firedArrowValue = Game.Terrain.MakeBlockValue(192, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
                 projectile = FireHostProjectile(firedArrowValue, origin, velocity, global::Engine.Vector3.Zero, player);
                 if (projectile != null)
                 {
@@ -2019,7 +2113,7 @@ namespace LanriZo.Engine
                     data = CrossbowBlock.SetArrowType(data, null);
                 }
             }
-            int newValue = Terrain.MakeBlockValue(200, 0, CrossbowBlock.SetDraw(data, 0));
+            int newValue = Game.Terrain.MakeBlockValue(200, 0, CrossbowBlock.SetDraw(data, 0));
             if (!TryReplaceHeldStack(inventory, slot, newValue, out reason))
             {
                 if (projectile != null)
@@ -2053,7 +2147,7 @@ namespace LanriZo.Engine
                 reason = "item-not-musket";
                 return false;
             }
-            int data = Terrain.ExtractData(itemValue);
+            int data = Game.Terrain.ExtractData(itemValue);
             // An uncocked hammer is refused before anything changes. Every other path releases the
             // hammer.
             if (!MusketBlock.GetHammerState(data))
@@ -2080,21 +2174,21 @@ namespace LanriZo.Engine
                     charged = true;
                     if (bulletType.GetValueOrDefault() == BulletBlock.BulletType.Buckshot)
                     {
-                        bulletValue = Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
+                        bulletValue = Game.Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
                         bulletCount = 8;
                         randomVelocity = new global::Engine.Vector3(0.04f, 0.04f, 0.25f);
                         speed = 80f;
                     }
                     else if (bulletType.GetValueOrDefault() == BulletBlock.BulletType.BuckshotBall)
                     {
-                        bulletValue = Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
+                        bulletValue = Game.Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
                         bulletCount = 1;
                         randomVelocity = new global::Engine.Vector3(0.06f, 0.06f, 0f);
                         speed = 60f;
                     }
                     else if (bulletType.HasValue)
                     {
-                        bulletValue = Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, bulletType.Value));
+                        bulletValue = Game.Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, bulletType.Value));
                         bulletCount = 1;
                         speed = 120f;
                     }
@@ -2135,7 +2229,7 @@ namespace LanriZo.Engine
                 data = MusketBlock.SetLoadState(data, MusketBlock.LoadState.Empty);
             }
             data = MusketBlock.SetHammerState(data, false);
-            int newValue = Terrain.MakeBlockValue(212, 0, data);
+            int newValue = Game.Terrain.MakeBlockValue(212, 0, data);
             // If the weapon cannot be swapped, every pellet spawned by this shot is withdrawn.
             if (!TryReplaceHeldStack(inventory, slot, newValue, out reason))
             {
@@ -2265,7 +2359,7 @@ namespace LanriZo.Engine
         /// </summary>
         private static Block ResolveBlock(int value)
         {
-            int contents = Terrain.ExtractContents(value);
+            int contents = Game.Terrain.ExtractContents(value);
             if (contents <= 0 || BlocksManager.Blocks == null || contents >= BlocksManager.Blocks.Length)
             {
                 return null;
@@ -2512,7 +2606,7 @@ namespace LanriZo.Engine
             {
                 return;
             }
-            int contents = Terrain.ExtractContents(value);
+            int contents = Game.Terrain.ExtractContents(value);
             if (contents <= 0 || BlocksManager.Blocks == null || contents >= BlocksManager.Blocks.Length)
             {
                 return;
@@ -2900,7 +2994,7 @@ namespace LanriZo.Engine
                 {
                     continue;
                 }
-                int foreignContents = Terrain.ExtractContents(foreign.Value);
+                int foreignContents = Game.Terrain.ExtractContents(foreign.Value);
                 bool matchedReplica = false;
                 foreach (KeyValuePair<int, ClientPickableReplica> pair in m_clientPickables)
                 {
@@ -2909,7 +3003,7 @@ namespace LanriZo.Engine
                     {
                         continue;
                     }
-                    if (Terrain.ExtractContents(ours2.Value) != foreignContents)
+                    if (Game.Terrain.ExtractContents(ours2.Value) != foreignContents)
                     {
                         continue;
                     }
@@ -2938,7 +3032,7 @@ namespace LanriZo.Engine
                 for (int j = 0; j < m_recentDropPredictions.Count; j++)
                 {
                     PendingDropPrediction prediction = m_recentDropPredictions[j];
-                    if (Terrain.ExtractContents(prediction.ItemValue) != foreignContents)
+                    if (Game.Terrain.ExtractContents(prediction.ItemValue) != foreignContents)
                     {
                         continue;
                     }
@@ -3151,7 +3245,7 @@ namespace LanriZo.Engine
             projectile.ToRemove = true;
             // Contents 118 leave a debris burst when removed. It is visual only, so failures are
             // ignored.
-            if (Terrain.ExtractContents(projectile.Value) == 118)
+            if (Game.Terrain.ExtractContents(projectile.Value) == 118)
             {
                 try
                 {

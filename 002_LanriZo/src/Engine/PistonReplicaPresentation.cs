@@ -53,13 +53,13 @@ namespace LanriZo.Engine
       int value = terrain.Terrain.GetCellValue(pos.X, pos.Y, pos.Z);
       // Only content 237 counts as a piston here; any other block at the tag cell means the rod is
       // left alone.
-      if (Terrain.ExtractContents(value) != 237)
+      if (Game.Terrain.ExtractContents(value) != 237)
       {
         reason = "not-piston";
         return false;
       }
 
-      int data = Terrain.ExtractData(value);
+      int data = Game.Terrain.ExtractData(value);
       PistonMode mode = PistonBlock.GetMode(data);
       int face = PistonBlock.GetFace(data);
       Point3 forward = CellFace.FaceToPoint3(face);
@@ -98,7 +98,7 @@ namespace LanriZo.Engine
           // it faces the same way as the piston.
           set.SetBlock(
             forward * (minOffset - 1),
-            Terrain.MakeBlockValue(238, 0, PistonHeadBlock.SetFace(PistonHeadBlock.SetIsShaft(PistonHeadBlock.SetMode(0, mode), true), face))
+            Game.Terrain.MakeBlockValue(238, 0, PistonHeadBlock.SetFace(PistonHeadBlock.SetIsShaft(PistonHeadBlock.SetMode(0, mode), true), face))
           );
         }
       }

@@ -584,7 +584,7 @@ public sealed class PlayerSkinStore : IPlayerSkinPort, ISkinMaterializer
         {
             texture = CreatePlaceholderTexture(skinName!, record?.Sha256);
             placeholder = true;
-            LogRateLimited("missing-placeholder:" + (record?.Key ?? skinName), $"没有皮肤 \"{skinName}\" 的资源 → 显示确定性占位（已计数；资源到达后会自动替换，不静默换成默认皮肤）", isError: true);
+            LogRateLimited("missing-placeholder:" + (record?.HashHex ?? skinName), $"没有皮肤 \"{skinName}\" 的资源 → 显示确定性占位（已计数；资源到达后会自动替换，不静默换成默认皮肤）", isError: true);
         }
         else
         {

@@ -513,7 +513,7 @@ public sealed partial class PlayerVitalsReplica : global::LanriZo.Modules.IPlaye
             reason = "玩家键 " + key + " 的化身缺少 ComponentHealth / ComponentVitalStats";
             return false;
         }
-        snapshot = this.CaptureOne(key, player, this.ReadObservedLevel(playerData));
+        snapshot = this.CaptureOne(key, player, global::LanriZo.Engine.PlayerVitalsReplica.ReadObservedLevel(playerData));
         this.m_avatarReads++;
         return true;
     }
@@ -530,7 +530,7 @@ public sealed partial class PlayerVitalsReplica : global::LanriZo.Modules.IPlaye
         try {
             // A snapshot that wrote no field is reported as rejected so the caller does not treat
             // a component-less avatar as in sync.
-            if ((this.ApplyRemoteState(key, player, in snapshot) == global::LanriZo.Engine.PlayerVitalsReplica.RemoteApplyOutcome.Nothing)) {
+            if ((this.ApplyRemoteState(key, player, in snapshot) == global::LanriZo.Engine.PlayerVitalsReplica.ActivePlayerState.None)) {
                 reason = "玩家键 " + key + " 的化身在这批字段上什么都没写成（组件缺失）";
                 this.m_applyFailures++;
                 return global::LanriZo.Modules.PlayerVitalsApplyStatus.Rejected;

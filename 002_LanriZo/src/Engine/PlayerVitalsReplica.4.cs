@@ -67,11 +67,11 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
         if (fire == null || !fire.IsOnFire || body == null) return;
         var terrain = GameManager.Project?.FindSubsystem<SubsystemTerrain>(false);
         if (terrain?.Terrain == null) return;
-        var cellX = Terrain.ToCell(body.Position.X);
+        var cellX = Game.Terrain.ToCell(body.Position.X);
         // The foot cell is taken half a block above the body position, and only a water block
         // there puts the fire out.
-        var cellYFeet = Terrain.ToCell(body.Position.Y + 0.5f);
-        var cellZ = Terrain.ToCell(body.Position.Z);
+        var cellYFeet = Game.Terrain.ToCell(body.Position.Y + 0.5f);
+        var cellZ = Game.Terrain.ToCell(body.Position.Z);
         var contents = terrain.Terrain.GetCellContents(cellX, cellYFeet, cellZ);
         // Contents outside the block table, including 0, are ignored before indexing.
         if (contents > 0 && contents < BlocksManager.Blocks.Length

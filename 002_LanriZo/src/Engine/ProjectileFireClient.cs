@@ -120,7 +120,7 @@ namespace LanriZo.Engine
             {
                 return false;
             }
-            int contents = Terrain.ExtractContents(value);
+            int contents = Game.Terrain.ExtractContents(value);
             // Content id 191 is what this override treats as the bow; anything else goes to the
             // base class.
             if (contents != 191)
@@ -131,7 +131,7 @@ namespace LanriZo.Engine
             {
                 return base.OnAim(aim, componentMiner, state);
             }
-            int data = Terrain.ExtractData(value);
+            int data = Game.Terrain.ExtractData(value);
             // A missing arrow only shows a message and the request is still sent; the server
             // decides whether the shot happens.
             if (!Game.BowBlock.GetArrowType(data).HasValue)
@@ -205,7 +205,7 @@ namespace LanriZo.Engine
             {
                 return false;
             }
-            int contents = Terrain.ExtractContents(value);
+            int contents = Game.Terrain.ExtractContents(value);
             // Content id 200 is what this override treats as the crossbow.
             if (contents != 200)
             {
@@ -215,7 +215,7 @@ namespace LanriZo.Engine
             {
                 return base.OnAim(aim, componentMiner, state);
             }
-            int data = Terrain.ExtractData(value);
+            int data = Game.Terrain.ExtractData(value);
             int draw = Game.CrossbowBlock.GetDraw(data);
             // Full draw is 15; a partly drawn or unloaded crossbow only shows a message and the
             // request still goes out.
@@ -285,7 +285,7 @@ namespace LanriZo.Engine
             {
                 return false;
             }
-            int contents = Terrain.ExtractContents(value);
+            int contents = Game.Terrain.ExtractContents(value);
             // Content id 212 is what this override treats as the musket.
             if (contents != 212)
             {
@@ -295,7 +295,7 @@ namespace LanriZo.Engine
             {
                 return base.OnAim(aim, componentMiner, state);
             }
-            int data = Terrain.ExtractData(value);
+            int data = Game.Terrain.ExtractData(value);
             // Returns true without submitting while the hammer is down, so the aim counts as
             // handled and nothing is fired.
             if (!Game.MusketBlock.GetHammerState(data))

@@ -135,6 +135,119 @@ namespace LanriZo.Engine
         }
 
         /// <summary>
+        /// Opens this frame's capture window on the host: every projectile fast enough to hurt
+        /// (speed above 10) whose path this frame crosses a body's box, inflated by 0.2, becomes a
+        /// candidate with the body's health read before the engine resolves the hit. A window left
+        /// open by a missing End is dropped first.
+        /// </summary>
+        public void BeginHostHitCapture(float deltaTime)
+        {
+            if (m_windowOpen)
+            {
+                m_captureOverlap++;
+                m_windowOpen = false;
+                m_candidates.Clear();
+            }
+            if (m_clientReplica || !WantHostCapture || m_projectiles == null || m_project == null)
+            {
+                m_captureIdle++;
+                return;
+            }
+            // Written as !(> 0) so a NaN step is rejected too.
+            if (!(deltaTime > 0f) || float.IsInfinity(deltaTime))
+            {
+                m_captureRejects++;
+                return;
+            }
+            m_captureWindows++;
+            m_candidates.Clear();
+            SubsystemBodies bodies = m_project.FindSubsystem<SubsystemBodies>(false);
+            if (bodies != null)
+            {
+                foreach (Projectile projectile in m_projectiles.Projectiles)
+                {
+                    if (projectile == null || projectile.ToRemove
+                        || projectile.Velocity.LengthSquared() < MinProjectileSpeedSquared)
+                    {
+                        continue;
+                    }
+                    Vector3 start = projectile.Position;
+                    Vector3 step = projectile.Velocity * deltaTime;
+                    ComponentBody owner = projectile.Owner?.ComponentBody;
+                    foreach (ComponentBody body in bodies.Bodies)
+                    {
+                        if (body == null || ReferenceEquals(body, owner))
+                        {
+                            continue;
+                        }
+                        ComponentHealth health = body.Entity?.FindComponent<ComponentHealth>();
+                        if (health == null || health.Health <= 0f)
+                        {
+                            continue;
+                        }
+                        BoundingBox box = body.BoundingBox;
+                        Vector3 inflate = new Vector3(BodyInflateAmount);
+                        float? t = SegmentEntry(start, step, box.Min - inflate, box.Max + inflate);
+                        if (!t.HasValue)
+                        {
+                            continue;
+                        }
+                        m_candidates.Add(new HitCandidate
+                        {
+                            Health = health,
+                            HealthBefore = health.Health,
+                            HitPoint = start + step * t.Value,
+                            Direction = Vector3.Normalize(projectile.Velocity),
+                            AttackerVelocity = projectile.Velocity,
+                        });
+                        m_captureCandidates++;
+                        // One projectile hits at most one body in a frame.
+                        break;
+                    }
+                }
+            }
+            m_windowOpen = true;
+        }
+
+        /// <summary>
+        /// Where along start + t * step (t in 0..1) the segment enters the box, or null when it
+        /// misses. A start inside the box enters at 0.
+        /// </summary>
+        static float? SegmentEntry(Vector3 start, Vector3 step, Vector3 min, Vector3 max)
+        {
+            float enter = 0f;
+            float exit = 1f;
+            float[] s = { start.X, start.Y, start.Z };
+            float[] d = { step.X, step.Y, step.Z };
+            float[] lo = { min.X, min.Y, min.Z };
+            float[] hi = { max.X, max.Y, max.Z };
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Math.Abs(d[axis]) < 1e-9f)
+                {
+                    if (s[axis] < lo[axis] || s[axis] > hi[axis])
+                    {
+                        return null;
+                    }
+                    continue;
+                }
+                float t0 = (lo[axis] - s[axis]) / d[axis];
+                float t1 = (hi[axis] - s[axis]) / d[axis];
+                if (t0 > t1)
+                {
+                    (t0, t1) = (t1, t0);
+                }
+                enter = Math.Max(enter, t0);
+                exit = Math.Min(exit, t1);
+                if (enter > exit)
+                {
+                    return null;
+                }
+            }
+            return enter;
+        }
+
+        /// <summary>
         /// Closes the window and emits every candidate with real damage; a call with no open window
         /// does nothing.
         /// </summary>

@@ -998,6 +998,7 @@ namespace LanriZo.Engine
             }
 
             // 声音位置取角色 ComponentBody.Position。
+            ComponentPlayer player = window.Player;
             if (player?.ComponentBody == null || !IsFinite(player.ComponentBody.Position))
             {
                 m_slotRejectedNoPosition += added;

@@ -357,7 +357,7 @@ public sealed class SignSyncEngine
 				reason = "terrain-missing";
 				return false;
 			}
-			int block = Terrain.ExtractContents(terrain.Terrain.GetCellValue(point.X, point.Y, point.Z));
+			int block = Game.Terrain.ExtractContents(terrain.Terrain.GetCellValue(point.X, point.Y, point.Z));
 			// The cell must hold a sign block. Content 0 and indices outside the block table are
 			// rejected.
 			if (block <= 0 || block >= BlocksManager.Blocks.Length || BlocksManager.Blocks[block] is not SignBlock)

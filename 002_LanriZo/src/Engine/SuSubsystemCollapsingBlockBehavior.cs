@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using Engine;
 using Game;
+using TemplatesDatabase;
 using LanriZo.Net;
 using LanriZo.Terrain;
 

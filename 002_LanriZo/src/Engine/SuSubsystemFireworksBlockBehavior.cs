@@ -11,7 +11,7 @@ namespace LanriZo.Engine
     /// </summary>
     public sealed class SuSubsystemFireworksBlockBehavior : SubsystemFireworksBlockBehavior, IUpdateable
     {
-        private readonly Random m_random = new Random();
+        private readonly global::Engine.Random m_random = new global::Engine.Random();
         private SubsystemProjectiles m_projectiles;
         private SubsystemAudio m_audio;
         private SubsystemNoise m_noise;
@@ -43,7 +43,7 @@ namespace LanriZo.Engine
                 return;
             }
 
-            int data = Terrain.ExtractData(projectile.Value);
+            int data = Game.Terrain.ExtractData(projectile.Value);
             float num = ((FireworksBlock.GetAltitude(data) == 0) ? 0.8f : 1.3f);
             m_projectiles?.AddTrail(projectile, Vector3.Zero, new FireworksTrailParticleSystem());
             m_audio?.PlayRandomSound("Audio/FireworksWhoosh", 1f, m_random.Float(-0.2f, 0.2f), projectile.Position, 8f, true);

@@ -31,7 +31,7 @@ public class SuSubsystemFurnitureBlockBehavior : SubsystemFurnitureBlockBehavior
         {
             // Writes empty sections only when the policy says designs are not written; otherwise
             // it falls through to the normal save.
-            if (!FurnitureSavePolicy.WritesDesigns(suppressClientReplicaSave: true))
+            if (!FurnitureSavePolicy.WritesDesigns(isMultiplayerClient: true))
             {
                 int designCount = CountDesigns();
                 m_clientSaveSuppressions++;
@@ -107,11 +107,11 @@ public class SuSubsystemFurnitureBlockBehavior : SubsystemFurnitureBlockBehavior
     {
         designIndex = -1;
         // Contents 227 is the furniture block; any other contents is never counted as missing.
-        if (Terrain.ExtractContents(value) != 227)
+        if (Game.Terrain.ExtractContents(value) != 227)
         {
             return false;
         }
-        designIndex = FurnitureBlock.GetDesignIndex(Terrain.ExtractData(value));
+        designIndex = FurnitureBlock.GetDesignIndex(Game.Terrain.ExtractData(value));
         return GetDesign(designIndex) is null;
     }
 

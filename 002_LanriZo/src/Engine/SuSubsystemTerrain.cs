@@ -715,8 +715,8 @@ public class SuSubsystemTerrain : SubsystemTerrain, IUpdateable, IClientMovingBl
                 // A cell whose value cannot be read is kept as an edit instead of being dropped.
                 continue;
             }
-            if (Terrain.ExtractContents(value) != FurnitureBlock.Index) continue;
-            var designIndex = FurnitureBlock.GetDesignIndex(Terrain.ExtractData(value));
+            if (Game.Terrain.ExtractContents(value) != FurnitureBlock.Index) continue;
+            var designIndex = FurnitureBlock.GetDesignIndex(Game.Terrain.ExtractData(value));
             if (!guard.IsReplicaDesign(designIndex))
             {
                 cells.RemoveAt(i);

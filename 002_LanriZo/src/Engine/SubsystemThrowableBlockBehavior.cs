@@ -36,7 +36,7 @@ namespace LanriZo.Engine
                 return false;
             }
 
-            int contents = Terrain.ExtractContents(value);
+            int contents = Game.Terrain.ExtractContents(value);
             if (contents <= 0 || BlocksManager.Blocks == null || contents >= BlocksManager.Blocks.Length)
             {
                 return false;
@@ -139,7 +139,7 @@ namespace LanriZo.Engine
             }
 
             var cell = terrainHit.CellFace;
-            int targetContents = Terrain.ExtractContents(SubsystemTerrain.Terrain.GetCellValue(cell.X, cell.Y, cell.Z));
+            int targetContents = Game.Terrain.ExtractContents(SubsystemTerrain.Terrain.GetCellValue(cell.X, cell.Y, cell.Z));
             Block dataTarget = (targetContents > 0 && BlocksManager.Blocks != null && targetContents < BlocksManager.Blocks.Length)
                 ? BlocksManager.Blocks[targetContents]
                 : null;

@@ -64,6 +64,12 @@ namespace LanriZo.Engine
         public VoiceQuality VoiceQuality = VoiceQuality.Standard;
         /// <summary>Voice VAD hangover in ms, clamped to 0..2000.</summary>
         public int VoiceVadHangoverMs = 160;
+        /// <summary>Address the LAN room probe is sent to (a run on one machine sets 127.0.0.1).</summary>
+        public string DiscoveryAddress = "255.255.255.255";
+        /// <summary>ServerDns directory sources, separated by spaces, commas or semicolons; empty = none.</summary>
+        public string ServerDirectoryUrls = "https://dns-mirror-a.example/multiplayer/ServerDns.txt https://dns-mirror-b.example/multiplayer/ServerDns.txt https://dns-mirror-c.example/multiplayer/ServerDns.txt";
+        /// <summary>DNS-over-HTTPS resolvers for directory host names; empty = the system resolver.</summary>
+        public string DohResolverUrls = string.Empty;
 
         public static SyncConfig Load(out string note)
         {
@@ -318,6 +324,19 @@ namespace LanriZo.Engine
                         config.VoiceQuality = quality;
                     }
                     else ModLog.Warn("[ZalneRex] Config " + key + "=" + value + " is not high / standard / low / ultra -> keeping default " + VoiceProfiles.Name(VoiceQuality.Standard));
+                    break;
+                case "discoveryaddress":
+                case "beaconaddress":
+                    if (System.Net.IPAddress.TryParse(value.Trim(), out _)) config.DiscoveryAddress = value.Trim();
+                    else ModLog.Warn("[ZalneRex] Config " + key + "=" + value + " is not an IP address -> keeping " + config.DiscoveryAddress);
+                    break;
+                case "serverdirectory":
+                case "serverdirectoryurls":
+                    config.ServerDirectoryUrls = value.Trim();
+                    break;
+                case "dohresolver":
+                case "dohresolverurls":
+                    config.DohResolverUrls = value.Trim();
                     break;
                 case "vadhangover":
                 case "voicevadhangover":

@@ -160,11 +160,9 @@ public sealed class TerrainBridge : ITerrainWorld, IPackedTerrainWorld, ITopLaye
     /// <summary>
     /// 积压满时<b>可以</b>扔掉的地形帧——它们全都是<b>补偿或重传</b>产生的，
     /// 还在路上的下一轮核对、补发或重传会覆盖到同一批格子。
+    /// 协议里已没有这类帧型（CellDelta/ResyncChunk/BlockPickup* 等都不在 MessageType 中），所以一帧都不丢。
     /// </summary>
-    private static bool IsDroppableWhenCongested(MessageType type) => type is MessageType.CellDelta
-                   or MessageType.CellDeltaBatch
-                   or MessageType.ResyncChunk or MessageType.ResyncChunkEnd
-                   or MessageType.BlockPickupUpdate or MessageType.BlockPickupRemove;
+    private static bool IsDroppableWhenCongested(MessageType type) => false;
 
     /// <summary>出现过的<b>关键帧</b>保留总次数（非丢弃，仅提示背压程度）。</summary>
     public long InboxCriticalRetained => m_inboxCriticalRetained;

@@ -7,7 +7,6 @@ using System.Text;
 using Engine;
 using Game;
 using LanriZo.Modules;
-using SuPlugins;
 
 namespace LanriZo.Engine
 {
@@ -269,7 +268,7 @@ namespace LanriZo.Engine
 			// The size is given in bytes, and mono16 uses 2 bytes per sample. For example, 160
 			// samples become 320 bytes, which is 20 ms at 8000 Hz. The rate must match the 8000 Hz
 			// used for capture.
-			BufferData(buffer, AlFormatMono16, pcm, count * 2, 8000);
+			BufferData(buffer, AlFormatMono16, offset == 0 ? pcm : pcm[offset..(offset + count)], count * 2, 8000);
 			int err = AlError();
 			if (err != 0)
 			{

@@ -386,6 +386,13 @@ namespace LanriZo.Engine
                 return outcome;
             }
 
+            // A lightning request without aim rejects the whole request before anything is applied.
+            if ((actions & WorldControlActions.Lightning) != 0 && !hasAim)
+            {
+                outcome.RejectReason = "lightning request without finite aim";
+                return outcome;
+            }
+
             WorldControlActions applied = WorldControlActions.None;
 
             // 降水：按当前状态切换开/关。
@@ -421,14 +428,6 @@ namespace LanriZo.Engine
             // 闪电：必须带瞄准，按请求者的眼睛位置与朝向落雷。
             if ((actions & WorldControlActions.Lightning) != 0)
             {
-                // A lightning request without aim rejects the whole request, but precipitation and
-                // fog may already have been toggled above, and the outcome does not report them as
-                // applied.
-                if (!hasAim)
-                {
-                    outcome.RejectReason = "lightning request without finite aim";
-                    return outcome;
-                }
                 Vector3 eye = new Vector3(aimX, aimY, aimZ);
                 Vector3 direction = new Vector3(dirX, dirY, dirZ);
                 weather.ManualLightingStrike(eye, direction);

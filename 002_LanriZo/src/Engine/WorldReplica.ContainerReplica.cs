@@ -385,7 +385,7 @@ namespace LanriZo.Engine
 
             var request = new BlockUseRequestData(0,
                 cellFace.X, cellFace.Y, cellFace.Z, cellFace.Face,
-                contents, (int)BlockUseAction.Interact,
+                contents, (int)LanriZo.Protocol.BlockUseAction.Interact,
                 input.PlayerInput.Interact.Value.Position.X, input.PlayerInput.Interact.Value.Position.Y,
                 input.PlayerInput.Interact.Value.Position.Z,
                 direction.X, direction.Y, direction.Z,
@@ -434,7 +434,7 @@ namespace LanriZo.Engine
             var direction = ray.Direction;
             if (direction.LengthSquared() < 1e-6f)
                 direction = new Vector3(0f, 0f, 1f);
-            var request = new BlockUseRequestData(0, 0, 0, 0, 0, heldContents, (int)BlockUseAction.HandItemUse,
+            var request = new BlockUseRequestData(0, 0, 0, 0, 0, heldContents, (int)LanriZo.Protocol.BlockUseAction.HandItemUse,
                 ray.Position.X, ray.Position.Y, ray.Position.Z, direction.X, direction.Y, direction.Z,
                 true, EngineReach.LocalReach());
             bool submitted = false;
@@ -928,7 +928,7 @@ namespace LanriZo.Engine
                 return false;
             }
 
-            if (request.Action == (int)BlockUseAction.HandItemUse)
+            if (request.Action == (int)LanriZo.Protocol.BlockUseAction.HandItemUse)
             {
                 var start = new Vector3(request.RayX, request.RayY, request.RayZ);
                 var direction = new Vector3(request.DirectionX, request.DirectionY, request.DirectionZ);
@@ -2029,7 +2029,7 @@ namespace LanriZo.Engine
                 overrides.Add("BlockEntity", blockEntityValues);
                 // The override sets the BlockEntity Coordinates so the new entity registers at
                 // this cell.
-                var entity = Game.DatabaseManager.CreateEntity(project, template, overrides, true);
+                var entity = TemplatesDatabase.DatabaseManager.CreateEntity(project, template, overrides, true);
                 if (entity == null)
                 {
                     reason = "数据库找不到实体模板 " + template;

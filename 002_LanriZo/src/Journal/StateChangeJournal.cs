@@ -15,6 +15,9 @@ namespace LanriZo.Journal
     /// </summary>
     public sealed class StateChangeJournal
     {
+        /// <summary>落盘时每条记录占用的字节数。</summary>
+        public const int RecordBytes = JournalRecord.SizeInBytes;
+
         private readonly JournalOptions m_options;
         private readonly JournalRecord[] m_records;
         private readonly int m_mask;

@@ -169,7 +169,7 @@ public sealed class AmbientSoundSyncModule : IMultiplayerModule, IZalneRexMessag
             (ushort)MessageType.AmbientSoundsState,
             AmbientSoundsState.Parser,
             new DelegateMessageHandler<AmbientSoundsState>(OnAmbientSounds),
-            ownerId: ModuleId);
+            owner: ModuleId);
     }
 
     public void Detach(ModuleDetachReason reason)
@@ -388,7 +388,7 @@ public sealed class AmbientSoundSyncModule : IMultiplayerModule, IZalneRexMessag
         if (!m_lastSent.TryGetValue(clientId, out AmbientVolumes last)) return;
         if (last.IsZero) return;
         AmbientVolumes zero = AmbientVolumes.Zero;
-        if (Send(clientId, in zero, (long)(Engine.Time.RealTime * 1000d)))
+        if (Send(clientId, in zero, (long)(global::Engine.Time.RealTime * 1000d)))
         {
             LogProblem("zero:" + why + ":" + clientId, "ambient-sound: clientId=" + clientId + " 因 " + why + " 无法计算 → 已下发 0 音量（三条循环暂停，不保留旧音量）");
         }

@@ -211,7 +211,7 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
     public BlockUseSyncModule(IBlockUsePort port, Func<double>? clock = null)
     {
         m_port = port ?? throw new ArgumentNullException(nameof(port));
-        m_clock = clock ?? (() => Engine.Time.RealTime);
+        m_clock = clock ?? (() => global::Engine.Time.RealTime);
         m_descriptor = new ModuleDescriptor("block-use", "方块使用 / 容器同步（主机权威）")
         {
             RequiresCapabilities = new[] { "transport" },
@@ -508,7 +508,7 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
             return false;
         }
 
-        var position = new Engine.Vector3(request.X, request.Y, request.Z);
+        var position = new global::Engine.Vector3(request.X, request.Y, request.Z);
         m_remoteAudio?.BeginRemoteAction(clientId, position, "circuit-use");
         try
         {

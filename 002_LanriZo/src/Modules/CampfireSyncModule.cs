@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using Google.Protobuf;
 using SuAPICore;
-using LanriZo.Core;
 using LanriZo.Net;
 using LanriZo.Protocol;
-using LanriZo.Runtime;
-using Survivalcraft.Game;
-using Survivalcraft.Game.WidgetsLibrary;
 
 namespace LanriZo.Modules;
 
@@ -224,8 +220,8 @@ public sealed class CampfireSyncModule : IMultiplayerModule, IZalneRexMessageMod
         }
 
         // 只下发给加载了落点格的端 —— 绝不全体广播
-        var center = new Engine.Vector3(data.X + 0.5f, data.Y + 0.5f, data.Z + 0.5f);
-        var sent = m_window.BroadcastToPlayersAt(MessageType.CampfireExtinguishEvent, payload.ToByteArray(), center, excludeClientId: 0, out var eligible);
+        var center = new global::Engine.Vector3(data.X + 0.5f, data.Y + 0.5f, data.Z + 0.5f);
+        var sent = m_window.BroadcastToPlayersAt(MessageType.CampfireExtinguishEvent, payload.ToByteArray(), center, chunkMargin: 0, out var eligible);
         // Zero queued peers is split into no client having reported a window and windows that
         // exist but miss the cell centre, so each case gets its own counter.
         if (sent <= 0)
@@ -288,7 +284,7 @@ public sealed class CampfireSyncModule : IMultiplayerModule, IZalneRexMessageMod
 
         // Rate limiting uses real time in milliseconds, so two events arriving 150 ms apart leave
         // the second unplayed under the 200 ms limit.
-        var nowMs = (long)(Engine.Time.RealTime * 1000d);
+        var nowMs = (long)(global::Engine.Time.RealTime * 1000d);
         if (!m_rateLimiter.TryAccept(nowMs))
         {
             m_rateSkipped++;
@@ -313,7 +309,7 @@ public sealed class CampfireSyncModule : IMultiplayerModule, IZalneRexMessageMod
 
     private void LogProblem(string key, string message)
     {
-        var nowMs = (long)(Engine.Time.RealTime * 1000d);
+        var nowMs = (long)(global::Engine.Time.RealTime * 1000d);
         // Warnings are throttled per key, one per 10 s; keys that carry a failure reason are
         // throttled separately for each reason.
         if (m_lastProblemMs.TryGetValue(key, out var seenMs) && nowMs - seenMs < ProblemLogMs)

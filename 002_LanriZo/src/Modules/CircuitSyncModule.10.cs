@@ -1,18 +1,12 @@
+using System;
+using System.Collections.Generic;
 using Engine;
 using Engine.Serialization;
 using Google.Protobuf;
-using LanriZo.Core;
 using LanriZo.Net;
-using LanriZo.Protocol.Essentials;
-using LanriZo.Protocol.Entity;
-using LanriZo.World;
-using TerrainChunk = LanriZo.Terrain.TerrainChunk;
-using ProtoChunk = LanriZo.Protocol.World.Chunk;
 using System.Collections.Concurrent;
-using SmToolAction = global::LanriZo.SmToolAction;
 using LanriZo.Terrain;
 using LanriZo.Protocol.Circuit;
-using LanriZo.Protocol.Request;
 
 namespace LanriZo.Modules;
 
@@ -22,7 +16,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
     /// Per-client sync bookkeeping. Several collections come in pairs and must be updated together
     /// to stay consistent.
     /// </summary>
-    private sealed class PeerState
+    private sealed partial class PeerState
     {
         public readonly HashSet<ChunkKey> PendingScopeTerrainChunks = new();
         public readonly HashSet<ChunkKey> CircuitScope = new();
@@ -83,7 +77,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         /// first would throw.
         /// </summary>
         public CircuitEventRequest Request = null!;
-        public BlockUseRequestData UseRequest = null!;
+        public BlockUseRequestData UseRequest = default;
         public CircuitEvent Event = null!;
     }
     /// <summary>

@@ -1,7 +1,5 @@
 using Engine;
 using SuAPICore.Entities;
-using LanriZo.Diagnostics;
-using LanriZo.Math;
 using LanriZo.Protocol;
 using LanriZo.Protocol.Circuit;
 using LanriZo.Terrain;
@@ -88,7 +86,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
             m_configuredRandomSeed != configuredRandomSeed ||
             !m_randomSeedAuthority)
         {
-            m_world.SetDeterministicRandomSeed(configuredRandomSeed, authority: true);
+            m_world.SetDeterministicRandomSeed(configuredRandomSeed, hostAuthority: true);
             m_configuredRandomSeed = configuredRandomSeed;
             m_hasConfiguredRandomSeed = true;
             m_randomSeedAuthority = true;
@@ -478,7 +476,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
                             terrainSequence,
                             CurrentHostTopologyGeneration(key),
                             snapshotHash,
-                            isFull: false,
+                            full: false,
                             m_nextCommittedEventSequence,
                             GetHostChunkCommittedEventSequence(key),
                             reason: null,
@@ -501,7 +499,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
                         m_transport.TerrainSequenceForChunk(pair.Key),
                         CurrentHostTopologyGeneration(pair.Key),
                         pair.Value,
-                        isFull: false,
+                        full: false,
                         hashSnapshots[pair.Key],
                         m_nextCommittedEventSequence,
                         GetHostChunkCommittedEventSequence(pair.Key));

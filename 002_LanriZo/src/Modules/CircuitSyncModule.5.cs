@@ -7,7 +7,6 @@ using Engine;
 using Google.Protobuf;
 using LanriZo.Net;
 using LanriZo.Protocol;
-using LanriZo.Protocol.Chat;
 using LanriZo.Protocol.Circuit;
 using LanriZo.Terrain;
 using LanriZo.UI;

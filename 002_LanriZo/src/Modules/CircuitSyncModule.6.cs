@@ -143,9 +143,9 @@ namespace LanriZo.Modules
         private void HandleOperationRequest(int clientId, CircuitEventRequest request)
         {
             // Faces 0..5 are the only valid mounting faces, and the operation must fall within the
-            // Toggle..Radio range before it is cast to an interaction kind.
+            // ButtonPress..FurnitureSwitch range before it is cast to an interaction kind.
             if (request == null || request.RequestId == 0 || request.MountingFace > 5 ||
-                request.Operation < CircuitOperation.Toggle || request.Operation > CircuitOperation.Radio ||
+                request.Operation < CircuitOperation.ButtonPress || request.Operation > CircuitOperation.FurnitureSwitch ||
                 m_useAuthority == null || m_interactionHost == null)
             {
                 SendOperationResult(

@@ -137,7 +137,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
 
         // Deferred events for chunks outside the new circuit scope are dropped, since they would
         // otherwise target chunks that are no longer tracked.
-        m_deferredEvents.RemoveAll(circuitEvent => !nextCircuitScope.Contains(new ChunkKey(circuitEvent.ChunkX, circuitEvent.ChunkZ)));
+        m_deferredEvents.RemoveAll(circuitEvent => !nextCircuitScope.Contains(new ChunkKey(circuitEvent.X >> 4, circuitEvent.Z >> 4)));
 
         if (snapshot.RequestId != 0)
         {

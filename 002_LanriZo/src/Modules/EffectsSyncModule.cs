@@ -153,7 +153,7 @@ namespace LanriZo.Modules
             // leave a second handler for the same message type.
             registry.UnregisterOwner(ModuleId);
             registry.Register<Protocol_Effects.BurnAwayEffect>(
-                (uint)MessageType.BurnAwayEffect,
+                (int)MessageType.BurnAwayEffect,
                 Protocol_Effects.BurnAwayEffect.Parser,
                 new DelegateMessageHandler<Protocol_Effects.BurnAwayEffect>(OnBurnAwayEffect),
                 ModuleId);

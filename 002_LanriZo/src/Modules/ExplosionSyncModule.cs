@@ -815,7 +815,6 @@ public sealed class ExplosionSyncModule : IMultiplayerModule, IZalneRexMessageMo
             + " malformed=" + m_eventsMalformed
             + " rejected=" + m_eventsRejected
             + " cosmeticPresented=" + m_cosmeticPresented
-            + " ignoredCosmetic=" + m_cosmeticPresented
             + " presentFailed=" + m_presentFailures
             + " · requests submitted=" + m_requestsSubmitted
             + " sent=" + m_requestsSent

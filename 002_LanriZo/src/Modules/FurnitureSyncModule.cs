@@ -8,6 +8,7 @@ using LanriZo.Furniture;
 using LanriZo.Net;
 using LanriZo.Protocol;
 using FurnitureSetRecord = LanriZo.Furniture.FurnitureSetRecord;
+using FurnitureDesignRecord = LanriZo.Furniture.FurnitureDesignRecord;
 using ProtoSetRecord = LanriZo.Protocol.FurnitureSetRecord;
 
 namespace LanriZo.Modules
@@ -573,6 +574,8 @@ namespace LanriZo.Modules
 						"客户端已等待 " + SyncWarnMs + "ms 仍未收到主机家具设计表全量（已请求 " + m_designSyncTimeout + " 次）→ 继续每 " + (SyncRetryMs / 1000.0).ToString(CultureInfo.InvariantCulture) + "s 重试；家具面板此时可能为空（明确失败，不伪造设计）");
 				}
 			}
+			if (m_libraryUploadPending && (long)(m_clock() * 1000.0) - m_libraryUploadStartedMs >= RequestTimeoutMs)
+			{ m_libraryUploadPending = false; LogProblem("library-timeout", "客户端家具库上传 seq=" + m_librarySequence + " 超过 " + RequestTimeoutMs + "ms 没有回执 → 解除等待"); }
 			if (nowMs >= m_nextLibraryScanMs) { m_nextLibraryScanMs = nowMs + 1000L; ScanClientLibrary(); }
 			if (nowMs >= m_nextLeakSweepMs) { m_nextLeakSweepMs = nowMs + LeakSweepIntervalMs; SweepClientLibrary(nowMs); }
 		}
@@ -1365,8 +1368,8 @@ namespace LanriZo.Modules
 		m_lastLibrarySetHash = setHash;
 		// While an upload is pending, the host's set names are not applied in OnContentState and
 		// the leak sweep is skipped. Without this, the uploaded designs could be swept or the sets
-		// overwritten before the host merges them. The flag clears only on a
-		// FurnitureLibraryResult.
+		// overwritten before the host merges them. The flag clears on a FurnitureLibraryResult,
+		// after RequestTimeoutMs without one, or when client requests are reset.
 		m_libraryUploadPending = true;
 		m_libraryUploadStartedMs = (long)(m_clock() * 1000.0);
 		Log("客户端上传家具库：designs=" + m_libraryUploadDesigns.Count + " sets=" + m_clientLibrarySets.Count + " seq=" + m_librarySequence);
@@ -1520,6 +1523,7 @@ namespace LanriZo.Modules
 				m_pending.Clear();
 			}
 			m_clientSynced = false;
+			m_libraryUploadPending = false;
 			m_clientSyncFirstRequestMs = 0L;
 			m_nextSyncRequestMs = 0L;
 			// The store revision is reset along with pending requests so a host that restarted

@@ -373,7 +373,7 @@ public interface ICircuitPresentationPort : ICircuitInteractionHostPort
     /// <summary>
     /// A null value means the host sent no cell to roll back to.
     /// </summary>
-    void RejectPresentation(long requestId, int? authoritativeCellValue);
+    void RejectPresentation(long requestId, int? authoritativeCellValue = null);
 
     void ApplyAuthoritativeCell(int x, int y, int z, int mountingFace, int authoritativeCellValue);
 

@@ -374,7 +374,7 @@ public sealed class ModuleHost : IDisposable
         {
             // The reason is Disabled only when the user switched the module off; otherwise it fell
             // out because a hard requirement disappeared.
-            DetachEntry(entry, entry.Options.Enabled ? ModuleDetachReason.Unavailable : ModuleDetachReason.Disabled);
+            DetachEntry(entry, entry.Options.Enabled ? ModuleDetachReason.DependencyLost : ModuleDetachReason.DisabledByUser);
             detached++;
         }
 
@@ -846,4 +846,12 @@ internal sealed class NullModuleDiagnostics : IModuleDiagnostics
     public void Info(string moduleId, string message) { }
     public void Warn(string moduleId, string message) { }
     public void Error(string moduleId, string message, Exception exception) { }
+}
+
+/// <summary>把模块日志写入 <see cref="LanriZo.Engine.ModLog"/>（组合根传给 ModuleHost 与各引擎）。</summary>
+public sealed class ModLogModuleDiagnostics : IModuleDiagnostics
+{
+    public void Info(string moduleId, string message) => LanriZo.Engine.ModLog.Info("[" + moduleId + "] " + message);
+    public void Warn(string moduleId, string message) => LanriZo.Engine.ModLog.Warn("[" + moduleId + "] " + message);
+    public void Error(string moduleId, string message, Exception exception) => LanriZo.Engine.ModLog.Error("[" + moduleId + "] " + message, exception);
 }

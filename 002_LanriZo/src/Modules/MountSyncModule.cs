@@ -178,7 +178,7 @@ public sealed class MountSyncModule : IMultiplayerModule, IZalneRexMessageModule
             m_executeFailed++;
             m_context?.Diagnostics.Warn(ModuleId, $"乘骑请求执行失败（clientId={senderClientId} {decoded.Describe()}）：{why}");
         }
-        m_port.ResolveRiderPose(senderClientId, out Engine.Vector3 pos, out Engine.Quaternion rot);
+        m_port.ResolveRiderPose(senderClientId, out global::Engine.Vector3 pos, out global::Engine.Quaternion rot);
         // The rider is the connection's client id, never a field from the payload. The request's
         // own Sequence is echoed back so the client can match the reply to its request.
         // StateSequence comes from the host counter.
@@ -264,7 +264,7 @@ public readonly struct PickableAcquireOutcome
 {
     public PickableAcquireOutcome(int remainingCount, bool removed,
         int[] indices, int[] values, int[] counts, int inventoryVersion,
-        int itemValue, Engine.Vector3 position, bool playPickupSound)
+        int itemValue, global::Engine.Vector3 position, bool playPickupSound)
     {
         RemainingCount = remainingCount;
         Removed = removed;
@@ -287,7 +287,7 @@ public readonly struct PickableAcquireOutcome
     /// <summary>并入的物品 value。</summary>
     public int ItemValue { get; }
     /// <summary>被拾取掉落物的世界位置。</summary>
-    public Engine.Vector3 Position { get; }
+    public global::Engine.Vector3 Position { get; }
     /// <summary>是否播放拾取音效。</summary>
     public bool PlayPickupSound { get; }
     /// <summary>是否携带容器同步数据。</summary>
@@ -450,7 +450,7 @@ public sealed class EntityReplicationCounters
 /// </summary>
 public readonly struct PistonPeerView
 {
-    public PistonPeerView(bool hasPosition, Engine.Vector3 position,
+    public PistonPeerView(bool hasPosition, global::Engine.Vector3 position,
         bool hasInterestWindow, int radiusChunks, string reason)
     {
         HasPosition = hasPosition;
@@ -463,7 +463,7 @@ public readonly struct PistonPeerView
 
     public bool HasPosition { get; }
 
-    public Engine.Vector3 Position { get; }
+    public global::Engine.Vector3 Position { get; }
 
     public bool HasInterestWindow { get; }
 

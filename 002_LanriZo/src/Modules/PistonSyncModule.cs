@@ -5,6 +5,7 @@ using Google.Protobuf;
 using LanriZo.Net;
 using LanriZo.Protocol;
 using LanriZo.Protocol.Piston;
+using MovingBlockKind = LanriZo.Net.MovingBlockKind;
 
 namespace LanriZo.Modules
 {
@@ -769,9 +770,9 @@ namespace LanriZo.Modules
             }
         }
 
-        private void OnClientMoveAborted(MovingBlockKind kind, global::Engine.Point3 cell, string reason)
+        private void OnClientMoveAborted(LanriZo.Net.MovingBlockKind kind, global::Engine.Point3 cell, string reason)
         {
-            if (kind == MovingBlockKind.Collapsing)
+            if (kind == LanriZo.Net.MovingBlockKind.Collapsing)
             {
                 m_collapsingAborted++;
             }

@@ -1346,7 +1346,7 @@ namespace LanriZo.Modules
         /// <summary>
         /// 主机按化身当前背包的活跃槽广播它的手持物；没有任何玩家端入队时返回 false 并给出原因。
         /// </summary>
-        public bool TryBroadcastHeldItem(int clientId, HeldItemAimKind aimKind, out string reason)
+        public bool TryBroadcastHeldItem(int clientId, LanriZo.Net.HeldItemAimKind aimKind, out string reason)
         {
             reason = null;
             if (!m_attached) { reason = "not-attached"; return false; }
@@ -1433,7 +1433,7 @@ namespace LanriZo.Modules
         }
 
         /// <summary>远端玩家角色当前动作表现（对测试暴露：枚举客户端的表现状态）。</summary>
-        public bool TryGetRemoteActionState(int clientId, out PlayerActionKind kind, out float phase)
+        public bool TryGetRemoteActionState(int clientId, out LanriZo.Net.PlayerActionKind kind, out float phase)
         {
             return m_adapter.TryGetLastAction(clientId, out kind, out phase);
         }

@@ -9,6 +9,8 @@ using LanriZo.Engine;
 using LanriZo.Net;
 using LanriZo.Players;
 using LanriZo.Protocol;
+using PlayerAppearance = LanriZo.Players.PlayerAppearance;
+using PlayerPlacement = LanriZo.Players.PlayerPlacement;
 
 namespace LanriZo.Modules
 {

@@ -19,8 +19,6 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
     Players.IHelloProfileGate, IPlayerSkinRecordPort, IPlayerProfileAuthorityPort,
     Net.IProfileSkinCatalog, ISpawnPointProvider
 {
-    private readonly NetworkAvatarSpawner m_spawner;
-
     /// <summary>Host apply path for one named PlayerProfile reported by a client.</summary>
     private ProfileSyncApplyOutcome HandleClientProfileMessage(
         int sourceClientId, PlayerKey claimedKey, string identity, PlayerProfileSnapshot profile,

@@ -20,6 +20,7 @@ using LanriZo.Net;
 using LanriZo.Players;
 
 using LanriZo.Protocol;
+using PlayerAppearance = LanriZo.Players.PlayerAppearance;
 
 using TemplatesDatabase;
 
@@ -162,7 +163,7 @@ namespace LanriZo.Modules
             };
             // On failure no signature is stored, so the reconcile pass calls this again every
             // frame. ErrorOnce keeps that from flooding the log.
-            if (!m_spawner.TryCreate(entry.Key, entry.Name, recordKey, record, isLocal: false, out string failure))
+            if (!m_spawner.TryCreate(entry.Key, entry.Name, recordKey, record, isHost: false, out string failure))
             {
                 ErrorOnce("avatar-create:" + entry.Key, "创建远端化身失败（每帧重试，不刷屏）：玩家键 " + entry.Key + " · 记录键=" + PlayerIdentity.Describe(recordKey) + " · 原因=" + failure);
                 return false;
@@ -630,9 +631,8 @@ namespace LanriZo.Modules
                 return false;
             }
             PlayerKey key = new PlayerKey(localClientId, slot);
-            // complete: true, hello: false marks this as a full profile update rather than a
-            // handshake profile.
-            PlayerProfile msg = PlayerProfileCodec.ToMessage(key, identity, profile, hello: false, complete: true);
+            // A client's own profile update: not the host, and it has a character.
+            PlayerProfile msg = PlayerProfileCodec.ToMessage(key, identity, profile, isHost: false, hasCharacter: true);
             if (!m_messages.Sender.Send(0, msg))
             {
                 reason = "资料更新发送失败（通道不可用 / 队列满）";

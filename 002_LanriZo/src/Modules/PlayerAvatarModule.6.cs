@@ -3,6 +3,8 @@ using LanriZo.Net;
 using LanriZo.Players;
 using LanriZo.Terrain;
 using LanriZo.Protocol;
+using PlayerAppearance = LanriZo.Players.PlayerAppearance;
+using AvatarRoster = LanriZo.Protocol.AvatarRoster;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -109,7 +111,7 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
 
         // Slot 0 is always used here, so this client reports only its first local player.
         PlayerProfile message = PlayerProfileCodec.ToMessage(
-            new PlayerKey(m_transport.LocalClientId, 0), identity, captured, isHost: false, includeClothes: true);
+            new PlayerKey(m_transport.LocalClientId, 0), identity, captured, isHost: false, hasCharacter: true);
         bool sent = m_messages.Sender.Send<PlayerProfile>(0, message);
         if (sent)
         {
@@ -554,7 +556,7 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
         // only the explicit or peer identity.
         string resolvedIdentity = isHost ? PlayerIdentity.LocalIdentity() : messageIdentity ?? string.Empty;
         ulong recordHash = RecordHashOf(resolvedIdentity, profile.Name, key.Slot);
-        byte[] payload = PlayerProfileCodec.ToMessage(key, messageIdentity ?? string.Empty, profile, isHost, includeClothes: true, recordHash).ToByteArray();
+        byte[] payload = PlayerProfileCodec.ToMessage(key, messageIdentity ?? string.Empty, profile, isHost, hasCharacter: true, recordHash).ToByteArray();
         int sent = 0;
         foreach (int client in m_spawner.ClientIds.ToArray())
         {
@@ -590,7 +592,7 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
         }
         string identity = m_peerIdentities.TryGetValue(clientId, out string? bound) ? bound : string.Empty;
         PlayerProfileSnapshot? profile = RecordToProfile(record);
-        PlayerProfile message = PlayerProfileCodec.ToMessage(new PlayerKey(clientId, 0), identity, profile, isHost: false, includeClothes: true);
+        PlayerProfile message = PlayerProfileCodec.ToMessage(new PlayerKey(clientId, 0), identity, profile, isHost: false, hasCharacter: true);
         if (!m_transport.TrySendTo(clientId, MessageType.PlayerProfile, message.ToByteArray()))
         {
             ErrorOnce("assigned-profile-send:" + clientId,
@@ -643,7 +645,7 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
                 PlayerKey key = new PlayerKey(0, slot);
                 ulong recordHash = RecordHashOf(PlayerIdentity.LocalIdentity(), profile.Name, slot);
                 if (recordHash != 0UL) m_rosterRecordHashes++;
-                PlayerProfile message = PlayerProfileCodec.ToMessage(key, PlayerIdentity.LocalIdentity(), profile, isHost: true, includeClothes: true, recordHash);
+                PlayerProfile message = PlayerProfileCodec.ToMessage(key, PlayerIdentity.LocalIdentity(), profile, isHost: true, hasCharacter: true, recordHash);
                 roster.Avatars.Add(message);
                 // Slot-0 entries are also copied into the legacy roster, which is the only roster
                 // old builds can parse.
@@ -677,7 +679,7 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
                 m_peerIdentities.TryGetValue(key.ClientId, out string? ident);
                 ulong recordHash = RecordHashOf(ident ?? string.Empty, slot.Profile.Name, key.Slot);
                 if (recordHash != 0UL) m_rosterRecordHashes++;
-                PlayerProfile message = PlayerProfileCodec.ToMessage(key, ident ?? string.Empty, slot.Profile, isHost: false, includeClothes: true, recordHash);
+                PlayerProfile message = PlayerProfileCodec.ToMessage(key, ident ?? string.Empty, slot.Profile, isHost: false, hasCharacter: true, recordHash);
                 roster.Avatars.Add(message);
                 if (key.Slot == 0) legacyRoster.Avatars.Add(message);
                 signature.Append(key).Append(':').Append(slot.Profile.Signature).Append(';');

@@ -5,6 +5,7 @@ using Google.Protobuf;
 using LanriZo.Net;
 using LanriZo.Players;
 using LanriZo.Protocol;
+using PlayerAppearance = LanriZo.Players.PlayerAppearance;
 
 namespace LanriZo.Modules
 {
@@ -551,10 +552,10 @@ namespace LanriZo.Modules
 
             // ── 应用（写记录 + 化身）→ 记录变化 ──
             m_authority.TryGetKnownProfile(payload.Key, out PlayerProfileSnapshot previousKnown);
-            // Failed and Unchanged both return without a broadcast. Only a real change consumes a
+            // Rejected and Unchanged both return without a broadcast. Only a real change consumes a
             // host revision and sequence.
             ProfileSyncApplyOutcome applyOutcome = m_authority.ApplyProfileSyncOnHost(fromClient, payload.Key, identity, payload.Profile, out string applyDetail);
-            if (applyOutcome == ProfileSyncApplyOutcome.Failed)
+            if (applyOutcome == ProfileSyncApplyOutcome.Rejected)
             {
                 m_counters.ApplyFailed++;
                 ErrorRateLimited("apply:" + payload.Key, "资料同步：应用玩家键 " + payload.Key + " 的资料失败：" + applyDetail + " → 保留旧资料（不广播）");
@@ -657,7 +658,7 @@ namespace LanriZo.Modules
 
             // Key client id 0 marks the host's own player.
             ProfileSyncApplyOutcome applyOutcome = m_authority.ApplyProfileSyncBroadcast(payload.Key, payload.Identity, payload.Profile, isHost: payload.Key.ClientId == 0, out string applyDetail);
-            if (applyOutcome == ProfileSyncApplyOutcome.Failed)
+            if (applyOutcome == ProfileSyncApplyOutcome.Rejected)
             {
                 m_counters.ApplyFailed++;
                 ErrorRateLimited("client-apply:" + payload.Key, "资料同步：应用权威资料失败（玩家键 " + payload.Key + "）：" + applyDetail + " → 保留旧资料");

@@ -469,7 +469,7 @@ namespace LanriZo.Modules
             bool sent;
             try
             {
-                sent = m_messages.Sender.Send(MessageSendChannel.Ordered, message);
+                sent = m_messages.Sender.Send(0, message);
             }
             catch (Exception ex)
             {

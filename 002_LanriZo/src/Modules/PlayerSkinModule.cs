@@ -176,7 +176,7 @@ namespace LanriZo.Modules;
             m_localClientId = m_transport?.LocalClientId ?? -1;
             var now = (long)(tick.Now * 1000);
 
-            ExpireTransfers(now);
+            ExpireTransfers(NowMs());
 
             if (m_isHost)
             {
@@ -1565,7 +1565,7 @@ namespace LanriZo.Modules;
             string skinName = message.SkinName ?? string.Empty;
             if (!SkinAssetPolicy.TryValidateSkinName(skinName, true, out var nameReason))
             {
-                RejectChange(senderClientId, peer, skinName, message, nameReason, SkinAssetRejectReason.InvalidName, 0);
+                RejectChange(senderClientId, peer, skinName, message, nameReason, SkinAssetRejectReason.InvalidName, slot);
                 return;
             }
 
@@ -1578,7 +1578,7 @@ namespace LanriZo.Modules;
                 byte[] hash = message.Sha256?.Length > 0 ? message.Sha256.ToByteArray() : Array.Empty<byte>();
                 if (!SkinAssetPolicy.IsValidHash(hash))
                 {
-                    RejectChange(senderClientId, peer, skinName, message, "自定义皮肤缺少 32 字节哈希", SkinAssetRejectReason.Malformed, 0);
+                    RejectChange(senderClientId, peer, skinName, message, "自定义皮肤缺少 32 字节哈希", SkinAssetRejectReason.Malformed, slot);
                     return;
                 }
 
@@ -1648,7 +1648,7 @@ namespace LanriZo.Modules;
 
             if (!m_records.IsKnownBuiltInSkin(skinName, out var builtInReason))
             {
-                RejectChange(senderClientId, peer, skinName, message, builtInReason, SkinAssetRejectReason.InvalidName, 0);
+                RejectChange(senderClientId, peer, skinName, message, builtInReason, SkinAssetRejectReason.InvalidName, slot);
                 return;
             }
 
@@ -2020,7 +2020,7 @@ namespace LanriZo.Modules;
                 // The record names a custom skin but holds no bytes: tell only the joining client
                 // MISSING, and key it in m_missingSent by "clientId:recordKey".
                 m_counters.OnMissing("角色记录缺少资源：" + ownRecord.SkinName);
-                m_missingSent.Add(clientId + ":" + ownRecord.Key);
+                m_missingSent.Add(clientId + ":" + PlayerIdentity.RecordKey(identity, name, 0));
                 SendChanged(clientId, clientId, identity, null, ownRecord, Protocol.SkinChangeStatus.Missing, false, false, "主机角色记录里没有这份皮肤资源：" + ownReason);
                 Warn("clientId=" + clientId + " 的角色记录声明了自定义皮肤 \"" + ownRecord.SkinName + "\"，但记录里没有资源 → 已告诉它 MISSING；其他端显示占位（客户端可显式重传）");
                 return;

@@ -6,6 +6,7 @@ using Google.Protobuf;
 using LanriZo.Net;
 using LanriZo.Players;
 using LanriZo.Protocol;
+using PlayerStatsSnapshot = LanriZo.Protocol.PlayerStatsSnapshot;
 
 namespace LanriZo.Modules
 {

@@ -5,6 +5,7 @@ using LanriZo.Players;
 using LanriZo.Protocol;
 using LanriZo.Protocol.Respawn;
 using LanriZo.Protocol.Vitals;
+using PlayerVitalEventKind = LanriZo.Net.PlayerVitalEventKind;
 
 namespace LanriZo.Modules
 {
@@ -230,7 +231,7 @@ namespace LanriZo.Modules
         private readonly List<PlayerVitalsSnapshot> m_sendEntries = new List<PlayerVitalsSnapshot>(24);
         private readonly List<bool> m_sendEntryUrgent = new List<bool>(24);
         private readonly List<PlayerVitalsSnapshot> m_clientSendEntries = new List<PlayerVitalsSnapshot>(24);
-        private readonly List<Engine.Vector3> m_ownerPositions = new List<Engine.Vector3>(4);
+        private readonly List<global::Engine.Vector3> m_ownerPositions = new List<global::Engine.Vector3>(4);
         private readonly List<ClientWindowView> m_clientWindows = new List<ClientWindowView>(4);
         private readonly Dictionary<int, Dictionary<PlayerKey, uint>> m_observerSendCounts
             = new Dictionary<int, Dictionary<PlayerKey, uint>>();
@@ -657,7 +658,7 @@ namespace LanriZo.Modules
             state.LastRequestAtMs = 0;
             string cause = sample.CauseOfDeath;
             m_pendingEvents.Add(new PlayerVitalEventSnapshot(sample.Key, state.Revision,
-                PlayerVitalEventKind.Death, cause, false, Engine.Vector3.Zero));
+                PlayerVitalEventKind.Death, cause, false, global::Engine.Vector3.Zero));
             state.HasSent = false; // 下一份上报也会带上 dead=true
             m_deathEventsSent++;
             m_forceSend = true;
@@ -1169,7 +1170,7 @@ namespace LanriZo.Modules
         }
 
         /// <summary>观察者条目距本轮各 owner 条目的最近水平距离（无 owner 条目 → <paramref name="ownerKnown"/> 置 false，返回 0）。</summary>
-        private float ClosestOwnerDistance(Engine.Vector3 position, out bool ownerKnown)
+        private float ClosestOwnerDistance(global::Engine.Vector3 position, out bool ownerKnown)
         {
             ownerKnown = m_ownerPositions.Count > 0;
             if (!ownerKnown)
@@ -1797,7 +1798,7 @@ namespace LanriZo.Modules
             state.DeathRevision = PlayerRespawnEpoch.Advance(state.DeathRevision, revision);
             state.RespawnRevision = 0;
             state.HasPosition = false;
-            state.Position = Engine.Vector3.Zero;
+            state.Position = global::Engine.Vector3.Zero;
             state.AcceptedAtMs = 0;
             state.Executed = false;
             state.ReplayApplied = false;
@@ -2063,10 +2064,10 @@ namespace LanriZo.Modules
                 m_localRespawnEpoch[key] = epoch;
                 var request = new PlayerRespawnReplayRequest(state.DeathRevision, state.RespawnRevision, state.HasPosition, state.Position, epoch);
                 var status = m_port.TryReplayLocalRespawn(key, in request, out string error);
-                // NotReady means the engine is still preparing the spawn, so this is a wait, not
+                // Waiting means the engine is still preparing the spawn, so this is a wait, not
                 // an error. WaitingSinceMs keeps the first wait time, and only the first waiting
                 // frame is logged.
-                if (status == PlayerRespawnReplayStatus.NotReady)
+                if (status == PlayerRespawnReplayStatus.Waiting)
                 {
                     if (state.WaitingSinceMs == 0)
                     {
@@ -2442,7 +2443,7 @@ namespace LanriZo.Modules
             // starts the 250 ms gap for the next request.
             state.LastRequestAtMs = nowMs;
             // 主机侧直接调用 port.TryRespawnAvatar 执行引擎复活流程
-            Engine.Vector3 position;
+            global::Engine.Vector3 position;
             string respawnMsg;
             if (!m_port.TryRespawnAvatar(key, out position, out respawnMsg))
             {
@@ -2478,10 +2479,10 @@ namespace LanriZo.Modules
             Problem("respawn-reject:" + PlayerRespawnReasons.Key(reasonCode),
                 string.Format("拒绝复活请求（clientId={0} 玩家键={1} seq={2}）：{3} —— {4}",
                     clientId, key, sequence, reasonCode, detail));
-            SendRespawnResult(clientId, key, sequence, false, reasonCode, false, Engine.Vector3.Zero);
+            SendRespawnResult(clientId, key, sequence, false, reasonCode, false, global::Engine.Vector3.Zero);
         }
 
-        private void SendRespawnResult(int clientId, PlayerKey key, long sequence, bool accepted, string reason, bool hasPosition, Engine.Vector3 position)
+        private void SendRespawnResult(int clientId, PlayerKey key, long sequence, bool accepted, string reason, bool hasPosition, global::Engine.Vector3 position)
         {
             byte[] payload;
             try
@@ -2791,10 +2792,8 @@ namespace LanriZo.Modules
                         }
                         break;
                     case PlayerSleepRequestAction.SuppressedDead:
-                    case PlayerSleepRequestAction.SuppressedNoPresentation:
-                    case PlayerSleepRequestAction.SuppressedNoEpisode:
                     case PlayerSleepRequestAction.SuppressedInvalidSequence:
-                    case PlayerSleepRequestAction.SuppressedAlreadySleeping:
+                    case PlayerSleepRequestAction.SuppressedSleeping:
                     case PlayerSleepRequestAction.SuppressedAlreadyRequested:
                         Bump(m_sleepEntrySuppressedReasons, denial);
                         m_sleepEntrySuppressed++;
@@ -3661,7 +3660,7 @@ namespace LanriZo.Modules
             public uint DeathRevision; // 本次死亡的权威 revision
             public uint RespawnRevision; // 主机裁决复活的 revision（0 = 复活事件未到）
             public bool HasPosition; // 落点
-            public Engine.Vector3 Position;
+            public global::Engine.Vector3 Position;
             public long AcceptedAtMs; // 主机批准复活的时间（0 = 未批准）
             public bool Executed; // 已执行引擎复活流程
             public bool ReplayApplied;

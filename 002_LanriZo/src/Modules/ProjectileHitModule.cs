@@ -336,7 +336,7 @@ public sealed class ProjectileHitModule : IMultiplayerModule, IZalneRexMessageMo
     {
         // Uses real time, not the tick clock, so problem throttling keeps running apart from tick
         // timing.
-        long now = (long)(Engine.Time.RealTime * 1000.0);
+        long now = (long)(global::Engine.Time.RealTime * 1000.0);
         // A key warns at most once per 10000 ms; later repeats are dropped but their counters
         // still increase.
         if (m_lastProblemMs.TryGetValue(key, out long last) && now - last < ProblemLogMs)

@@ -122,10 +122,10 @@ namespace LanriZo.Modules
 
             // The catalog is created before the beacon client and is kept even when the beacon
             // fails to start, so catalog rooms can still appear without LAN broadcast.
-            m_serverCatalog = new ServerCatalog(m_config.PortRangeStart, m_config.PortRangeCount);
+            m_serverCatalog = new ServerCatalog(m_config.PortRangeStart, m_config.PortRangeCount, m_config.ServerDirectoryUrls, m_config.DohResolverUrls);
             m_serverCatalog.Start();
 
-            m_beaconClient = new RoomBeaconClient(m_config.PortRangeStart, m_config.PortRangeCount);
+            m_beaconClient = new RoomBeaconClient(m_config.PortRangeStart, m_config.PortRangeCount, m_config.DiscoveryAddress);
             m_beaconClient.RoomFound += HandleRoomFound;
 
             bool started = m_beaconClient.Start();
@@ -359,7 +359,6 @@ namespace LanriZo.Modules
             if (visible)
             {
                 StartDiscovery("进入地图列表");
-                m_join.Discover(Environment.TickCount64);
             }
             else
             {

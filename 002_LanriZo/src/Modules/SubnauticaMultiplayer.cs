@@ -6,6 +6,9 @@ using LanriZo.Furniture;
 using LanriZo.Net;
 using LanriZo.Players;
 using LanriZo.Protocol;
+using FurnitureDesignRecord = LanriZo.Furniture.FurnitureDesignRecord;
+using FurnitureSetRecord = LanriZo.Furniture.FurnitureSetRecord;
+using PlayerPlacement = LanriZo.Players.PlayerPlacement;
 using LanriZo.Terrain;
 
 namespace LanriZo.Modules
@@ -561,6 +564,19 @@ namespace LanriZo.Modules
         BodyTarget = 1,
     }
 
+    public static class MeleeHitGate
+    {
+        /// <summary>
+        /// A left click is taken over as a melee attack only when the ray found a body target;
+        /// without one it stays a dig press.
+        /// </summary>
+        public static bool ShouldCapture(bool bodyHit)
+        {
+            MeleeHitGateKind kind = bodyHit ? MeleeHitGateKind.BodyTarget : MeleeHitGateKind.NoBodyTarget;
+            return kind == MeleeHitGateKind.BodyTarget;
+        }
+    }
+
     public enum ModuleDetachReason
     {
         HostShutdown = 0,
@@ -642,6 +658,7 @@ namespace LanriZo.Modules
         Owned = 0,
         HostRecord = 1,
         Replica = 2,
+        SharedArchive = 3,
     }
 
     public enum VoiceCaptureFailure

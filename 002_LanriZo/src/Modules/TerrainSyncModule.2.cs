@@ -177,7 +177,7 @@ namespace LanriZo.Modules
                         // response type falls outside them the sent counts stay at zero.
                         foreach (MessageTypeTrafficSnapshot row in monitorTerrain.SnapshotByMessageType(32))
                         {
-                            if (row.TypeId != (int)MessageType.DebugLiveMapResponse) continue;
+                            if (row.TypeId != (int)MessageType.MapState) continue;
                             message.LiveMapFramesSent = unchecked((ulong)Math.Max(0L, row.FramesSent));
                             message.LiveMapBytesSent = unchecked((ulong)Math.Max(0L, row.BytesSent));
                             break;

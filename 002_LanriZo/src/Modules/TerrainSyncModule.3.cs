@@ -54,7 +54,7 @@ private bool PollConnectAttempt(out string reason)
         // Frames are routed through the bridge before the sync object exists, so none arriving in
         // between are dropped.
         m_client.FrameReceived += m_bridge.PostFrame;
-        m_clientSync = new TerrainSyncClient(m_bridge, m_client, m_options, isSlave: false, shared: m_messages, priority: null, footprintVerifiedResidency: m_footprintVerifiedResidency);
+        m_clientSync = new TerrainSyncClient(m_bridge, m_client, m_options, attachToChannel: false, messages: m_messages, footprintVerified: m_footprintVerifiedResidency);
         m_clientSync.MultiplayerModVersion = "2.3.0";
         m_clientSync.MultiplayerProtocolVersion = 1u;
         m_clientSync.MultiplayerProtocolHash = MultiplayerModCompatibility.ProtocolHash;
@@ -194,6 +194,9 @@ private void StopChannel()
     // Reset desired-state flag FIRST, before any teardown, so that Tick does
     // not reconnect if a later step throws.
     m_wantClient = false;
+    // A host tells its clients first, so they leave at once instead of waiting out the reconnect
+    // window; a client has no host and this does nothing.
+    NotifyHostShuttingDown("room closed");
     // Each unhook below sits in its own try block, so one failing step cannot stop the rest of the
     // teardown or the field resets.
     DisposeCircuitClient("channel-stopped");
@@ -239,6 +242,7 @@ private void StopChannel()
     m_server = null;
     m_client = null;
     m_host = null;
+    m_hostShutdownSent = false;
     m_connectAttempt = null;
     // 外壳挂的钩子依附于本桥；桥被丢弃前先摘下。
     global::LanriZo.Engine.SeasonLeavesChange.Notifier = null;
@@ -272,13 +276,12 @@ private int CountPlayerPeers()
     if (m_server == null)
         return 0;
     int n = 0;
-    // Only Connected counts here. Backpressured peers are left out, unlike the broadcast filters,
-    // which also accept them.
+    // Connected or Backpressured, the same as the broadcast filters.
     PeerInfo[] peers = m_server.ListPeers();
     for (int i = 0; i < peers.Length; i++)
     {
-        if (peers[i].Alive && peers[i].State == ChannelState.Connected
-            && peers[i].Kind == PeerKind.Player)
+        if (peers[i].Alive && (peers[i].State == ChannelState.Connected || peers[i].State == ChannelState.Backpressured)
+            && peers[i].Kind == ClientKind.Player)
         {
             n++;
         }
@@ -299,7 +302,7 @@ public int BroadcastToPlayers(MessageType type, byte[] payload)
     // CapturePlayerUsers and the masked send keep to the same rule.
     foreach (PeerInfo info in m_server.ListPeers())
     {
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             continue;
         if (IsClientDownloading(info.Id))
             continue; // 尚未接收完整地形则跳过
@@ -325,7 +328,7 @@ public int BroadcastToPlayersExcept(int excludeClientId, MessageType type, byte[
         // An exclude id that matches no peer simply leaves everyone eligible.
         if (info.Id == excludeClientId)
             continue;
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             continue;
         if (IsClientDownloading(info.Id))
             continue;
@@ -360,7 +363,7 @@ public int CapturePlayerUsers(List<PlayerPeerUser> target)
     for (int i = 0; i < peers.Length; i++)
     {
         PeerInfo info = peers[i];
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             continue;
         if (IsClientDownloading(info.Id))
             continue; // 与 BroadcastToPlayers 一致：未完成地形下载者不纳入快照
@@ -438,7 +441,7 @@ private static bool IsConnectedPlayerPeer(PeerInfo[] peers, int clientId)
         PeerInfo info = peers[i];
         if (info.Id != clientId)
             continue;
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             return false;
         // Ids are taken to be unique, so the first match decides the result.
         return info.State == ChannelState.Connected || info.State == ChannelState.Backpressured;
@@ -476,7 +479,7 @@ public int BroadcastToPlayersAt(
     for (int i = 0; i < peers.Length; i++)
     {
         PeerInfo info = peers[i];
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             continue;
         if (info.State != ChannelState.Connected && info.State != ChannelState.Backpressured)
             continue;
@@ -513,7 +516,7 @@ public int CaptureClientWindows(List<ClientWindowView> target)
     for (int i = 0; i < peers.Length; i++)
     {
         PeerInfo info = peers[i];
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             continue;
         if (info.State != ChannelState.Connected && info.State != ChannelState.Backpressured)
             continue;
@@ -596,7 +599,7 @@ public int BroadcastToPlayersAtAvatar(
     for (int i = 0; i < peers.Length; i++)
     {
         PeerInfo info = peers[i];
-        if (!info.Alive || info.Kind != PeerKind.Player)
+        if (!info.Alive || info.Kind != ClientKind.Player)
             continue;
         if (info.State != ChannelState.Connected && info.State != ChannelState.Backpressured)
             continue;

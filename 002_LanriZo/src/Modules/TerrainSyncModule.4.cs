@@ -662,7 +662,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
             m_positionSnapshotsDropped++;
             return;
         }
-        if (!PlayerPositionCodec.TryConvert(message.Entries[0], out var key, out var snapshot, out var reason))
+        if (!PlayerPositionCodec.TryConvert(message.Entries[0], out PlayerKey key, out var snapshot, out var reason))
         {
             LogOnce(
                 $"position-decode-single:{context.ClientId}",
@@ -718,7 +718,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
         var accepted = new List<PlayerPositionEntry>(message.Entries.Count);
         for (var i = 0; i < message.Entries.Count; i++)
         {
-            if (!PlayerPositionCodec.TryConvert(message.Entries[i], out var key, out var snapshot, out var reason))
+            if (!PlayerPositionCodec.TryConvert(message.Entries[i], out PlayerKey key, out var snapshot, out var reason))
             {
                 LogOnce(
                     $"position-decode-batch-item:{i}",

@@ -424,11 +424,11 @@ namespace LanriZo.Modules
                     LogWarning("没有下载世界端口（世界传输模块未上线）→ 本次 Hello 按首次加入处理（主机会下发整图）");
                 }
             }
-            // The decision is left to RejoinFlagPolicy. The intent follows it: exact-session
-            // recovery when the world is kept, durable rejoin otherwise.
+            // The decision is left to RejoinFlagPolicy. The intent follows it: a rejoin when the
+            // world is kept, a fresh join otherwise.
             bool already = RejoinFlagPolicy.ShouldSendAlreadyHasWorld(
                 inGame, hasProject, hasWorldDir, downloaded, storedSessionId, m_lastHostSessionId, out reason);
-            joinIntent = already ? JoinIntent.RecoverExactSession : JoinIntent.DurableRejoin;
+            joinIntent = already ? JoinIntent.Rejoin : JoinIntent.FreshJoin;
             // The directory is appended to the reason for the log only; it does not change the
             // result.
             if (hasWorldDir)

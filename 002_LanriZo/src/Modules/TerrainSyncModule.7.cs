@@ -4,6 +4,7 @@ using LanriZo.Engine;
 using LanriZo.Net;
 using LanriZo.Players;
 using LanriZo.Protocol;
+using PlayerPlacement = LanriZo.Players.PlayerPlacement;
 using LanriZo.Protocol.Telemetry;
 using LanriZo.Terrain;
 using LanriZo.Transfer;

@@ -53,9 +53,9 @@ public static class CampfirePresentationPolicy
     }
 
     /// <summary>粒子相对 cell 原点的偏移。</summary>
-    public static Engine.Vector3 ParticleOffset
+    public static global::Engine.Vector3 ParticleOffset
     {
-        get { return new Engine.Vector3(0.5f, 0.15f, 0.5f); }
+        get { return new global::Engine.Vector3(0.5f, 0.15f, 0.5f); }
     }
 
     /// <summary>size1 = 0.2 + 0.3f*(MathUtils.Min(data,15)/15f)。</summary>
@@ -79,8 +79,8 @@ public sealed class CampfireReplicaState
     /// Each cell maps to the last data value it was shown with, so one cell holds at most one
     /// particle entry.
     /// </summary>
-    private readonly Dictionary<Engine.Point3, int> m_tracked = new Dictionary<Engine.Point3, int>();
-    private readonly List<Engine.Point3> m_sweepKeys = new List<Engine.Point3>(CampfirePresentationPolicy.MaxSweepChecksPerRun);
+    private readonly Dictionary<global::Engine.Point3, int> m_tracked = new Dictionary<global::Engine.Point3, int>();
+    private readonly List<global::Engine.Point3> m_sweepKeys = new List<global::Engine.Point3>(CampfirePresentationPolicy.MaxSweepChecksPerRun);
     private int m_sweepCursor;
 
     public long Added { get; private set; }
@@ -98,7 +98,7 @@ public sealed class CampfireReplicaState
         get { return m_tracked.Count; }
     }
 
-    public bool IsTracked(Engine.Point3 cell)
+    public bool IsTracked(global::Engine.Point3 cell)
     {
         return m_tracked.ContainsKey(cell);
     }
@@ -106,7 +106,7 @@ public sealed class CampfireReplicaState
     /// <summary>根据变化后的全局火源值决定篝火粒子动作（篝火 + data&gt;0 才表现）。</summary>
     public CampfirePresentationAction Apply(int value, int x, int y, int z)
     {
-        Engine.Point3 cell = new Engine.Point3(x, y, z);
+        global::Engine.Point3 cell = new global::Engine.Point3(x, y, z);
         bool burning = CampfirePresentationPolicy.IsBurningValue(value);
         int existingData;
         // A cell that stops burning is removed whatever it was tracked with; a cell that keeps
@@ -151,7 +151,7 @@ public sealed class CampfireReplicaState
         return CampfirePresentationAction.Add;
     }
 
-    public bool Forget(Engine.Point3 cell)
+    public bool Forget(global::Engine.Point3 cell)
     {
         if (!m_tracked.Remove(cell))
         {
@@ -162,7 +162,7 @@ public sealed class CampfireReplicaState
     }
 
     /// <summary>静默移除跟踪项（外部 Particle.Remove 由上层调度一次渐隐）。</summary>
-    public bool Untrack(Engine.Point3 cell)
+    public bool Untrack(global::Engine.Point3 cell)
     {
         // Untrack does not bump Removed, unlike Forget, so removals driven from outside leave the
         // counters unchanged.
@@ -180,7 +180,7 @@ public sealed class CampfireReplicaState
     /// 单调游标（默认最多每 run 64）复核全局火源值与跟踪表。
     /// 读不到的 cell（返回负值）跳过；仅当值明确不是燃烧的篝火时清陈项。
     /// </summary>
-    public void Sweep(global::System.Func<int, int, int, int> readValue, List<Engine.Point3> staleCells, int maxChecks = CampfirePresentationPolicy.MaxSweepChecksPerRun)
+    public void Sweep(global::System.Func<int, int, int, int> readValue, List<global::Engine.Point3> staleCells, int maxChecks = CampfirePresentationPolicy.MaxSweepChecksPerRun)
     {
         if (staleCells == null)
         {
@@ -202,7 +202,7 @@ public sealed class CampfireReplicaState
         m_sweepKeys.Clear();
         // Keys are copied into a list first, because the loop below removes entries from m_tracked
         // while walking it.
-        foreach (Engine.Point3 key in m_tracked.Keys)
+        foreach (global::Engine.Point3 key in m_tracked.Keys)
         {
             m_sweepKeys.Add(key);
         }
@@ -216,7 +216,7 @@ public sealed class CampfireReplicaState
         int checks = 0;
         for (int offset = 0; offset < m_sweepKeys.Count && checks < budget; offset++)
         {
-            Engine.Point3 cell = m_sweepKeys[(start + offset) % m_sweepKeys.Count];
+            global::Engine.Point3 cell = m_sweepKeys[(start + offset) % m_sweepKeys.Count];
             checks++;
             int value = readValue(cell.X, cell.Y, cell.Z);
             // A negative read means the cell could not be read; such cells are kept, never treated

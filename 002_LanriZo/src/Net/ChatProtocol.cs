@@ -508,8 +508,8 @@ namespace LanriZo.Net
 				error = "request_id 必须为正数（本次 " + message.RequestId + "）";
 				return false;
 			}
-			// Only Unspecified and Nearby are accepted.
-			if (message.Channel != ChatChannel.Unspecified && message.Channel != ChatChannel.Nearby)
+			// Only All and Nearby are accepted.
+			if (message.Channel != ChatChannel.All && message.Channel != ChatChannel.Nearby)
 			{
 				error = "channel 非法（本次 " + (int)message.Channel + "）";
 				return false;
@@ -549,7 +549,7 @@ namespace LanriZo.Net
 				error = "server_tick 非法（本次 " + message.ServerTick + "）";
 				return false;
 			}
-			if (message.Channel != ChatChannel.Unspecified && message.Channel != ChatChannel.Nearby)
+			if (message.Channel != ChatChannel.All && message.Channel != ChatChannel.Nearby)
 			{
 				error = "channel 非法（本次 " + (int)message.Channel + "）";
 				return false;

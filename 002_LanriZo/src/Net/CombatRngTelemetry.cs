@@ -241,7 +241,7 @@ namespace LanriZo.Net
     /// <summary>滞后补偿采样（第二十五节 §10.3）。</summary>
     public readonly struct CombatLagSample
     {
-        public CombatLagSample(int targetId, long tick, Engine.Vector3 position, Engine.Vector3 velocity)
+        public CombatLagSample(int targetId, long tick, global::Engine.Vector3 position, global::Engine.Vector3 velocity)
         {
             TargetId = targetId;
             Tick = tick;
@@ -251,8 +251,8 @@ namespace LanriZo.Net
 
         public int TargetId { get; }
         public long Tick { get; }
-        public Engine.Vector3 Position { get; }
-        public Engine.Vector3 Velocity { get; }
+        public global::Engine.Vector3 Position { get; }
+        public global::Engine.Vector3 Velocity { get; }
     }
 
     /// <summary>
@@ -288,7 +288,7 @@ namespace LanriZo.Net
         public long NotReady { get; private set; }
 
         /// <summary>记录一条近期快照。环满时覆盖最旧并递增 BufferFull。</summary>
-        public void Record(int targetId, long tick, Engine.Vector3 position, Engine.Vector3 velocity)
+        public void Record(int targetId, long tick, global::Engine.Vector3 position, global::Engine.Vector3 velocity)
         {
             if (!m_samples.TryGetValue(targetId, out var queue))
             {
@@ -312,7 +312,7 @@ namespace LanriZo.Net
         /// 查询目标在 tick 时刻或之前最近的历史快照。
         /// 无充足历史返回 false，遥测计 notReady。
         /// </summary>
-        public bool TrySample(int targetId, long tick, out Engine.Vector3 position, out Engine.Vector3 velocity)
+        public bool TrySample(int targetId, long tick, out global::Engine.Vector3 position, out global::Engine.Vector3 velocity)
         {
             position = default;
             velocity = default;

@@ -714,7 +714,7 @@ public static class FurnaceFlamePolicy
 
     public static int ContentsOf(int cellValue)
     {
-        return Terrain.ExtractContents(cellValue);
+        return Game.Terrain.ExtractContents(cellValue);
     }
 
     /// <summary>True when the contents are a lit furnace and, where the

@@ -154,7 +154,7 @@ public static class HostSlotSoundCapturePolicy
             pitch,
             2f,
             scheduled,
-            RemoteSoundAttenuation.View,
+            RemoteSoundAttenuation.SlotSource,
             hostListenerDistance);
         return true;
     }

@@ -181,10 +181,10 @@ namespace LanriZo.Net
                 TargetSlot = data.Target.Slot,
                 EyePosition = ToVec3(data.EyePosition),
                 LookDirection = ToVec3(Vector3.Normalize(data.LookDirection)),
-                HasReach = data.HasReach,
-                Reach = data.Reach,
                 AttackIndex = data.AttackIndex
             };
+            // reach is proto3 optional: setting it is what makes HasReach true on the wire.
+            if (data.HasReach) message.Reach = data.Reach;
             return true;
         }
 

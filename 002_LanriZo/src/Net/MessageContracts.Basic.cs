@@ -3,7 +3,6 @@ using System;
 using Engine;
 using Game;
 using LanriZo.Players;
-using LanriZo.Text;
 
 namespace LanriZo.Net
 {

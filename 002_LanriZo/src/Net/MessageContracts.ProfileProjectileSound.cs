@@ -3,7 +3,6 @@ using Engine;
 using Game;
 using LanriZo.Players;
 using LanriZo.Protocol;
-using LanriZo.Text;
 
 namespace LanriZo.Net
 {

@@ -3,7 +3,6 @@ using Google.Protobuf;
 using Engine;
 using Game;
 using LanriZo.Protocol;
-using LanriZo.Text;
 
 namespace LanriZo.Net
 {

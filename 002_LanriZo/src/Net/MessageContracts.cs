@@ -3,10 +3,8 @@ using System.Numerics;
 using Engine;
 using Game;
 using Google.Protobuf;
-using LanriZo.Block;
 using LanriZo.Players;
 using LanriZo.Protocol;
-using LanriZo.Spatial;
 using LanriZo.Voice;
 
 namespace LanriZo.Net

@@ -139,6 +139,9 @@ public sealed class MessageRegistry
         }
     }
 
+    public void Register<T>(MessageType type, MessageParser<T> parser, IMessageHandler<T> handler, string owner)
+        where T : class, IMessage<T> => Register((int)type, parser, handler, owner);
+
     /// <summary>不解析载荷的观察/校验处理器:载荷仍交还原始字节
     /// (适合调试记录、外部 id 白名单)。已以强类型注册的 id 不能再注册原始处理器。</summary>
     public void RegisterRaw(MessageType type, Action<MessageContext, byte[]> handler, string owner)

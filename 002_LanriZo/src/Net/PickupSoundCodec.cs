@@ -83,7 +83,7 @@ namespace LanriZo.Net
 
             // A missing Position becomes NaN on every axis so that it fails IsValidPosition,
             // instead of passing as the origin.
-            Engine.Vector3 position = new Engine.Vector3(
+            global::Engine.Vector3 position = new global::Engine.Vector3(
                 message.Position == null ? float.NaN : message.Position.X,
                 message.Position == null ? float.NaN : message.Position.Y,
                 message.Position == null ? float.NaN : message.Position.Z);

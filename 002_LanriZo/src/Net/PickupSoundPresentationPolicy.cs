@@ -33,7 +33,7 @@ namespace LanriZo.Net
         /// </summary>
         public static PickupSoundPresentationPlan Plan(in PickupSoundEventData sound,
                                                        int localClientId,
-                                                       Engine.Vector3 listener,
+                                                       global::Engine.Vector3 listener,
                                                        bool hasListener,
                                                        float maxDistance)
         {
@@ -53,7 +53,7 @@ namespace LanriZo.Net
 
             // Squared distances are compared to avoid a square root. Example: with maxDistance 16,
             // a dist2 of 257 is skipped and 256 is played.
-            float dist2 = Engine.Vector3.DistanceSquared(sound.Position, listener);
+            float dist2 = global::Engine.Vector3.DistanceSquared(sound.Position, listener);
             if (dist2 > maxDistance * maxDistance)
             {
                 return new PickupSoundPresentationPlan(false, false, 1, false);

@@ -104,12 +104,12 @@ namespace LanriZo.Net
             var moves = new PistonMoveData[count];
             // Duplicate cells are checked before decoding, so two moves on one cell are rejected
             // even when both are otherwise valid.
-            var seen = new HashSet<Engine.Point3>();
+            var seen = new HashSet<global::Engine.Point3>();
             for (int i = 0; i < count; i++)
             {
                 var item = message.Moves[i];
                 if (item == null) { reason = "move-null-" + i; return false; }
-                var cell = new Engine.Point3(item.X, item.Y, item.Z);
+                var cell = new global::Engine.Point3(item.X, item.Y, item.Z);
                 // The duplicate check runs before TryValidateMove, so a duplicate on an
                 // out-of-range cell is reported as a duplicate, not as a bad cell.
                 if (!seen.Add(cell))
@@ -158,21 +158,21 @@ namespace LanriZo.Net
                 // exceeds the ±9 piston bound and the X/Z = 0 collapsing rule, so TryValidateMove
                 // rejects it.
                 blocks[b] = block == null
-                    ? new PistonBlockData(new Engine.Point3(int.MinValue), 0)
-                    : new PistonBlockData(new Engine.Point3(block.X, block.Y, block.Z), block.Value);
+                    ? new PistonBlockData(new global::Engine.Point3(int.MinValue), 0)
+                    : new PistonBlockData(new global::Engine.Point3(block.X, block.Y, block.Z), block.Value);
             }
 
             // A missing Start or Target becomes Zero rather than an error; validation later
             // decides if the origin is acceptable for the move's kind.
-            Engine.Vector3 start = item.Start == null
-                ? Engine.Vector3.Zero
-                : new Engine.Vector3(item.Start.X, item.Start.Y, item.Start.Z);
-            Engine.Vector3 target = item.Target == null
-                ? Engine.Vector3.Zero
-                : new Engine.Vector3(item.Target.X, item.Target.Y, item.Target.Z);
+            global::Engine.Vector3 start = item.Start == null
+                ? global::Engine.Vector3.Zero
+                : new global::Engine.Vector3(item.Start.X, item.Start.Y, item.Start.Z);
+            global::Engine.Vector3 target = item.Target == null
+                ? global::Engine.Vector3.Zero
+                : new global::Engine.Vector3(item.Target.X, item.Target.Y, item.Target.Z);
             move = new PistonMoveData(kind, item.X, item.Y, item.Z, item.PistonValue, item.Mode, item.Face,
                 start, target, item.Speed, item.Acceleration, item.Drag,
-                new Engine.Vector2(item.SmoothnessX, item.SmoothnessY), blocks);
+                new global::Engine.Vector2(item.SmoothnessX, item.SmoothnessY), blocks);
             reason = null;
             return true;
         }
@@ -195,7 +195,7 @@ namespace LanriZo.Net
                 reason = "moves-count-" + batch.Moves.Length;
                 return false;
             }
-            var seen = new HashSet<Engine.Point3>();
+            var seen = new HashSet<global::Engine.Point3>();
             for (int i = 0; i < batch.Moves.Length; i++)
             {
                 var move = batch.Moves[i];
@@ -269,7 +269,7 @@ namespace LanriZo.Net
             if (count > 16) { reason = "moves-count-" + count; return false; }
 
             var moves = new PistonMoveEndData[count];
-            var seen = new HashSet<Engine.Point3>();
+            var seen = new HashSet<global::Engine.Point3>();
             for (int i = 0; i < count; i++)
             {
                 var item = message.Moves[i];
@@ -289,7 +289,7 @@ namespace LanriZo.Net
                 // Zero is never a valid event id in this protocol, so an end entry must refer to a
                 // real start event.
                 if (item.StartEventId == 0) { reason = "end-start-event-id-zero"; return false; }
-                var cell = new Engine.Point3(item.X, item.Y, item.Z);
+                var cell = new global::Engine.Point3(item.X, item.Y, item.Z);
                 if (!seen.Add(cell))
                 {
                     reason = "end-duplicate-" + item.X + "," + item.Y + "," + item.Z;
@@ -320,7 +320,7 @@ namespace LanriZo.Net
                 reason = "moves-count-" + batch.Moves.Length;
                 return false;
             }
-            var seen = new HashSet<Engine.Point3>();
+            var seen = new HashSet<global::Engine.Point3>();
             for (int i = 0; i < batch.Moves.Length; i++)
             {
                 var move = batch.Moves[i];
@@ -435,10 +435,10 @@ namespace LanriZo.Net
             // Splits Start→Target into a part along the face axis and a residual. Example: face
             // offset (0,1,0), delta (0,3,0.005) gives along 3 and residual length 0.005, which is
             // within 0.01.
-            Engine.Point3 offset = PistonMovePolicy.FaceToOffset(move.Face);
-            Engine.Vector3 delta = move.Target - move.Start;
-            float along = Engine.Vector3.Dot(delta, new Engine.Vector3(offset.X, offset.Y, offset.Z));
-            Engine.Vector3 residual = delta - new Engine.Vector3(offset.X, offset.Y, offset.Z) * along;
+            global::Engine.Point3 offset = PistonMovePolicy.FaceToOffset(move.Face);
+            global::Engine.Vector3 delta = move.Target - move.Start;
+            float along = global::Engine.Vector3.Dot(delta, new global::Engine.Vector3(offset.X, offset.Y, offset.Z));
+            global::Engine.Vector3 residual = delta - new global::Engine.Vector3(offset.X, offset.Y, offset.Z) * along;
             if (residual.Length() > 0.01f)
             {
                 reason = "not-along-face";
@@ -457,12 +457,12 @@ namespace LanriZo.Net
             // At most 17 blocks, and all must lie on the face axis at distance 0 to 9 from the
             // piston.
             if (blocks.Length > 17) { reason = "blocks-count-" + blocks.Length; return false; }
-            var seen = new HashSet<Engine.Point3>();
+            var seen = new HashSet<global::Engine.Point3>();
             bool foundForwardHead = false;
             for (int i = 0; i < blocks.Length; i++)
             {
                 PistonBlockData block = blocks[i];
-                Engine.Point3 offsetFromPiston = block.Offset;
+                global::Engine.Point3 offsetFromPiston = block.Offset;
                 if (Math.Abs(offsetFromPiston.X) > 9
                     || Math.Abs(offsetFromPiston.Y) > 9
                     || Math.Abs(offsetFromPiston.Z) > 9)
@@ -583,11 +583,11 @@ namespace LanriZo.Net
             PistonBlockData[] blocks = move.Blocks;
             if (blocks == null || blocks.Length == 0) { reason = "blocks-empty"; return false; }
             if (blocks.Length > 256) { reason = "blocks-count-" + blocks.Length; return false; }
-            var seen = new HashSet<Engine.Point3>();
+            var seen = new HashSet<global::Engine.Point3>();
             for (int i = 0; i < blocks.Length; i++)
             {
                 PistonBlockData block = blocks[i];
-                Engine.Point3 offset = block.Offset;
+                global::Engine.Point3 offset = block.Offset;
                 // A collapsing column is vertical only. Offsets are 0 to n-1 in Y, and together
                 // with the duplicate check they must fill the column without gaps.
                 if (offset.X != 0 || offset.Z != 0)
@@ -646,7 +646,7 @@ namespace LanriZo.Net
                 && z >= -30000000 && z <= 30000000;
         }
 
-        private static bool IsPositionValid(Engine.Vector3 position)
+        private static bool IsPositionValid(global::Engine.Vector3 position)
         {
             // Float positions allow some headroom beyond the cell range: Y may be from -32 to 288,
             // open at both ends.

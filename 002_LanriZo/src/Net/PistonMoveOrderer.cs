@@ -155,7 +155,7 @@ namespace LanriZo.Net
     /// </summary>
     public static class PistonPresentationPolicy
     {
-        public static float DistanceToCell(int x, int y, int z, Engine.Vector3 observer)
+        public static float DistanceToCell(int x, int y, int z, global::Engine.Vector3 observer)
         {
             float dx = x - observer.X;
             float dy = y - observer.Y;
@@ -163,7 +163,7 @@ namespace LanriZo.Net
             return (float)System.Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
 
-        public static float DistanceToCell(in PistonMoveData move, Engine.Vector3 observer)
+        public static float DistanceToCell(in PistonMoveData move, global::Engine.Vector3 observer)
         {
             return DistanceToCell(move.X, move.Y, move.Z, observer);
         }
@@ -182,14 +182,14 @@ namespace LanriZo.Net
         }
 
         public static bool IsWithinClientView(in PistonMoveData move,
-            Engine.Vector3 observer, float visibilityRange, out float distance)
+            global::Engine.Vector3 observer, float visibilityRange, out float distance)
         {
             distance = DistanceToCell(in move, observer);
             return distance <= ClientViewLimit(visibilityRange);
         }
 
         public static bool IsPeerInRange(in PistonMoveData move,
-            Engine.Vector3 peerPosition, int radiusChunks, out float distance)
+            global::Engine.Vector3 peerPosition, int radiusChunks, out float distance)
         {
             distance = DistanceToCell(in move, peerPosition);
             return distance <= PeerRangeLimit(radiusChunks);
@@ -197,7 +197,7 @@ namespace LanriZo.Net
 
         public static long EstimateDurationMs(in PistonMoveData move)
         {
-            float distance = Engine.Vector3.Distance(move.Start, move.Target);
+            float distance = global::Engine.Vector3.Distance(move.Start, move.Target);
             float speed = move.Speed > 0.01f ? move.Speed : 0.01f;
             // Allows 1.5 times the travel time plus 0.25 s, clamped to 250–30000 ms. Example: 3
             // units at speed 2 gives 2.5 s, which is 2500 ms.

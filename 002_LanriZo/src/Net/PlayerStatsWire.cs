@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using LanriZo.Protocol;
 using LanriZo.Players;
+using PlayerStatsSnapshot = LanriZo.Protocol.PlayerStatsSnapshot;
 
 namespace LanriZo.Net;
 

@@ -10,6 +10,7 @@ using System;
 using Google.Protobuf;
 using LanriZo.Players;
 using LanriZo.Protocol;
+using PlayerAppearance = LanriZo.Players.PlayerAppearance;
 
 namespace LanriZo.Net
 {

@@ -113,8 +113,8 @@ public sealed class PlayerActionDetector
         else if (endedAim)
         {
             kind = current.HeldAimKind == HeldItemAimKind.None
-                ? PlayerActionKind.AimStop
-                : PlayerActionKind.AimStopRanged;
+                ? PlayerActionKind.AimCancel
+                : PlayerActionKind.AimRelease;
         }
         else if (beganAim)
         {

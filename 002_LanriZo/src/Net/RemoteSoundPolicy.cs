@@ -113,13 +113,13 @@ namespace LanriZo.Net
     public readonly struct RemoteSoundClipData
     {
         /// <summary>
-        /// The shorter constructors default to Exact attenuation, zero source distance and zero
+        /// The shorter constructors default to Absolute attenuation, zero source distance and zero
         /// delay.
         /// </summary>
         public RemoteSoundClipData(string sound, Vector3 position, float volume,
             float pitch, float minDistance, bool autoDelay)
             : this(sound, position, volume, pitch, minDistance, autoDelay,
-                   RemoteSoundAttenuation.Exact, 0f)
+                   RemoteSoundAttenuation.Absolute, 0f)
         {
         }
 
@@ -163,7 +163,7 @@ namespace LanriZo.Net
                    ") vol=" + Volume.ToString("F3") + " pitch=" + Pitch.ToString("F2") +
                    " min=" + MinDistance.ToString("F2") +
                    (AutoDelay ? " autoDelay" : string.Empty) +
-                   (Attenuation == RemoteSoundAttenuation.Exact ? string.Empty
+                   (Attenuation == RemoteSoundAttenuation.Absolute ? string.Empty
                         : " mode=" + Attenuation + " src=" + SourceDistance.ToString("F2")) +
                    (Delay > 0.0001f ? " delay=" + Delay.ToString("F3") : string.Empty);
         }

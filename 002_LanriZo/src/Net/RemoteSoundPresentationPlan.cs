@@ -197,7 +197,7 @@ public static class RemoteSoundPresentationPolicy
                         clip.Pitch,
                         2f,
                         false,
-                        RemoteSoundAttenuation.Positional,
+                        RemoteSoundAttenuation.Absolute,
                         0f,
                         autoDelay));
                     relative++;
@@ -219,7 +219,7 @@ public static class RemoteSoundPresentationPolicy
                         clip.Pitch,
                         2f,
                         false,
-                        RemoteSoundAttenuation.Positional,
+                        RemoteSoundAttenuation.Absolute,
                         0f,
                         autoDelay));
                     relative++;
@@ -235,7 +235,7 @@ public static class RemoteSoundPresentationPolicy
                         clip.Pitch,
                         2f,
                         false,
-                        RemoteSoundAttenuation.Positional,
+                        RemoteSoundAttenuation.Absolute,
                         0f));
                     nonPositional++;
                     break;

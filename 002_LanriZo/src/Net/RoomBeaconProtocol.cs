@@ -246,6 +246,8 @@ namespace LanriZo.Net
         public event Action<RoomBeaconInfo, string> RoomFound;
 
         private readonly int[] m_ports;
+        /// <summary>Where probes go: the broadcast address, or the address the mod's settings name.</summary>
+        private readonly IPAddress m_probeAddress;
         private UdpClient m_socket;
         private Thread m_thread;
         private volatile bool m_running;
@@ -262,8 +264,10 @@ namespace LanriZo.Net
         /// <summary>是否至少收到过一次回复。</summary>
         public bool HasAnyReply { get { return RepliesReceived > 0L; } }
 
-        public RoomBeaconClient(int portStart, int portCount)
+        public RoomBeaconClient(int portStart, int portCount, string probeAddress)
         {
+            // An empty or unparsable address falls back to the limited broadcast address.
+            m_probeAddress = IPAddress.TryParse(probeAddress ?? string.Empty, out IPAddress parsed) ? parsed : IPAddress.Broadcast;
             // Clamps the port range to 1 to 256 ports starting at portStart; e.g. portCount 0
             // gives one port and 1000 gives 256.
             int count = Math.Max(1, Math.Min(256, portCount));
@@ -312,7 +316,7 @@ namespace LanriZo.Net
                     {
                         try
                         {
-                            IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, m_ports[p]);
+                            IPEndPoint ep = new IPEndPoint(m_probeAddress, m_ports[p]);
                             m_socket.Send(probe, probe.Length, ep);
                             ProbesSent++;
                         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -35,12 +36,10 @@ namespace LanriZo.Net
     /// </summary>
     public sealed class ServerCatalog : IDisposable
     {
-        private static readonly string[] RawUrls =
-        {
-            "https://dns-mirror-a.example/multiplayer/ServerDns.txt",
-            "https://dns-mirror-b.example/multiplayer/ServerDns.txt",
-            "https://dns-mirror-c.example/multiplayer/ServerDns.txt"
-        };
+        /// <summary>
+        /// Remote ServerDns sources, from the mod's settings file (SyncConfig.ServerDirectoryUrls).
+        /// </summary>
+        private readonly string[] RawUrls;
         private const string ContentResourceName = "LanriZo.ServerDns.txt";
         /// <summary>
         /// Remote directory payloads that are empty or larger than this are skipped.
@@ -70,8 +69,10 @@ namespace LanriZo.Net
         private readonly Dictionary<string, long> m_nextProbe = new Dictionary<string, long>();
         private int m_personalRevision = -1;
 
-        public ServerCatalog(int probePortStart, int probePortCount)
+        public ServerCatalog(int probePortStart, int probePortCount, string directoryUrls, string resolverUrls)
         {
+            RawUrls = SplitList(directoryUrls);
+            DohResolver.ResolverUrls = SplitList(resolverUrls);
             m_probePortStart = probePortStart;
             // Clamps the default probe range to 1 to MaxHosts ports.
             m_probePortCount = Math.Max(1, Math.Min(MaxHosts, probePortCount));
@@ -384,15 +385,17 @@ namespace LanriZo.Net
             }
             int firstColon = value.IndexOf(':'), lastColon = value.LastIndexOf(':');
             // Exactly one colon means "host:portspec"; several colons without brackets are taken
-            // as a bare IPv6 address further down.
+            // as a bare IPv6 address (without a port) below.
             if (firstColon > 0 && firstColon == lastColon)
             {
                 if (!TryParsePortSpec(value.Substring(lastColon + 1), out port, out count)) return false;
                 host = value.Substring(0, lastColon); return host.Length > 0;
             }
-            // Never true after the previous check, since an address containing a colon was handled
-            // above.
-            if (firstColon >= 0) return false;
+            if (firstColon >= 0)
+            {
+                host = value;
+                return IPAddress.TryParse(host, out IPAddress v6) && v6.AddressFamily == AddressFamily.InterNetworkV6;
+            }
             // No port given: port and count stay 0, and the text must be a valid hostname or IP.
             host = value; return Uri.CheckHostName(host) != UriHostNameType.Unknown || IPAddress.TryParse(host, out _);
         }
@@ -409,6 +412,8 @@ namespace LanriZo.Net
             if (port + count - 1 > 65535) count = 65535 - port + 1;
             return count > 0;
         }
+        private static string[] SplitList(string text) =>
+            (text ?? string.Empty).Split(new[] { ' ', '\t', ',', ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         private static int[] BuildPortRange(int start, int count)
         { int[] ports = new int[count]; for (int i = 0; i < count; i++) ports[i] = start + i; return ports; }
     }

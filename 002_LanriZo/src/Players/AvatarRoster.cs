@@ -161,7 +161,7 @@ public sealed class AvatarRoster
         if (entry.IsSelf) return changes;
         changes.Add(new AvatarRosterChange
         {
-            Action = isNew ? AvatarRosterAction.Set : AvatarRosterAction.Change,
+            Action = isNew ? AvatarRosterAction.Add : AvatarRosterAction.Update,
             Key = key,
             ClientId = key.ClientId,
             Slot = key.Slot,

@@ -88,7 +88,7 @@ public sealed class CharacterNameRoller
     }
 
     /// <summary>New salt of one join session, taken from Engine.Random.</summary>
-    public static int NewSessionSalt() => new Engine.Random().Int();
+    public static int NewSessionSalt() => new global::Engine.Random().Int();
 
     /// <summary>Session salt of this join — status line.</summary>
     public int SessionSalt => m_sessionSalt;
@@ -170,7 +170,7 @@ public sealed class CharacterNameRoller
         int attempt = 0;
         while (true)
         {
-            var random = new Engine.Random(SeedFor(key, m_sessionSalt, attempt));
+            var random = new global::Engine.Random(SeedFor(key, m_sessionSalt, attempt));
             // Int(0, Count - 1) is assumed inclusive of both ends; a fresh Random per attempt
             // makes each pick depend only on the seed.
             name = (candidates[random.Int(0, candidates.Count - 1)] ?? string.Empty).Trim();

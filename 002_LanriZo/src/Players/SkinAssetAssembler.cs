@@ -95,7 +95,7 @@ namespace LanriZo.Players
 			}
 			if (rawLength <= 0 || rawLength > 262144)
 			{
-				return SkinAssetCheck.Fail(SkinAssetRejectReason.TooLarge,
+				return SkinAssetCheck.Fail(SkinAssetRejectReason.Oversize,
 					"raw_length=" + rawLength + " 不在 1.." + 262144 + " 内");
 			}
 			if (compression != 0 && compression != 1)
@@ -105,7 +105,7 @@ namespace LanriZo.Players
 			}
 			if (chunkCount <= 0 || chunkCount > 8)
 			{
-				return SkinAssetCheck.Fail(SkinAssetRejectReason.TooLarge,
+				return SkinAssetCheck.Fail(SkinAssetRejectReason.Oversize,
 					"chunk_count=" + chunkCount + " 不在 1.." + 8 + " 内");
 			}
 			if (chunkIndex < 0 || chunkIndex >= chunkCount)
@@ -121,7 +121,7 @@ namespace LanriZo.Players
 			}
 			if (data.Length > 49152)
 			{
-				return SkinAssetCheck.Fail(SkinAssetRejectReason.TooLarge,
+				return SkinAssetCheck.Fail(SkinAssetRejectReason.Oversize,
 					"第 " + chunkIndex + " 片 " + data.Length + " 字节 > 上限 " + 49152);
 			}
 			if (null != identity && identity.Length > 128)
@@ -198,7 +198,7 @@ namespace LanriZo.Players
 			}
 			if (total + data.Length > 327680)
 			{
-				return SkinAssetCheck.Fail(SkinAssetRejectReason.TooLarge,
+				return SkinAssetCheck.Fail(SkinAssetRejectReason.Oversize,
 					"分片总长度 " + (total + data.Length) + " > 上限 " + 327680);
 			}
 
@@ -227,7 +227,7 @@ namespace LanriZo.Players
 				{
 					// The reject reason is picked by matching text in the error message, so
 					// rewording those messages in SkinAssetPolicy changes the reason reported.
-					return SkinAssetCheck.Fail(null != decompressError && decompressError.Contains("超过") ? SkinAssetRejectReason.TooLarge : SkinAssetRejectReason.Malformed,
+					return SkinAssetCheck.Fail(null != decompressError && decompressError.Contains("超过") ? SkinAssetRejectReason.Oversize : SkinAssetRejectReason.Malformed,
 						decompressError);
 				}
 			}
@@ -246,7 +246,7 @@ namespace LanriZo.Players
 			}
 			if (!SkinAssetPolicy.TryValidateAssetData(raw, out string assetError))
 			{
-				return SkinAssetCheck.Fail(null != assetError && assetError.Contains("过大") ? SkinAssetRejectReason.TooLarge : SkinAssetRejectReason.Malformed,
+				return SkinAssetCheck.Fail(null != assetError && assetError.Contains("过大") ? SkinAssetRejectReason.Oversize : SkinAssetRejectReason.Malformed,
 					assetError);
 			}
 			// Once complete, any further chunk hits the duplicate path, and IsExpired stays false.

@@ -89,7 +89,7 @@ namespace LanriZo.Protocol {
     /// The zero enum value is the proto3 default. A reason equal to it is never written to the wire
     /// and reads back as "not set".
     /// </summary>
-    private global::LanriZo.Protocol.ChatRejectReason reason_ = global::LanriZo.Protocol.ChatRejectReason.ChatRejectNone;
+    private global::LanriZo.Protocol.ChatRejectReason reason_ = global::LanriZo.Protocol.ChatRejectReason.ChatRejectUnspecified;
     /// <summary>
     /// 拒绝原因
     /// </summary>
@@ -201,7 +201,7 @@ namespace LanriZo.Protocol {
       // that only has defaults hashes to 1.
       int hash = 1;
       if (RequestId != 0L) hash ^= RequestId.GetHashCode();
-      if (Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectNone) hash ^= Reason.GetHashCode();
+      if (Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectUnspecified) hash ^= Reason.GetHashCode();
       if (Detail.Length != 0) hash ^= Detail.GetHashCode();
       if (ServerTick != 0L) hash ^= ServerTick.GetHashCode();
       if (RetryAfterMs != 0) hash ^= RetryAfterMs.GetHashCode();
@@ -233,7 +233,7 @@ namespace LanriZo.Protocol {
         output.WriteRawTag(8);
         output.WriteInt64(RequestId);
       }
-      if (Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectNone) {
+      if (Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectUnspecified) {
         output.WriteRawTag(16);
         output.WriteEnum((int) Reason);
       }
@@ -271,7 +271,7 @@ namespace LanriZo.Protocol {
       if (RequestId != 0L) {
         size += 1 + pb::CodedOutputStream.ComputeInt64Size(RequestId);
       }
-      if (Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectNone) {
+      if (Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectUnspecified) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Reason);
       }
       if (Detail.Length != 0) {
@@ -306,7 +306,7 @@ namespace LanriZo.Protocol {
       if (other.RequestId != 0L) {
         RequestId = other.RequestId;
       }
-      if (other.Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectNone) {
+      if (other.Reason != global::LanriZo.Protocol.ChatRejectReason.ChatRejectUnspecified) {
         Reason = other.Reason;
       }
       if (other.Detail.Length != 0) {

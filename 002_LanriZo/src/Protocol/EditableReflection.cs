@@ -66,14 +66,14 @@ namespace LanriZo.Protocol {
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { },
           new pbr::GeneratedClrTypeInfo(new[] {typeof(global::LanriZo.Protocol.EditableKind), }, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableEditRequest), global::LanriZo.Protocol.EditableEditRequest.Parser, new[]{ "Sequence", "X", "Y", "Z", "Contents", "Kind", "BaseRevision", "BaseData", "Data", "Reach" }, new[]{ "Reach" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableEditResult), global::LanriZo.Protocol.EditableEditResult.Parser, new[]{ "Sequence", "Accepted", "Reason", "Kind", "X", "Y", "Z", "Revision" }, null, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableState), global::LanriZo.Protocol.EditableState.Parser, new[]{ "X", "Y", "Z", "Contents", "Kind", "Revision", "Data" }, null, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemEntry), global::LanriZo.Protocol.EditableItemEntry.Parser, new[]{ "Kind", "DataId", "Data" }, null, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemState), global::LanriZo.Protocol.EditableItemState.Parser, new[]{ "Revision", "Full", "Entries" }, null, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemSyncRequest), global::LanriZo.Protocol.EditableItemSyncRequest.Parser, new[]{ "KnownRevision", "Reason" }, null, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemEditRequest), global::LanriZo.Protocol.EditableItemEditRequest.Parser, new[]{ "Sequence", "Kind", "SlotIndex", "ExpectedValue", "BaseData", "Data" }, null, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemEditResult), global::LanriZo.Protocol.EditableItemEditResult.Parser, new[]{ "Sequence", "Accepted", "Reason", "DataId", "AuthoritativeValue" }, null, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableEditRequest), global::LanriZo.Protocol.EditableEditRequest.Parser, new[]{ "Sequence", "X", "Y", "Z", "Contents", "Kind", "BaseRevision", "BaseData", "Data", "Reach" }, new[]{ "Reach" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableEditResult), global::LanriZo.Protocol.EditableEditResult.Parser, new[]{ "Sequence", "Accepted", "Reason", "Kind", "X", "Y", "Z", "Revision" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableState), global::LanriZo.Protocol.EditableState.Parser, new[]{ "X", "Y", "Z", "Contents", "Kind", "Revision", "Data" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemEntry), global::LanriZo.Protocol.EditableItemEntry.Parser, new[]{ "Kind", "DataId", "Data" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemState), global::LanriZo.Protocol.EditableItemState.Parser, new[]{ "Revision", "Full", "Entries" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemSyncRequest), global::LanriZo.Protocol.EditableItemSyncRequest.Parser, new[]{ "KnownRevision", "Reason" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemEditRequest), global::LanriZo.Protocol.EditableItemEditRequest.Parser, new[]{ "Sequence", "Kind", "SlotIndex", "ExpectedValue", "BaseData", "Data" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanriZo.Protocol.EditableItemEditResult), global::LanriZo.Protocol.EditableItemEditResult.Parser, new[]{ "Sequence", "Accepted", "Reason", "DataId", "AuthoritativeValue" }, null, null, null, null)
           }));
     }
     #endregion

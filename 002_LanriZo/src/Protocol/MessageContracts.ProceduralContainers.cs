@@ -1,7 +1,6 @@
 #nullable enable
 using Google.Protobuf;
 using Google.Protobuf.Reflection;
-using LanriZo.Text;
 
 namespace LanriZo.Protocol
 {

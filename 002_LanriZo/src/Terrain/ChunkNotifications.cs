@@ -108,19 +108,4 @@ namespace LanriZo.Terrain
         WireExcluded = 5,
         WireRestored = 6,
     }
-
-    public enum ClientCaptureDropReason : byte
-    {
-        WorldUnloaded = 0,
-        RoleChanged = 1,
-        Overflow = 2,
-        Stale = 3,
-        Detached = 4,
-        InvalidCoordinate = 5,
-        /// <summary>
-        /// Count is one past the last reason and can size per-reason counter arrays; it is not a
-        /// reason itself.
-        /// </summary>
-        Count = 6,
-    }
 }

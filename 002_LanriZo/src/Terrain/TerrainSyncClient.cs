@@ -320,7 +320,7 @@ namespace LanriZo.Terrain
                 new DelegateMessageHandler<HostShutdown>(OnHostShutdown), MessageOwner);
             messages.Register<TerrainDiagnosticControl>((ushort)MessageType.TerrainDiagnosticControl, TerrainDiagnosticControl.Parser,
                 new DelegateMessageHandler<TerrainDiagnosticControl>(OnTerrainDiagnosticControl), MessageOwner);
-            messages.Register<ModuleLogControl>((ushort)MessageType.ModuleLog, ModuleLogControl.Parser,
+            messages.Register<ModuleLogControl>((ushort)MessageType.ModuleLogControl, ModuleLogControl.Parser,
                 new DelegateMessageHandler<ModuleLogControl>(OnModuleLogControl), MessageOwner);
         }
 
@@ -376,7 +376,7 @@ namespace LanriZo.Terrain
             {
                 return;
             }
-            bool terrain = message.ChannelKind == (uint)TerrainChannelKind.Terrain;
+            bool terrain = message.ChannelKind == (uint)SecondaryChannelKind.Terrain;
             ulong expected = terrain ? m_terrainTicketRequestId : m_circuitTicketRequestId;
             if (message.RequestId != expected)
             {
@@ -569,7 +569,7 @@ namespace LanriZo.Terrain
             CircuitTicketRequest request = new CircuitTicketRequest
             {
                 RequestId = m_circuitTicketRequestId,
-                ChannelKind = (uint)TerrainChannelKind.LanriZoCore
+                ChannelKind = (uint)SecondaryChannelKind.Circuit
             };
             return m_channel.TrySend(MessageType.CircuitTicketRequest, request.ToByteArray());
         }
@@ -586,7 +586,7 @@ namespace LanriZo.Terrain
             CircuitTicketRequest request = new CircuitTicketRequest
             {
                 RequestId = m_terrainTicketRequestId,
-                ChannelKind = (uint)TerrainChannelKind.Terrain
+                ChannelKind = (uint)SecondaryChannelKind.Terrain
             };
             return m_channel.TrySend(MessageType.CircuitTicketRequest, request.ToByteArray());
         }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using LanriZo.Net;
 using LanriZo.Protocol;
-using LanriZo.Serialization;
-using LanriZo.Terrain.Codegen;
 
 namespace LanriZo.Terrain;
 

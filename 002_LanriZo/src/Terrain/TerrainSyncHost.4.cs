@@ -453,7 +453,7 @@ namespace LanriZo.Terrain
 			{
 				State other = pair.Value;
 				if (other.Id == exceptClientId) continue;
-				if (other.Kind != ClientKind.Normal) continue;
+				if (other.Kind != ClientKind.Player) continue;
 				if (!ReferenceEquals(other.Session, session)) continue;
 				if (CanStillReachPeer(other)) return true;
 			}
@@ -746,7 +746,7 @@ namespace LanriZo.Terrain
 					else
 					{
 						// 按需加载已发起：记下上报，内容到达后再裁决。
-						session.Verdicts[key] = (byte)DigestVerdict.Requested;
+						session.Verdicts[key] = (byte)ChunkVerifyState.Requested;
 						RememberReport(session, key, hash, now,
 							entry.ClientTopHeightHash,
 							entry.ClientTopBlockHash,
@@ -783,7 +783,7 @@ namespace LanriZo.Terrain
 			{
 				Protocol.Terrain.TopLayerDigestReport.Types.Entry entry = report.Entries[i];
 				if (entry?.Key == null
-					|| (entry.Kind != Protocol.Terrain.TopLayerDigestKind.Transition
+					|| (entry.Kind != Protocol.Terrain.TopLayerDigestKind.Initial
 						&& entry.Kind != Protocol.Terrain.TopLayerDigestKind.Confirmation))
 				{
 					ReportUnresolved?.Invoke("clientId=" + state.Id + " 顶层摘要第 " + (i + 1) + " 条 key/kind 非法 → 整帧拒绝");

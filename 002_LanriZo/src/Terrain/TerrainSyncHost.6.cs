@@ -45,8 +45,8 @@ namespace LanriZo.Terrain
                 state.Match++;
                 // Only a Mismatch to Match transition counts as a re-verified refusal. A chunk
                 // seen for the first time, or one already Match, is recorded as plain Match.
-                bool reverifiedRefusal = session.Verdicts.TryGetValue(key, out byte priorVerdict) && priorVerdict == (byte)ChunkVerdictState.Mismatch;
-                session.Verdicts[key] = reverifiedRefusal ? (byte)ChunkVerdictState.ReVerified : (byte)ChunkVerdictState.Match;
+                bool reverifiedRefusal = session.Verdicts.TryGetValue(key, out byte priorVerdict) && priorVerdict == (byte)ChunkVerifyState.Failed;
+                session.Verdicts[key] = reverifiedRefusal ? (byte)ChunkVerifyState.ReVerified : (byte)ChunkVerifyState.Verified;
                 // A Match ends any stale-verdict watch for this key. It is logged only when the
                 // chunk really left Mismatch, so a plain Match drops the watch without a log line.
                 if (session.StaleVerdicts.TryGetValue(key, out StaleVerdictWatch watch))
@@ -67,7 +67,7 @@ namespace LanriZo.Terrain
             state.Mismatch++;
             // Mismatch is recorded before the rejudge note, because NoteVerdictNeedsRejudge
             // returns early unless the stored verdict is already Mismatch.
-            session.Verdicts[key] = (byte)ChunkVerdictState.Mismatch;
+            session.Verdicts[key] = (byte)ChunkVerifyState.Failed;
             NoteVerdictNeedsRejudge(session, key, "主机刚判 Mismatch（回传落地后需要一次新鲜摘要）");
             // Leaves-marked chunks never fall into the attempt-counted top-layer path below. Each
             // mismatch queues exactly one leaves-only job, with or without a patch, unless one is
@@ -532,7 +532,7 @@ namespace LanriZo.Terrain
             foreach (KeyValuePair<int, State> entry in m_clients)
             {
                 State state = entry.Value;
-                if (state.Kind != ParticipantKind.Player)
+                if (state.Kind != ClientKind.Player)
                 {
                     continue;
                 }
@@ -719,7 +719,7 @@ namespace LanriZo.Terrain
 
             // Only chunks currently in Mismatch are watched. Any other verdict is ignored, so this
             // never turns a chunk red.
-            if (!session.Verdicts.TryGetValue(key, out byte verdict) || verdict != (byte)ChunkVerdictState.Mismatch)
+            if (!session.Verdicts.TryGetValue(key, out byte verdict) || verdict != (byte)ChunkVerifyState.Failed)
             {
                 return;
             }
@@ -771,7 +771,7 @@ namespace LanriZo.Terrain
                     continue;
                 }
 
-                if (!session.Verdicts.TryGetValue(key, out byte verdict) || verdict != (byte)ChunkVerdictState.Mismatch)
+                if (!session.Verdicts.TryGetValue(key, out byte verdict) || verdict != (byte)ChunkVerifyState.Failed)
                 {
                     session.StaleVerdicts.Remove(key);
                     continue;
@@ -903,7 +903,7 @@ namespace LanriZo.Terrain
             session.StaleVerdicts.Remove(watch.Key);
             // `StaleVerdictScan` 里的条目不在这里摘；扫描时发现监视已不在册就自然跳过。
             // 只在这块仍停在 Mismatch 时才清掉裁决（回到未核对），不把它记成匹配。
-            if (session.Verdicts.TryGetValue(watch.Key, out byte verdict) && verdict == (byte)ChunkVerdictState.Mismatch)
+            if (session.Verdicts.TryGetValue(watch.Key, out byte verdict) && verdict == (byte)ChunkVerifyState.Failed)
             {
                 // The verdict is removed, leaving the chunk unchecked instead of Match, so a later
                 // report must judge it again.
@@ -968,7 +968,7 @@ namespace LanriZo.Terrain
             State fallback = null;
             foreach (KeyValuePair<int, State> entry in m_clients)
             {
-                if (entry.Value.Kind != ParticipantKind.Player)
+                if (entry.Value.Kind != ClientKind.Player)
                 {
                     continue;
                 }

@@ -12,7 +12,6 @@ namespace LanriZo.Protocol.Piston {
   /// Piston and collapsing blocks share one enum, so a receiver can tell the two moving-block
   /// sources apart before handling the block.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum MovingBlockKind {
     /// <summary>
     /// Zero is the protobuf default, so an unset or unknown field reads as Unspecified, never as

@@ -11,7 +11,6 @@ namespace LanriZo.Protocol.Respawn {
   /// <summary>
   /// The host's answer to a respawn request, sent back with the result message.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum PlayerRespawnResultKind {
     /// <summary>
     /// Zero is the protobuf default, so a missing result is never read as Accepted.

@@ -11,7 +11,6 @@ namespace LanriZo.Protocol.SelfDamage {
   /// <summary>
   /// The host's answer to a self-damage report from a client.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum PlayerSelfDamageResultKind {
     /// <summary>
     /// Unspecified stays at zero so an omitted field cannot be taken for an acceptance.

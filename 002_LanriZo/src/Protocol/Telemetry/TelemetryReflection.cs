@@ -134,7 +134,7 @@ namespace LanriZo.Protocol.Telemetry {
             "GAkgASgEEiQKHHZlcmlmeV9yZXF1ZXN0X3NlbmRfZmFpbHVyZXMYCiABKAQS",
             "FwoPcGVuZGluZ19yZXBvcnRzGAsgASgNEhUKDXBlbmRpbmdfbWFya3MYDCAB",
             "KA0SFwoPcGVuZGluZ19jbGllbnRzGA0gASgNEhMKC3Jlc3luY19ydW5zGA4g",
-            "ASgEEhsKE3Jlc3luY19leHBhbmRlZF9jZWxscxgPIAEoBBIYChByZXN5bmNf",
+            "ASgEEh0KFXJlc3luY19leHBhbmRlZF9jZWxscxgPIAEoBBIYChByZXN5bmNf",
             "ZW5jb2RlX21zGBAgASgCEhoKEnJlc3luY19zaGFyZF9ieXRlcxgRIAEoBBId",
             "ChVvd2VkX3NuYXBzaG90c19xdWV1ZWQYEiABKAQSKQohb3dlZF9zbmFwc2hv",
             "dHNfc2tpcHBlZF9ub19jb250ZW50GBMgASgEEhgKEHRvcF9sYXllcl9jaGVj",

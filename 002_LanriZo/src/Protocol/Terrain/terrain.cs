@@ -12,7 +12,6 @@ namespace LanriZo.Protocol.Terrain {
   /// Unlike the other protocol enums, the zero value here is a real mode, so an unset field means
   /// Delta.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum ChunkSetMode {
     [pbr::OriginalName("CHUNK_SET_MODE_DELTA")] Delta = 0,
     [pbr::OriginalName("CHUNK_SET_MODE_FULL_SET")] FullSet = 1,
@@ -22,7 +21,6 @@ namespace LanriZo.Protocol.Terrain {
   /// The values match CatchUpStage one for one, so a cast between the two stays valid only while
   /// both lists keep the same numbers.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum CatchUpPhase {
     [pbr::OriginalName("CATCH_UP_PHASE_REQUEST")] Request = 0,
     [pbr::OriginalName("CATCH_UP_PHASE_BEGIN")] Begin = 1,
@@ -35,7 +33,6 @@ namespace LanriZo.Protocol.Terrain {
   /// NotReady is zero, so a verdict left unset reads as not ready rather than as a match or a
   /// mismatch.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum ChunkDigestVerdict {
     [pbr::OriginalName("CHUNK_DIGEST_VERDICT_NOT_READY")] NotReady = 0,
     [pbr::OriginalName("CHUNK_DIGEST_VERDICT_MATCH")] Match = 1,
@@ -46,7 +43,6 @@ namespace LanriZo.Protocol.Terrain {
   /// Initial is the default, so a digest counts as a confirmation only when that value is set
   /// explicitly.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum TopLayerDigestKind {
     [pbr::OriginalName("TOP_LAYER_DIGEST_KIND_INITIAL")] Initial = 0,
     [pbr::OriginalName("TOP_LAYER_DIGEST_KIND_CONFIRMATION")] Confirmation = 1,
@@ -55,7 +51,6 @@ namespace LanriZo.Protocol.Terrain {
   /// <summary>
   /// Pending is the default, so confirmation must be set explicitly.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum TopLayerDigestStatus {
     [pbr::OriginalName("TOP_LAYER_DIGEST_STATUS_PENDING")] Pending = 0,
     [pbr::OriginalName("TOP_LAYER_DIGEST_STATUS_CONFIRMED")] Confirmed = 1,

@@ -12,7 +12,6 @@ namespace LanriZo.Protocol.Vitals {
   /// Each flu, sickness and fire effect has its own value, so a receiver can replay the exact
   /// effect.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum PlayerEffectKind {
     /// <summary>
     /// Unspecified at zero keeps an empty field from triggering a cough.
@@ -29,7 +28,6 @@ namespace LanriZo.Protocol.Vitals {
   /// <summary>
   /// The host's answer to a sleep request.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum PlayerSleepResultKind {
     [pbr::OriginalName("PLAYER_SLEEP_RESULT_KIND_UNSPECIFIED")] Unspecified = 0,
     [pbr::OriginalName("PLAYER_SLEEP_RESULT_KIND_ACCEPTED")] Accepted = 1,
@@ -39,7 +37,6 @@ namespace LanriZo.Protocol.Vitals {
   /// <summary>
   /// The member names keep the full original name prefix, unlike the other vital enums.
   /// </summary>
-  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
   public enum PlayerVitalEventKind {
     /// <summary>
     /// Zero is the default, so an unset event is neither death nor respawn.

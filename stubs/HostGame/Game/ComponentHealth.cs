@@ -1,0 +1,29 @@
+// Stand-in for the host game's ComponentHealth (members the mods call; backing fields written by name): health, air, death.
+using GameEntitySystem;
+
+namespace Game;
+
+public class ComponentHealth : Component
+{
+    public float Health { get; set; } = 1f;
+    public float Air { get; private set; } = 1f;
+    public float HealthChange { get; private set; }
+    public string CauseOfDeath { get; private set; } = null!;
+    public double? DeathTime { get; private set; }
+    public bool IsInvulnerable { get; set; }
+    public float AttackResilience { get; set; } = 1f;
+
+    /// <summary>Takes amount off the health (not while invulnerable unless told to); at zero the creature dies of cause.</summary>
+    public void Injure(float amount, ComponentCreature attacker, bool ignoreInvulnerability, string cause)
+    {
+        if (amount <= 0f || Health <= 0f || (IsInvulnerable && !ignoreInvulnerability)) return;
+        float before = Health;
+        Health = MathF.Max(Health - amount, 0f);
+        HealthChange = Health - before;
+        if (Health <= 0f)
+        {
+            CauseOfDeath = cause;
+            DeathTime = Project.FindSubsystem<SubsystemGameInfo>()?.TotalElapsedGameTime ?? 0.0;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for the host game's ComponentInput (members the mods call; private fields written by name): the player's input, taken anew each frame.
+using GameEntitySystem;
+
+namespace Game;
+
+public class ComponentInput : Component, IUpdateable
+{
+    private PlayerInput m_playerInput;
+
+    public PlayerInput PlayerInput => m_playerInput;
+
+    /// <summary>What the stand-in's typed commands pressed for the next frame.</summary>
+    internal PlayerInput NextInput;
+
+    /// <summary>Before the components that read the input.</summary>
+    public UpdateOrder UpdateOrder => (UpdateOrder)(-50);
+
+    /// <summary>Takes the frame's input: what was pressed since the last frame, then nothing.</summary>
+    public void Update(float dt)
+    {
+        m_playerInput = NextInput;
+        NextInput = default;
+    }
+}

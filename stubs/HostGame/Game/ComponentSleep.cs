@@ -1,0 +1,35 @@
+// Stand-in for the host game's ComponentSleep (members the mods call; private fields read and written by name): a player falls asleep and wakes up.
+using GameEntitySystem;
+
+namespace Game;
+
+public class ComponentSleep : Component
+{
+    private double? m_sleepStartTime;
+    private bool m_allowManualWakeUp;
+
+    public bool IsSleeping => m_sleepStartTime.HasValue;
+    public float SleepFactor => IsSleeping ? 1f : 0f;
+
+    /// <summary>A player can sleep when alive and not already asleep.</summary>
+    public bool CanSleep(out string reason)
+    {
+        ComponentHealth? health = Entity.FindComponent<ComponentHealth>();
+        if (health != null && health.Health <= 0f) { reason = "You are dead"; return false; }
+        if (IsSleeping) { reason = "Already sleeping"; return false; }
+        reason = null!;
+        return true;
+    }
+
+    public void Sleep(bool allowManualWakeup)
+    {
+        if (IsSleeping) return;
+        m_sleepStartTime = Project.FindSubsystem<SubsystemGameInfo>()?.TotalElapsedGameTime ?? 0.0;
+        m_allowManualWakeUp = allowManualWakeup;
+    }
+
+    public void WakeUp()
+    {
+        m_sleepStartTime = null;
+    }
+}

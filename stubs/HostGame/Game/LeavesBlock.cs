@@ -1,0 +1,6 @@
+// Stand-in for the host game's LeavesBlock (members the mods call): the base of leaves blocks.
+namespace Game;
+
+public class LeavesBlock : Block
+{
+}

@@ -1,0 +1,64 @@
+// Stand-in for the host game's PlayerData (members the mods call): a player slot of a world (name, class, spawn point) and its entity once spawned.
+using Engine;
+using GameEntitySystem;
+using TemplatesDatabase;
+
+namespace Game;
+
+public class PlayerData : IDisposable
+{
+    public PlayerData(Project project)
+    {
+        Project = project;
+    }
+
+    public Project Project { get; }
+    public int PlayerIndex { get; internal set; }
+    public string Name { get; set; } = "";
+    public PlayerClass PlayerClass { get; set; }
+    public WidgetInputDevice InputDevice { get; set; }
+    public string CharacterSkinName { get; set; } = "";
+    public float Level { get; set; } = 1f;
+    public Vector3 SpawnPosition { get; set; }
+    public ComponentPlayer ComponentPlayer { get; internal set; } = null!;
+    public GameWidget GameWidget { get; internal set; } = null!;
+    public bool IsReadyForPlaying => ComponentPlayer != null;
+
+    /// <summary>A name is 1 to 32 characters, letters, digits and spaces, not starting or ending with a space.</summary>
+    public static bool VerifyName(string name) =>
+        !string.IsNullOrEmpty(name) && name.Length <= 32 && name.Trim() == name && name.All(c => char.IsLetterOrDigit(c) || c == ' ');
+
+    public string GetEntityTemplateName() => PlayerClass == PlayerClass.Female ? "FemalePlayer" : "MalePlayer";
+
+    /// <summary>Creates and adds this player's entity at a position.</summary>
+    internal Entity CreateEntity(Vector3 position)
+    {
+        var values = new ValuesDictionary { { "Player", new ValuesDictionary { { "PlayerIndex", PlayerIndex } } } };
+        Entity entity = DatabaseManager.CreateEntity(Project, GetEntityTemplateName(), values, true);
+        entity.FindComponent<ComponentBody>(true).Position = position;
+        Project.AddEntity(entity);
+        return entity;
+    }
+
+    internal void Load(ValuesDictionary values)
+    {
+        PlayerIndex = values.GetValue("PlayerIndex", PlayerIndex);
+        Name = values.GetValue("Name", Name);
+        PlayerClass = (PlayerClass)values.GetValue("PlayerClass", (int)PlayerClass);
+        CharacterSkinName = values.GetValue("CharacterSkinName", CharacterSkinName);
+        Level = values.GetValue("Level", Level);
+        SpawnPosition = values.GetValue("SpawnPosition", SpawnPosition);
+    }
+
+    internal void Save(ValuesDictionary values)
+    {
+        values.SetValue("PlayerIndex", PlayerIndex);
+        values.SetValue("Name", Name);
+        values.SetValue("PlayerClass", (int)PlayerClass);
+        values.SetValue("CharacterSkinName", CharacterSkinName);
+        values.SetValue("Level", Level);
+        values.SetValue("SpawnPosition", SpawnPosition);
+    }
+
+    public void Dispose() { }
+}

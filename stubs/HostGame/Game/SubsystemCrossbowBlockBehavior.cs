@@ -1,0 +1,6 @@
+// Stand-in for the host game's SubsystemCrossbowBlockBehavior (members the mods call): the weapon's aim handling (nothing is fired here by default).
+namespace Game;
+
+public class SubsystemCrossbowBlockBehavior : SubsystemBlockBehavior
+{
+}

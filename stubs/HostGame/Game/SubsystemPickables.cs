@@ -1,0 +1,49 @@
+// Stand-in for the host game's SubsystemPickables (members the mods call; private fields read by name): the items lying in the world; they move by their velocity and go when removed.
+using Engine;
+using GameEntitySystem;
+
+namespace Game;
+
+public class SubsystemPickables : Subsystem, IUpdateable
+{
+    private List<Pickable> m_pickables = new();
+
+    public ReadOnlyList<Pickable> Pickables => new(m_pickables);
+
+    public UpdateOrder UpdateOrder => UpdateOrder.Default;
+
+    public event Action<Pickable>? PickableAdded;
+    public event Action<Pickable>? PickableRemoved;
+
+    public Pickable AddPickable(int value, int count, Vector3 position, Vector3? velocity, Matrix? stuckMatrix)
+    {
+        var pickable = new Pickable
+        {
+            Value = value,
+            Count = count,
+            Position = position,
+            Velocity = velocity ?? Vector3.Zero,
+            StuckMatrix = stuckMatrix,
+            CreationTime = Project.FindSubsystem<SubsystemGameInfo>()?.TotalElapsedGameTime ?? 0.0,
+        };
+        m_pickables.Add(pickable);
+        PickableAdded?.Invoke(pickable);
+        return pickable;
+    }
+
+    /// <summary>Moves unstuck pickables by their velocity (or straight to FlyToPosition) and drops the removed ones.</summary>
+    public virtual void Update(float dt)
+    {
+        foreach (Pickable pickable in m_pickables.ToList())
+        {
+            if (pickable.ToRemove)
+            {
+                m_pickables.Remove(pickable);
+                PickableRemoved?.Invoke(pickable);
+                continue;
+            }
+            if (pickable.FlyToPosition.HasValue) pickable.Position = pickable.FlyToPosition.Value;
+            else if (!pickable.StuckMatrix.HasValue) pickable.Position += pickable.Velocity * dt;
+        }
+    }
+}

@@ -1,0 +1,372 @@
+// Stand-in for the host game's Program: the entry point, the mod loader and the frame loop, driven by typed commands on standard input.
+// Start: Engine --mod <dll> [--mod <dll>] --data <folder> --user <name>
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using Engine;
+using Engine.Input;
+using GameEntitySystem;
+using SuAPI;
+
+namespace Game;
+
+public static class Program
+{
+    /// <summary>Frames per second of the frame loop (real time).</summary>
+    public const double FrameRate = 60.0;
+
+    private static readonly ConcurrentQueue<string?> s_commands = new();
+    private static readonly HashSet<string> s_frameErrors = new();
+    private static int s_framesToRun;
+    private static bool s_quit;
+
+    /// <summary>The mod loader (the mods reach its reflection helpers and event bus through it).</summary>
+    public static ModManager ModManager { get; private set; } = new();
+
+    /// <summary>Ends the frame loop after the current frame.</summary>
+    public static void RequestQuit() => s_quit = true;
+
+    public static int Main(string[] args)
+    {
+        var mods = new List<string>();
+        string data = "data";
+        string user = "Player";
+        for (int i = 0; i < args.Length; i++)
+        {
+            string value = i + 1 < args.Length ? args[i + 1] : throw new ArgumentException("Missing value after " + args[i]);
+            switch (args[i])
+            {
+                case "--mod": mods.Add(value); i++; break;
+                case "--data": data = value; i++; break;
+                case "--user": user = value; i++; break;
+                default: throw new ArgumentException("Unknown option " + args[i] + " (use --mod <dll>, --data <folder>, --user <name>)");
+            }
+        }
+        Start(mods, data, user);
+        var reader = new Thread(ReadCommands) { IsBackground = true, Name = "stdin" };
+        reader.Start();
+        Console.WriteLine("ready");
+        RunFrameLoop();
+
+        Stop();
+        return 0;
+    }
+
+    /// <summary>Sets the player's folder and user, makes the screens (main menu current) and loads the mods (each OnLoad).</summary>
+    public static void Start(IEnumerable<string> mods, string data, string user)
+    {
+        Storage.DataDirectory = Path.GetFullPath(data);
+        Directory.CreateDirectory(Storage.DataDirectory);
+        UserManager.ActiveUser = new UserInfo(UniqueIdOf(user), user);
+        Console.WriteLine($"data: {Storage.DataDirectory}");
+        Console.WriteLine($"user: {user} ({UserManager.ActiveUser.UniqueId})");
+
+        ScreensManager.AddScreen("MainMenu", new MainMenuScreen());
+        ScreensManager.AddScreen("Play", new PlayScreen());
+        ScreensManager.AddScreen("GameLoading", new GameLoadingScreen());
+        ScreensManager.AddScreen("Game", new GameScreen());
+        ScreensManager.SwitchScreen("MainMenu");
+
+        foreach (string mod in mods)
+        {
+            string path = Path.GetFullPath(mod);
+            ContentManager.AddFolder(Path.Combine(Path.GetDirectoryName(path)!, "Content"));
+            ModManager.LoadMod(path);
+        }
+    }
+
+    /// <summary>Exit: the open world is saved, then every extension is detached, then each mod unloads, then the world closes.</summary>
+    public static void Stop()
+    {
+        if (GameManager.Project != null) GameManager.SaveProject(true, false);
+        ModManager.UnloadAll();
+        GameManager.DisposeProject();
+        Console.WriteLine("bye");
+    }
+
+    /// <summary>The user's unique id: the first 16 hex digits of the SHA-256 of the name.</summary>
+    private static string UniqueIdOf(string name) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name)))[..16].ToLowerInvariant();
+
+    /// <summary>Reads typed commands into the queue; the end of input is a quit.</summary>
+    private static void ReadCommands()
+    {
+        while (true)
+        {
+            string? line = Console.In.ReadLine();
+            s_commands.Enqueue(line);
+            if (line == null) return;
+        }
+    }
+
+    /// <summary>Runs frames at ~60 per second of real time; between frames, runs the queued commands (a "frames N" holds the rest back until N frames ran).</summary>
+    private static void RunFrameLoop()
+    {
+        var stopwatch = Stopwatch.StartNew();
+        double next = 0;
+        while (!s_quit)
+        {
+            while (s_framesToRun == 0 && !s_quit && s_commands.TryDequeue(out string? command))
+            {
+                if (command == null) { s_quit = true; break; }
+                Execute(command.Trim());
+            }
+            if (s_quit) break;
+            try { RunFrame(); }
+            catch (Exception ex)
+            {
+                // Each distinct failure is printed once; the loop goes on with the next frame.
+                if (s_frameErrors.Add(ex.GetType().Name + ex.Message)) Console.WriteLine($"frame error (frame {Time.FrameIndex}): {ex}");
+            }
+            if (s_framesToRun > 0 && --s_framesToRun == 0) Console.WriteLine($"frames done (frame {Time.FrameIndex})");
+            next += 1.0 / FrameRate;
+            double wait = next - stopwatch.Elapsed.TotalSeconds;
+            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+            else next = stopwatch.Elapsed.TotalSeconds;
+        }
+    }
+
+    /// <summary>One frame: the clock and this frame's input, then the UI and (on the game screen) the world.</summary>
+    public static void RunFrame()
+    {
+        Time.BeginFrame();
+        ClickableWidget.BeginFrame();
+        ScreensManager.Update();
+    }
+
+    /// <summary>Runs one typed command (on the game thread, between frames).</summary>
+    public static void Execute(string line)
+    {
+        if (line.Length == 0 || line.StartsWith('#')) return;
+        Console.WriteLine("> " + line);
+        string[] parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        string rest = parts.Length > 1 ? parts[1].Trim() : "";
+        string[] args = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        try
+        {
+            switch (parts[0])
+            {
+                case "frames": s_framesToRun = Math.Max(0, int.Parse(rest, CultureInfo.InvariantCulture)); if (s_framesToRun == 0) Console.WriteLine("frames done"); break;
+                case "screen": PrintScreen(); break;
+                case "click": Click(rest); break;
+                case "type": Keyboard.EnterText(rest); Console.WriteLine("typed " + rest.Length + " characters"); break;
+                case "key": PressKey(rest); break;
+                case "play": Open(WorldsManager.WorldInfos.FirstOrDefault(w => w.WorldSettings.Name == "World") ?? WorldsManager.CreateWorld(WorldsManager.NewWorldSettings())); break;
+                case "open": Open(FindWorld(rest)); break;
+                case "menu": Menu(); break;
+                case "save": Save(); break;
+                case "walk": Walk(Floats(args, 3)); break;
+                case "look": Look(Floats(args, 2)); break;
+                case "dig": Dig(Ints(args, 3)); break;
+                case "place": Place(Ints(args, 4)); break;
+                case "use": Use(Ints(args, 3)); break;
+                case "cell": Cell(Ints(args, 3)); break;
+                case "entities": Entities(); break;
+                case "panel": Panel(rest); break;
+                case "quit": s_quit = true; break;
+                default: Console.WriteLine("unknown command: " + parts[0]); break;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("error: " + ex.Message);
+        }
+    }
+
+    private static float[] Floats(string[] args, int count)
+    {
+        if (args.Length != count) throw new ArgumentException($"expected {count} numbers");
+        return args.Select(a => float.Parse(a, CultureInfo.InvariantCulture)).ToArray();
+    }
+
+    private static int[] Ints(string[] args, int count)
+    {
+        if (args.Length != count) throw new ArgumentException($"expected {count} whole numbers");
+        return args.Select(a => int.Parse(a, CultureInfo.InvariantCulture)).ToArray();
+    }
+
+    /// <summary>The current screen, the open dialogs, and each visible widget that has a name or a text, in tree order.</summary>
+    private static void PrintScreen()
+    {
+        Widget.LayoutWidget(ScreensManager.RootWidget, ScreensManager.ScreenSize);
+        Console.WriteLine("screen: " + (ScreensManager.FindScreenName(ScreensManager.CurrentScreen) ?? ScreensManager.CurrentScreen?.GetType().Name));
+        Console.WriteLine("dialogs: " + (DialogsManager.Dialogs.Count == 0 ? "none" : string.Join(", ", DialogsManager.Dialogs.Select(d => d.GetType().Name + (d.Name.Length > 0 ? " " + d.Name : "")))));
+        PrintWidgets(ScreensManager.RootWidget, 0);
+    }
+
+    private static void PrintWidgets(Widget widget, int depth)
+    {
+        if (!widget.IsVisible) return;
+        string? text = widget is ButtonWidget button ? button.Text : widget.GetType().GetProperty("Text")?.GetValue(widget) as string;
+        bool inButton = widget.ParentWidget is ButtonWidget;
+        if (!inButton && (widget.Name.Length > 0 || !string.IsNullOrEmpty(text)))
+        {
+            string indent = new(' ', depth * 2);
+            Console.WriteLine($"{indent}{widget.GetType().Name} {(widget.Name.Length > 0 ? widget.Name : "-")}{(string.IsNullOrEmpty(text) ? "" : ": " + text.Replace("\n", "\n" + indent + "    "))}");
+        }
+        if (widget is ContainerWidget container && widget is not ButtonWidget)
+        {
+            foreach (Widget child in container.Children) PrintWidgets(child, depth + 1);
+        }
+    }
+
+    /// <summary>Finds a visible widget by name; a button (or clickable) reports a click during the next frame, and the click point is its centre.</summary>
+    private static void Click(string name)
+    {
+        Widget.LayoutWidget(ScreensManager.RootWidget, ScreensManager.ScreenSize);
+        Widget? widget = FindVisible(ScreensManager.RootWidget, name);
+        if (widget == null) { Console.WriteLine("click: no visible widget named " + name); return; }
+        if (widget is ButtonWidget button) button.QueueClick();
+        else if (widget is ClickableWidget clickable) clickable.QueueClick();
+        Vector2 centre = widget.WidgetToScreen(widget.ActualSize * 0.5f);
+        ScreensManager.RootWidget.Input.Click = new Segment2(centre, centre);
+        Console.WriteLine("clicked " + name);
+    }
+
+    private static Widget? FindVisible(Widget widget, string name)
+    {
+        if (!widget.IsVisible) return null;
+        if (widget.Name == name) return widget;
+        if (widget is ContainerWidget container)
+        {
+            foreach (Widget child in container.Children)
+            {
+                Widget? found = FindVisible(child, name);
+                if (found != null) return found;
+            }
+        }
+        return null;
+    }
+
+    private static void PressKey(string name)
+    {
+        Key key = Enum.Parse<Key>(name, true);
+        Keyboard.PressKey(key);
+        WidgetInput input = ScreensManager.RootWidget.Input;
+        input.LastKey = key;
+        if (key == Key.Escape) { input.Back = true; input.Cancel = true; }
+        Console.WriteLine("key " + key);
+    }
+
+    private static WorldInfo FindWorld(string name)
+    {
+        WorldsManager.UpdateWorldsList();
+        return WorldsManager.WorldInfos.FirstOrDefault(w => Storage.GetFileName(w.DirectoryName) == name)
+            ?? WorldsManager.WorldInfos.FirstOrDefault(w => w.WorldSettings.Name == name)
+            ?? throw new ArgumentException("no world named " + name + " in " + WorldsManager.WorldsDirectoryName);
+    }
+
+    /// <summary>Opens a world through the loading screen, at once.</summary>
+    private static void Open(WorldInfo worldInfo)
+    {
+        if (GameManager.Project != null) Menu();
+        ScreensManager.SwitchScreen("GameLoading", worldInfo, null!);
+        ScreensManager.CurrentScreen.Update();
+        Console.WriteLine(GameManager.Project != null
+            ? $"opened {worldInfo.WorldSettings.Name} ({worldInfo.DirectoryName}); player at {LocalPlayer()?.ComponentBody.Position}"
+            : "open failed");
+    }
+
+    private static void Menu()
+    {
+        if (GameManager.Project != null)
+        {
+            GameManager.SaveProject(true, false);
+            GameManager.DisposeProject();
+        }
+        ScreensManager.SwitchScreen("MainMenu");
+        Console.WriteLine("screen: MainMenu");
+    }
+
+    private static void Save()
+    {
+        if (GameManager.Project == null) { Console.WriteLine("save: no world open"); return; }
+        GameManager.SaveProject(true, false);
+        Console.WriteLine("saved " + GameManager.WorldInfo.DirectoryName);
+    }
+
+    /// <summary>The first player of the open world.</summary>
+    private static ComponentPlayer? LocalPlayer() =>
+        GameManager.Project?.FindSubsystem<SubsystemPlayers>()?.PlayersData.FirstOrDefault()?.ComponentPlayer;
+
+    private static ComponentPlayer RequirePlayer() => LocalPlayer() ?? throw new InvalidOperationException("no world open (type play)");
+
+    private static SubsystemTerrain RequireTerrain() =>
+        GameManager.Project?.FindSubsystem<SubsystemTerrain>() ?? throw new InvalidOperationException("no world open (type play)");
+
+    private static void Walk(float[] p)
+    {
+        ComponentBody body = RequirePlayer().ComponentBody;
+        body.Position = new Vector3(p[0], p[1], p[2]);
+        body.Velocity = Vector3.Zero;
+        Console.WriteLine("player at " + body.Position);
+    }
+
+    /// <summary>Yaw turns about the vertical axis, pitch about the body's right axis (degrees).</summary>
+    private static void Look(float[] a)
+    {
+        ComponentBody body = RequirePlayer().ComponentBody;
+        body.Rotation = Quaternion.CreateFromAxisAngle(Vector3.UnitY, a[0] * MathF.PI / 180f) * Quaternion.CreateFromAxisAngle(Vector3.UnitX, a[1] * MathF.PI / 180f);
+        Console.WriteLine($"looking yaw {a[0]} pitch {a[1]}; forward {body.Matrix.Forward}");
+    }
+
+    private static void Dig(int[] p)
+    {
+        SubsystemTerrain terrain = RequireTerrain();
+        int before = terrain.Terrain.GetCellValue(p[0], p[1], p[2]);
+        terrain.DestroyCell(0, p[0], p[1], p[2], 0, false, false);
+        Console.WriteLine($"dig {p[0]} {p[1]} {p[2]}: {before} -> {terrain.Terrain.GetCellValue(p[0], p[1], p[2])}");
+    }
+
+    private static void Place(int[] p)
+    {
+        SubsystemTerrain terrain = RequireTerrain();
+        int before = terrain.Terrain.GetCellValue(p[0], p[1], p[2]);
+        terrain.ChangeCell(p[0], p[1], p[2], p[3]);
+        Console.WriteLine($"place {p[0]} {p[1]} {p[2]}: {before} -> {terrain.Terrain.GetCellValue(p[0], p[1], p[2])}");
+    }
+
+    /// <summary>The player's miner uses its active item along the ray from the eyes (1.6 above the feet) to the cell's centre.</summary>
+    private static void Use(int[] p)
+    {
+        ComponentPlayer player = RequirePlayer();
+        if (player.ComponentMiner == null) throw new InvalidOperationException("the player has no ComponentMiner");
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        Vector3 target = new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f);
+        bool handled = player.ComponentMiner.Use(new Ray3(eye, Vector3.Normalize(target - eye)));
+        Console.WriteLine($"use {p[0]} {p[1]} {p[2]}: " + (handled ? "handled" : "nothing handled it (active item " + player.ComponentMiner.ActiveBlockValue + ")"));
+    }
+
+    private static void Cell(int[] p)
+    {
+        Terrain terrain = RequireTerrain().Terrain;
+        if (!terrain.IsCellValid(p[0], p[1], p[2])) { Console.WriteLine($"cell {p[0]} {p[1]} {p[2]}: not loaded"); return; }
+        int value = terrain.GetCellValue(p[0], p[1], p[2]);
+        Console.WriteLine($"cell {p[0]} {p[1]} {p[2]}: {value} (contents {Terrain.ExtractContents(value)}, data {Terrain.ExtractData(value)})");
+    }
+
+    private static void Entities()
+    {
+        Project project = GameManager.Project ?? throw new InvalidOperationException("no world open (type play)");
+        int index = 0;
+        foreach (Entity entity in project.Entities)
+        {
+            ComponentFrame? frame = entity.FindComponent<ComponentFrame>();
+            if (frame == null) continue;
+            string name = entity.FindComponent<ComponentPlayer>()?.PlayerData?.Name is { Length: > 0 } player ? " " + player : "";
+            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}");
+        }
+        if (index == 0) Console.WriteLine("no entities with a position");
+    }
+
+    /// <summary>"panel open" shows a modal panel in the player's GUI; "panel close" removes it.</summary>
+    private static void Panel(string what)
+    {
+        ComponentGui gui = RequirePlayer().ComponentGui;
+        if (what == "open") gui.ModalPanelWidget = new CanvasWidget { Name = "ModalPanel", HorizontalAlignment = WidgetAlignment.Stretch, VerticalAlignment = WidgetAlignment.Stretch };
+        else if (what == "close") gui.ModalPanelWidget = null;
+        else throw new ArgumentException("panel open | panel close");
+        Console.WriteLine("modal panel " + (gui.ModalPanelWidget == null ? "closed" : "open"));
+    }
+}

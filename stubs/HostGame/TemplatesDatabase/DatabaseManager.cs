@@ -1,0 +1,30 @@
+// Stand-in for the host game's DatabaseManager (members the mods call): entity templates are lists of component types.
+using GameEntitySystem;
+
+namespace TemplatesDatabase;
+
+public static class DatabaseManager
+{
+    private static readonly Dictionary<string, Type[]> s_entityTemplates = new();
+
+    /// <summary>Names an entity template made of the given component types (in creation order).</summary>
+    public static void RegisterEntityTemplate(string name, params Type[] componentTypes) => s_entityTemplates[name] = componentTypes;
+
+    public static bool HasEntityTemplate(string name) => s_entityTemplates.ContainsKey(name);
+
+    /// <summary>Creates an entity (not yet added to the project) from a template; each component loads the sub-dictionary named after its type, overridden by <paramref name="overrides"/>.</summary>
+    public static Entity CreateEntity(Project project, string templateName, ValuesDictionary overrides, bool throwIfNotFound)
+    {
+        if (!s_entityTemplates.TryGetValue(templateName, out Type[]? types))
+        {
+            if (throwIfNotFound) throw new InvalidOperationException("Entity template \"" + templateName + "\" not found.");
+            return null!;
+        }
+        var values = new ValuesDictionary { DatabaseObject = new DatabaseObject(templateName) };
+        if (overrides != null)
+            foreach (KeyValuePair<string, object> pair in overrides) values.SetValue(pair.Key, pair.Value);
+        return project.CreateEntity(values, types);
+    }
+
+    public static Entity CreateEntity(Project project, string templateName, bool throwIfNotFound) => CreateEntity(project, templateName, null!, throwIfNotFound);
+}

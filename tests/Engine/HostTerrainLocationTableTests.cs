@@ -1,0 +1,34 @@
+using Engine;
+using LanriZo.Engine;
+using LanriZo.Players;
+using LanriZo.Terrain;
+using Xunit;
+
+namespace Tests.Engine;
+
+public class HostTerrainLocationTableTests
+{
+    [Fact]
+    public void ApplyReportsChangesAndCountsMoves()
+    {
+        var table = new HostTerrainLocationTable();
+        var key = new PlayerKey(3, 0);
+
+        Assert.True(table.Apply(key, 1, new Vector2(5f, 5f), 4, 64f));
+        Assert.False(table.Apply(key, 1, new Vector2(10f, 10f), 4, 64f));
+        Assert.True(table.Apply(key, 1, new Vector2(20f, 5f), 4, 64f));
+        Assert.Equal(1, table.Moves);
+        Assert.True(table.TryGet(key, out HostTerrainLocation location));
+        Assert.Equal(new ChunkKey(1, 0), location.Chunk);
+
+        table.Remove(key);
+        Assert.Equal(0, table.Count);
+    }
+
+    [Fact]
+    public void ChunkOfFloorsNegativeCoordinatesAndDistanceIsChebyshev()
+    {
+        Assert.Equal(new ChunkKey(-1, -2), HostTerrainLocationTable.ChunkOf(new Vector2(-0.5f, -16.5f)));
+        Assert.Equal(3, HostTerrainLocationTable.ChunkDistance(new ChunkKey(0, 0), new ChunkKey(-3, 2)));
+    }
+}
