@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Engine;
+using Engine.Audio;
 using Engine.Input;
 using GameEntitySystem;
 using SuAPI;
@@ -54,7 +55,7 @@ public static class Program
         return 0;
     }
 
-    /// <summary>Sets the player's folder and user, makes the screens (main menu current) and loads the mods (each OnLoad).</summary>
+    /// <summary>Sets the player's folder and user, opens the audio device, makes the screens (main menu current) and loads the mods (each OnLoad).</summary>
     public static void Start(IEnumerable<string> mods, string data, string user)
     {
         Storage.DataDirectory = Path.GetFullPath(data);
@@ -62,6 +63,7 @@ public static class Program
         UserManager.ActiveUser = new UserInfo(UniqueIdOf(user), user);
         Console.WriteLine($"data: {Storage.DataDirectory}");
         Console.WriteLine($"user: {user} ({UserManager.ActiveUser.UniqueId})");
+        Console.WriteLine(AudioDevice.Open(out string audio) ? "audio: " + audio : "audio: none, " + audio);
 
         ScreensManager.AddScreen("MainMenu", new MainMenuScreen());
         ScreensManager.AddScreen("Play", new PlayScreen());
@@ -77,12 +79,13 @@ public static class Program
         }
     }
 
-    /// <summary>Exit: the open world is saved, then every extension is detached, then each mod unloads, then the world closes.</summary>
+    /// <summary>Exit: the open world is saved, then every extension is detached, then each mod unloads, then the world and the audio device close.</summary>
     public static void Stop()
     {
         if (GameManager.Project != null) GameManager.SaveProject(true, false);
         ModManager.UnloadAll();
         GameManager.DisposeProject();
+        AudioDevice.Close();
         Console.WriteLine("bye");
     }
 
@@ -163,6 +166,7 @@ public static class Program
                 case "use": Use(Ints(args, 3)); break;
                 case "cell": Cell(Ints(args, 3)); break;
                 case "entities": Entities(); break;
+                case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
                 case "quit": s_quit = true; break;
                 default: Console.WriteLine("unknown command: " + parts[0]); break;
@@ -358,6 +362,15 @@ public static class Program
             Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}");
         }
         if (index == 0) Console.WriteLine("no entities with a position");
+    }
+
+    /// <summary>The open world's subsystems in load order (a mod's replacing subclass under its own name), with the contents each block behaviour handles.</summary>
+    private static void Subsystems()
+    {
+        Project project = GameManager.Project ?? throw new InvalidOperationException("no world open (type play)");
+        foreach (Subsystem subsystem in project.Subsystems)
+            Console.WriteLine("subsystem " + subsystem.GetType().FullName + (subsystem is SubsystemBlockBehavior { HandledBlocks.Length: > 0 } behavior ? " handles " + string.Join(",", behavior.HandledBlocks) : ""));
+        Console.WriteLine(project.Subsystems.Count + " subsystems");
     }
 
     /// <summary>"panel open" shows a modal panel in the player's GUI; "panel close" removes it.</summary>

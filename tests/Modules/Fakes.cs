@@ -7,7 +7,7 @@ using LanriZo.Protocol;
 namespace Tests.Modules;
 
 /// <summary>Ports a module fetches in Attach: a transport that records sends, a broadcast port and a real registry.</summary>
-internal sealed class FakeNet : ITransportPort, IMessageRegistryPort, IMessageSender, IPeerBroadcastPort, IModuleContext, ICapabilityRegistry
+internal sealed class FakeNet : ITransportPort, ITransportControlPort, IMessageRegistryPort, IMessageSender, IPeerBroadcastPort, IModuleContext, ICapabilityRegistry
 {
     public readonly List<(int ClientId, MessageType Type, byte[] Payload)> Sent = new();
     public readonly List<(MessageType Type, byte[] Payload)> Broadcasts = new();
@@ -17,6 +17,7 @@ internal sealed class FakeNet : ITransportPort, IMessageRegistryPort, IMessageSe
     public FakeNet()
     {
         Ports[typeof(ITransportPort)] = this;
+        Ports[typeof(ITransportControlPort)] = this;
         Ports[typeof(IMessageRegistryPort)] = this;
         Ports[typeof(IPeerBroadcastPort)] = this;
     }
@@ -66,6 +67,17 @@ internal sealed class FakeNet : ITransportPort, IMessageRegistryPort, IMessageSe
     public int PlayerPeerCount => 1;
     public bool IsPlayerClient(int clientId) => clientId > 0;
     public bool IsHosting => Hosting;
+
+    // ITransportControlPort
+    public bool StartHostServer(int port, out string reason) { reason = null!; return true; }
+    public bool ConnectTo(string host, int port, out string reason) { reason = null!; return true; }
+    public void StopChannel() { }
+    public void StopChannelWithBye(string reason) { }
+    public bool IsChannelRunning => true;
+    public int ConnectedPlayerCount => 1;
+    public string ChannelStateText => "fake";
+
+    public void RaiseJoined(int clientId, string name, string identity) => ClientJoined?.Invoke(clientId, name, identity, false);
 
     /// <summary>Hands a frame from a peer to the registered handlers.</summary>
     public void Receive(int fromClientId, MessageType type, Google.Protobuf.IMessage message)

@@ -161,7 +161,7 @@ public sealed class UiTests
             data[22] = (byte)(height >> 8); data[23] = (byte)height;
             return data;
         }
-        string folder = Engine.Storage.GetSystemPath(CharacterSkinsManager.SkinsDirectoryName);
+        string folder = global::Engine.Storage.GetSystemPath(CharacterSkinsManager.SkinsDirectoryName);
         Directory.CreateDirectory(folder);
         File.WriteAllBytes(Path.Combine(folder, "ok.scskin"), Png(64, 32, 100));
         File.WriteAllBytes(Path.Combine(folder, "odd.scskin"), Png(48, 64, 100));

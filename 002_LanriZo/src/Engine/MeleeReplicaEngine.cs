@@ -822,9 +822,6 @@ public sealed class MeleeReplicaEngine : IMeleeWorldPort, IHitInputSink
             {
                 CombatTelemetry.PredictedMiss++;
             }
-
-            m_missMarkers++;
-            m_missPresented++;
         }
 
         return true;

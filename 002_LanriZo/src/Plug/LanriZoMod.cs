@@ -62,6 +62,7 @@ namespace LanriZo.Plug
         {
             m_config = SyncConfig.Load(out string configNote);
             ProxySettings.Load(out string proxyNote);
+            ModLog.Configure(m_config.VerboseLog);
             ModLog.Info("[LanriZo] " + configNote + " · " + proxyNote);
             m_moduleLogPersist = m_config.VerboseLog;
             IModuleDiagnostics diagnostics = new ModLogModuleDiagnostics();
@@ -235,7 +236,7 @@ namespace LanriZo.Plug
             m_editWatcher = new PlayerEditWatcher(spawner, parentField, m_avatar.EditCounters, m_avatar.OnEditScreenExited,
                 ModLog.Info, ModLog.Warn, message => ModLog.Error(message));
             m_timeFlow = new MultiplayerTimeFlow(parentField);
-            ScreensManager.AddScreen("Play", new RoomBrowserScreen(m_session));
+            ScreensManager.AddScreen("Play", new RoomBrowserScreen(m_session, worldTransfer.ReadyPort));
             ScreensManager.AddScreen(PlayerProfileScreen.ScreenName, new PlayerProfileScreen(m_session.PreserveJoinOnNextPlayEnter));
 
             // Shells: the host creates these subclasses in place of its own types.

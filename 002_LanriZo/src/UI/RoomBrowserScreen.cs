@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Engine;
 using Game;
+using LanriZo.Engine;
 using LanriZo.Modules;
 using LanriZo.Session;
 
@@ -13,7 +14,9 @@ namespace LanriZo.UI
     /// of <see cref="MultiplayerMainMenuExtension"/>) it shows <see cref="IRoomBrowsePort.Rooms"/>
     /// in place of the world list: a click joins the room (TryBeginJoin) behind a
     /// <see cref="SuJoinBusyDialog"/> that shows JoinStatusText and cancels (CancelJoin); a personal
-    /// server row also has REMOVE. Entered without it, it is the host's Play screen.
+    /// server row also has REMOVE. Once the joined room's world is downloaded and imported
+    /// (<see cref="IWorldReadyPort"/>) it is opened through GameLoading. Entered without it, it is
+    /// the host's Play screen.
     /// Every entry leaves the previous room, unless the character-creation screen asked to keep the
     /// join (ConsumePreserveJoinOnNextPlayEnter). Discovery runs only while the room list shows
     /// (SetListVisible). The start registers it as "Play".
@@ -23,6 +26,7 @@ namespace LanriZo.UI
         public const string BrowseParameter = "LanriZo.Browse";
 
         private readonly IRoomBrowsePort m_rooms;
+        private readonly IWorldReadyPort m_ready;
         private readonly StackPanelWidget m_panel;
         private readonly StackPanelWidget m_list;
         private readonly LabelWidget m_status;
@@ -34,9 +38,10 @@ namespace LanriZo.UI
         private bool m_browsing;
         private SuJoinBusyDialog m_busy;
 
-        public RoomBrowserScreen(IRoomBrowsePort rooms)
+        public RoomBrowserScreen(IRoomBrowsePort rooms, IWorldReadyPort ready = null)
         {
             m_rooms = rooms ?? throw new ArgumentNullException(nameof(rooms));
+            m_ready = ready;
             m_panel = new StackPanelWidget
             {
                 Name = "LanriZo.Browse",
@@ -117,8 +122,12 @@ namespace LanriZo.UI
             RefreshList();
             if (m_busy != null)
             {
+                if (m_rooms.IsClientInRoom && m_ready != null && m_ready.TryTake(out string directory, out string worldName))
+                {
+                    EnterWorld(directory, worldName);
+                }
                 // The join is over once the room link is gone (rejected, failed or cancelled).
-                if (!m_rooms.IsClientInRoom)
+                else if (!m_rooms.IsClientInRoom)
                 {
                     m_busy.CloseQuietly();
                     m_busy = null;
@@ -129,6 +138,21 @@ namespace LanriZo.UI
                     m_busy.SmallMessage = m_rooms.JoinStatusText;
                 }
             }
+        }
+
+        /// <summary>The joined room's world is ready: open it (the room link stays up through GameLoading).</summary>
+        private void EnterWorld(string directory, string worldName)
+        {
+            WorldsManager.UpdateWorldsList();
+            WorldInfo world = EngineWorldTransfer.FindImported(directory);
+            if (world == null)
+            {
+                m_status.Text = "The downloaded world " + worldName + " was not found.";
+                return;
+            }
+            m_busy.CloseQuietly();
+            m_busy = null;
+            ScreensManager.SwitchScreen("GameLoading", world, null);
         }
 
         private void Join(RoomEntry entry)

@@ -11,6 +11,11 @@ public class ComponentGui : Component, IUpdateable
     private LabelWidget? m_messageWidget;
     private double m_messageEndTime;
     private Widget? m_modalPanelWidget;
+    // The creative world-control buttons (private in the host; the mods read them by name).
+    private ButtonWidget m_timeOfDayButtonWidget = new BitmapButtonWidget { Name = "TimeOfDayButton" };
+    private ButtonWidget m_precipitationButtonWidget = new BitmapButtonWidget { Name = "PrecipitationButton" };
+    private ButtonWidget m_fogButtonWidget = new BitmapButtonWidget { Name = "FogButton" };
+    private ButtonWidget m_lightningButtonWidget = new BitmapButtonWidget { Name = "LightningButton" };
 
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 

@@ -5,6 +5,9 @@ namespace Game;
 
 public class ComponentPlayer : ComponentCreature
 {
+    /// <summary>The current aim ray (private in the host; the mods read it by name); the stand-in never aims.</summary>
+    private Engine.Ray3? m_aim;
+
     public ComponentGui ComponentGui { get; private set; } = null!;
     public ComponentMiner ComponentMiner { get; private set; } = null!;
     public ComponentInput ComponentInput { get; private set; } = null!;

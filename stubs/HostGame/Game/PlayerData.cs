@@ -40,6 +40,22 @@ public class PlayerData : IDisposable
         return entity;
     }
 
+    // The spawning members below are private in the host; the mods reach them by name (reflection).
+    private enum SpawnMode
+    {
+        InitialIntro,
+        InitialNoIntro,
+        Respawn
+    }
+
+    private readonly StateMachine m_stateMachine = new();
+
+    /// <summary>The stand-in has no intro: a first spawn lands where it is asked to.</summary>
+    private Vector3 FindNoIntroSpawnPosition(Vector3 desiredSpawnPosition, bool respawn) => desiredSpawnPosition;
+
+    /// <summary>Creates this player's entity at the position (every spawn mode alike in the stand-in).</summary>
+    private void SpawnPlayer(Vector3 position, SpawnMode spawnMode) => CreateEntity(position);
+
     internal void Load(ValuesDictionary values)
     {
         PlayerIndex = values.GetValue("PlayerIndex", PlayerIndex);

@@ -5,5 +5,7 @@ public class SubsystemBombBlockBehavior : SubsystemBlockBehavior
 {
     private Dictionary<Projectile, bool> m_projectiles = new Dictionary<Projectile, bool>();
 
+    public override int[] HandledBlocks => new[] { BombBlock.Index, IncendiaryBombBlock.Index };
+
     public override void OnFiredAsProjectile(Projectile projectile) => m_projectiles[projectile] = true;
 }

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemBowBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { BowBlock.Index };
 }

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemCrossbowBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { CrossbowBlock.Index };
 }

@@ -13,6 +13,8 @@ public class SubsystemExplosivesBlockBehavior : SubsystemBlockBehavior, IUpdatea
 
     private Dictionary<Point3, ExplosiveData> m_explosiveDataByPoint = new();
 
+    public override int[] HandledBlocks => new[] { GunpowderKegBlock.Index, DetonatorBlock.Index };
+
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
     /// <summary>Lights the fuse of the explosive block at the cell; false when it is already lit or the cell holds no block.</summary>

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemFallenLeavesBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { FallenLeavesBlock.Index };
 }

@@ -7,6 +7,8 @@ public class SubsystemFireworksBlockBehavior : SubsystemBlockBehavior, IUpdateab
 {
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
+    public override int[] HandledBlocks => new[] { FireworksBlock.Index };
+
     public virtual void Update(float dt) { }
 
     /// <summary>The burst of a firework at a position (nothing is drawn here).</summary>

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemHammerBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { HammerBlock.Index };
 }

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemMagmaBlockBehavior : SubsystemFluidBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { MagmaBlock.Index };
 }

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemMatchBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { MatchBlock.Index };
 }

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemMusketBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { MusketBlock.Index };
 }

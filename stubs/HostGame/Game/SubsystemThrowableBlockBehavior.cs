@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemThrowableBlockBehavior : SubsystemBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { BombBlock.Index, IncendiaryBombBlock.Index, FireworksBlock.Index };
 }

@@ -3,4 +3,5 @@ namespace Game;
 
 public class SubsystemWaterBlockBehavior : SubsystemFluidBlockBehavior
 {
+    public override int[] HandledBlocks => new[] { WaterBlock.Index };
 }

@@ -8,8 +8,9 @@ public class TerrainChunk
     public const int Size = 16;
     public const int Height = 256;
 
-    private readonly int[] m_cells = new int[Size * Size * Height];
-    private readonly int[] m_shafts = new int[Size * Size];
+    // The mods read the arrays by these names (reflection).
+    private readonly int[] Cells = new int[Size * Size * Height];
+    private readonly int[] Shafts = new int[Size * Size];
 
     public TerrainChunk(Terrain terrain, int x, int z)
     {
@@ -33,16 +34,16 @@ public class TerrainChunk
     public static int CalculateCellIndex(int x, int y, int z) => x + z * Size + y * Size * Size;
 
     /// <summary>Cell value at chunk-local coordinates.</summary>
-    public int GetCellValueFast(int x, int y, int z) => m_cells[CalculateCellIndex(x, y, z)];
-    public void SetCellValueFast(int x, int y, int z, int value) => m_cells[CalculateCellIndex(x, y, z)] = value;
+    public int GetCellValueFast(int x, int y, int z) => Cells[CalculateCellIndex(x, y, z)];
+    public void SetCellValueFast(int x, int y, int z, int value) => Cells[CalculateCellIndex(x, y, z)] = value;
     /// <summary>Cell value at a cell index (see CalculateCellIndex).</summary>
-    public int GetCellValueFast(int index) => m_cells[index];
-    public void SetCellValueFast(int index, int value) => m_cells[index] = value;
+    public int GetCellValueFast(int index) => Cells[index];
+    public void SetCellValueFast(int index, int value) => Cells[index] = value;
     public int GetCellContentsFast(int x, int y, int z) => Terrain.ExtractContents(GetCellValueFast(x, y, z));
 
     /// <summary>Column data at chunk-local coordinates: temperature (bits 0-3), humidity (4-7), top height (8-15).</summary>
-    public int GetShaftValueFast(int x, int z) => m_shafts[x + z * Size];
-    public void SetShaftValueFast(int x, int z, int value) => m_shafts[x + z * Size] = value;
+    public int GetShaftValueFast(int x, int z) => Shafts[x + z * Size];
+    public void SetShaftValueFast(int x, int z, int value) => Shafts[x + z * Size] = value;
 
     public int GetTemperatureFast(int x, int z) => GetShaftValueFast(x, z) & 15;
     public int GetHumidityFast(int x, int z) => (GetShaftValueFast(x, z) >> 4) & 15;

@@ -6,10 +6,11 @@ namespace GameEntitySystem;
 public class Project : IDisposable
 {
     private readonly List<Subsystem> m_subsystems = new();
-    private readonly List<Entity> m_entities = new();
+    // The mods take entities out of this table by name (reflection) to keep them out of saves.
+    private readonly Dictionary<Entity, bool> m_entities = new();
 
     public IReadOnlyList<Subsystem> Subsystems => m_subsystems;
-    public IEnumerable<Entity> Entities => m_entities;
+    public IEnumerable<Entity> Entities => m_entities.Keys;
 
     public event EventHandler<EntityAddRemoveEventArgs>? EntityAdded;
     public event EventHandler<EntityAddRemoveEventArgs>? EntityRemoved;
@@ -70,7 +71,7 @@ public class Project : IDisposable
     public void AddEntity(Entity entity)
     {
         if (entity.IsAddedToProject) return;
-        m_entities.Add(entity);
+        m_entities.Add(entity, true);
         entity.IsAddedToProject = true;
         foreach (Component component in entity.Components) component.CallOnEntityAdded();
         foreach (Subsystem subsystem in m_subsystems.ToList()) subsystem.CallOnEntityAdded(entity);
@@ -89,7 +90,7 @@ public class Project : IDisposable
 
     public void Dispose()
     {
-        foreach (Entity entity in m_entities.ToList()) RemoveEntity(entity, true);
+        foreach (Entity entity in m_entities.Keys.ToList()) RemoveEntity(entity, true);
         foreach (Subsystem subsystem in m_subsystems) subsystem.Dispose();
     }
 }
