@@ -1578,7 +1578,7 @@ namespace LanriZo.Modules;
                 byte[] hash = message.Sha256?.Length > 0 ? message.Sha256.ToByteArray() : Array.Empty<byte>();
                 if (!SkinAssetPolicy.IsValidHash(hash))
                 {
-                    RejectChange(senderClientId, peer, skinName, message, "自定义皮肤缺少 32 字节哈希", SkinAssetRejectReason.Malformed, 0);
+                    RejectChange(senderClientId, peer, skinName, message, "自定义皮肤缺少 32 字节哈希", SkinAssetRejectReason.Malformed, slot);
                     return;
                 }
 
