@@ -55,11 +55,12 @@ public static class Program
         return 0;
     }
 
-    /// <summary>Sets the player's folder and user, opens the audio device, makes the screens (main menu current) and loads the mods (each OnLoad).</summary>
+    /// <summary>Sets the player's folder (and reads its worlds) and user, opens the audio device, makes the screens (main menu current, no dialogs) and loads the mods (each OnLoad).</summary>
     public static void Start(IEnumerable<string> mods, string data, string user)
     {
         Storage.DataDirectory = Path.GetFullPath(data);
         Directory.CreateDirectory(Storage.DataDirectory);
+        WorldsManager.UpdateWorldsList();
         UserManager.ActiveUser = new UserInfo(UniqueIdOf(user), user);
         Console.WriteLine($"data: {Storage.DataDirectory}");
         Console.WriteLine($"user: {user} ({UserManager.ActiveUser.UniqueId})");
@@ -70,6 +71,7 @@ public static class Program
         ScreensManager.AddScreen("GameLoading", new GameLoadingScreen());
         ScreensManager.AddScreen("Game", new GameScreen());
         ScreensManager.SwitchScreen("MainMenu");
+        foreach (Dialog dialog in DialogsManager.Dialogs.ToList()) DialogsManager.HideDialog(dialog);
 
         foreach (string mod in mods)
         {

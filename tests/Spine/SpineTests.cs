@@ -11,8 +11,9 @@ namespace Tests.Spine;
 [Collection("Host")]
 public sealed class SpineTests
 {
-    /// <summary>The start's whole chain on one peer: the mod loads, its modules resolve on the transport it provides,
-    /// its frame drives the room HUD, and CR opens a room that a browser on 127.0.0.1 finds.</summary>
+    /// <summary>The start's whole chain on one peer: the mod loads, its modules resolve on the transport it provides
+    /// (the status line says all are Active), its frame drives the room HUD, and CR opens a room that a browser on
+    /// 127.0.0.1 finds.</summary>
     [Fact]
     public void HostClicksCr_TheRoomOfItsWorldIsFoundOnLoopback()
     {
@@ -21,7 +22,7 @@ public sealed class SpineTests
         string data = Path.Combine(Path.GetTempPath(), "spine-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(data, "Mods"));
         File.WriteAllText(Path.Combine(data, "Mods", "LanriZo.json"),
-            "{ \"PortRangeStart\": " + port + ", \"PortRangeCount\": 1, \"DiscoveryAddress\": \"127.0.0.1\", \"ServerDirectoryUrls\": \"\" }");
+            "{ \"PortRangeStart\": " + port + ", \"PortRangeCount\": 1, \"DiscoveryAddress\": \"127.0.0.1\", \"ServerDirectoryUrls\": \"\", \"verbose\": true }");
         Program.Start(new[] { typeof(LanriZoMod).Assembly.Location }, data, "host");
         var browser = new SessionModule(new SyncConfig { PortRangeStart = port, PortRangeCount = 1, DiscoveryAddress = "127.0.0.1", ServerDirectoryUrls = string.Empty });
         try
@@ -35,6 +36,9 @@ public sealed class SpineTests
             Assert.True(SpinWait.SpinUntil(() => browser.Rooms.Count > 0, 5000));
             Assert.Equal(GameManager.WorldInfo.WorldSettings.Name, browser.Rooms[0].WorldName);
             Assert.Equal(port, browser.Rooms[0].Port);
+            string status = Directory.GetFiles(Path.Combine(data, "Logs"), "*.log", SearchOption.AllDirectories)
+                .SelectMany(File.ReadAllLines).Last(line => line.Contains("[LanriZo] 模块状态"));
+            Assert.EndsWith("34/34 Active", status);
         }
         finally
         {

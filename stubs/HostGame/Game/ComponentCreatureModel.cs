@@ -7,6 +7,9 @@ namespace Game;
 
 public class ComponentCreatureModel : Component
 {
+    /// <summary>The red hurt flash (private in the host; the mods write it by name).</summary>
+    private float m_injuryColorFactor;
+
     public ComponentBody ComponentBody { get; private set; } = null!;
     public bool AttackOrder { get; set; }
     public float AimHandAngleOrder { get; set; }

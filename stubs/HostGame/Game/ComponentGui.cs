@@ -16,6 +16,9 @@ public class ComponentGui : Component, IUpdateable
     private ButtonWidget m_precipitationButtonWidget = new BitmapButtonWidget { Name = "PrecipitationButton" };
     private ButtonWidget m_fogButtonWidget = new BitmapButtonWidget { Name = "FogButton" };
     private ButtonWidget m_lightningButtonWidget = new BitmapButtonWidget { Name = "LightningButton" };
+    private ButtonWidget m_mountButtonWidget = new BitmapButtonWidget { Name = "MountButton" };
+    /// <summary>The large message shown over the game (private in the host; the mods clear it by name).</summary>
+    private object? m_message;
 
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 

@@ -5,6 +5,9 @@ namespace Game;
 
 public class ComponentHealth : Component
 {
+    /// <summary>The health seen last frame (private in the host; the mods write it by name).</summary>
+    private float m_lastHealth = 1f;
+
     public float Health { get; set; } = 1f;
     public float Air { get; private set; } = 1f;
     public float HealthChange { get; private set; }

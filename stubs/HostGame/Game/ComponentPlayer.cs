@@ -7,6 +7,8 @@ public class ComponentPlayer : ComponentCreature
 {
     /// <summary>The current aim ray (private in the host; the mods read it by name); the stand-in never aims.</summary>
     private Engine.Ray3? m_aim;
+    /// <summary>Digging is blocked until the dig input is released (private in the host; the mods reach it by name).</summary>
+    private bool m_isDigBlocked;
 
     public ComponentGui ComponentGui { get; private set; } = null!;
     public ComponentMiner ComponentMiner { get; private set; } = null!;

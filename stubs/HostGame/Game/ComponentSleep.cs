@@ -7,6 +7,10 @@ public class ComponentSleep : Component
 {
     private double? m_sleepStartTime;
     private bool m_allowManualWakeUp;
+    // Fade and message state (private in the host; the mods write them by name).
+    private float m_sleepFactor;
+    private float m_messageFactor;
+    private float m_minWetness = float.MaxValue;
 
     public bool IsSleeping => m_sleepStartTime.HasValue;
     public float SleepFactor => IsSleeping ? 1f : 0f;

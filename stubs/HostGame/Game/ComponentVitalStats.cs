@@ -9,9 +9,27 @@ public class ComponentVitalStats : Component
     /// <summary>Recent satiation per food contents.</summary>
     private Dictionary<int, float> m_satiation = new();
 
-    public float Food { get; set; } = 1f;
-    public float Sleep { get; set; } = 1f;
-    public float Stamina { get; set; } = 1f;
-    public float Temperature { get; set; } = 12f;
-    public float Wetness { get; set; }
+    // The values and their last-frame copies are private in the host; the mods read and write them by name.
+    private float m_food = 1f;
+    private float m_sleep = 1f;
+    private float m_stamina = 1f;
+    private float m_temperature = 12f;
+    private float m_wetness;
+    private float m_lastFood = 1f;
+    private float m_lastSleep = 1f;
+    private float m_lastStamina = 1f;
+    private float m_lastTemperature = 12f;
+    private float m_lastWetness;
+    private float m_environmentTemperature = 12f;
+    private float m_targetTemperatureFlux;
+    private float m_sleepBlackoutFactor;
+    private float m_sleepBlackoutDuration;
+    private float m_temperatureBlackoutFactor;
+    private float m_temperatureBlackoutDuration;
+
+    public float Food { get => m_food; set => m_food = value; }
+    public float Sleep { get => m_sleep; set => m_sleep = value; }
+    public float Stamina { get => m_stamina; set => m_stamina = value; }
+    public float Temperature { get => m_temperature; set => m_temperature = value; }
+    public float Wetness { get => m_wetness; set => m_wetness = value; }
 }

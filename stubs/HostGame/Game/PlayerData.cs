@@ -49,6 +49,7 @@ public class PlayerData : IDisposable
     }
 
     private readonly StateMachine m_stateMachine = new();
+    private double? m_playerDeathTime;
 
     /// <summary>The stand-in has no intro: a first spawn lands where it is asked to.</summary>
     private Vector3 FindNoIntroSpawnPosition(Vector3 desiredSpawnPosition, bool respawn) => desiredSpawnPosition;
