@@ -167,6 +167,10 @@ public static class Program
                 case "place": Place(Ints(args, 4)); break;
                 case "use": Use(Ints(args, 3)); break;
                 case "cell": Cell(Ints(args, 3)); break;
+                case "interact": Interact(Ints(args, 3)); break;
+                case "circuit": Circuit(Ints(args, 3)); break;
+                case "pickable": AddPickable(Floats(args, 5)); break;
+                case "pickables": Pickables(); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
@@ -344,6 +348,49 @@ public static class Program
         Console.WriteLine($"use {p[0]} {p[1]} {p[2]}: " + (handled ? "handled" : "nothing handled it (active item " + player.ComponentMiner.ActiveBlockValue + ")"));
     }
 
+    /// <summary>The player's Interact input of the next frame: the ray from its eyes (1.6 above the feet) to the cell's centre.</summary>
+    private static void Interact(int[] p)
+    {
+        ComponentPlayer player = RequirePlayer();
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        player.ComponentInput.NextInput.Interact = new Ray3(eye, Vector3.Normalize(new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f) - eye));
+        Console.WriteLine($"interact {p[0]} {p[1]} {p[2]} next frame");
+    }
+
+    /// <summary>The circuit elements at a cell: per mounting face, the element's type, its own voltage (m_voltage, where it has one) and its output.</summary>
+    private static void Circuit(int[] p)
+    {
+        SubsystemElectricity electricity = GameManager.Project?.FindSubsystem<SubsystemElectricity>() ?? throw new InvalidOperationException("no world open (type play)");
+        int count = 0;
+        for (int face = 0; face < 6; face++)
+        {
+            ElectricElement element = electricity.GetElectricElement(p[0], p[1], p[2], face);
+            if (element == null) continue;
+            count++;
+            object? voltage = null;
+            for (Type? t = element.GetType(); t != null && voltage == null; t = t.BaseType) voltage = t.GetField("m_voltage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)?.GetValue(element);
+            Console.WriteLine($"circuit {p[0]} {p[1]} {p[2]} face {face}: {element.GetType().Name} voltage {voltage ?? "-"} output {element.GetOutputVoltage(face)} (step {electricity.CircuitStep})");
+        }
+        if (count == 0) Console.WriteLine($"circuit {p[0]} {p[1]} {p[2]}: no element");
+    }
+
+    /// <summary>"pickable VALUE COUNT X Y Z": an item (COUNT of VALUE) is added to the world at that point, lying still.</summary>
+    private static void AddPickable(float[] a)
+    {
+        SubsystemPickables pickables = GameManager.Project?.FindSubsystem<SubsystemPickables>() ?? throw new InvalidOperationException("no world open (type play)");
+        Pickable pickable = pickables.AddPickable((int)a[0], (int)a[1], new Vector3(a[2], a[3], a[4]), null, null);
+        Console.WriteLine($"pickable added: value {pickable.Value} count {pickable.Count} at {pickable.Position}");
+    }
+
+    /// <summary>The items lying in the world: value, count, position.</summary>
+    private static void Pickables()
+    {
+        SubsystemPickables pickables = GameManager.Project?.FindSubsystem<SubsystemPickables>() ?? throw new InvalidOperationException("no world open (type play)");
+        int index = 0;
+        foreach (Pickable pickable in pickables.Pickables) Console.WriteLine($"pickable {index++}: value {pickable.Value} count {pickable.Count} at {pickable.Position}");
+        if (index == 0) Console.WriteLine("no pickables");
+    }
+
     private static void Cell(int[] p)
     {
         Terrain terrain = RequireTerrain().Terrain;
@@ -356,12 +403,14 @@ public static class Program
     {
         Project project = GameManager.Project ?? throw new InvalidOperationException("no world open (type play)");
         int index = 0;
-        foreach (Entity entity in project.Entities)
+        // Players a mod holds out of the project's entity table (network avatars, kept out of saves) are in the world too.
+        List<Entity> avatars = project.FindSubsystem<SubsystemPlayers>()?.ComponentPlayers.Select(p => p.Entity).Where(e => !project.Entities.Contains(e)).ToList() ?? new();
+        foreach (Entity entity in project.Entities.Concat(avatars))
         {
             ComponentFrame? frame = entity.FindComponent<ComponentFrame>();
             if (frame == null) continue;
             string name = entity.FindComponent<ComponentPlayer>()?.PlayerData?.Name is { Length: > 0 } player ? " " + player : "";
-            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}");
+            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{(avatars.Contains(entity) ? " (avatar)" : "")}");
         }
         if (index == 0) Console.WriteLine("no entities with a position");
     }

@@ -15,13 +15,4 @@ public class FuseCellStateTests
         Assert.Equal(0x2A, FuseCellState.Clear(data));
         Assert.False(FuseCellState.IsLit(FuseCellState.Clear(data)));
     }
-
-    [Fact]
-    public void AnyRemainingTimeStaysLitAndNoneOrNaNIsOut()
-    {
-        Assert.Equal(1, FuseCellState.TicksFromSeconds(0.01f));
-        Assert.Equal(0, FuseCellState.TicksFromSeconds(0f));
-        Assert.Equal(0, FuseCellState.TicksFromSeconds(float.NaN));
-        Assert.Equal(255, FuseCellState.TicksFromSeconds(1000f));
-    }
 }

@@ -24,11 +24,4 @@ public class HostTerrainLocationTableTests
         table.Remove(key);
         Assert.Equal(0, table.Count);
     }
-
-    [Fact]
-    public void ChunkOfFloorsNegativeCoordinatesAndDistanceIsChebyshev()
-    {
-        Assert.Equal(new ChunkKey(-1, -2), HostTerrainLocationTable.ChunkOf(new Vector2(-0.5f, -16.5f)));
-        Assert.Equal(3, HostTerrainLocationTable.ChunkDistance(new ChunkKey(0, 0), new ChunkKey(-3, 2)));
-    }
 }

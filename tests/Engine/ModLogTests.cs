@@ -51,4 +51,17 @@ public class ModLogTests : IDisposable
         Assert.Equal(legacy.Skip(2), legacy.Where(name => File.Exists(Path.Combine(dir, name))));
         Assert.Contains("retention test", File.ReadAllText(Path.Combine(dir, "LanriZo-" + Day(0) + "-Client.log")));
     }
+
+    /// <summary>A mode switch (the terrain module's on hosting, or the host's choice on a client) keeps the lines logged before it.</summary>
+    [Fact]
+    public void SwitchingTheMode_WritesTheLinesLoggedBefore()
+    {
+        ModLog.Configure(false, true);
+        ModLog.SetRole("Client");
+        ModLog.Info("before the switch");
+        ModLog.Configure(true, true);
+        ModLog.FlushAll();
+
+        Assert.Contains("before the switch", File.ReadAllText(Path.Combine(m_data, "Logs", "Client", "LanriZo-" + Day(0) + "-Client.log")));
+    }
 }

@@ -11,11 +11,12 @@ namespace Tests.Engine;
 public class PickableReplicaEngineTests : IDisposable
 {
     private readonly SubsystemProjectiles m_projectiles = new();
+    private readonly SubsystemPickables m_pickables = new();
     private readonly PickableReplicaEngine m_engine;
 
     public PickableReplicaEngineTests()
     {
-        EngineTestWorld.Open(new SubsystemGameInfo(), new SubsystemTerrain(), new SubsystemPickables(), m_projectiles);
+        EngineTestWorld.Open(new SubsystemGameInfo(), new SubsystemTerrain(), m_pickables, m_projectiles);
         var diagnostics = new EngineTestWorld.Diagnostics();
         var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
         var components = new MultiplayerComponentExtensions(spawner, new ModParentField(), () => true, _ => { }, _ => { });
@@ -24,6 +25,21 @@ public class PickableReplicaEngineTests : IDisposable
     }
 
     public void Dispose() => EngineTestWorld.Close();
+
+    [Fact]
+    public void HostPublishesALyingPickableUntilItIsPickedUp()
+    {
+        Pickable pickable = m_pickables.AddPickable(3, 5, new Vector3(30.5f, 67, 4.5f), null, null);
+        var states = new List<PickableStateData>();
+
+        Assert.True(m_engine.TryCaptureHostPickables(states, out string reason), reason);
+        PickableStateData published = Assert.Single(states);
+        Assert.Equal((3, 5, 30.5f), (published.Value, published.Count, published.Position.X));
+
+        pickable.ToRemove = true;
+        Assert.True(m_engine.TryCaptureHostPickables(states, out reason), reason);
+        Assert.Empty(states);
+    }
 
     [Fact]
     public void HostCapturesEveryLiveProjectileUnderAStableId()

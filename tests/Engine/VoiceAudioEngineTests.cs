@@ -65,7 +65,11 @@ public class VoiceAudioEngineTests
             var pcm = new short[3200];
             for (int i = 1600; i < pcm.Length; i++) pcm[i] = (short)(12000 * Math.Sin(2 * Math.PI * 440 * i / 8000.0));
             using Process recorder = Start("parecord", "-d speaker.monitor --file-format=wav --channels=1 --rate=8000 " + wav);
-            Thread.Sleep(300);
+            // An idle null sink renders 2 s blocks ahead (a fresh one when a playback stream closes, as at a host's Stop):
+            // neither a new OpenAL stream nor the recorder cuts it short, so nothing reaches the monitor until it ends.
+            // The tone is submitted once the recorder gets data (more than the 44-byte header).
+            var clock = Stopwatch.StartNew();
+            while ((File.Exists(wav) ? new FileInfo(wav).Length : 0) <= 44 && clock.Elapsed < TimeSpan.FromSeconds(5)) Thread.Sleep(20);
             for (int i = 0; i < 5; i++)
             {
                 engine.Pump();

@@ -43,10 +43,10 @@ namespace LanriZo.Engine
 		{
 			lock (Gate)
 			{
+				// 已缓冲的行按切换前的模式处理（落盘或丢弃），和 SetRole 一样。
+				WriteBufferLocked();
 				s_verbose = verbose;
 				s_persistToFile = persistToFile;
-				Buffer.Clear();
-				s_bufferedBytes = 0;
 			}
 		}
 

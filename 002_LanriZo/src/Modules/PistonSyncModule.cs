@@ -770,9 +770,9 @@ namespace LanriZo.Modules
             }
         }
 
-        private void OnClientMoveAborted(LanriZo.Net.MovingBlockKind kind, global::Engine.Point3 cell, string reason)
+        private void OnClientMoveAborted(MovingBlockKind kind, global::Engine.Point3 cell, string reason)
         {
-            if (kind == LanriZo.Net.MovingBlockKind.Collapsing)
+            if (kind == MovingBlockKind.Collapsing)
             {
                 m_collapsingAborted++;
             }

@@ -232,8 +232,9 @@ namespace LanriZo.Modules
             if (fingerprint == SignCodec.Hash(m_known)) return;
 
             BuildEdits(m_capture, m_known);
-            // The hashes differed, but no sign differs by position and content. Adopting the
-            // capture as the baseline stops the hash check from firing every poll.
+            // The hashes differed, but no sign differs by position and content. This can happen
+            // when signs were only removed, which BuildEdits never reports. Adopting the capture
+            // as the baseline stops the hash check from firing every poll.
             if (m_edits.Count == 0)
             {
                 m_known.Clear();
@@ -260,9 +261,8 @@ namespace LanriZo.Modules
         /// <summary>
         /// Output is every local sign whose position is new or whose content differs from the
         /// baseline. For example, if known has signs at 1,2,3 and 4,5,6, and local has 1,2,3 edited
-        /// plus 7,8,9, the edits are 1,2,3 and 7,8,9. A sign of known missing from local (4,5,6)
-        /// is sent as a deletion: the same position with empty text. A duplicate position in known
-        /// keeps the last entry.
+        /// plus 7,8,9, the edits are 1,2,3 and 7,8,9. Signs missing from local produce nothing. A
+        /// duplicate position in known keeps the last entry.
         /// </summary>
         void BuildEdits(IReadOnlyList<SignRecordData> local, IReadOnlyList<SignRecordData> known)
         {
@@ -277,10 +277,7 @@ namespace LanriZo.Modules
                     var cur = local[i]; if (cur == null) continue;
                     SignRecordData old;
                     if (!byPos.TryGetValue(Key(cur), out old) || !cur.SameContent(old)) m_edits.Add(cur);
-                    byPos.Remove(Key(cur));
                 }
-            foreach (var gone in byPos.Values)
-                m_edits.Add(new SignRecordData(gone.X, gone.Y, gone.Z, new[] { string.Empty, string.Empty, string.Empty, string.Empty }, new uint[4], string.Empty));
         }
 
         /// <summary>

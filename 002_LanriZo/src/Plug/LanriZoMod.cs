@@ -353,7 +353,7 @@ namespace LanriZo.Plug
             ModLog.Info("[LanriZo] 世界已打开：" + note + " · 外壳 " + ClientReplicaCoverage.DescribeAudit() + " " + ClientReplicaCoverage.DescribeGaps());
         }
 
-        /// <summary>The status line: every module that is not Active, with its reason.</summary>
+        /// <summary>The status line: every module that is not Active, with its reason; written to ModLog and to the game's log, which the player sees.</summary>
         private void WriteStatusLine()
         {
             m_statusDirty = false;
@@ -366,8 +366,10 @@ namespace LanriZo.Plug
                 others.Append(" · ").Append(status.Id).Append('=').Append(status.State).Append(status.Degraded ? "(degraded)" : string.Empty)
                     .Append(string.IsNullOrEmpty(status.Reason) ? string.Empty : "（" + status.Reason + "）");
             }
-            ModLog.Info("[LanriZo] 模块状态：" + active + "/" + statuses.Count + " Active" + others);
+            string line = "[LanriZo] 模块状态：" + active + "/" + statuses.Count + " Active" + others;
+            ModLog.Info(line);
             ModLog.FlushAll();
+            global::Engine.Log.Information(line);
         }
 
         private static double Clock() => global::Engine.Time.RealTime;

@@ -5,7 +5,7 @@ using TemplatesDatabase;
 
 namespace Game;
 
-public class ComponentMiner : Component
+public class ComponentMiner : Component, IUpdateable
 {
     /// <summary>How far the hands reach.</summary>
     public const float Reach = 5f;
@@ -40,6 +40,21 @@ public class ComponentMiner : Component
     public void RemoveActiveTool(int removeCount)
     {
         if (Inventory != null) Inventory.RemoveSlotItems(Inventory.ActiveSlotIndex, removeCount);
+    }
+
+    /// <summary>After the input: the frame's Interact ray (if the player's input still has one) is offered to the
+    /// block behaviours of the cell it hits, until one handles it.</summary>
+    public UpdateOrder UpdateOrder => UpdateOrder.Default;
+
+    public void Update(float dt)
+    {
+        if (ComponentPlayer?.ComponentInput?.PlayerInput.Interact is not Ray3 ray || Raycast<TerrainRaycastResult>(ray, RaycastMode.Interaction) is not TerrainRaycastResult result) return;
+        SubsystemBlockBehaviors? behaviors = Project.FindSubsystem<SubsystemBlockBehaviors>(false);
+        if (behaviors == null) return;
+        foreach (SubsystemBlockBehavior behavior in behaviors.GetBlockBehaviors(Terrain.ExtractContents(result.Value)))
+        {
+            if (behavior.OnInteract(result, this)) return;
+        }
     }
 
     /// <summary>Offers the ray to the block behaviours of the active item; true when one handled it.</summary>

@@ -80,6 +80,7 @@ public static class GameManager
         typeof(SubsystemWaterBlockBehavior),
         typeof(SubsystemWaterPlantBlockBehavior),
         typeof(SubsystemWoodBlockBehavior),
+        typeof(SubsystemElectricBlockBehavior),
         typeof(SubsystemBlockBehaviors),
         typeof(SubsystemUpdate),
     };
@@ -92,6 +93,7 @@ public static class GameManager
         typeof(ComponentLocomotion),
         typeof(ComponentHumanModel),
         typeof(ComponentInput),
+        typeof(ComponentInventory),
         typeof(ComponentMiner),
         typeof(ComponentRider),
         typeof(ComponentSleep),
@@ -120,7 +122,7 @@ public static class GameManager
         return result;
     }
 
-    /// <summary>Opens a world: its subsystems, a player for the active user when it has none, the terrain around the players, and the player entities.</summary>
+    /// <summary>Opens a world: its subsystems, a player for the active user when it has none (the default class, Male, in its built-in skin), the terrain around the players, and the player entities.</summary>
     public static void LoadProject(WorldInfo worldInfo)
     {
         DisposeProject();
@@ -135,7 +137,7 @@ public static class GameManager
         var terrain = project.FindSubsystem<SubsystemTerrain>(true);
         if (players.PlayersData.Count == 0)
         {
-            var playerData = new PlayerData(project) { Name = UserManager.ActiveUser?.DisplayName ?? "Player", SpawnPosition = terrain.TerrainContentsGenerator.FindCoarseSpawnPosition() };
+            var playerData = new PlayerData(project) { Name = UserManager.ActiveUser?.DisplayName ?? "Player", CharacterSkinName = "Male", SpawnPosition = terrain.TerrainContentsGenerator.FindCoarseSpawnPosition() };
             players.AddPlayerData(playerData);
         }
         foreach (PlayerData playerData in players.PlayersData)

@@ -33,7 +33,8 @@ public class PlayerData : IDisposable
     /// <summary>Creates and adds this player's entity at a position.</summary>
     internal Entity CreateEntity(Vector3 position)
     {
-        var values = new ValuesDictionary { { "Player", new ValuesDictionary { { "PlayerIndex", PlayerIndex } } } };
+        // The inventory's slot count is the stand-in's own number.
+        var values = new ValuesDictionary { { "Player", new ValuesDictionary { { "PlayerIndex", PlayerIndex } } }, { "Inventory", new ValuesDictionary { { "SlotsCount", 16 } } } };
         Entity entity = DatabaseManager.CreateEntity(Project, GetEntityTemplateName(), values, true);
         entity.FindComponent<ComponentBody>(true).Position = position;
         Project.AddEntity(entity);

@@ -46,22 +46,24 @@ public static class ScreensManager
     public static void Update()
     {
         Widget.LayoutWidget(RootWidget, ScreenSize);
+        // A dialog that the screen's update shows (e.g. on a button's click) takes part from the next frame: this frame's input came before it.
+        var shown = new HashSet<Dialog>(DialogsManager.Dialogs);
         if (CurrentScreen != null)
         {
             Screen screen = CurrentScreen;
             ((ModEventBus)Program.ModManager.ModEventBus).UpdateScreen(screen, screen.Update);
         }
-        UpdateChildren(RootWidget);
+        UpdateChildren(RootWidget, shown);
         RootWidget.Input.Clear();
     }
 
-    private static void UpdateChildren(ContainerWidget container)
+    private static void UpdateChildren(ContainerWidget container, HashSet<Dialog> shown)
     {
         foreach (Widget widget in container.Children)
         {
-            if (!widget.IsVisible || widget.ParentWidget != container) continue;
+            if (!widget.IsVisible || widget.ParentWidget != container || (widget is Dialog dialog && !shown.Contains(dialog))) continue;
             if (widget is not Screen) widget.Update();
-            if (widget is ContainerWidget child) UpdateChildren(child);
+            if (widget is ContainerWidget child) UpdateChildren(child, shown);
         }
     }
 }

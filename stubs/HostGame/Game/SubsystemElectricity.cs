@@ -1,4 +1,4 @@
-// Stand-in for the host game's SubsystemElectricity (members the mods call; private fields and methods reached by name): the circuit elements of the world, stepped 100 times a game second.
+// Stand-in for the host game's SubsystemElectricity (members the mods call; private fields and methods reached by name): the circuit elements of the world, one circuit step (of 0.01 s) per update when the time allows.
 using Engine;
 using GameEntitySystem;
 using TemplatesDatabase;
@@ -59,33 +59,59 @@ public class SubsystemElectricity : Subsystem, IUpdateable
 
     public void OnElectricElementBlockModified(int x, int y, int z) => m_pointsToUpdate[new Point3(x, y, z)] = true;
 
-    /// <summary>Registers an element under each of its cell faces and simulates it on the next step.</summary>
+    /// <summary>Registers an element under each of its cell faces, joins it to the elements of the cells next to its
+    /// faces (the stand-in's wiring: touching elements are connected), and simulates it and them on the next step.</summary>
     public void AddElectricElement(ElectricElement electricElement)
     {
         m_electricElements[electricElement] = true;
         foreach (CellFace cellFace in electricElement.CellFaces) m_electricElementsByCellFace[cellFace] = electricElement;
+        foreach (CellFace cellFace in electricElement.CellFaces)
+        {
+            for (int direction = 0; direction < 6; direction++)
+            {
+                Point3 p = cellFace.Point + CellFace.FaceToPoint3(direction);
+                for (int face = 0; face < 6; face++)
+                {
+                    ElectricElement neighbor = GetElectricElement(p.X, p.Y, p.Z, face);
+                    if (neighbor == null || neighbor == electricElement || electricElement.Connections.Any(c => c.NeighborElectricElement == neighbor)) continue;
+                    var neighborFace = new CellFace(p.X, p.Y, p.Z, face);
+                    electricElement.Connections.Add(new ElectricConnection { CellFace = cellFace, ConnectorFace = direction, ConnectorType = ElectricConnectorType.InputOutput, NeighborElectricElement = neighbor, NeighborCellFace = neighborFace, NeighborConnectorFace = CellFace.OppositeFace(direction), NeighborConnectorType = ElectricConnectorType.InputOutput });
+                    neighbor.Connections.Add(new ElectricConnection { CellFace = neighborFace, ConnectorFace = CellFace.OppositeFace(direction), ConnectorType = ElectricConnectorType.InputOutput, NeighborElectricElement = electricElement, NeighborCellFace = cellFace, NeighborConnectorFace = direction, NeighborConnectorType = ElectricConnectorType.InputOutput });
+                    QueueElectricElementForSimulation(neighbor, CircuitStep + 1);
+                }
+            }
+        }
         electricElement.OnAdded();
         QueueElectricElementForSimulation(electricElement, CircuitStep + 1);
     }
 
+    /// <summary>Takes an element off its cell faces and wires (also one that was taken out of the element table for a while).</summary>
     public void RemoveElectricElement(ElectricElement electricElement)
     {
-        if (!m_electricElements.Remove(electricElement)) return;
+        bool onFaces = electricElement.CellFaces.Any(f => m_electricElementsByCellFace.TryGetValue(f, out var e) && ReferenceEquals(e, electricElement));
+        if (!m_electricElements.Remove(electricElement) && !onFaces) return;
         foreach (CellFace cellFace in electricElement.CellFaces)
         {
             if (m_electricElementsByCellFace.TryGetValue(cellFace, out var e) && ReferenceEquals(e, electricElement)) m_electricElementsByCellFace.Remove(cellFace);
         }
         foreach (var list in m_futureSimulateLists.Values) list.Remove(electricElement);
+        foreach (ElectricConnection connection in electricElement.Connections)
+        {
+            connection.NeighborElectricElement.Connections.RemoveAll(c => c.NeighborElectricElement == electricElement);
+            QueueElectricElementForSimulation(connection.NeighborElectricElement, CircuitStep + 1);
+        }
+        electricElement.Connections.Clear();
         electricElement.OnRemoved();
     }
 
-    /// <summary>Brings the elements up to date with the blocks, then runs the circuit steps the time allows.</summary>
+    /// <summary>Brings the elements up to date with the blocks, then runs one circuit step when the time allows
+    /// (at most one per update: the mods' host gate passes each step before the update that runs it).</summary>
     public void Update(float dt)
     {
         FrameStartCircuitStep = CircuitStep;
         UpdateElectricElements();
         m_remainingSimulationTime = MathF.Min(m_remainingSimulationTime + dt, 0.1f);
-        while (m_remainingSimulationTime >= CircuitStepDuration)
+        if (m_remainingSimulationTime >= CircuitStepDuration)
         {
             SimulateStep();
             m_remainingSimulationTime -= CircuitStepDuration;
@@ -138,5 +164,18 @@ public class SubsystemElectricity : Subsystem, IUpdateable
     {
         SubsystemTerrain = Project.FindSubsystem<SubsystemTerrain>(false);
         SubsystemAudio = Project.FindSubsystem<SubsystemAudio>(false);
+        if (SubsystemTerrain?.TerrainUpdater != null) SubsystemTerrain.TerrainUpdater.ChunkInitialized += OnChunkInitialized;
+    }
+
+    /// <summary>A chunk was generated with the world's saved cells: each block in it that makes a circuit element gets one.</summary>
+    private void OnChunkInitialized(TerrainChunk chunk)
+    {
+        for (int x = 0; x < 16; x++)
+            for (int z = 0; z < 16; z++)
+                for (int y = 0; y < TerrainChunk.Height; y++)
+                {
+                    if (BlocksManager.Blocks[Terrain.ExtractContents(chunk.GetCellValueFast(x, y, z))] is IElectricElementBlock)
+                        OnElectricElementBlockGenerated(chunk.Origin.X + x, y, chunk.Origin.Y + z);
+                }
     }
 }

@@ -31,11 +31,23 @@ public class SubsystemPickables : Subsystem, IUpdateable
         return pickable;
     }
 
-    /// <summary>Moves unstuck pickables by their velocity (or straight to FlyToPosition) and drops the removed ones.</summary>
+    /// <summary>A player whose feet are this close to a pickable picks it up (the stand-in's own distance).</summary>
+    public const float PickupDistance = 1.5f;
+
+    /// <summary>Players close to a pickable take it into their inventory (what fits); moves unstuck pickables by their
+    /// velocity (or straight to FlyToPosition) and drops the removed ones (those fully picked up at once).</summary>
     public virtual void Update(float dt)
     {
+        IEnumerable<ComponentPlayer> players = (IEnumerable<ComponentPlayer>?)Project.FindSubsystem<SubsystemPlayers>()?.ComponentPlayers ?? Array.Empty<ComponentPlayer>();
         foreach (Pickable pickable in m_pickables.ToList())
         {
+            foreach (ComponentPlayer player in players)
+            {
+                IInventory? inventory = player.ComponentMiner?.Inventory;
+                if (pickable.ToRemove || inventory == null || Vector3.Distance(player.ComponentBody.Position, pickable.Position) >= PickupDistance) continue;
+                pickable.Count = ComponentInventoryBase.AcquireItems(inventory, pickable.Value, pickable.Count);
+                if (pickable.Count == 0) pickable.ToRemove = true;
+            }
             if (pickable.ToRemove)
             {
                 m_pickables.Remove(pickable);

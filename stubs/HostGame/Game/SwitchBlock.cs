@@ -11,6 +11,9 @@ public class SwitchBlock : Block, IElectricElementBlock
 
     public static int GetMountingFace(int data) => (data >> 1) & 7;
 
+    /// <summary>A switch is flipped by interacting with it.</summary>
+    public override bool IsInteractive(SubsystemTerrain subsystemTerrain, int value) => true;
+
     public virtual ElectricElement CreateElectricElement(SubsystemElectricity subsystemElectricity, int value, int x, int y, int z)
     {
         return new SwitchElectricElement(subsystemElectricity, new CellFace(x, y, z, GetMountingFace(Terrain.ExtractData(value))));
