@@ -19,14 +19,28 @@ public sealed class ModParentField : IModParentField
         throw new MissingFieldException(type.FullName, name);
     }
 
+    /// <summary>Where no field of that name stands, a property of that name does (the mods write both by name).</summary>
+    private static PropertyInfo? FindProperty(Type type, string name)
+    {
+        for (Type? t = type; t != null; t = t.BaseType)
+        {
+            if (t.GetField(name, Flags) != null) return null;
+            if (t.GetProperty(name, Flags) is PropertyInfo property) return property;
+        }
+        return null;
+    }
+
     public object GetParentField(object obj, string name, Type? declaringType = null) =>
-        FindField(declaringType ?? obj.GetType(), name).GetValue(obj)!;
+        FindProperty(declaringType ?? obj.GetType(), name) is PropertyInfo property ? property.GetValue(obj)! : FindField(declaringType ?? obj.GetType(), name).GetValue(obj)!;
 
     public T GetParentField<T>(object obj, string name, Type? declaringType = null) =>
         (T)GetParentField(obj, name, declaringType);
 
-    public void ModifyParentField(object obj, string name, object value, Type? declaringType = null) =>
-        FindField(declaringType ?? obj.GetType(), name).SetValue(obj, value);
+    public void ModifyParentField(object obj, string name, object value, Type? declaringType = null)
+    {
+        if (FindProperty(declaringType ?? obj.GetType(), name) is PropertyInfo property) property.SetValue(obj, value);
+        else FindField(declaringType ?? obj.GetType(), name).SetValue(obj, value);
+    }
 
     public ModFieldRef<TOwner, TField> BindFieldRef<TOwner, TField>(string name)
     {
