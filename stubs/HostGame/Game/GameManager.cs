@@ -100,6 +100,8 @@ public static class GameManager
         typeof(ComponentVitalStats),
         typeof(ComponentClothing),
         typeof(ComponentOnFire),
+        typeof(ComponentScreenOverlays),
+        typeof(ComponentFurnitureInventory),
         typeof(ComponentGui),
         typeof(ComponentPlayer),
     };

@@ -1,4 +1,4 @@
-// Stand-in for the host game's GameWidget (members the mods call): one player's view, holding that player's GUI widget.
+// Stand-in for the host game's GameWidget (members the mods call): one player's view, holding that player's GUI widget and, above it, the drag host.
 namespace Game;
 
 public class GameWidget : CanvasWidget
@@ -12,6 +12,7 @@ public class GameWidget : CanvasWidget
         VerticalAlignment = WidgetAlignment.Stretch;
         GuiWidget = new CanvasWidget { Name = "Gui", HorizontalAlignment = WidgetAlignment.Stretch, VerticalAlignment = WidgetAlignment.Stretch };
         Children.Add(GuiWidget);
+        Children.Add(new DragHostWidget { Name = "DragHost", HorizontalAlignment = WidgetAlignment.Stretch, VerticalAlignment = WidgetAlignment.Stretch });
         m_cameras.Add(new FppCamera(this));
         m_cameras.Add(new DeathCamera(this));
         ActiveCamera = m_cameras[0];

@@ -9,7 +9,21 @@ public class TerrainUpdater
     public const float DefaultDistance = 48f;
 
     private readonly SubsystemTerrain m_subsystemTerrain;
-    private readonly Dictionary<int, (Vector2 Center, float Distance)> m_locations = new();
+    /// <summary>An update location: its centre and how far around it chunks are kept.</summary>
+    public class UpdateLocation
+    {
+        public Vector2 Center;
+        public float VisibilityDistance;
+        public float ContentDistance;
+    }
+
+    /// <summary>The update locations by index (read by name by the mods).</summary>
+    public class UpdateParameters
+    {
+        public Dictionary<int, UpdateLocation> Locations = new();
+    }
+
+    private readonly UpdateParameters m_updateParameters = new();
 
     public TerrainUpdater(SubsystemTerrain subsystemTerrain)
     {
@@ -20,9 +34,9 @@ public class TerrainUpdater
     public event Action<TerrainChunk>? ChunkInitialized;
 
     public void SetUpdateLocation(int locationIndex, Vector2 center, float visibilityDistance, float contentDistance) =>
-        m_locations[locationIndex] = (center, MathF.Max(visibilityDistance, contentDistance));
+        m_updateParameters.Locations[locationIndex] = new UpdateLocation { Center = center, VisibilityDistance = visibilityDistance, ContentDistance = contentDistance };
 
-    public void RemoveUpdateLocation(int locationIndex) => m_locations.Remove(locationIndex);
+    public void RemoveUpdateLocation(int locationIndex) => m_updateParameters.Locations.Remove(locationIndex);
 
     /// <summary>Lowers the state of the chunks around a chunk (at most to <paramref name="state"/>); Update brings them back to Valid.</summary>
     public void DowngradeChunkNeighborhoodState(Point2 coordinates, int radius, TerrainChunkState state, bool forceGeometryRegeneration)
@@ -40,7 +54,7 @@ public class TerrainUpdater
     /// <summary>Generates the missing chunks around every location and player; chunks not yet valid become valid.</summary>
     public void Update()
     {
-        var centers = m_locations.Values.ToList();
+        var centers = m_updateParameters.Locations.Values.Select(location => (location.Center, MathF.Max(location.VisibilityDistance, location.ContentDistance))).ToList();
         SubsystemPlayers? players = m_subsystemTerrain.Project.FindSubsystem<SubsystemPlayers>();
         if (players != null)
         {
