@@ -70,6 +70,7 @@ public static class Program
         ScreensManager.AddScreen("Play", new PlayScreen());
         ScreensManager.AddScreen("GameLoading", new GameLoadingScreen());
         ScreensManager.AddScreen("Game", new GameScreen());
+        ScreensManager.AddScreen("Player", new PlayerScreen());
         ScreensManager.SwitchScreen("MainMenu");
         foreach (Dialog dialog in DialogsManager.Dialogs.ToList()) DialogsManager.HideDialog(dialog);
 
@@ -325,7 +326,7 @@ public static class Program
     {
         SubsystemTerrain terrain = RequireTerrain();
         int before = terrain.Terrain.GetCellValue(p[0], p[1], p[2]);
-        terrain.DestroyCell(0, p[0], p[1], p[2], 0, false, false);
+        RequirePlayer().ComponentMiner.Dig(p[0], p[1], p[2]);
         Console.WriteLine($"dig {p[0]} {p[1]} {p[2]}: {before} -> {terrain.Terrain.GetCellValue(p[0], p[1], p[2])}");
     }
 
@@ -333,7 +334,7 @@ public static class Program
     {
         SubsystemTerrain terrain = RequireTerrain();
         int before = terrain.Terrain.GetCellValue(p[0], p[1], p[2]);
-        terrain.ChangeCell(p[0], p[1], p[2], p[3]);
+        RequirePlayer().ComponentMiner.Place(p[0], p[1], p[2], p[3]);
         Console.WriteLine($"place {p[0]} {p[1]} {p[2]}: {before} -> {terrain.Terrain.GetCellValue(p[0], p[1], p[2])}");
     }
 

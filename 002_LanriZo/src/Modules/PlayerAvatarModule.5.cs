@@ -691,6 +691,9 @@ namespace LanriZo.Modules {
                 ErrorOnce("client-host-is-self", "拒绝创建主机角色：握手里的主机身份与本机身份相同（" + PlayerIdentity.Shorten(identity) + "）—— 同一个 UserId 不可能是两台机器上的两个人");
                 return;
             }
+            // Only the first seed comes from the join-time HelloAck; afterwards the host's own
+            // roster/profile broadcasts own key (0,0), so a later rename is not overwritten.
+            if (m_roster.TryGet(PlayerKey.Host, out _)) return;
             PlayerProfileSnapshot profile = m_handshake?.HostProfile;
             // A profile without a name is treated as absent, so the bare host name can still be
             // used.
@@ -709,8 +712,7 @@ namespace LanriZo.Modules {
                 ErrorOnce("client-host-no-appearance", "HelloAck 没有主机资料（旧主机 / 主机没有本机角色）→ 主机化身按引擎默认外观创建；这是唯一没有真实皮肤来源的情况，已明确记录（不伪造皮肤/性别）");
                 profile = new PlayerProfileSnapshot { Name = name, Appearance = new PlayerAppearance { Sex = PlayerSex.Male, SkinName = string.Empty, Clothes = PlayerAppearance.CreateEmptyClothes() } };
             }
-            // The roster change for key (0,0) is applied every tick. The roster returns the
-            // changes, and only those are acted on.
+            // The roster returns the changes, and only those are acted on.
             IReadOnlyList<AvatarRosterChange> changes = m_roster.Apply(PlayerKey.Host, identity, name, profile.Appearance, true, "HelloAck.host_profile");
             ApplyRosterChanges(changes, "主机握手资料");
         }

@@ -958,6 +958,7 @@ namespace LanriZo.Modules
                 return;
             }
 
+            if (m_transport != null && m_transport.IsConnected) { TrackClientSession(); }
             m_statsMessagesRecv++;
             if (!PlayerStatsWire.TryDecodeSnapshot(message, out chunk, out error, out reason))
             {
@@ -1370,25 +1371,7 @@ namespace LanriZo.Modules
                 return;
             }
 
-            string hostIdentity = m_transport.HostIdentity ?? string.Empty;
-            int localClientId = m_transport.LocalClientId;
-            if (!m_clientWasConnected)
-            {
-                m_clientWasConnected = true;
-                // On the first connect after a disconnect, the session resets if it was marked
-                // stale, or if the host identity or local client id changed from the last seen
-                // values. An initial -1 id or empty host identity does not count as a change.
-                bool hostChanged = m_lastHostIdentity.Length > 0 && !string.Equals(m_lastHostIdentity, hostIdentity, StringComparison.Ordinal);
-                bool idChanged = m_lastLocalClientId >= 0 && localClientId != m_lastLocalClientId;
-                if (m_sessionStale || hostChanged || idChanged) { ResetClientSession("重连 / 换了主机"); }
-                m_sessionStale = false;
-            }
-            else if (localClientId != m_lastLocalClientId || !string.Equals(m_lastHostIdentity, hostIdentity, StringComparison.Ordinal))
-            {
-                ResetClientSession("重连 / 通道编号或主机身份变化");
-            }
-            m_lastLocalClientId = localClientId;
-            m_lastHostIdentity = hostIdentity;
+            TrackClientSession();
 
             if (nowMs - m_lastReconcileMs < ClientReconcileIntervalMs) { return; }
             m_lastReconcileMs = nowMs;
@@ -1491,6 +1474,31 @@ namespace LanriZo.Modules
             m_reportChunks += chunks.Count;
             m_lastReportSentMs = nowMs;
             m_lastReportedSelf = self.Stats.Clone();
+        }
+
+        // The session-change check runs before a snapshot from the host is applied (OnSnapshot)
+        // as well as each tick, so a rejoin's restore snapshot is never cleared by a late reset.
+        private void TrackClientSession()
+        {
+            string hostIdentity = m_transport.HostIdentity ?? string.Empty;
+            int localClientId = m_transport.LocalClientId;
+            if (!m_clientWasConnected)
+            {
+                m_clientWasConnected = true;
+                // On the first connect after a disconnect, the session resets if it was marked
+                // stale, or if the host identity or local client id changed from the last seen
+                // values. An initial -1 id or empty host identity does not count as a change.
+                bool hostChanged = m_lastHostIdentity.Length > 0 && !string.Equals(m_lastHostIdentity, hostIdentity, StringComparison.Ordinal);
+                bool idChanged = m_lastLocalClientId >= 0 && localClientId != m_lastLocalClientId;
+                if (m_sessionStale || hostChanged || idChanged) { ResetClientSession("重连 / 换了主机"); }
+                m_sessionStale = false;
+            }
+            else if (localClientId != m_lastLocalClientId || !string.Equals(m_lastHostIdentity, hostIdentity, StringComparison.Ordinal))
+            {
+                ResetClientSession("重连 / 通道编号或主机身份变化");
+            }
+            m_lastLocalClientId = localClientId;
+            m_lastHostIdentity = hostIdentity;
         }
 
         private void ResetClientSession(string why)

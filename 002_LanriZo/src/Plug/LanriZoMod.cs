@@ -100,6 +100,7 @@ namespace LanriZo.Plug
             var melee = new MeleeReplicaEngine(spawner, creatures, m_creatureWorld, parentField, diagnostics, m_terrain.TransportPort, m_config.MeleeMaxReach, "melee-sync", m_components);
             var mounts = new MountReplicaEngine(parentField, m_creatureWorld, diagnostics, "mount-sync", m_components);
             var skins = new PlayerSkinStore(spawner, parentField, diagnostics, skinCounters);
+            spawner.SkinMaterializer = skins;
             var vitals = new PlayerVitalsReplica(spawner, parentField, diagnostics, "player-vitals");
             var projectileHits = new ProjectileHitReplicaEngine(spawner, diagnostics, "projectile-hit");
             var remoteAudio = new RemoteActionAudioReplica(spawner, diagnostics, "remote-audio");

@@ -75,9 +75,10 @@ namespace LanriZo.Terrain
                 state.JoinApproved = true;
             }
             // 角色创建完成后的同一次加入：复用首次批准，不重复审批。
-            if (!state.JoinApproved
-                && state.Kind == ClientKind.Player
-                && TryConsumeProfileHandshakeApproval(state.Identity))
+            // 同一条已批准连接上的再次 Hello 也消费掉预批，免得它留给该身份之后的新连接。
+            if (state.Kind == ClientKind.Player
+                && TryConsumeProfileHandshakeApproval(state.Identity)
+                && !state.JoinApproved)
             {
                 state.JoinApproved = true;
                 SessionTrace?.Invoke(

@@ -17,6 +17,8 @@ public class ComponentGui : Component, IUpdateable
     private ButtonWidget m_fogButtonWidget = new BitmapButtonWidget { Name = "FogButton" };
     private ButtonWidget m_lightningButtonWidget = new BitmapButtonWidget { Name = "LightningButton" };
     private ButtonWidget m_mountButtonWidget = new BitmapButtonWidget { Name = "MountButton" };
+    /// <summary>Opens the player's own PlayerScreen (name and skin) over the running world.</summary>
+    private ButtonWidget m_editPlayerButtonWidget = new BitmapButtonWidget { Name = "EditPlayerButton" };
     /// <summary>The large message shown over the game (private in the host; the mods clear it by name).</summary>
     private object? m_message;
 
@@ -60,6 +62,7 @@ public class ComponentGui : Component, IUpdateable
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "MoreContents", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Near });
         // The column of buttons at the right edge (the voice HUD keeps its icon clear of it).
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center });
+        ControlsContainerWidget.Children.Add(m_editPlayerButtonWidget);
         guiWidget.Children.Add(ControlsContainerWidget);
         guiWidget.Children.Add(m_modalPanelContainerWidget);
         guiWidget.Children.Add(m_messageWidget);
@@ -69,6 +72,7 @@ public class ComponentGui : Component, IUpdateable
     /// <summary>Ends the small message when its time is up.</summary>
     public void Update(float dt)
     {
+        if (m_editPlayerButtonWidget.IsClicked && Entity.FindComponent<ComponentPlayer>() is { } player) ScreensManager.SwitchScreen("Player", player.PlayerData);
         if (m_messageWidget != null && m_messageWidget.Text.Length > 0 && Time.RealTime >= m_messageEndTime) m_messageWidget.Text = "";
     }
 }

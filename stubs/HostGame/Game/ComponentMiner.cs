@@ -70,6 +70,20 @@ public class ComponentMiner : Component, IUpdateable
         return false;
     }
 
+    /// <summary>Digs the cell out at once (the stand-in has no dig time); a player's dug block is counted in its statistics.</summary>
+    public void Dig(int x, int y, int z)
+    {
+        Project.FindSubsystem<SubsystemTerrain>(true).DestroyCell(0, x, y, z, 0, false, false);
+        if (ComponentPlayer != null) Project.FindSubsystem<SubsystemPlayerStats>(true).GetPlayerStats(ComponentPlayer.PlayerData.PlayerIndex).BlocksDug++;
+    }
+
+    /// <summary>Places the value at the cell; a player's placed block is counted in its statistics.</summary>
+    public void Place(int x, int y, int z, int value)
+    {
+        Project.FindSubsystem<SubsystemTerrain>(true).ChangeCell(x, y, z, value);
+        if (ComponentPlayer != null) Project.FindSubsystem<SubsystemPlayerStats>(true).GetPlayerStats(ComponentPlayer.PlayerData.PlayerIndex).BlocksPlaced++;
+    }
+
     /// <summary>The nearest terrain cell or body (whichever the flags allow) along the ray within reach.</summary>
     public object Raycast(Ray3 ray, RaycastMode mode, bool raycastTerrain = true, bool raycastBodies = true, bool raycastMovingBlocks = true)
     {
