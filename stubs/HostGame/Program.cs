@@ -169,7 +169,7 @@ public static class Program
                 case "cell": Cell(Ints(args, 3)); break;
                 case "interact": Interact(Ints(args, 3)); break;
                 case "circuit": Circuit(Ints(args, 3)); break;
-                case "pickable": AddPickable(Floats(args, 5)); break;
+                case "pickable": AddPickable(Floats(args, args.Length == 8 ? 8 : 5)); break;
                 case "pickables": Pickables(); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
@@ -374,11 +374,11 @@ public static class Program
         if (count == 0) Console.WriteLine($"circuit {p[0]} {p[1]} {p[2]}: no element");
     }
 
-    /// <summary>"pickable VALUE COUNT X Y Z": an item (COUNT of VALUE) is added to the world at that point, lying still.</summary>
+    /// <summary>"pickable VALUE COUNT X Y Z [VX VY VZ]": an item (COUNT of VALUE) is added to the world at that point, lying still or thrown with that velocity.</summary>
     private static void AddPickable(float[] a)
     {
         SubsystemPickables pickables = GameManager.Project?.FindSubsystem<SubsystemPickables>() ?? throw new InvalidOperationException("no world open (type play)");
-        Pickable pickable = pickables.AddPickable((int)a[0], (int)a[1], new Vector3(a[2], a[3], a[4]), null, null);
+        Pickable pickable = pickables.AddPickable((int)a[0], (int)a[1], new Vector3(a[2], a[3], a[4]), a.Length == 8 ? new Vector3(a[5], a[6], a[7]) : null, null);
         Console.WriteLine($"pickable added: value {pickable.Value} count {pickable.Count} at {pickable.Position}");
     }
 

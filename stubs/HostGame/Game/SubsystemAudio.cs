@@ -6,10 +6,10 @@ namespace Game;
 
 public class SubsystemAudio : Subsystem, IUpdateable
 {
-    private class SoundInfo
+    private struct SoundInfo
     {
         public double Time;
-        public string Name = "";
+        public string Name;
         public float Volume;
         public float Pitch;
         public float Pan;
@@ -21,6 +21,8 @@ public class SubsystemAudio : Subsystem, IUpdateable
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
     public ReadOnlyList<Vector3> ListenerPositions => new(m_listenerPositions);
+
+    private double GameTime => Project.FindSubsystem<SubsystemTime>()?.GameTime ?? 0.0;
 
     /// <summary>Distance to the nearest listener (infinite with no listener).</summary>
     public float CalculateListenerDistance(Vector3 p)
@@ -42,14 +44,14 @@ public class SubsystemAudio : Subsystem, IUpdateable
         float distance = CalculateListenerDistance(position);
         float loudness = volume * CalculateVolume(distance, minDistance);
         if (loudness <= 0f || float.IsNaN(loudness)) return;
-        m_queuedSounds.Add(new SoundInfo { Time = global::Engine.Time.FrameStartTime + delay, Name = name, Volume = loudness, Pitch = pitch, Pan = 0f });
+        m_queuedSounds.Add(new SoundInfo { Time = GameTime + delay, Name = name, Volume = loudness, Pitch = pitch, Pan = 0f });
     }
 
-    /// <summary>With autoDelay the sound is delayed by its travel time to the nearest listener.</summary>
+    /// <summary>With autoDelay the sound is delayed by its travel time to the nearest listener (120 cells a second, as the mods reckon it back).</summary>
     public void PlaySound(string name, float volume, float pitch, Vector3 position, float minDistance, bool autoDelay)
     {
         float distance = CalculateListenerDistance(position);
-        PlaySound(name, volume, pitch, position, minDistance, autoDelay && float.IsFinite(distance) ? distance / 343f : 0f);
+        PlaySound(name, volume, pitch, position, minDistance, autoDelay && float.IsFinite(distance) ? distance / 120f : 0f);
     }
 
     /// <summary>Plays one sound of the named folder (the folder name itself stands for it here).</summary>
@@ -61,7 +63,7 @@ public class SubsystemAudio : Subsystem, IUpdateable
     /// <summary>Takes the due sounds off the queue and refreshes the listeners from the players' bodies.</summary>
     public virtual void Update(float dt)
     {
-        double now = global::Engine.Time.FrameStartTime;
+        double now = GameTime;
         m_queuedSounds.RemoveAll(s => s.Time <= now);
         m_listenerPositions.Clear();
         SubsystemPlayers? players = Project.FindSubsystem<SubsystemPlayers>();

@@ -17,13 +17,14 @@ public class SubsystemElectricBlockBehavior : SubsystemBlockBehavior
 
     public override void OnBlockRemoved(int value, int newValue, int x, int y, int z) => SubsystemElectricity.OnElectricElementBlockRemoved(x, y, z);
 
-    /// <summary>A switch's lever turns over (the cell changes, so its element is made again with the new voltage).</summary>
+    /// <summary>A switch's lever turns over with a click (the cell changes, so its element is made again with the new voltage).</summary>
     public override bool OnInteract(TerrainRaycastResult raycastResult, ComponentMiner componentMiner)
     {
         CellFace cell = raycastResult.CellFace;
         int value = SubsystemTerrain.Terrain.GetCellValue(cell.X, cell.Y, cell.Z);
         if (Terrain.ExtractContents(value) != SwitchBlock.Index) return false;
         SubsystemTerrain.ChangeCell(cell.X, cell.Y, cell.Z, SwitchBlock.SetLeverState(value, !SwitchBlock.GetLeverState(value)));
+        SubsystemElectricity.SubsystemAudio?.PlaySound("Audio/Click", 1f, 0f, new Engine.Vector3(cell.X, cell.Y, cell.Z), 2f, true);
         return true;
     }
 

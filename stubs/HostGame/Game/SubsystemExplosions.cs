@@ -71,7 +71,9 @@ public class SubsystemExplosions : Subsystem, IUpdateable
         }
     }
 
-    /// <summary>Cells that took pressure of at least 1 are cleared.</summary>
+    /// <summary>Cells that took pressure of at least 1 are cleared; each body with health is injured by the pressure around it
+    /// (pressure / (60 (1 + d²)) per cell at distance d from the body's centre, so a keg's blast takes 0.1 from a body 3 cells off);
+    /// the strongest blast is heard.</summary>
     private void PostprocessExplosions(bool playExplosionSound)
     {
         Terrain? terrain = SubsystemTerrain?.Terrain;
@@ -80,6 +82,22 @@ public class SubsystemExplosions : Subsystem, IUpdateable
         {
             if (entry.Value >= 1f && terrain.IsCellValid(entry.Key.X, entry.Key.Y, entry.Key.Z)) SubsystemTerrain.ChangeCell(entry.Key.X, entry.Key.Y, entry.Key.Z, 0, true);
         }
+        foreach (ComponentBody body in Project.FindSubsystem<SubsystemBodies>()?.Bodies ?? Array.Empty<ComponentBody>())
+        {
+            ComponentHealth? health = body.Entity.FindComponent<ComponentHealth>();
+            if (health == null) continue;
+            Vector3 center = body.Position + new Vector3(0f, body.StanceBoxSize.Y / 2f, 0f);
+            float damage = 0f;
+            foreach (KeyValuePair<Point3, float> entry in m_pressureByPoint.Entries)
+                damage += entry.Value / (60f * (1f + Vector3.DistanceSquared(center, new Vector3(entry.Key.X + 0.5f, entry.Key.Y + 0.5f, entry.Key.Z + 0.5f))));
+            if (damage >= 0.01f) health.Injure(damage, null!, false, "Blasted by an explosion");
+        }
+        if (!playExplosionSound || !m_pressureByPoint.Entries.Any()) return;
+        KeyValuePair<Point3, float> loudest = m_pressureByPoint.Entries.MaxBy(e => e.Value);
+        float pressure = loudest.Value;
+        (string sound, float minDistance) = pressure > 3000f ? ("Audio/Explosion7", 53f) : pressure > 1500f ? ("Audio/Explosion6", 45f) : pressure > 600f ? ("Audio/Explosion5", 38f)
+            : pressure > 250f ? ("Audio/Explosion4", 32f) : pressure > 100f ? ("Audio/Explosion3", 27f) : pressure > 30f ? ("Audio/Explosion2", 23f) : ("Audio/Explosion1", 20f);
+        Project.FindSubsystem<SubsystemAudio>()?.PlaySound(sound, 1f, 0f, new Vector3(loudest.Key.X + 0.5f, loudest.Key.Y + 0.5f, loudest.Key.Z + 0.5f), minDistance, true);
     }
 
     protected override void Load(ValuesDictionary valuesDictionary)

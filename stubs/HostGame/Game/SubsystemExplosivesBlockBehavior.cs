@@ -26,7 +26,10 @@ public class SubsystemExplosivesBlockBehavior : SubsystemBlockBehavior, IUpdatea
         return true;
     }
 
-    /// <summary>Counts every fuse down; a burnt-out fuse removes its block (no blast is simulated here).</summary>
+    /// <summary>The stand-in's blast pressure of an explosive block whose fuse has burnt out.</summary>
+    public const float ExplosionPressure = 60f;
+
+    /// <summary>Counts every fuse down; a burnt-out fuse sets off its block's explosion (which removes the block).</summary>
     public virtual void Update(float dt)
     {
         foreach (ExplosiveData data in m_explosiveDataByPoint.Values.ToList())
@@ -34,7 +37,7 @@ public class SubsystemExplosivesBlockBehavior : SubsystemBlockBehavior, IUpdatea
             data.TimeToExplosion -= dt;
             if (data.TimeToExplosion > 0f) continue;
             m_explosiveDataByPoint.Remove(data.Point);
-            SubsystemTerrain.ChangeCell(data.Point.X, data.Point.Y, data.Point.Z, 0, true);
+            Project.FindSubsystem<SubsystemExplosions>()?.AddExplosion(data.Point.X, data.Point.Y, data.Point.Z, ExplosionPressure, false, false);
         }
     }
 

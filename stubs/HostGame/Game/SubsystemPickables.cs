@@ -35,7 +35,7 @@ public class SubsystemPickables : Subsystem, IUpdateable
     public const float PickupDistance = 1.5f;
 
     /// <summary>Players close to a pickable take it into their inventory (what fits); moves unstuck pickables by their
-    /// velocity (or straight to FlyToPosition) and drops the removed ones (those fully picked up at once).</summary>
+    /// velocity (or straight to FlyToPosition), splashes (once) those that get into water, and drops the removed ones (those fully picked up at once).</summary>
     public virtual void Update(float dt)
     {
         IEnumerable<ComponentPlayer> players = (IEnumerable<ComponentPlayer>?)Project.FindSubsystem<SubsystemPlayers>()?.ComponentPlayers ?? Array.Empty<ComponentPlayer>();
@@ -56,6 +56,7 @@ public class SubsystemPickables : Subsystem, IUpdateable
             }
             if (pickable.FlyToPosition.HasValue) pickable.Position = pickable.FlyToPosition.Value;
             else if (!pickable.StuckMatrix.HasValue) pickable.Position += pickable.Velocity * dt;
+            if (!pickable.SplashGenerated && SubsystemProjectiles.Splash(Project, pickable.Position)) pickable.SplashGenerated = true;
         }
     }
 }

@@ -49,7 +49,22 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
         if (particleSystem is ParticleSystemBase system) Project.FindSubsystem<SubsystemParticles>()?.AddParticleSystem(system);
     }
 
-    /// <summary>Moves and spins each projectile, keeps its trail on it, and drops the removed ones.</summary>
+    internal static bool IsInWater(Project project, Vector3 position)
+    {
+        Terrain? terrain = project.FindSubsystem<SubsystemTerrain>()?.Terrain;
+        return terrain != null && BlocksManager.Blocks[Terrain.ExtractContents(terrain.GetCellValue(Terrain.ToCell(position.X), Terrain.ToCell(position.Y), Terrain.ToCell(position.Z)))] is WaterBlock;
+    }
+
+    /// <summary>In a water cell: a splash (particles and a sound) at that point; false elsewhere.</summary>
+    internal static bool Splash(Project project, Vector3 position)
+    {
+        if (!IsInWater(project, position)) return false;
+        project.FindSubsystem<SubsystemParticles>()?.AddParticleSystem(new WaterSplashParticleSystem(project.FindSubsystem<SubsystemTerrain>(), position, false));
+        project.FindSubsystem<SubsystemAudio>()?.PlayRandomSound("Audio/Splashes", 1f, 0f, position, 6f, true);
+        return true;
+    }
+
+    /// <summary>Moves and spins each projectile, keeps its trail on it, splashes one that gets from out of water into it, and drops the removed ones.</summary>
     public virtual void Update(float dt)
     {
         foreach (Projectile projectile in m_projectiles.ToList())
@@ -61,7 +76,9 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
                 ProjectileRemoved?.Invoke(projectile);
                 continue;
             }
+            bool wasInWater = IsInWater(Project, projectile.Position);
             projectile.Position += projectile.Velocity * dt;
+            if (!wasInWater) Splash(Project, projectile.Position);
             projectile.Rotation += projectile.AngularVelocity * dt;
             if (projectile.TrailParticleSystem != null) projectile.TrailParticleSystem.Position = projectile.Position + projectile.TrailOffset;
         }
