@@ -20,6 +20,8 @@ public static class Program
 
     private static readonly ConcurrentQueue<string?> s_commands = new();
     private static readonly HashSet<string> s_frameErrors = new();
+    /// <summary>The pointer of the coming frames' drag (the "drag" command); released when empty.</summary>
+    private static readonly Queue<Vector2> s_dragPoints = new();
     private static int s_framesToRun;
     private static bool s_quit;
 
@@ -137,6 +139,7 @@ public static class Program
     {
         Time.BeginFrame();
         ClickableWidget.BeginFrame();
+        if (s_dragPoints.TryDequeue(out Vector2 dragPoint)) ScreensManager.RootWidget.Input.Drag = dragPoint;
         ScreensManager.Update();
     }
 
@@ -168,6 +171,9 @@ public static class Program
                 case "use": Use(Ints(args, 3)); break;
                 case "cell": Cell(Ints(args, 3)); break;
                 case "interact": Interact(Ints(args, 3)); break;
+                case "edit": RequirePlayer().ComponentInput.NextInput.EditItem = true; Console.WriteLine("edit active item next frame"); break;
+                case "drag": Drag(args); break;
+                case "slots": Slots(args.Length == 0 ? null : Ints(args, 3)); break;
                 case "circuit": Circuit(Ints(args, 3)); break;
                 case "pickable": AddPickable(Floats(args, 5)); break;
                 case "pickables": Pickables(); break;
@@ -355,6 +361,29 @@ public static class Program
         Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
         player.ComponentInput.NextInput.Interact = new Ray3(eye, Vector3.Normalize(new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f) - eye));
         Console.WriteLine($"interact {p[0]} {p[1]} {p[2]} next frame");
+    }
+
+    /// <summary>A drag from one visible widget to another: pressed on FROM's centre this frame, moved to TO's centre the next, released the one after.</summary>
+    private static void Drag(string[] args)
+    {
+        if (args.Length != 2) throw new ArgumentException("expected two widget names");
+        Widget.LayoutWidget(ScreensManager.RootWidget, ScreensManager.ScreenSize);
+        Widget from = FindVisible(ScreensManager.RootWidget, args[0]) ?? throw new ArgumentException("no visible widget named " + args[0]);
+        Widget to = FindVisible(ScreensManager.RootWidget, args[1]) ?? throw new ArgumentException("no visible widget named " + args[1]);
+        s_dragPoints.Enqueue(from.WidgetToScreen(from.ActualSize * 0.5f));
+        s_dragPoints.Enqueue(to.WidgetToScreen(to.ActualSize * 0.5f));
+        Console.WriteLine($"dragging {args[0]} to {args[1]}");
+    }
+
+    /// <summary>The slots of the local player's inventory, or of the block entity at a cell (with a furnace's heat and smelting progress).</summary>
+    private static void Slots(int[]? p)
+    {
+        ComponentInventoryBase? inventory = p == null
+            ? RequirePlayer().ComponentMiner?.Inventory as ComponentInventoryBase
+            : GameManager.Project?.FindSubsystem<SubsystemBlockEntities>(true).GetBlockEntity(p[0], p[1], p[2])?.Entity.FindComponent<ComponentInventoryBase>();
+        if (inventory == null) { Console.WriteLine("slots: no inventory" + (p == null ? "" : $" at {p[0]} {p[1]} {p[2]}")); return; }
+        string furnace = inventory is ComponentFurnace f ? $" heat {f.HeatLevel.ToString(CultureInfo.InvariantCulture)} progress {f.SmeltingProgress.ToString("0.##", CultureInfo.InvariantCulture)}" : "";
+        Console.WriteLine($"slots {inventory.GetType().Name} ({inventory.SlotsCount}, active {inventory.ActiveSlotIndex}){furnace}: " + string.Join(" ", Enumerable.Range(0, inventory.SlotsCount).Select(i => inventory.GetSlotCount(i) > 0 ? $"{i}:{inventory.GetSlotValue(i)}x{inventory.GetSlotCount(i)}" : $"{i}:-")));
     }
 
     /// <summary>The circuit elements at a cell: per mounting face, the element's type, its own voltage (m_voltage, where it has one) and its output.</summary>

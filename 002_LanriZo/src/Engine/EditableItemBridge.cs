@@ -268,9 +268,9 @@ namespace LanriZo.Engine
             // accepts, so they are treated as a failed store.
             if (newId < 0 || newId >= 1000) { reason = "store-failed"; return false; }
             authoritativeValue = Game.Terrain.ReplaceData(expected, newId);
-            // The whole stack is replaced by a single item carrying the new data id. Removing
-            // int.MaxValue clears the slot whatever count it held.
-            inventory.RemoveSlotItems(slot, int.MaxValue); inventory.AddSlotItems(slot, authoritativeValue, 1);
+            // The whole stack takes the new data id and keeps its count.
+            int count = inventory.GetSlotCount(slot);
+            inventory.RemoveSlotItems(slot, count); inventory.AddSlotItems(slot, authoritativeValue, count);
             dataId = newId; authoritativeData = request.Data;
             CacheHostItem(request.Kind, newId, request.Data);
             return true;
@@ -296,8 +296,9 @@ namespace LanriZo.Engine
             // without setting a reason.
             if (newId < 0) return false;
             authoritativeValue = Game.Terrain.ReplaceData(expectedValue, newId);
-            inventory.RemoveSlotItems(slotIndex, int.MaxValue);
-            inventory.AddSlotItems(slotIndex, authoritativeValue, 1);
+            int count = inventory.GetSlotCount(slotIndex);
+            inventory.RemoveSlotItems(slotIndex, count);
+            inventory.AddSlotItems(slotIndex, authoritativeValue, count);
             dataId = newId;
             CacheHostItem(kind, newId, data);
             ModLog.Info("[ZalneRex][editable-item] host local edit kind=" + kind + " slot=" + slotIndex + " dataId=" + newId + " payloadBytes=" + (data == null ? 0 : data.Length) + " first=" + (data != null && data.Length > 0 ? data[0].ToString() : "0"));
@@ -320,7 +321,8 @@ namespace LanriZo.Engine
                 // untouched. Pending state is cleared either way.
                 if (inventory != null && slotIndex >= 0 && slotIndex < inventory.SlotsCount && authoritativeValue != 0 && authoritativeValue != inventory.GetSlotValue(slotIndex))
                 {
-                    inventory.RemoveSlotItems(slotIndex, int.MaxValue); inventory.AddSlotItems(slotIndex, authoritativeValue, 1);
+                    int count = inventory.GetSlotCount(slotIndex);
+                    inventory.RemoveSlotItems(slotIndex, count); inventory.AddSlotItems(slotIndex, authoritativeValue, count);
                 }
                 m_pendingItemInventory = null;
                 m_pendingItemSlot = -1;

@@ -33,6 +33,9 @@ public static class BlocksManager
         blocks[SevenSegmentDisplayBlock.Index] = new SevenSegmentDisplayBlock();
         blocks[LedBlock.Index] = new LedBlock();
         blocks[FurnitureBlock.Index] = new FurnitureBlock();
+        blocks[ChestBlock.Index] = new ChestBlock();
+        blocks[FurnaceBlock.Index] = new FurnaceBlock();
+        blocks[LitFurnaceBlock.Index] = new LitFurnaceBlock();
         for (int i = 0; i < blocks.Length; i++)
         {
             blocks[i] ??= new Block();

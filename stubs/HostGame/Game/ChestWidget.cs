@@ -7,6 +7,12 @@ public class ChestWidget : CanvasWidget
     {
         Inventory = inventory;
         Chest = chest;
+        HorizontalAlignment = WidgetAlignment.Center;
+        VerticalAlignment = WidgetAlignment.Center;
+        var panel = new StackPanelWidget { Direction = LayoutDirection.Vertical };
+        panel.Children.Add(InventorySlotWidget.CreateGrid("ChestWidget.ChestSlot", chest, 8));
+        panel.Children.Add(InventorySlotWidget.CreateGrid("ChestWidget.InventorySlot", inventory, 8));
+        Children.Add(panel);
     }
 
     public IInventory Inventory { get; }

@@ -42,12 +42,18 @@ public class ComponentMiner : Component, IUpdateable
         if (Inventory != null) Inventory.RemoveSlotItems(Inventory.ActiveSlotIndex, removeCount);
     }
 
-    /// <summary>After the input: the frame's Interact ray (if the player's input still has one) is offered to the
+    /// <summary>After the input: the frame's EditItem edits the active item; the frame's Interact ray (if the player's input still has one) is offered to the
     /// block behaviours of the cell it hits, until one handles it.</summary>
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
     public void Update(float dt)
     {
+        // The frame's EditItem input edits the active item through its block behaviours.
+        if (ComponentPlayer?.ComponentInput?.PlayerInput.EditItem == true && Inventory != null)
+        {
+            foreach (SubsystemBlockBehavior behavior in Project.FindSubsystem<SubsystemBlockBehaviors>(true).GetBlockBehaviors(Terrain.ExtractContents(ActiveBlockValue)))
+                if (behavior.OnEditInventoryItem(Inventory, Inventory.ActiveSlotIndex, ComponentPlayer)) break;
+        }
         if (ComponentPlayer?.ComponentInput?.PlayerInput.Interact is not Ray3 ray || Raycast<TerrainRaycastResult>(ray, RaycastMode.Interaction) is not TerrainRaycastResult result) return;
         SubsystemBlockBehaviors? behaviors = Project.FindSubsystem<SubsystemBlockBehaviors>(false);
         if (behaviors == null) return;

@@ -1,7 +1,7 @@
 // Stand-in for the host game's MemoryBankElectricElement (members the mods call; private fields read by name).
 namespace Game;
 
-public class MemoryBankElectricElement : RotateableElectricElement
+public class MemoryBankElectricElement : ElectricElement
 {
     private float m_voltage;
     private bool m_writeAllowed;

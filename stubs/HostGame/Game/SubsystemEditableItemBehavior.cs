@@ -34,6 +34,10 @@ public class SubsystemEditableItemBehavior<T> : SubsystemBlockBehavior where T :
         return id;
     }
 
+    /// <summary>Interacting with the block edits it.</summary>
+    public override bool OnInteract(TerrainRaycastResult raycastResult, ComponentMiner componentMiner) =>
+        OnEditBlock(raycastResult.CellFace.X, raycastResult.CellFace.Y, raycastResult.CellFace.Z, raycastResult.Value, componentMiner.ComponentPlayer);
+
     /// <summary>A removed block takes its data along.</summary>
     public override void OnBlockRemoved(int value, int newValue, int x, int y, int z) => m_blocksData.Remove(new Point3(x, y, z));
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host game's TruthTableCircuitElectricElement (members the mods call): the element a truth table gate makes.
 namespace Game;
 
-public class TruthTableCircuitElectricElement : RotateableElectricElement
+public class TruthTableCircuitElectricElement : ElectricElement
 {
     private float m_voltage;
 
