@@ -12,7 +12,7 @@ public class GameWidget : CanvasWidget
         VerticalAlignment = WidgetAlignment.Stretch;
         GuiWidget = new CanvasWidget { Name = "Gui", HorizontalAlignment = WidgetAlignment.Stretch, VerticalAlignment = WidgetAlignment.Stretch };
         Children.Add(GuiWidget);
-        Children.Add(new DragHostWidget { Name = "DragHost", HorizontalAlignment = WidgetAlignment.Stretch, VerticalAlignment = WidgetAlignment.Stretch });
+        Children.Add(new DragHostWidget { Name = "DragHost", IsHitTestVisible = false, HorizontalAlignment = WidgetAlignment.Stretch, VerticalAlignment = WidgetAlignment.Stretch });
         m_cameras.Add(new FppCamera(this));
         m_cameras.Add(new DeathCamera(this));
         ActiveCamera = m_cameras[0];
