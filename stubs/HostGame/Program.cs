@@ -171,6 +171,7 @@ public static class Program
                 case "circuit": Circuit(Ints(args, 3)); break;
                 case "pickable": AddPickable(Floats(args, 5)); break;
                 case "pickables": Pickables(); break;
+                case "designs": Designs(); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
@@ -389,6 +390,22 @@ public static class Program
         int index = 0;
         foreach (Pickable pickable in pickables.Pickables) Console.WriteLine($"pickable {index++}: value {pickable.Value} count {pickable.Count} at {pickable.Position}");
         if (index == 0) Console.WriteLine("no pickables");
+    }
+
+    /// <summary>The world's furniture designs: index, name, resolution, the cells that hold it and its furniture item value.</summary>
+    private static void Designs()
+    {
+        SubsystemFurnitureBlockBehavior furniture = GameManager.Project?.FindSubsystem<SubsystemFurnitureBlockBehavior>() ?? throw new InvalidOperationException("no world open (type play)");
+        int count = 0;
+        for (int i = 0; i < SubsystemFurnitureBlockBehavior.MaxFurnitureDesigns; i++)
+        {
+            FurnitureDesign design = furniture.GetDesign(i);
+            if (design == null) continue;
+            count++;
+            int value = Terrain.MakeBlockValue(FurnitureBlock.Index, 0, FurnitureBlock.SetDesignIndex(0, design.Index, design.ShadowStrengthFactor, design.IsLightEmitter));
+            Console.WriteLine($"design {i}: \"{design.Name}\" resolution {design.Resolution} uses {design.TerrainUseCount} value {value}");
+        }
+        if (count == 0) Console.WriteLine("no designs");
     }
 
     private static void Cell(int[] p)

@@ -2008,7 +2008,7 @@ namespace LanriZo.Engine
         }
 
         /// <summary>
-        ///     保护设计不被原生 GarbageCollectDesigns 清掉：把 m_terrainUseCount 置 1，使设计在没有方块引用时也保留。
+        ///     保护设计不被原生 GarbageCollectDesigns 清掉：m_terrainUseCount 为 0 时置 1，使设计在没有方块引用时也保留；已有方块引用的计数不动。
         /// </summary>
         private void ProtectFromGarbageCollection(FurnitureDesign? design)
         {
@@ -2016,7 +2016,8 @@ namespace LanriZo.Engine
                 return;
             try
             {
-                m_parentField.ModifyParentField(design, "m_terrainUseCount", 1, typeof(FurnitureDesign));
+                if (m_parentField.GetParentField<int>(design, "m_terrainUseCount", typeof(FurnitureDesign)) < 1)
+                    m_parentField.ModifyParentField(design, "m_terrainUseCount", 1, typeof(FurnitureDesign));
             }
             catch (Exception e)
             {

@@ -11,6 +11,8 @@ public static class BlocksManager
         blocks[WaterBlock.Index] = new WaterBlock();
         blocks[MagmaBlock.Index] = new MagmaBlock();
         blocks[FallenLeavesBlock.Index] = new FallenLeavesBlock();
+        blocks[SandBlock.Index] = new SandBlock();
+        blocks[GravelBlock.Index] = new GravelBlock();
         blocks[HammerBlock.Index] = new HammerBlock();
         blocks[BowBlock.Index] = new BowBlock { IsAimable = true };
         blocks[CrossbowBlock.Index] = new CrossbowBlock { IsAimable = true };

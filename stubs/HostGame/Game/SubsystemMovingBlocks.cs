@@ -82,7 +82,10 @@ public class SubsystemMovingBlocks : Subsystem, IUpdateable
         }
     }
 
-    /// <summary>Moves each set toward its target at its speed; a set that arrives (or was stopped) is reported through Stopped.</summary>
+    /// <summary>Moves each set toward its target: its speed grows by its acceleration and each step keeps (1 - drag) of it.
+    /// A set that tests collision and would enter a cell that is not air reports that cell through CollidedWithTerrain;
+    /// a set stopped there rests on the whole cell nearest to where it was. A set that arrives (or was stopped) is
+    /// reported through Stopped.</summary>
     public virtual void Update(float dt)
     {
         foreach (IMovingBlockSet item in m_movingBlockSets.ToList())
@@ -90,13 +93,37 @@ public class SubsystemMovingBlocks : Subsystem, IUpdateable
             if (item is not MovingBlockSet set) continue;
             if (!set.Stopped)
             {
+                set.Speed = MathF.Max((set.Speed + set.Acceleration * dt) * (1f - set.Drag), 0f);
                 Vector3 delta = set.TargetPosition - set.Position;
                 float distance = delta.Length();
-                float step = MathF.Max(set.Speed, 0f) * dt;
-                set.Position = distance <= step || distance == 0f ? set.TargetPosition : set.Position + delta * (step / distance);
+                float step = set.Speed * dt;
+                Vector3 next = distance <= step || distance == 0f ? set.TargetPosition : set.Position + delta * (step / distance);
+                Point3? hit = set.TestCollision ? FindTerrainCollision(set, next) : null;
+                if (hit.HasValue) CollidedWithTerrain?.Invoke(set, hit.Value);
+                if (set.Stopped) set.Position = new Vector3(MathF.Round(set.Position.X), MathF.Round(set.Position.Y), MathF.Round(set.Position.Z));
+                else set.Position = next;
                 if (set.Position == set.TargetPosition) set.Stopped = true;
             }
             if (set.Stopped) Stopped?.Invoke(set);
         }
+    }
+
+    /// <summary>The first cell that is not air under a block of the set at that position.</summary>
+    private Point3? FindTerrainCollision(MovingBlockSet set, Vector3 position)
+    {
+        Terrain? terrain = Project.FindSubsystem<SubsystemTerrain>(false)?.Terrain;
+        if (terrain == null) return null;
+        foreach (MovingBlock block in set.BlocksList)
+        {
+            Vector3 min = position + new Vector3(block.Offset);
+            Point3 from = Terrain.ToCell(min + new Vector3(0.001f)), to = Terrain.ToCell(min + new Vector3(0.999f));
+            for (int x = from.X; x <= to.X; x++)
+                for (int y = from.Y; y <= to.Y; y++)
+                    for (int z = from.Z; z <= to.Z; z++)
+                    {
+                        if (terrain.IsCellValid(x, y, z) && Terrain.ExtractContents(terrain.GetCellValue(x, y, z)) != 0) return new Point3(x, y, z);
+                    }
+        }
+        return null;
     }
 }
