@@ -1366,7 +1366,7 @@ namespace LanriZo.Modules
                 {
                     m_clientWasConnected = false;
                     m_sessionStale = true;
-                    Info("统计同步：连接已断开 → 停止上报，本机统计留在本机（重连后主机会重发本机身份的恢复快照）");
+                            Info("统计同步：连接已断开 → 停止上报，本机统计留在本机（重连后主机会重发本机身份的恢复快照）");
                 }
                 return;
             }
@@ -1493,7 +1493,10 @@ namespace LanriZo.Modules
                 if (m_sessionStale || hostChanged || idChanged) { ResetClientSession("重连 / 换了主机"); }
                 m_sessionStale = false;
             }
-            else if (localClientId != m_lastLocalClientId || !string.Equals(m_lastHostIdentity, hostIdentity, StringComparison.Ordinal))
+            // Here too an unassigned id (-1) or empty host identity becoming known is not a change:
+            // the id arrives after the new session's restore snapshot, which must survive it.
+            else if ((m_lastLocalClientId >= 0 && localClientId != m_lastLocalClientId)
+                || (m_lastHostIdentity.Length > 0 && !string.Equals(m_lastHostIdentity, hostIdentity, StringComparison.Ordinal)))
             {
                 ResetClientSession("重连 / 通道编号或主机身份变化");
             }
