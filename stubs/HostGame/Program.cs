@@ -171,6 +171,8 @@ public static class Program
                 case "circuit": Circuit(Ints(args, 3)); break;
                 case "pickable": AddPickable(Floats(args, 5)); break;
                 case "pickables": Pickables(); break;
+                case "spawn": Spawn(args); break;
+                case "attack": Attack(Ints(args, 1)[0]); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
@@ -410,9 +412,36 @@ public static class Program
             ComponentFrame? frame = entity.FindComponent<ComponentFrame>();
             if (frame == null) continue;
             string name = entity.FindComponent<ComponentPlayer>()?.PlayerData?.Name is { Length: > 0 } player ? " " + player : "";
-            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{(avatars.Contains(entity) ? " (avatar)" : "")}");
+            // A creature's health, and what a rider rides.
+            string health = entity.FindComponent<ComponentHealth>() is ComponentHealth h ? $" health {h.Health:0.###}" : "";
+            string rides = entity.FindComponent<ComponentRider>()?.Mount?.ComponentBody is ComponentBody mount ? $" rides {mount.Entity.ValuesDictionary.DatabaseObject?.Name} at {mount.Position}" : "";
+            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{health}{rides}{(avatars.Contains(entity) ? " (avatar)" : "")}");
         }
         if (index == 0) Console.WriteLine("no entities with a position");
+    }
+
+    /// <summary>"spawn TEMPLATE X Y Z": the creature spawner makes a creature of that template at that point at its next update.</summary>
+    private static void Spawn(string[] args)
+    {
+        if (args.Length != 4) throw new ArgumentException("spawn TEMPLATE X Y Z");
+        SubsystemCreatureSpawn spawn = GameManager.Project?.FindSubsystem<SubsystemCreatureSpawn>() ?? throw new InvalidOperationException("no world open (type play)");
+        float[] p = Floats(args[1..], 3);
+        spawn.RequestSpawn(args[0], new Vector3(p[0], p[1], p[2]));
+        Console.WriteLine($"spawn {args[0]} at {p[0]} {p[1]} {p[2]} next frame");
+    }
+
+    /// <summary>"attack N": the player's melee attack on entity N of "entities" (ComponentMiner.AttackBody with the player's attack power, from its eyes).</summary>
+    private static void Attack(int n)
+    {
+        ComponentPlayer player = RequirePlayer();
+        ComponentBody target = player.Project.Entities.Where(e => e.FindComponent<ComponentFrame>() != null).ElementAtOrDefault(n)?.FindComponent<ComponentBody>()
+            ?? throw new ArgumentException("no entity " + n + " with a body");
+        ComponentHealth? health = target.Entity.FindComponent<ComponentHealth>();
+        float before = health?.Health ?? 0f;
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        Vector3 hitPoint = target.Position + new Vector3(0f, target.StanceBoxSize.Y / 2f, 0f);
+        ComponentMiner.AttackBody(target, player, hitPoint, Vector3.Normalize(hitPoint - eye), player.ComponentMiner?.AttackPower ?? 1f, true);
+        Console.WriteLine($"attack entity {n}: health {before:0.###} -> {health?.Health ?? 0f:0.###}");
     }
 
     /// <summary>The open world's subsystems in load order (a mod's replacing subclass under its own name), with the contents each block behaviour handles.</summary>

@@ -121,8 +121,8 @@ namespace LanriZo.Engine
         }
 
         /// <summary>
-        /// Creatures inside a remote player's region that native despawning removes during the
-        /// scope are put back into the project when the scope ends.
+        /// Living creatures inside a remote player's region that native despawning removes during
+        /// the scope are put back into the project when the scope ends (a dead one's body goes).
         /// </summary>
         public IDisposable BeginRemoteDespawnProtectionScope()
         {
@@ -131,7 +131,7 @@ namespace LanriZo.Engine
             {
                 foreach (Entity entity in m_project.Entities)
                 {
-                    if (!IsNaturalCreature(entity)) continue;
+                    if (!IsNaturalCreature(entity) || entity.FindComponent<ComponentHealth>()?.Health <= 0f) continue;
                     ComponentBody body = entity.FindComponent<ComponentBody>();
                     if (body != null && InAnyRegion(body.Position)) protectedEntities.Add(entity);
                 }

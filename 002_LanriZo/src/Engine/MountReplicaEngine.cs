@@ -39,6 +39,9 @@ namespace LanriZo.Engine
 		private int m_nextBoatKey = -1;
 		private bool m_localRiding;
 		private int m_localRideKey;
+		//<summary>Host: the mount its own player rides (as last broadcast) and the sequence of its own states.</summary>
+		private Entity m_hostRideEntity;
+		private long m_hostStateSequence;
 		private ModelProj m_guiProject;
 		private SuComponentGuiExtension m_gui;
 		private readonly MultiplayerComponentExtensions m_components;
@@ -66,12 +69,14 @@ namespace LanriZo.Engine
 			{
 				DetachGui();
 				m_guiProject = project;
+				m_hostRideEntity = null;
 			}
 
 			if (project == null) return;
 			if (!clientReplica)
 			{
 				DetachGui();
+				PumpHostRiding(project);
 				return;
 			}
 			SubsystemPlayers players = project.FindSubsystem<SubsystemPlayers>(false);
@@ -101,6 +106,46 @@ namespace LanriZo.Engine
 			}
 
 			DetachGui();
+		}
+
+		//<summary>Host: registers the world's mounts under their creature keys, and broadcasts its own player's mounting and dismounting (the engine's native mount input did it).</summary>
+		private void PumpHostRiding(ModelProj project)
+		{
+			foreach (Entity entity in project.Entities)
+			{
+				int key = entity.FindComponent<ComponentMount>() != null ? HostKeyResolver?.Invoke(entity) ?? 0 : 0;
+				if (key > 0) RegisterHostMountEntity(entity, key);
+			}
+
+			ComponentPlayer localPlayer = null;
+			SubsystemPlayers players = project.FindSubsystem<SubsystemPlayers>(false);
+			if (players != null)
+			{
+				foreach (ComponentPlayer player in players.ComponentPlayers)
+				{
+					if (m_components.IsLocalPlayer(player))
+					{
+						localPlayer = player;
+						break;
+					}
+				}
+			}
+			ComponentBody mountBody = localPlayer?.ComponentRider?.Mount?.ComponentBody;
+			Entity mountEntity = mountBody?.Entity;
+			if (ReferenceEquals(mountEntity, m_hostRideEntity)) return;
+			int mountKey = mountEntity != null ? KeyOfEntity(mountEntity) : m_localRideKey;
+			// A creature without a network key yet cannot be named to the clients: wait for its key.
+			if (mountEntity != null && mountKey == 0) return;
+			m_hostRideEntity = mountEntity;
+			m_localRiding = mountEntity != null;
+			m_localRideKey = mountEntity != null ? mountKey : 0;
+			ComponentBody poseBody = mountBody ?? localPlayer?.ComponentBody;
+			// The host's own players are client 0.
+			MountStateData state = new MountStateData(0, 0, ++m_hostStateSequence,
+				mountEntity != null ? StateMounting : StateDismounting, mountKey,
+				poseBody?.Position ?? ModelVector3.Zero, poseBody?.Rotation ?? global::Engine.Quaternion.Identity);
+			LogThrottled("host-state:" + state.StateSequence, "主机本机乘骑状态：" + state.Describe(), 2000);
+			BroadcastState(state);
 		}
 
 		private void DetachGui()
@@ -134,7 +179,7 @@ namespace LanriZo.Engine
 			bool wantsMount = rider.Mount == null;
 			ComponentMount mount = wantsMount ? rider.FindNearestMount() : null;
 			int mountKey = 0;
-			if (mount != null) m_keyByEntity.TryGetValue(mount.ComponentBody?.Entity, out mountKey);
+			if (mount != null) mountKey = KeyOfEntity(mount.ComponentBody?.Entity);
 
 			ConsumeMountEdge(gui, player);
 			// 0 是空值，推进序号绝不能让 sequence 绕回 0。

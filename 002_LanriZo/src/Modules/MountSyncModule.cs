@@ -119,6 +119,8 @@ public sealed class MountSyncModule : IMultiplayerModule, IZalneRexMessageModule
 
     public void Tick(in ModuleTickContext tick)
     {
+        // A connected non-host is a client replica: its mount input goes to the host as a request.
+        m_port.Pump(!tick.IsHost && m_transport != null && m_transport.IsConnected);
     }
 
     private bool m_attached;

@@ -133,6 +133,8 @@ namespace LanriZo.Modules
         bool TryExecuteHostRequest(int clientId, in MountRequestData request, out int stateKind, out int mountKey, out string reason);
         void ResolveRiderPose(int clientId, out Vector3 mountPosition, out Quaternion mountRotation);
         bool TryPresentState(in MountStateData state);
+        /// <summary>Once per frame: a client replica's mount input becomes a request; the host's own riding becomes a state.</summary>
+        void Pump(bool clientReplica);
         string Describe();
     }
 

@@ -22,6 +22,9 @@ public class ComponentGui : Component, IUpdateable
 
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
+    /// <summary>The mount button (its click is the player's ToggleMount input).</summary>
+    internal ButtonWidget MountButtonWidget => m_mountButtonWidget;
+
     /// <summary>The container the on-screen controls live in (the GUI's "ControlsContainer").</summary>
     public ContainerWidget ControlsContainerWidget { get; private set; } = null!;
     public ValueBarWidget HealthBarWidget { get; } = new() { Name = "HealthBar" };
@@ -64,11 +67,19 @@ public class ComponentGui : Component, IUpdateable
         guiWidget.Children.Add(m_modalPanelContainerWidget);
         guiWidget.Children.Add(m_messageWidget);
         if (m_modalPanelWidget != null) m_modalPanelContainerWidget.Children.Add(m_modalPanelWidget);
+        // The mount button, in the right column of buttons (moved there from an earlier GUI).
+        m_mountButtonWidget.ParentWidget?.Children.Remove(m_mountButtonWidget);
+        ((ContainerWidget)ControlsContainerWidget.Children.First(w => w.Name == "RightControlsContainer")).Children.Add(m_mountButtonWidget);
     }
 
-    /// <summary>Ends the small message when its time is up.</summary>
+    /// <summary>Ends the small message when its time is up; the ToggleMount input dismounts a riding player, or mounts the nearest mount.</summary>
     public void Update(float dt)
     {
+        if (Entity.FindComponent<ComponentInput>()?.PlayerInput.ToggleMount == true && Entity.FindComponent<ComponentRider>() is ComponentRider rider)
+        {
+            if (rider.Mount != null) rider.StartDismounting();
+            else if (rider.FindNearestMount() is ComponentMount mount) rider.StartMounting(mount);
+        }
         if (m_messageWidget != null && m_messageWidget.Text.Length > 0 && Time.RealTime >= m_messageEndTime) m_messageWidget.Text = "";
     }
 }

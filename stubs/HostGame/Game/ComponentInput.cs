@@ -18,6 +18,8 @@ public class ComponentInput : Component, IUpdateable
     /// <summary>Takes the frame's input: what was pressed since the last frame, then nothing.</summary>
     public void Update(float dt)
     {
+        // The GUI's mount button is the ToggleMount input.
+        if (Entity.FindComponent<ComponentGui>()?.MountButtonWidget.IsClicked == true) NextInput.ToggleMount = true;
         m_playerInput = NextInput;
         NextInput = default;
     }

@@ -5,5 +5,5 @@ namespace Game;
 
 public class ComponentSpawn : Component
 {
-    public double? DespawnTime { get; private set; }
+    public double? DespawnTime { get; internal set; }
 }

@@ -106,6 +106,18 @@ public static class GameManager
         typeof(ComponentPlayer),
     };
 
+    /// <summary>The components of a creature entity, in creation order (the stand-in's one creature template, "Horse": it walks about and can be ridden).</summary>
+    public static readonly List<Type> CreatureComponentTypes = new()
+    {
+        typeof(ComponentBody),
+        typeof(ComponentHealth),
+        typeof(ComponentCreature),
+        typeof(ComponentLocomotion),
+        typeof(ComponentCreatureModel),
+        typeof(ComponentMount),
+        typeof(ComponentSpawn),
+    };
+
     public static Project Project { get; private set; } = null!;
     public static WorldInfo WorldInfo { get; private set; } = null!;
 
@@ -130,6 +142,7 @@ public static class GameManager
         DisposeProject();
         foreach (string template in new[] { "MalePlayer", "FemalePlayer" })
             DatabaseManager.RegisterEntityTemplate(template, PlayerComponentTypes.ToArray());
+        DatabaseManager.RegisterEntityTemplate("Horse", CreatureComponentTypes.ToArray());
         var project = new Project();
         List<(Subsystem Subsystem, ValuesDictionary Values)> subsystems = CreateSubsystems(worldInfo.DirectoryName);
         subsystems.First(s => s.Subsystem is SubsystemGameInfo).Values.SetValue("DirectoryName", worldInfo.DirectoryName);
