@@ -174,6 +174,8 @@ public static class Program
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
+                case "new": Open(WorldsManager.CreateWorld(new WorldSettings { Name = args[0], GameMode = args.Length > 1 ? Enum.Parse<GameMode>(args[1], true) : GameMode.Creative })); break;
+                case "weather": Weather(); break;
                 case "quit": s_quit = true; break;
                 default: Console.WriteLine("unknown command: " + parts[0]); break;
             }
@@ -422,6 +424,21 @@ public static class Program
         foreach (Subsystem subsystem in project.Subsystems)
             Console.WriteLine("subsystem " + subsystem.GetType().FullName + (subsystem is SubsystemBlockBehavior { HandledBlocks.Length: > 0 } behavior ? " handles " + string.Join(",", behavior.HandledBlocks) : ""));
         Console.WriteLine(project.Subsystems.Count + " subsystems");
+    }
+
+    /// <summary>The open world's time of day, rain, fog and last lightning strike (the sky's).</summary>
+    private static void Weather()
+    {
+        Project project = GameManager.Project ?? throw new InvalidOperationException("no world open (type play)");
+        SubsystemTimeOfDay timeOfDay = project.FindSubsystem<SubsystemTimeOfDay>(true);
+        SubsystemWeather weather = project.FindSubsystem<SubsystemWeather>(true);
+        SubsystemSky sky = project.FindSubsystem<SubsystemSky>(true);
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        object? strike = typeof(SubsystemSky).GetField("m_lightningStrikePosition", flags)!.GetValue(sky);
+        object? strikeTime = typeof(SubsystemSky).GetField("m_lastLightningStrikeTime", flags)!.GetValue(sky);
+        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "weather: time of day {0:F3} (offset {1:F3}), precipitation {2} ({3:F2}), fog {4} ({5:F2}), lightning {6}",
+            timeOfDay.TimeOfDay, timeOfDay.TimeOfDayOffset, weather.IsPrecipitationStarted ? "on" : "off", weather.PrecipitationIntensity, weather.IsFogStarted ? "on" : "off", weather.FogIntensity,
+            strike == null ? "none" : strike + string.Format(CultureInfo.InvariantCulture, " at game time {0:F2}", strikeTime)));
     }
 
     /// <summary>"panel open" shows a modal panel in the player's GUI; "panel close" removes it.</summary>

@@ -60,15 +60,50 @@ public class ComponentGui : Component, IUpdateable
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "MoreContents", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Near });
         // The column of buttons at the right edge (the voice HUD keeps its icon clear of it).
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center });
+        // The creative world-control buttons, in a column at the left edge.
+        ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "WorldControlContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Near, VerticalAlignment = WidgetAlignment.Center, Children = { m_timeOfDayButtonWidget, m_precipitationButtonWidget, m_fogButtonWidget, m_lightningButtonWidget } });
         guiWidget.Children.Add(ControlsContainerWidget);
         guiWidget.Children.Add(m_modalPanelContainerWidget);
         guiWidget.Children.Add(m_messageWidget);
         if (m_modalPanelWidget != null) m_modalPanelContainerWidget.Children.Add(m_modalPanelWidget);
     }
 
-    /// <summary>Ends the small message when its time is up.</summary>
+    /// <summary>Ends the small message when its time is up; in a creative world, runs the world-control buttons clicked this frame.</summary>
     public void Update(float dt)
     {
         if (m_messageWidget != null && m_messageWidget.Text.Length > 0 && Time.RealTime >= m_messageEndTime) m_messageWidget.Text = "";
+        if (Project.FindSubsystem<SubsystemGameInfo>(false)?.WorldSettings.GameMode == GameMode.Creative) UpdateWorldControlButtons();
+    }
+
+    /// <summary>Rain and fog turn on or off, lightning strikes along the eyes' ray, and the time of day moves forward to the nearest of dawn, noon, dusk and midnight.</summary>
+    private void UpdateWorldControlButtons()
+    {
+        SubsystemWeather? weather = Project.FindSubsystem<SubsystemWeather>(false);
+        SubsystemTimeOfDay? timeOfDay = Project.FindSubsystem<SubsystemTimeOfDay>(false);
+        if (weather == null || timeOfDay == null) return;
+        if (m_precipitationButtonWidget.IsClicked)
+        {
+            if (weather.IsPrecipitationStarted) weather.ManualPrecipitationEnd();
+            else weather.ManualPrecipitationStart();
+            DisplaySmallMessage(weather.IsPrecipitationStarted ? "Precipitation On" : "Precipitation Off", Color.White, false, false);
+        }
+        if (m_fogButtonWidget.IsClicked)
+        {
+            if (weather.IsFogStarted) weather.ManualFogEnd();
+            else weather.ManualFogStart();
+            DisplaySmallMessage(weather.IsFogStarted ? "Fog On" : "Fog Off", Color.White, false, false);
+        }
+        if (m_lightningButtonWidget.IsClicked && Entity.FindComponent<ComponentCreatureModel>() is ComponentCreatureModel model)
+        {
+            weather.ManualLightingStrike(model.EyePosition, Matrix.CreateFromQuaternion(model.EyeRotation).Forward);
+        }
+        if (m_timeOfDayButtonWidget.IsClicked)
+        {
+            float now = timeOfDay.TimeOfDay;
+            (float Interval, string Name)[] presets = { (IntervalUtils.Interval(now, timeOfDay.Middawn), "Dawn"), (IntervalUtils.Interval(now, timeOfDay.Midday), "Noon"), (IntervalUtils.Interval(now, timeOfDay.Middusk), "Dusk"), (IntervalUtils.Interval(now, timeOfDay.Midnight), "Midnight") };
+            var nearest = presets.First(p => p.Interval == presets.Min(q => q.Interval));
+            timeOfDay.TimeOfDayOffset += nearest.Interval;
+            DisplaySmallMessage(nearest.Name, Color.White, false, false);
+        }
     }
 }

@@ -11,4 +11,12 @@ public class SubsystemSky : Subsystem
     private double m_lastLightningStrikeTime;
 
     public float VisibilityRange { get; set; } = 64f;
+
+    /// <summary>A lightning strike at that point, at the present game time.</summary>
+    public void MakeLightningStrike(Vector3 targetPosition)
+    {
+        m_lightningStrikePosition = targetPosition;
+        m_lightningStrikeBrightness = 1f;
+        m_lastLightningStrikeTime = Project.FindSubsystem<SubsystemTime>(false)?.GameTime ?? 0.0;
+    }
 }

@@ -48,9 +48,13 @@ public class SubsystemWeather : Subsystem, IUpdateable
 
     public void ManualFogEnd() => m_fogEndTime = Now;
 
-    /// <summary>Strikes lightning along the ray from the eye.</summary>
+    /// <summary>Strikes lightning along the ray from the eye: at the first solid cell within 100 units (or at the ray's end), which the sky shows.</summary>
     public void ManualLightingStrike(Vector3 position, Vector3 direction)
     {
+        Vector3 end = position + Vector3.Normalize(direction) * 100f;
+        TerrainRaycastResult? hit = SubsystemTerrain.Raycast(position, end, false, true, null!);
+        Vector3 target = hit.HasValue ? hit.Value.Ray.Position + hit.Value.Ray.Direction * hit.Value.Distance : end;
+        Project.FindSubsystem<SubsystemSky>(false)?.MakeLightningStrike(target);
         m_lightningIntensity = 1f;
     }
 
