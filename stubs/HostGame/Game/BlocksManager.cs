@@ -38,6 +38,7 @@ public static class BlocksManager
         blocks[ChestBlock.Index] = new ChestBlock();
         blocks[FurnaceBlock.Index] = new FurnaceBlock();
         blocks[LitFurnaceBlock.Index] = new LitFurnaceBlock();
+        blocks[SignBlock.Index] = new SignBlock();
         for (int i = 0; i < blocks.Length; i++)
         {
             blocks[i] ??= new Block();

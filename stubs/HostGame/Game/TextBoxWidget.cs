@@ -1,22 +1,29 @@
-// Stand-in for the host game's TextBoxWidget (members the mods call; Text read by name): a one-line text box the player types into.
+// Stand-in for the host game's TextBoxWidget (members the mods call; Text read by name): a one-line text the player types into while it has focus (a click on it gives it focus).
+using Engine;
 using Engine.Input;
 
 namespace Game;
 
-public class TextBoxWidget : ClickableWidget
+public class TextBoxWidget : LabelWidget
 {
     private bool m_replaceOnType;
 
-    public string Text { get; set; } = "";
-    public int MaximumLength { get; set; } = 32;
+    public TextBoxWidget()
+    {
+        IsHitTestVisible = true;
+    }
+
     public bool HasFocus { get; set; }
+    public int MaximumLength { get; set; } = 32;
     /// <summary>Raised when the box loses focus (Enter).</summary>
     public event Action<TextBoxWidget>? FocusLost;
 
-    /// <summary>A click focuses the box with its text selected (the first typed text replaces it); BackSpace deletes, Enter ends the focus.</summary>
+    /// <summary>A click on the box gives it focus with its text selected (the first typed text replaces it); a click elsewhere takes it away; typed text goes into the focused box, BackSpace deletes, Enter ends the focus.</summary>
     public override void Update()
     {
-        if (IsClicked) { HasFocus = true; m_replaceOnType = true; }
+        // A box whose dialog was closed this frame is out of the tree (no input).
+        if (Input == null) return;
+        if (Input.Click is Segment2 click && HitTest(click.End) != HasFocus) m_replaceOnType = HasFocus = !HasFocus;
         if (!HasFocus) return;
         string entered = Keyboard.AcquireEnteredText();
         if (entered.Length > 0)
