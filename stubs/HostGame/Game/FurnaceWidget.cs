@@ -19,9 +19,7 @@ public class FurnaceWidget : CanvasWidget
         string[] names = { "FurnaceWidget.IngredientSlot", "FurnaceWidget.FuelSlot", "FurnaceWidget.ResultSlot" };
         for (int i = 0; i < names.Length && i < furnace.SlotsCount; i++)
         {
-            var slot = new InventorySlotWidget { Name = names[i] };
-            slot.AssignInventorySlot(furnace, i);
-            row.Children.Add(slot);
+            row.Children.Add(new InventorySlotWidget { Name = names[i], Size = new Engine.Vector2(48f), Inventory = furnace, SlotIndex = i });
         }
         panel.Children.Add(row);
         panel.Children.Add(m_heat);

@@ -128,10 +128,10 @@ public static class GameManager
     public static void LoadProject(WorldInfo worldInfo)
     {
         DisposeProject();
-        foreach (string template in new[] { "MalePlayer", "FemalePlayer" })
-            DatabaseManager.RegisterEntityTemplate(template, PlayerComponentTypes.ToArray());
         DatabaseManager.RegisterEntityTemplate("Chest", typeof(ComponentBlockEntity), typeof(ComponentChest));
         DatabaseManager.RegisterEntityTemplate("Furnace", typeof(ComponentBlockEntity), typeof(ComponentFurnace));
+        foreach (string template in new[] { "MalePlayer", "FemalePlayer" })
+            DatabaseManager.RegisterEntityTemplate(template, PlayerComponentTypes.ToArray());
         var project = new Project();
         List<(Subsystem Subsystem, ValuesDictionary Values)> subsystems = CreateSubsystems(worldInfo.DirectoryName);
         subsystems.First(s => s.Subsystem is SubsystemGameInfo).Values.SetValue("DirectoryName", worldInfo.DirectoryName);
