@@ -26,7 +26,7 @@ public class SubsystemFireBlockBehavior : SubsystemBlockBehavior, IUpdateable
     public override void OnBlockRemoved(int value, int newValue, int x, int y, int z) => m_fireData.Remove(new Point3(x, y, z));
 
     /// <summary>Burns away the queued blocks (they become air, with a sizzle) and forgets the other queues; then each fire whose time is up
-    /// goes out and queues the block under it (unless air, fire or a fluid) to burn away on the next update.</summary>
+    /// goes out (with a sizzle) and queues the block under it (unless air, fire or a fluid) to burn away on the next update.</summary>
     public virtual void Update(float dt)
     {
         SubsystemAudio? audio = Project.FindSubsystem<SubsystemAudio>();
@@ -44,6 +44,7 @@ public class SubsystemFireBlockBehavior : SubsystemBlockBehavior, IUpdateable
             int below = Terrain.ExtractContents(SubsystemTerrain.Terrain.GetCellValue(p.X, p.Y - 1, p.Z));
             if (below != 0 && below != FireIndex && BlocksManager.Blocks[below] is not FluidBlock) m_toBurnAway[new Point3(p.X, p.Y - 1, p.Z)] = 0f;
             SubsystemTerrain.ChangeCell(p.X, p.Y, p.Z, 0, true);
+            audio?.PlayRandomSound("Audio/Sizzles", 1f, 0f, new Vector3(p.X, p.Y, p.Z), 3f, true);
         }
     }
 }
