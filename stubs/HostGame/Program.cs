@@ -168,6 +168,9 @@ public static class Program
                 case "use": Use(Ints(args, 3)); break;
                 case "cell": Cell(Ints(args, 3)); break;
                 case "interact": Interact(Ints(args, 3)); break;
+                case "aim": Aim(Floats(args, 4)); break;
+                case "hit": Hit(Floats(args, 3)); break;
+                case "drop": RequirePlayer().ComponentInput.NextInput.Drop = true; Console.WriteLine("drop next frame"); break;
                 case "circuit": Circuit(Ints(args, 3)); break;
                 case "pickable": AddPickable(Floats(args, 5)); break;
                 case "pickables": Pickables(); break;
@@ -357,6 +360,25 @@ public static class Program
         Console.WriteLine($"interact {p[0]} {p[1]} {p[2]} next frame");
     }
 
+    /// <summary>"aim X Y Z N": the player aims from its eyes (1.6 above the feet) at that point for N frames (in progress), then lets go (completed).</summary>
+    private static void Aim(float[] a)
+    {
+        ComponentPlayer player = RequirePlayer();
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        player.ComponentInput.HeldAim = new Ray3(eye, Vector3.Normalize(new Vector3(a[0], a[1], a[2]) - eye));
+        player.ComponentInput.HeldAimFrames = Math.Max(1, (int)a[3]);
+        Console.WriteLine($"aim at {a[0]} {a[1]} {a[2]} for {player.ComponentInput.HeldAimFrames} frames, then release");
+    }
+
+    /// <summary>"hit X Y Z": the player's Hit input for the next frame, the ray from its eyes (1.6 above the feet) to that point.</summary>
+    private static void Hit(float[] a)
+    {
+        ComponentPlayer player = RequirePlayer();
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        player.ComponentInput.NextInput.Hit = new Ray3(eye, Vector3.Normalize(new Vector3(a[0], a[1], a[2]) - eye));
+        Console.WriteLine($"hit {a[0]} {a[1]} {a[2]} next frame");
+    }
+
     /// <summary>The circuit elements at a cell: per mounting face, the element's type, its own voltage (m_voltage, where it has one) and its output.</summary>
     private static void Circuit(int[] p)
     {
@@ -410,7 +432,10 @@ public static class Program
             ComponentFrame? frame = entity.FindComponent<ComponentFrame>();
             if (frame == null) continue;
             string name = entity.FindComponent<ComponentPlayer>()?.PlayerData?.Name is { Length: > 0 } player ? " " + player : "";
-            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{(avatars.Contains(entity) ? " (avatar)" : "")}");
+            // A creature's health and, with an inventory, its active slot and the item in it.
+            string health = entity.FindComponent<ComponentHealth>() is ComponentHealth h ? $" health {h.Health:0.###}" : "";
+            string held = entity.FindComponent<ComponentMiner>()?.Inventory is IInventory inv ? $" slot {inv.ActiveSlotIndex}/{inv.SlotsCount} holds {inv.GetSlotValue(inv.ActiveSlotIndex)}x{inv.GetSlotCount(inv.ActiveSlotIndex)}" : "";
+            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{health}{held}{(avatars.Contains(entity) ? " (avatar)" : "")}");
         }
         if (index == 0) Console.WriteLine("no entities with a position");
     }

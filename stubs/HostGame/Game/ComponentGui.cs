@@ -60,6 +60,11 @@ public class ComponentGui : Component, IUpdateable
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "MoreContents", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Near });
         // The column of buttons at the right edge (the voice HUD keeps its icon clear of it).
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center });
+        // The toolbar at the bottom: a slot widget for each visible slot of the player's inventory.
+        var toolbar = new StackPanelWidget { Name = "Toolbar", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Center, VerticalAlignment = WidgetAlignment.Far };
+        if (Entity.FindComponent<ComponentInventory>() is ComponentInventory inventory)
+            for (int i = 0; i < inventory.VisibleSlotsCount; i++) toolbar.Children.Add(new InventorySlotWidget { Name = "ToolbarSlot" + i, Size = new Vector2(48f), Inventory = inventory, SlotIndex = i });
+        ControlsContainerWidget.Children.Add(toolbar);
         guiWidget.Children.Add(ControlsContainerWidget);
         guiWidget.Children.Add(m_modalPanelContainerWidget);
         guiWidget.Children.Add(m_messageWidget);

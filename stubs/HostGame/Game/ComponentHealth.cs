@@ -1,5 +1,6 @@
 // Stand-in for the host game's ComponentHealth (members the mods call; backing fields written by name): health, air, death.
 using GameEntitySystem;
+using TemplatesDatabase;
 
 namespace Game;
 
@@ -15,6 +16,12 @@ public class ComponentHealth : Component
     public double? DeathTime { get; private set; }
     public bool IsInvulnerable { get; set; }
     public float AttackResilience { get; set; } = 1f;
+
+    /// <summary>"AttackResilience" of the entity's template (1 when it has none).</summary>
+    protected override void Load(ValuesDictionary valuesDictionary)
+    {
+        AttackResilience = valuesDictionary.GetValue("AttackResilience", AttackResilience);
+    }
 
     /// <summary>Takes amount off the health (not while invulnerable unless told to); at zero the creature dies of cause.</summary>
     public void Injure(float amount, ComponentCreature attacker, bool ignoreInvulnerability, string cause)

@@ -12,13 +12,22 @@ public class ComponentInput : Component, IUpdateable
     /// <summary>What the stand-in's typed commands pressed for the next frame.</summary>
     internal PlayerInput NextInput;
 
+    /// <summary>An aim the typed "aim" command holds: its ray is each frame's Aim input while frames are left.</summary>
+    internal Engine.Ray3 HeldAim;
+    internal int HeldAimFrames;
+
     /// <summary>Before the components that read the input.</summary>
     public UpdateOrder UpdateOrder => (UpdateOrder)(-50);
 
-    /// <summary>Takes the frame's input: what was pressed since the last frame, then nothing.</summary>
+    /// <summary>Takes the frame's input: what was pressed since the last frame (and a held aim), then nothing.</summary>
     public void Update(float dt)
     {
         m_playerInput = NextInput;
         NextInput = default;
+        if (HeldAimFrames > 0)
+        {
+            m_playerInput.Aim = HeldAim;
+            HeldAimFrames--;
+        }
     }
 }

@@ -70,6 +70,27 @@ public class ComponentMiner : Component, IUpdateable
         return false;
     }
 
+    /// <summary>Offers the aim (its phase) to the block behaviours of the active item; true when one handled it.</summary>
+    public bool Aim(Ray3 aim, AimState state)
+    {
+        SubsystemBlockBehaviors? behaviors = Project.FindSubsystem<SubsystemBlockBehaviors>(false);
+        if (behaviors == null) return false;
+        foreach (SubsystemBlockBehavior behavior in behaviors.GetBlockBehaviors(Terrain.ExtractContents(ActiveBlockValue)))
+        {
+            if (behavior.OnAim(aim, this, state)) return true;
+        }
+        return false;
+    }
+
+    /// <summary>Hits a body with the active item: the hand swings, the hit time is kept, and the body is attacked with the item's melee power times the miner's.</summary>
+    public void Hit(ComponentBody componentBody, Vector3 hitPoint, Vector3 hitDirection)
+    {
+        m_lastHitTime = Project.FindSubsystem<SubsystemTime>()?.GameTime ?? 0.0;
+        Poke(true);
+        int value = ActiveBlockValue;
+        AttackBody(componentBody, ComponentCreature, hitPoint, hitDirection, BlocksManager.Blocks[Terrain.ExtractContents(value)].GetMeleePower(value) * AttackPower, true);
+    }
+
     /// <summary>The nearest terrain cell or body (whichever the flags allow) along the ray within reach.</summary>
     public object Raycast(Ray3 ray, RaycastMode mode, bool raycastTerrain = true, bool raycastBodies = true, bool raycastMovingBlocks = true)
     {
@@ -123,11 +144,9 @@ public class ComponentMiner : Component, IUpdateable
     {
         Vector3 direction = Vector3.Normalize(ray.Direction);
         BodyRaycastResult? best = null;
-        foreach (Entity entity in Project.Entities)
+        foreach (ComponentBody body in Project.FindSubsystem<SubsystemBodies>()?.Bodies ?? Enumerable.Empty<ComponentBody>())
         {
-            if (entity == Entity) continue;
-            ComponentBody? body = entity.FindComponent<ComponentBody>();
-            if (body == null) continue;
+            if (body.Entity == Entity) continue;
             float? distance = Intersect(body.BoundingBox, ray.Position, direction);
             if (distance.HasValue && distance.Value <= Reach && (!best.HasValue || distance.Value < best.Value.Distance))
                 best = new BodyRaycastResult { Ray = new Ray3(ray.Position, direction), ComponentBody = body, Distance = distance.Value };

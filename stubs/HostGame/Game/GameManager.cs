@@ -106,6 +106,14 @@ public static class GameManager
         typeof(ComponentPlayer),
     };
 
+    /// <summary>The player templates' own values: the game's inventory of 26 slots (the mod's PlayerInventoryMath.NormalInventorySlots)
+    /// and the stand-in's own attack resilience of a player (an attack of power P takes P/20 of its health).</summary>
+    private static ValuesDictionary PlayerTemplateValues() => new()
+    {
+        { "Inventory", new ValuesDictionary { { "SlotsCount", 26 } } },
+        { "Health", new ValuesDictionary { { "AttackResilience", 20f } } },
+    };
+
     public static Project Project { get; private set; } = null!;
     public static WorldInfo WorldInfo { get; private set; } = null!;
 
@@ -129,7 +137,7 @@ public static class GameManager
     {
         DisposeProject();
         foreach (string template in new[] { "MalePlayer", "FemalePlayer" })
-            DatabaseManager.RegisterEntityTemplate(template, PlayerComponentTypes.ToArray());
+            DatabaseManager.RegisterEntityTemplate(template, PlayerTemplateValues(), PlayerComponentTypes.ToArray());
         var project = new Project();
         List<(Subsystem Subsystem, ValuesDictionary Values)> subsystems = CreateSubsystems(worldInfo.DirectoryName);
         subsystems.First(s => s.Subsystem is SubsystemGameInfo).Values.SetValue("DirectoryName", worldInfo.DirectoryName);

@@ -33,8 +33,7 @@ public class PlayerData : IDisposable
     /// <summary>Creates and adds this player's entity at a position.</summary>
     internal Entity CreateEntity(Vector3 position)
     {
-        // The inventory's slot count is the stand-in's own number.
-        var values = new ValuesDictionary { { "Player", new ValuesDictionary { { "PlayerIndex", PlayerIndex } } }, { "Inventory", new ValuesDictionary { { "SlotsCount", 16 } } } };
+        var values = new ValuesDictionary { { "Player", new ValuesDictionary { { "PlayerIndex", PlayerIndex } } } };
         Entity entity = DatabaseManager.CreateEntity(Project, GetEntityTemplateName(), values, true);
         entity.FindComponent<ComponentBody>(true).Position = position;
         Project.AddEntity(entity);

@@ -1,4 +1,5 @@
-// Stand-in for the host game's SubsystemProjectiles (members the mods call; private fields read by name): flying items; they move by their velocity and spin, and go when removed.
+// Stand-in for the host game's SubsystemProjectiles (members the mods call; private fields read by name): flying items; they move by their velocity and spin,
+// hit the first body (other than the owner's) or solid cell on their way and stop there, and go when removed.
 using Engine;
 using GameEntitySystem;
 
@@ -49,9 +50,16 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
         if (particleSystem is ParticleSystemBase system) Project.FindSubsystem<SubsystemParticles>()?.AddParticleSystem(system);
     }
 
-    /// <summary>Moves and spins each projectile, keeps its trail on it, and drops the removed ones.</summary>
+    /// <summary>A projectile's attack power on a body is its speed times this (the stand-in's own number).</summary>
+    public const float HitPowerPerSpeed = 0.25f;
+
+    /// <summary>Moves and spins each projectile, keeps its trail on it, and drops the removed ones. A projectile whose path this frame
+    /// enters a body (SubsystemBodies, not its owner's) attacks it (ComponentMiner.AttackBody) and stops there; one that reaches a
+    /// solid cell stops before it. A stopped projectile does its ProjectileStoppedAction.</summary>
     public virtual void Update(float dt)
     {
+        Terrain? terrain = Project.FindSubsystem<SubsystemTerrain>()?.Terrain;
+        List<ComponentBody> bodies = Project.FindSubsystem<SubsystemBodies>()?.Bodies.ToList() ?? new();
         foreach (Projectile projectile in m_projectiles.ToList())
         {
             if (projectile.ToRemove)
@@ -61,9 +69,56 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
                 ProjectileRemoved?.Invoke(projectile);
                 continue;
             }
-            projectile.Position += projectile.Velocity * dt;
+            if (projectile.Velocity != Vector3.Zero && HitsBody(projectile, bodies, dt) is (ComponentBody body, float t))
+            {
+                projectile.Position += projectile.Velocity * dt * t;
+                ComponentMiner.AttackBody(body, projectile.Owner, projectile.Position, Vector3.Normalize(projectile.Velocity), projectile.Velocity.Length() * HitPowerPerSpeed, false);
+                Stop(projectile);
+                continue;
+            }
+            Vector3 next = projectile.Position + projectile.Velocity * dt;
+            if (terrain != null && Terrain.ExtractContents(terrain.GetCellValue(Terrain.ToCell(next).X, Terrain.ToCell(next).Y, Terrain.ToCell(next).Z)) != 0)
+            {
+                Stop(projectile);
+                continue;
+            }
+            projectile.Position = next;
             projectile.Rotation += projectile.AngularVelocity * dt;
             if (projectile.TrailParticleSystem != null) projectile.TrailParticleSystem.Position = projectile.Position + projectile.TrailOffset;
         }
+    }
+
+    /// <summary>The nearest body whose box the projectile's path this frame enters, and how far along the path (0 to 1).</summary>
+    private static (ComponentBody, float)? HitsBody(Projectile projectile, List<ComponentBody> bodies, float dt)
+    {
+        (ComponentBody, float)? best = null;
+        Vector3 step = projectile.Velocity * dt;
+        foreach (ComponentBody body in bodies)
+        {
+            if (body == projectile.Owner?.ComponentBody) continue;
+            BoundingBox box = body.BoundingBox;
+            float enter = 0f, exit = 1f;
+            for (int axis = 0; axis < 3 && enter <= exit; axis++)
+            {
+                float s = axis == 0 ? projectile.Position.X : axis == 1 ? projectile.Position.Y : projectile.Position.Z;
+                float d = axis == 0 ? step.X : axis == 1 ? step.Y : step.Z;
+                float min = axis == 0 ? box.Min.X : axis == 1 ? box.Min.Y : box.Min.Z;
+                float max = axis == 0 ? box.Max.X : axis == 1 ? box.Max.Y : box.Max.Z;
+                if (MathF.Abs(d) < 1e-9f) { if (s < min || s > max) exit = -1f; continue; }
+                float t0 = (min - s) / d, t1 = (max - s) / d;
+                enter = MathF.Max(enter, MathF.Min(t0, t1));
+                exit = MathF.Min(exit, MathF.Max(t0, t1));
+            }
+            if (enter <= exit && (!best.HasValue || enter < best.Value.Item2)) best = (body, enter);
+        }
+        return best;
+    }
+
+    /// <summary>A stopped projectile becomes a lying item (TurnIntoPickable), goes (Disappear) or stays where it is (DoNothing).</summary>
+    private void Stop(Projectile projectile)
+    {
+        if (projectile.ProjectileStoppedAction == ProjectileStoppedAction.TurnIntoPickable) Project.FindSubsystem<SubsystemPickables>()?.AddPickable(projectile.Value, 1, projectile.Position, null, null);
+        if (projectile.ProjectileStoppedAction != ProjectileStoppedAction.DoNothing) projectile.ToRemove = true;
+        projectile.Velocity = Vector3.Zero;
     }
 }
