@@ -174,6 +174,7 @@ public static class Program
                 case "circuit": Circuit(Ints(args, 3)); break;
                 case "pickable": AddPickable(Floats(args, 5)); break;
                 case "pickables": Pickables(); break;
+                case "particles": Particles(); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
@@ -411,6 +412,16 @@ public static class Program
         int index = 0;
         foreach (Pickable pickable in pickables.Pickables) Console.WriteLine($"pickable {index++}: value {pickable.Value} count {pickable.Count} at {pickable.Position}");
         if (index == 0) Console.WriteLine("no pickables");
+    }
+
+    /// <summary>The running particle systems (what the screen would draw over the world): type and position, and a floating hit number's text.</summary>
+    private static void Particles()
+    {
+        SubsystemParticles particles = GameManager.Project?.FindSubsystem<SubsystemParticles>() ?? throw new InvalidOperationException("no world open (type play)");
+        int index = 0;
+        foreach (ParticleSystemBase system in particles.ParticleSystems)
+            Console.WriteLine($"particles {index++}: {system.GetType().Name}{(system is HitValueParticleSystem hit ? $" \"{hit.Text}\" at {hit.Position}" : "")}");
+        if (index == 0) Console.WriteLine("no particles");
     }
 
     private static void Cell(int[] p)

@@ -106,14 +106,17 @@ public class ComponentMiner : Component, IUpdateable
         return Raycast(ray, mode, raycastTerrain, raycastBodies, raycastMovingBlocks) is T result ? result : null;
     }
 
-    /// <summary>Damages the target's health by the attack power and pushes its body along the hit direction.</summary>
+    /// <summary>Damages the target's health by the attack power (a floating number shows the health lost times the resilience) and pushes its body along the hit direction.</summary>
     public static void AttackBody(ComponentBody target, ComponentCreature attacker, Vector3 hitPoint, Vector3 hitDirection, float attackPower, bool isMeleeAttack)
     {
         ComponentHealth? health = target.Entity.FindComponent<ComponentHealth>();
         if (health != null)
         {
             float resilience = health.AttackResilience > 0f ? health.AttackResilience : 1f;
+            float before = health.Health;
             health.Injure(attackPower / resilience, attacker, false, "Killed by an attack");
+            if (health.Health < before)
+                target.Project.FindSubsystem<SubsystemParticles>()?.AddParticleSystem(new HitValueParticleSystem(hitPoint + 0.75f * hitDirection, hitDirection, Color.White, (-(before - health.Health) * resilience).ToString("0", System.Globalization.CultureInfo.InvariantCulture)));
         }
         target.ApplyImpulse(hitDirection * MathF.Min(attackPower, 5f));
     }

@@ -9,6 +9,9 @@ public class SubsystemParticles : Subsystem, IUpdateable
 
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
+    /// <summary>The running systems (the stand-in's "particles" command prints them).</summary>
+    internal IEnumerable<ParticleSystemBase> ParticleSystems => m_particleSystems.Keys;
+
     public void AddParticleSystem(ParticleSystemBase particleSystem)
     {
         if (particleSystem.SubsystemParticles != null) throw new InvalidOperationException("Particle system is already added.");

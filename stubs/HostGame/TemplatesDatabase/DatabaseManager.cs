@@ -1,4 +1,4 @@
-// Stand-in for the host game's DatabaseManager (members the mods call): entity templates are lists of component types.
+// Stand-in for the host game's DatabaseManager (members the mods call): entity templates are lists of component types with their components' values.
 using GameEntitySystem;
 
 namespace TemplatesDatabase;
@@ -9,7 +9,7 @@ public static class DatabaseManager
     private static readonly Dictionary<string, ValuesDictionary> s_templateValues = new();
 
     /// <summary>Names an entity template made of the given component types (in creation order).</summary>
-    public static void RegisterEntityTemplate(string name, params Type[] componentTypes) => s_entityTemplates[name] = componentTypes;
+    public static void RegisterEntityTemplate(string name, params Type[] componentTypes) => RegisterEntityTemplate(name, new ValuesDictionary(), componentTypes);
 
     /// <summary>Names an entity template with its components' own values (one sub-dictionary per component name, e.g. "Inventory").</summary>
     public static void RegisterEntityTemplate(string name, ValuesDictionary values, params Type[] componentTypes)
