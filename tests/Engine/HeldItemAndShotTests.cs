@@ -1,0 +1,113 @@
+using System.Net;
+using System.Net.Sockets;
+using Engine;
+using Game;
+using GameEntitySystem;
+using LanriZo.Engine;
+using LanriZo.Net;
+using LanriZo.Plug;
+using SuAPI;
+using TemplatesDatabase;
+using Xunit;
+
+namespace Tests.Engine;
+
+/// <summary>Held item and inventory of a network avatar, a host's own shot, and a projectile's hit number on an avatar.</summary>
+[Collection("Host")]
+public class HeldItemAndShotTests
+{
+    private static string DataFolder()
+    {
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        string data = Path.Combine(Path.GetTempPath(), "held-shot-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "Mods"));
+        File.WriteAllText(Path.Combine(data, "Mods", "LanriZo.json"),
+            "{ \"PortRangeStart\": " + port + ", \"PortRangeCount\": 1, \"DiscoveryAddress\": \"127.0.0.1\", \"ServerDirectoryUrls\": \"\" }");
+        return data;
+    }
+
+    /// <summary>An avatar the spawner builds in the opened world has the game's inventory, so a held item in a slot past 0 lands.</summary>
+    [Fact]
+    public void AvatarOfTheOpenWorld_TakesTheHeldItemOfItsSlot()
+    {
+        Program.Start(Array.Empty<string>(), DataFolder(), "host");
+        try
+        {
+            Program.Execute("play");
+            var diagnostics = new EngineTestWorld.Diagnostics();
+            var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
+            Assert.True(spawner.TryCreate(1, "bob", "bob", null, true, out string failure), failure);
+            var bridge = new AvatarActionBridge(spawner, new ModParentField(), null, null, diagnostics, "test");
+
+            Assert.True(bridge.TryApplyHeldItem(1, new PlayerHeldItemSnapshot(1, 1, 3, 3, BowBlock.Index, 1, HeldItemAimKind.None, false), out string reason), reason);
+
+            Assert.True(spawner.TryGet(1, out PlayerData bob));
+            IInventory inventory = bob.ComponentPlayer.ComponentMiner.Inventory;
+            Assert.Equal(PlayerInventoryMath.NormalInventorySlots, inventory.SlotsCount);
+            Assert.Equal((3, BowBlock.Index), (inventory.ActiveSlotIndex, inventory.GetSlotValue(3)));
+        }
+        finally
+        {
+            Program.Stop();
+        }
+    }
+
+    /// <summary>The host aims its loaded bow (through the mod's bow behaviour): the arrow flies from it and the bow is left unloaded.</summary>
+    [Fact]
+    public void HostAimsALoadedBow_TheArrowFlies()
+    {
+        Program.Start(new[] { typeof(LanriZoMod).Assembly.Location }, DataFolder(), "host");
+        try
+        {
+            Program.Execute("play");
+            ComponentPlayer player = GameManager.Project.FindSubsystem<SubsystemPlayers>().ComponentPlayers[0];
+            ComponentInventoryBase.AcquireItems(player.ComponentMiner.Inventory, Game.Terrain.MakeBlockValue(BowBlock.Index, 0, BowBlock.SetArrowType(0, ArrowBlock.ArrowType.WoodenArrow)), 1);
+            Vector3 p = player.ComponentBody.Position;
+            Program.Execute(FormattableString.Invariant($"aim {p.X + 10f} {p.Y + 6f} {p.Z} 15"));
+            for (int i = 0; i < 17; i++) Program.RunFrame();
+
+            Projectile arrow = Assert.Single(GameManager.Project.FindSubsystem<SubsystemProjectiles>().Projectiles);
+            Assert.Equal(ArrowBlock.Index, Game.Terrain.ExtractContents(arrow.Value));
+            Assert.Same(player, arrow.Owner);
+            Assert.Equal(BowBlock.Index, player.ComponentMiner.ActiveBlockValue);
+        }
+        finally
+        {
+            Program.Stop();
+        }
+    }
+
+    /// <summary>On the host, an arrow that reaches an avatar (kept out of the entity table) hurts it, and the hit capture reports the health it lost.</summary>
+    [Fact]
+    public void ArrowHitsAnAvatar_TheHostReportsItsHitNumber()
+    {
+        var projectiles = new SuSubsystemProjectiles();
+        Project project = EngineTestWorld.Open(new SubsystemGameInfo(), new SubsystemTerrain(), new SubsystemPlayers(), new SubsystemGameWidgets(), new SubsystemBodies(), new SubsystemPickables(), projectiles, new SubsystemParticles(), new SubsystemUpdate());
+        try
+        {
+            DatabaseManager.RegisterEntityTemplate("MalePlayer", GameManager.PlayerComponentTypes.ToArray());
+            var diagnostics = new EngineTestWorld.Diagnostics();
+            var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
+            Assert.True(spawner.TryCreate(1, "bob", "bob", null, true, out string failure), failure);
+            Assert.True(spawner.TryGet(1, out PlayerData bob));
+            Assert.DoesNotContain(bob.ComponentPlayer.Entity, project.Entities);
+            var engine = new ProjectileHitReplicaEngine(spawner, diagnostics, "test") { WantHostCapture = true };
+            engine.Pump();
+            var hits = new List<ProjectileHitData>();
+            engine.HostProjectileHit += hits.Add;
+
+            ComponentHealth health = bob.ComponentPlayer.ComponentHealth;
+            projectiles.AddProjectile(Game.Terrain.MakeBlockValue(ArrowBlock.Index), bob.ComponentPlayer.ComponentBody.Position + new Vector3(-3f, 1.2f, 0f), new Vector3(30f, 0f, 0f), Vector3.Zero, null!);
+            for (int i = 0; i < 10; i++) ((IUpdateable)projectiles).Update(1f / 60f);
+
+            ProjectileHitData hit = Assert.Single(hits);
+            Assert.True(health.Health < 1f);
+            Assert.Equal((1f - health.Health) * health.AttackResilience, hit.Damage, 3);
+        }
+        finally
+        {
+            EngineTestWorld.Close();
+        }
+    }
+}
