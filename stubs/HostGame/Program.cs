@@ -175,12 +175,16 @@ public static class Program
                 case "edit": RequirePlayer().ComponentInput.NextInput.EditItem = true; Console.WriteLine("edit active item next frame"); break;
                 case "drag": Drag(args); break;
                 case "slots": Slots(args.Length == 0 ? null : Ints(args, 3)); break;
+                case "aim": Aim(Floats(args, 4)); break;
+                case "hit": Hit(Floats(args, 3)); break;
+                case "drop": RequirePlayer().ComponentInput.NextInput.Drop = true; Console.WriteLine("drop next frame"); break;
                 case "circuit": Circuit(Ints(args, 3)); break;
                 case "pickable": AddPickable(Floats(args, args.Length == 8 ? 8 : 5)); break;
                 case "pickables": Pickables(); break;
                 case "designs": Designs(); break;
                 case "spawn": Spawn(args); break;
                 case "attack": Attack(Ints(args, 1)[0]); break;
+                case "particles": Particles(); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
@@ -392,6 +396,25 @@ public static class Program
         Console.WriteLine($"slots {inventory.GetType().Name} ({inventory.SlotsCount}, active {inventory.ActiveSlotIndex}){furnace}: " + string.Join(" ", Enumerable.Range(0, inventory.SlotsCount).Select(i => inventory.GetSlotCount(i) > 0 ? $"{i}:{inventory.GetSlotValue(i)}x{inventory.GetSlotCount(i)}" : $"{i}:-")));
     }
 
+    /// <summary>"aim X Y Z N": the player aims from its eyes (1.6 above the feet) at that point for N frames (in progress), then lets go (completed).</summary>
+    private static void Aim(float[] a)
+    {
+        ComponentPlayer player = RequirePlayer();
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        player.ComponentInput.HeldAim = new Ray3(eye, Vector3.Normalize(new Vector3(a[0], a[1], a[2]) - eye));
+        player.ComponentInput.HeldAimFrames = Math.Max(1, (int)a[3]);
+        Console.WriteLine($"aim at {a[0]} {a[1]} {a[2]} for {player.ComponentInput.HeldAimFrames} frames, then release");
+    }
+
+    /// <summary>"hit X Y Z": the player's Hit input for the next frame, the ray from its eyes (1.6 above the feet) to that point.</summary>
+    private static void Hit(float[] a)
+    {
+        ComponentPlayer player = RequirePlayer();
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        player.ComponentInput.NextInput.Hit = new Ray3(eye, Vector3.Normalize(new Vector3(a[0], a[1], a[2]) - eye));
+        Console.WriteLine($"hit {a[0]} {a[1]} {a[2]} next frame");
+    }
+
     /// <summary>The circuit elements at a cell: per mounting face, the element's type, its own voltage (m_voltage, where it has one) and its output.</summary>
     private static void Circuit(int[] p)
     {
@@ -442,6 +465,16 @@ public static class Program
         if (count == 0) Console.WriteLine("no designs");
     }
 
+    /// <summary>The running particle systems (what the screen would draw over the world): type and position, and a floating hit number's text.</summary>
+    private static void Particles()
+    {
+        SubsystemParticles particles = GameManager.Project?.FindSubsystem<SubsystemParticles>() ?? throw new InvalidOperationException("no world open (type play)");
+        int index = 0;
+        foreach (ParticleSystemBase system in particles.ParticleSystems)
+            Console.WriteLine($"particles {index++}: {system.GetType().Name}{(system is HitValueParticleSystem hit ? $" \"{hit.Text}\" at {hit.Position}" : "")}");
+        if (index == 0) Console.WriteLine("no particles");
+    }
+
     private static void Cell(int[] p)
     {
         Terrain terrain = RequireTerrain().Terrain;
@@ -461,10 +494,11 @@ public static class Program
             ComponentFrame? frame = entity.FindComponent<ComponentFrame>();
             if (frame == null) continue;
             string name = entity.FindComponent<ComponentPlayer>()?.PlayerData?.Name is { Length: > 0 } player ? " " + player : "";
-            // A creature's health, and what a rider rides.
+            // A creature's health, what a rider rides and, with an inventory, its active slot and the item in it.
             string health = entity.FindComponent<ComponentHealth>() is ComponentHealth h ? $" health {h.Health:0.###}" : "";
             string rides = entity.FindComponent<ComponentRider>()?.Mount?.ComponentBody is ComponentBody mount ? $" rides {mount.Entity.ValuesDictionary.DatabaseObject?.Name} at {mount.Position}" : "";
-            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{health}{rides}{(avatars.Contains(entity) ? " (avatar)" : "")}");
+            string held = entity.FindComponent<ComponentMiner>()?.Inventory is IInventory inv ? $" slot {inv.ActiveSlotIndex}/{inv.SlotsCount} holds {inv.GetSlotValue(inv.ActiveSlotIndex)}x{inv.GetSlotCount(inv.ActiveSlotIndex)}" : "";
+            Console.WriteLine($"entity {index++}: {entity.ValuesDictionary.DatabaseObject?.Name}{name} at {frame.Position}{health}{held}{rides}{(avatars.Contains(entity) ? " (avatar)" : "")}");
         }
         if (index == 0) Console.WriteLine("no entities with a position");
     }

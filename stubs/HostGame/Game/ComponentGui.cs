@@ -68,6 +68,11 @@ public class ComponentGui : Component, IUpdateable
         ControlsContainerWidget.Children.Add(m_editPlayerButtonWidget);
         // The creative world-control buttons, in a column at the left edge.
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "WorldControlContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Near, VerticalAlignment = WidgetAlignment.Center, Children = { m_timeOfDayButtonWidget, m_precipitationButtonWidget, m_fogButtonWidget, m_lightningButtonWidget } });
+        // The toolbar at the bottom: a slot widget for each visible slot of the player's inventory.
+        var toolbar = new StackPanelWidget { Name = "Toolbar", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Center, VerticalAlignment = WidgetAlignment.Far };
+        if (Entity.FindComponent<ComponentInventory>() is ComponentInventory inventory)
+            for (int i = 0; i < inventory.VisibleSlotsCount; i++) toolbar.Children.Add(new InventorySlotWidget { Name = "ToolbarSlot" + i, Size = new Vector2(48f), Inventory = inventory, SlotIndex = i });
+        ControlsContainerWidget.Children.Add(toolbar);
         guiWidget.Children.Add(ControlsContainerWidget);
         guiWidget.Children.Add(m_modalPanelContainerWidget);
         guiWidget.Children.Add(m_messageWidget);

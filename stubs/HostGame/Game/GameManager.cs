@@ -118,6 +118,14 @@ public static class GameManager
         typeof(ComponentSpawn),
     };
 
+    /// <summary>The player templates' own values: the game's inventory of 26 slots (the mod's PlayerInventoryMath.NormalInventorySlots)
+    /// and the stand-in's own attack resilience of a player (an attack of power P takes P/20 of its health).</summary>
+    private static ValuesDictionary PlayerTemplateValues() => new()
+    {
+        { "Inventory", new ValuesDictionary { { "SlotsCount", 26 } } },
+        { "Health", new ValuesDictionary { { "AttackResilience", 20f } } },
+    };
+
     public static Project Project { get; private set; } = null!;
     public static WorldInfo WorldInfo { get; private set; } = null!;
 
@@ -141,7 +149,7 @@ public static class GameManager
     {
         DisposeProject();
         foreach (string template in new[] { "MalePlayer", "FemalePlayer" })
-            DatabaseManager.RegisterEntityTemplate(template, PlayerComponentTypes.ToArray());
+            DatabaseManager.RegisterEntityTemplate(template, PlayerTemplateValues(), PlayerComponentTypes.ToArray());
         DatabaseManager.RegisterEntityTemplate("Chest", typeof(ComponentBlockEntity), typeof(ComponentChest));
         DatabaseManager.RegisterEntityTemplate("Furnace", typeof(ComponentBlockEntity), typeof(ComponentFurnace));
         DatabaseManager.RegisterEntityTemplate("Horse", CreatureComponentTypes.ToArray());
