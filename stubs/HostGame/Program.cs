@@ -174,6 +174,8 @@ public static class Program
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
                 case "panel": Panel(rest); break;
+                case "tap": Tap(); break;
+                case "vitals": Vitals(); break;
                 case "quit": s_quit = true; break;
                 default: Console.WriteLine("unknown command: " + parts[0]); break;
             }
@@ -422,6 +424,30 @@ public static class Program
         foreach (Subsystem subsystem in project.Subsystems)
             Console.WriteLine("subsystem " + subsystem.GetType().FullName + (subsystem is SubsystemBlockBehavior { HandledBlocks.Length: > 0 } behavior ? " handles " + string.Join(",", behavior.HandledBlocks) : ""));
         Console.WriteLine(project.Subsystems.Count + " subsystems");
+    }
+
+    /// <summary>A tap at the screen's centre during the next frame (the death screen's and a sleeper's "tap to continue").</summary>
+    private static void Tap()
+    {
+        ScreensManager.RootWidget.Input.Tap = ScreensManager.ScreenSize * 0.5f;
+        Console.WriteLine("tap next frame");
+    }
+
+    /// <summary>The vitals of every player in the world (the local ones and a mod's avatars): health, the vital stats,
+    /// sleep, death, and the status effects (on fire, flu, sickness: their remaining durations).</summary>
+    private static void Vitals()
+    {
+        SubsystemPlayers players = GameManager.Project?.FindSubsystem<SubsystemPlayers>() ?? throw new InvalidOperationException("no world open (type play)");
+        float Private(object? component, string field) => component?.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) is { } f ? (float)f.GetValue(component)! : 0f;
+        string F(float value) => value.ToString("0.00", CultureInfo.InvariantCulture);
+        foreach (ComponentPlayer player in players.ComponentPlayers)
+        {
+            ComponentHealth health = player.ComponentHealth;
+            ComponentVitalStats vitals = player.ComponentVitalStats;
+            string local = players.PlayersData.Contains(player.PlayerData) ? "local" : "avatar";
+            Console.WriteLine($"vitals {player.PlayerData?.Name} ({local}): health {F(health.Health)}{(health.Health <= 0f ? " dead (" + health.CauseOfDeath + ")" : "")} food {F(vitals.Food)} sleep {F(vitals.Sleep)} stamina {F(vitals.Stamina)} temperature {F(vitals.Temperature)} wetness {F(vitals.Wetness)}"
+                + $" sleeping {player.ComponentSleep?.IsSleeping == true} fire {F(Private(player.Entity.FindComponent<ComponentOnFire>(), "m_fireDuration"))} flu {F(Private(player.Entity.FindComponent<ComponentFlu>(), "m_fluDuration"))} sickness {F(Private(player.Entity.FindComponent<ComponentSickness>(), "m_sicknessDuration"))} at {player.ComponentBody.Position}");
+        }
     }
 
     /// <summary>"panel open" shows a modal panel in the player's GUI; "panel close" removes it.</summary>

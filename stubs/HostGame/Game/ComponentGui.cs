@@ -17,6 +17,9 @@ public class ComponentGui : Component, IUpdateable
     private ButtonWidget m_fogButtonWidget = new BitmapButtonWidget { Name = "FogButton" };
     private ButtonWidget m_lightningButtonWidget = new BitmapButtonWidget { Name = "LightningButton" };
     private ButtonWidget m_mountButtonWidget = new BitmapButtonWidget { Name = "MountButton" };
+    /// <summary>Opens and closes the vital stats panel; puts the player to sleep when it can sleep.</summary>
+    private ButtonWidget m_vitalStatsButtonWidget = new BevelledButtonWidget { Name = "VitalStatsButton", Text = "Stats" };
+    private ButtonWidget m_sleepButtonWidget = new BevelledButtonWidget { Name = "SleepButton", Text = "Sleep" };
     /// <summary>The large message shown over the game (private in the host; the mods clear it by name).</summary>
     private object? m_message;
 
@@ -59,16 +62,27 @@ public class ComponentGui : Component, IUpdateable
         // The row of extra buttons at the top right, which mods add their buttons to.
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "MoreContents", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Near });
         // The column of buttons at the right edge (the voice HUD keeps its icon clear of it).
-        ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center });
+        ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center, Children = { m_vitalStatsButtonWidget, m_sleepButtonWidget } });
         guiWidget.Children.Add(ControlsContainerWidget);
         guiWidget.Children.Add(m_modalPanelContainerWidget);
         guiWidget.Children.Add(m_messageWidget);
         if (m_modalPanelWidget != null) m_modalPanelContainerWidget.Children.Add(m_modalPanelWidget);
     }
 
-    /// <summary>Ends the small message when its time is up.</summary>
+    /// <summary>Takes its part out of the player's GUI widget again (when the player entity leaves the world).</summary>
+    internal void DetachGui()
+    {
+        foreach (Widget? widget in new Widget?[] { ControlsContainerWidget, m_modalPanelContainerWidget, m_messageWidget }) widget?.ParentWidget?.Children.Remove(widget);
+    }
+
+    /// <summary>Ends the small message when its time is up; the vital stats button toggles the vital stats panel, the sleep button (shown while the player can sleep) puts it to sleep.</summary>
     public void Update(float dt)
     {
+        ComponentPlayer? player = Entity.FindComponent<ComponentPlayer>();
+        if (player != null && m_vitalStatsButtonWidget.IsClicked) ModalPanelWidget = ModalPanelWidget is VitalStatsWidget ? null : new VitalStatsWidget(player);
+        ComponentSleep? sleep = player?.ComponentSleep;
+        if (sleep != null && m_sleepButtonWidget.IsClicked && sleep.CanSleep(out _)) sleep.Sleep(true);
+        m_sleepButtonWidget.IsVisible = sleep != null && sleep.CanSleep(out _);
         if (m_messageWidget != null && m_messageWidget.Text.Length > 0 && Time.RealTime >= m_messageEndTime) m_messageWidget.Text = "";
     }
 }

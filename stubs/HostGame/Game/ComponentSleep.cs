@@ -3,7 +3,7 @@ using GameEntitySystem;
 
 namespace Game;
 
-public class ComponentSleep : Component
+public class ComponentSleep : Component, IUpdateable
 {
     private double? m_sleepStartTime;
     private bool m_allowManualWakeUp;
@@ -35,5 +35,14 @@ public class ComponentSleep : Component
     public void WakeUp()
     {
         m_sleepStartTime = null;
+    }
+
+    public UpdateOrder UpdateOrder => UpdateOrder.Default;
+
+    /// <summary>A sleeping player that may wake up by itself wakes at a tap (any input on its game view, no dialog open).</summary>
+    public void Update(float dt)
+    {
+        GameWidget? gameWidget = Entity.FindComponent<ComponentPlayer>()?.GameWidget;
+        if (IsSleeping && m_allowManualWakeUp && gameWidget?.Input != null && gameWidget.Input.Any && !DialogsManager.HasDialogs(gameWidget.GuiWidget)) WakeUp();
     }
 }

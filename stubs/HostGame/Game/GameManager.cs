@@ -100,6 +100,8 @@ public static class GameManager
         typeof(ComponentVitalStats),
         typeof(ComponentClothing),
         typeof(ComponentOnFire),
+        typeof(ComponentFlu),
+        typeof(ComponentSickness),
         typeof(ComponentScreenOverlays),
         typeof(ComponentFurnitureInventory),
         typeof(ComponentGui),

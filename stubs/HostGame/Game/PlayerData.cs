@@ -10,6 +10,10 @@ public class PlayerData : IDisposable
     public PlayerData(Project project)
     {
         Project = project;
+        m_stateMachine.AddState("Playing", null, UpdatePlaying, null);
+        m_stateMachine.AddState("PlayerDead", EnterPlayerDead, UpdatePlayerDead, null);
+        m_stateMachine.AddState("PrepareSpawn", null, UpdatePrepareSpawn, null);
+        m_stateMachine.TransitionTo("Playing");
     }
 
     public Project Project { get; }
@@ -57,6 +61,41 @@ public class PlayerData : IDisposable
 
     /// <summary>Creates this player's entity at the position (every spawn mode alike in the stand-in).</summary>
     private void SpawnPlayer(Vector3 position, SpawnMode spawnMode) => CreateEntity(position);
+
+    /// <summary>One frame of the player slot (run by SubsystemPlayers): playing, dead, or spawning again.</summary>
+    public void Update() => m_stateMachine.Update();
+
+    /// <summary>A player whose health reached zero is dead; one whose entity is gone spawns again.</summary>
+    private void UpdatePlaying()
+    {
+        if (ComponentPlayer == null) m_stateMachine.TransitionTo("PrepareSpawn");
+        else if (ComponentPlayer.ComponentHealth != null && ComponentPlayer.ComponentHealth.Health <= 0f) m_stateMachine.TransitionTo("PlayerDead");
+    }
+
+    private void EnterPlayerDead()
+    {
+        m_playerDeathTime = Time.RealTime;
+        GameWidget.ActiveCamera = GameWidget.FindCamera<DeathCamera>();
+    }
+
+    /// <summary>The death screen: 1.5 s after the death, a tap with no dialog open ends it: the game menu in Cruel mode,
+    /// otherwise the entity is removed and spawns again.</summary>
+    private void UpdatePlayerDead()
+    {
+        if (ComponentPlayer == null) { m_stateMachine.TransitionTo("PrepareSpawn"); return; }
+        if (Time.RealTime - m_playerDeathTime < 1.5 || !GameWidget.Input.Any || DialogsManager.HasDialogs(GameWidget.GuiWidget)) return;
+        if (Project.FindSubsystem<SubsystemGameInfo>(true).WorldSettings.GameMode == GameMode.Cruel) DialogsManager.ShowDialog(GameWidget.GuiWidget, new GameMenuDialog(ComponentPlayer));
+        else Project.RemoveEntity(ComponentPlayer.Entity, true);
+    }
+
+    /// <summary>The stand-in spawns again at once at the spawn position (no spawn dialog, the terrain is there).</summary>
+    private void UpdatePrepareSpawn()
+    {
+        if (ComponentPlayer == null) SpawnPlayer(SpawnPosition, SpawnMode.Respawn);
+        m_playerDeathTime = null;
+        GameWidget.ActiveCamera = GameWidget.FindCamera<FppCamera>();
+        m_stateMachine.TransitionTo("Playing");
+    }
 
     internal void Load(ValuesDictionary values)
     {

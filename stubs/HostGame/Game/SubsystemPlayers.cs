@@ -5,7 +5,7 @@ using TemplatesDatabase;
 
 namespace Game;
 
-public class SubsystemPlayers : Subsystem
+public class SubsystemPlayers : Subsystem, IUpdateable
 {
     private List<PlayerData> m_playersData = new();
     private List<ComponentPlayer> m_componentPlayers = new();
@@ -37,6 +37,14 @@ public class SubsystemPlayers : Subsystem
         if (playerData.ComponentPlayer != null) Project.RemoveEntity(playerData.ComponentPlayer.Entity, true);
         PlayerRemoved?.Invoke(playerData);
         playerData.Dispose();
+    }
+
+    public UpdateOrder UpdateOrder => UpdateOrder.Default;
+
+    /// <summary>Each player slot's frame (its death and respawn).</summary>
+    public void Update(float dt)
+    {
+        foreach (PlayerData playerData in m_playersData.ToList()) playerData.Update();
     }
 
     protected override void Load(ValuesDictionary valuesDictionary)
@@ -88,6 +96,7 @@ public class SubsystemPlayers : Subsystem
         ComponentPlayer? componentPlayer = entity.FindComponent<ComponentPlayer>();
         if (componentPlayer == null) return;
         m_componentPlayers.Remove(componentPlayer);
+        componentPlayer.ComponentGui.DetachGui();
         if (componentPlayer.PlayerData != null && componentPlayer.PlayerData.ComponentPlayer == componentPlayer) componentPlayer.PlayerData.ComponentPlayer = null!;
     }
 }

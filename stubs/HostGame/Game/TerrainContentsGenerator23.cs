@@ -14,8 +14,8 @@ public class TerrainContentsGenerator23 : ITerrainContentsGenerator
     public const int BasaltValue = 67;
     public const int SoilValue = 90;
     public const int GrassValue = 91;
-    public const int SandValue = 92;
-    public const int WaterValue = 93;
+    public const int SandValue = 7;
+    public const int WaterValue = WaterBlock.Index;
     public const int FloorValue = 94;
 
     private readonly float m_offsetX;
