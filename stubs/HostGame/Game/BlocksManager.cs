@@ -33,6 +33,7 @@ public static class BlocksManager
         blocks[SevenSegmentDisplayBlock.Index] = new SevenSegmentDisplayBlock();
         blocks[LedBlock.Index] = new LedBlock();
         blocks[FurnitureBlock.Index] = new FurnitureBlock();
+        blocks[FoodBlock.Index] = new FoodBlock();
         for (int i = 0; i < blocks.Length; i++)
         {
             blocks[i] ??= new Block();

@@ -57,7 +57,7 @@ public class ComponentMiner : Component, IUpdateable
         }
     }
 
-    /// <summary>Offers the ray to the block behaviours of the active item; true when one handled it.</summary>
+    /// <summary>Offers the ray to the block behaviours of the active item (a food item none takes is eaten); true when one handled it.</summary>
     public bool Use(Ray3 ray)
     {
         int contents = Terrain.ExtractContents(ActiveBlockValue);
@@ -67,7 +67,11 @@ public class ComponentMiner : Component, IUpdateable
         {
             if (behavior.OnUse(ray, this)) return true;
         }
-        return false;
+        // Food that no behaviour took is eaten.
+        if (BlocksManager.Blocks[contents] is not FoodBlock || ComponentPlayer?.ComponentVitalStats == null) return false;
+        ComponentPlayer.ComponentVitalStats.Eat(ActiveBlockValue);
+        RemoveActiveTool(1);
+        return true;
     }
 
     /// <summary>The nearest terrain cell or body (whichever the flags allow) along the ray within reach.</summary>

@@ -3,7 +3,7 @@ using GameEntitySystem;
 
 namespace Game;
 
-public class ComponentSickness : Component
+public class ComponentSickness : Component, IUpdateable
 {
     private float m_sicknessDuration;
     private float m_greenoutDuration;
@@ -11,4 +11,11 @@ public class ComponentSickness : Component
     private double? m_lastNauseaTime;
     private double? m_lastPukeTime;
     private PukeParticleSystem m_pukeParticleSystem = null!;
+
+    public UpdateOrder UpdateOrder => UpdateOrder.Default;
+
+    /// <summary>The sickness lasts 15 minutes (the stand-in's own number).</summary>
+    public void StartSickness() => m_sicknessDuration = MathF.Max(m_sicknessDuration, 900f);
+
+    public void Update(float dt) => m_sicknessDuration = MathF.Max(m_sicknessDuration - dt, 0f);
 }

@@ -32,4 +32,11 @@ public class ComponentVitalStats : Component
     public float Stamina { get => m_stamina; set => m_stamina = value; }
     public float Temperature { get => m_temperature; set => m_temperature = value; }
     public float Wetness { get => m_wetness; set => m_wetness = value; }
+
+    /// <summary>Eating fills a quarter of the food bar; rotten food makes the player sick.</summary>
+    public void Eat(int value)
+    {
+        m_food = MathF.Min(m_food + 0.25f, 1f);
+        if (FoodBlock.IsRotten(value)) Entity.FindComponent<ComponentSickness>()?.StartSickness();
+    }
 }
