@@ -22,7 +22,14 @@ public class ComponentOnFire : Component, IUpdateable
 
     public void Extinguish() => m_fireDuration = 0f;
 
-    public void Update(float dt) => m_fireDuration = MathF.Max(m_fireDuration - dt, 0f);
+    /// <summary>A body whose feet are in magma catches fire (the stand-in has no collisions: the cell at the feet); the fire burns down.</summary>
+    public void Update(float dt)
+    {
+        Terrain? terrain = Project.FindSubsystem<SubsystemTerrain>(false)?.Terrain;
+        Engine.Vector3 feet = ComponentBody.Position;
+        if (terrain != null && terrain.GetCellContents(Terrain.ToCell(feet.X), Terrain.ToCell(feet.Y + 0.5f), Terrain.ToCell(feet.Z)) == MagmaBlock.Index) SetOnFire(null!, 5f);
+        m_fireDuration = MathF.Max(m_fireDuration - dt, 0f);
+    }
 
     protected override void Load(ValuesDictionary valuesDictionary)
     {
