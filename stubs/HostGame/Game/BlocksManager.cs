@@ -39,6 +39,7 @@ public static class BlocksManager
         blocks[FurnaceBlock.Index] = new FurnaceBlock();
         blocks[LitFurnaceBlock.Index] = new LitFurnaceBlock();
         blocks[SignBlock.Index] = new SignBlock();
+        blocks[FoodBlock.Index] = new FoodBlock();
         for (int i = 0; i < blocks.Length; i++)
         {
             blocks[i] ??= new Block();

@@ -19,6 +19,9 @@ public class ComponentGui : Component, IUpdateable
     private ButtonWidget m_mountButtonWidget = new BitmapButtonWidget { Name = "MountButton" };
     /// <summary>Opens the player's own PlayerScreen (name and skin) over the running world.</summary>
     private ButtonWidget m_editPlayerButtonWidget = new BitmapButtonWidget { Name = "EditPlayerButton" };
+    /// <summary>Opens and closes the vital stats panel; puts the player to sleep when it can sleep.</summary>
+    private ButtonWidget m_vitalStatsButtonWidget = new BevelledButtonWidget { Name = "VitalStatsButton", Text = "Stats" };
+    private ButtonWidget m_sleepButtonWidget = new BevelledButtonWidget { Name = "SleepButton", Text = "Sleep" };
     /// <summary>The large message shown over the game (private in the host; the mods clear it by name).</summary>
     private object? m_message;
 
@@ -64,7 +67,7 @@ public class ComponentGui : Component, IUpdateable
         // The row of extra buttons at the top right, which mods add their buttons to.
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "MoreContents", Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Near });
         // The column of buttons at the right edge (the voice HUD keeps its icon clear of it).
-        ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center });
+        ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "RightControlsContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Far, VerticalAlignment = WidgetAlignment.Center, Children = { m_vitalStatsButtonWidget, m_sleepButtonWidget } });
         ControlsContainerWidget.Children.Add(m_editPlayerButtonWidget);
         // The creative world-control buttons, in a column at the left edge.
         ControlsContainerWidget.Children.Add(new StackPanelWidget { Name = "WorldControlContainer", Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Near, VerticalAlignment = WidgetAlignment.Center, Children = { m_timeOfDayButtonWidget, m_precipitationButtonWidget, m_fogButtonWidget, m_lightningButtonWidget } });
@@ -82,15 +85,28 @@ public class ComponentGui : Component, IUpdateable
         ((ContainerWidget)ControlsContainerWidget.Children.First(w => w.Name == "RightControlsContainer")).Children.Add(m_mountButtonWidget);
     }
 
-    /// <summary>Ends the small message when its time is up; the ToggleMount input dismounts a riding player, or mounts the nearest mount; in a creative world, runs the world-control buttons clicked this frame.</summary>
+    /// <summary>Takes its part out of the player's GUI widget again (when the player entity leaves the world).</summary>
+    internal void DetachGui()
+    {
+        foreach (Widget? widget in new Widget?[] { ControlsContainerWidget, m_modalPanelContainerWidget, m_messageWidget }) widget?.ParentWidget?.Children.Remove(widget);
+    }
+
+    /// <summary>Ends the small message when its time is up; the ToggleMount input dismounts a riding player, or mounts the nearest mount;
+    /// the vital stats button toggles the vital stats panel, the sleep button (shown while the player can sleep) puts it to sleep;
+    /// in a creative world, runs the world-control buttons clicked this frame.</summary>
     public void Update(float dt)
     {
-        if (m_editPlayerButtonWidget.IsClicked && Entity.FindComponent<ComponentPlayer>() is { } player) ScreensManager.SwitchScreen("Player", player.PlayerData);
+        ComponentPlayer? player = Entity.FindComponent<ComponentPlayer>();
+        if (m_editPlayerButtonWidget.IsClicked && player != null) ScreensManager.SwitchScreen("Player", player.PlayerData);
         if (Entity.FindComponent<ComponentInput>()?.PlayerInput.ToggleMount == true && Entity.FindComponent<ComponentRider>() is ComponentRider rider)
         {
             if (rider.Mount != null) rider.StartDismounting();
             else if (rider.FindNearestMount() is ComponentMount mount) rider.StartMounting(mount);
         }
+        if (player != null && m_vitalStatsButtonWidget.IsClicked) ModalPanelWidget = ModalPanelWidget is VitalStatsWidget ? null : new VitalStatsWidget(player);
+        ComponentSleep? sleep = player?.ComponentSleep;
+        if (sleep != null && m_sleepButtonWidget.IsClicked && sleep.CanSleep(out _)) sleep.Sleep(true);
+        m_sleepButtonWidget.IsVisible = sleep != null && sleep.CanSleep(out _);
         if (m_messageWidget != null && m_messageWidget.Text.Length > 0 && Time.RealTime >= m_messageEndTime) m_messageWidget.Text = "";
         if (Project.FindSubsystem<SubsystemGameInfo>(false)?.WorldSettings.GameMode == GameMode.Creative) UpdateWorldControlButtons();
     }

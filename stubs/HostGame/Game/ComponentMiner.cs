@@ -63,7 +63,7 @@ public class ComponentMiner : Component, IUpdateable
         }
     }
 
-    /// <summary>Offers the ray to the block behaviours of the active item; true when one handled it.</summary>
+    /// <summary>Offers the ray to the block behaviours of the active item (a food item none takes is eaten); true when one handled it.</summary>
     public bool Use(Ray3 ray)
     {
         int contents = Terrain.ExtractContents(ActiveBlockValue);
@@ -73,7 +73,11 @@ public class ComponentMiner : Component, IUpdateable
         {
             if (behavior.OnUse(ray, this)) return true;
         }
-        return false;
+        // Food that no behaviour took is eaten.
+        if (BlocksManager.Blocks[contents] is not FoodBlock || ComponentPlayer?.ComponentVitalStats == null) return false;
+        ComponentPlayer.ComponentVitalStats.Eat(ActiveBlockValue);
+        RemoveActiveTool(1);
+        return true;
     }
 
     /// <summary>Digs the cell out at once (the stand-in has no dig time); a player's dug block is counted in its statistics.</summary>
