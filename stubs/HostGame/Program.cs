@@ -183,7 +183,6 @@ public static class Program
                 case "pickables": Pickables(); break;
                 case "designs": Designs(); break;
                 case "spawn": Spawn(args); break;
-                case "attack": Attack(Ints(args, 1)[0]); break;
                 case "particles": Particles(); break;
                 case "entities": Entities(); break;
                 case "subsystems": Subsystems(); break;
@@ -513,20 +512,6 @@ public static class Program
         float[] p = Floats(args[1..], 3);
         spawn.RequestSpawn(args[0], new Vector3(p[0], p[1], p[2]));
         Console.WriteLine($"spawn {args[0]} at {p[0]} {p[1]} {p[2]} next frame");
-    }
-
-    /// <summary>"attack N": the player's melee attack on entity N of "entities" (ComponentMiner.AttackBody with the player's attack power, from its eyes).</summary>
-    private static void Attack(int n)
-    {
-        ComponentPlayer player = RequirePlayer();
-        ComponentBody target = player.Project.Entities.Where(e => e.FindComponent<ComponentFrame>() != null).ElementAtOrDefault(n)?.FindComponent<ComponentBody>()
-            ?? throw new ArgumentException("no entity " + n + " with a body");
-        ComponentHealth? health = target.Entity.FindComponent<ComponentHealth>();
-        float before = health?.Health ?? 0f;
-        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
-        Vector3 hitPoint = target.Position + new Vector3(0f, target.StanceBoxSize.Y / 2f, 0f);
-        ComponentMiner.AttackBody(target, player, hitPoint, Vector3.Normalize(hitPoint - eye), player.ComponentMiner?.AttackPower ?? 1f, true);
-        Console.WriteLine($"attack entity {n}: health {before:0.###} -> {health?.Health ?? 0f:0.###}");
     }
 
     /// <summary>The open world's subsystems in load order (a mod's replacing subclass under its own name), with the contents each block behaviour handles.</summary>
