@@ -44,7 +44,7 @@ internal sealed class FakeNet : ITransportPort, ITransportControlPort, IMessageR
 
     // ITransportPort
     public bool TrySend(MessageType type, byte[] payload) { Sent.Add((0, type, payload)); return true; }
-    public bool IsConnected => true;
+    public bool IsConnected { get; set; } = true;
     public string StateText => "fake";
     public bool TrySendTo(int clientId, MessageType type, byte[] payload) { Sent.Add((clientId, type, payload)); return true; }
     public bool IsClientSendable(int clientId) => true;
