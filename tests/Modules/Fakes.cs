@@ -81,5 +81,6 @@ internal sealed class FakeNet : ITransportPort, ITransportControlPort, IMessageR
 
     /// <summary>Hands a frame from a peer to the registered handlers.</summary>
     public void Receive(int fromClientId, MessageType type, Google.Protobuf.IMessage message)
-        => Registry.Dispatch(new ReceivedFrame(fromClientId, 1, type, Google.Protobuf.MessageExtensions.ToByteArray(message)));
+        => Registry.Dispatch(new ReceivedFrame(fromClientId, ++m_sequence, type, Google.Protobuf.MessageExtensions.ToByteArray(message)));
+    private long m_sequence;
 }

@@ -408,6 +408,15 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
             PlayerKey slotKey = new(clientId, slotIndex);
             PlayerProfileSnapshot? slotProfile = PlayerProfileCodec.FromMessage(slot.Profile, out _,
                 out _, out string? slotProfileIdentity, out bool slotProposedLocal, out _);
+            // A known slot's new profile passes the same minimal check as a PlayerProfile report;
+            // one that fails keeps the slot's previous profile (no refused skin on the avatar).
+            if (m_peerSlots.TryGetValue(slotKey, out PeerSlot? knownSlot) && knownSlot.Profile != null
+                && !PlayerEditSync.TryValidateProfile(slotProfile, slotIndex, out string slotInvalid))
+            {
+                m_editCounters.OnProfileUpdateRejected(slotInvalid);
+                ErrorOnce($"local-slots-invalid:{slotKey}", $"玩家键 {slotKey} 槽位公告里的资料未通过最小校验：{slotInvalid} → 保留旧资料");
+                slotProfile = knownSlot.Profile;
+            }
             string identity = connectionIdentity;
             string slotRecordKey = PlayerIdentity.RecordKey(identity, slotProfile!.Name, slotIndex);
             if (!m_records.TryGet(slotRecordKey, out NetworkPlayerRecord slotRecord))
