@@ -15,7 +15,7 @@ public class TextBoxWidget : LabelWidget
 
     public bool HasFocus { get; set; }
     public int MaximumLength { get; set; } = 32;
-    /// <summary>Raised when the box loses focus (Enter).</summary>
+    /// <summary>Raised when the box loses focus (Enter, or a click elsewhere).</summary>
     public event Action<TextBoxWidget>? FocusLost;
 
     /// <summary>A click on the box gives it focus with its text selected (the first typed text replaces it); a click elsewhere takes it away; typed text goes into the focused box, BackSpace deletes, Enter ends the focus.</summary>
@@ -23,7 +23,11 @@ public class TextBoxWidget : LabelWidget
     {
         // A box whose dialog was closed this frame is out of the tree (no input).
         if (Input == null) return;
-        if (Input.Click is Segment2 click && HitTest(click.End) != HasFocus) m_replaceOnType = HasFocus = !HasFocus;
+        if (Input.Click is Segment2 click && HitTest(click.End) != HasFocus)
+        {
+            HasFocus = m_replaceOnType = !HasFocus;
+            if (!HasFocus) FocusLost?.Invoke(this);
+        }
         if (!HasFocus) return;
         string entered = Keyboard.AcquireEnteredText();
         if (entered.Length > 0)
