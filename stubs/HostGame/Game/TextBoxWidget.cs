@@ -23,10 +23,10 @@ public class TextBoxWidget : LabelWidget
     {
         // A box whose dialog was closed this frame is out of the tree (no input).
         if (Input == null) return;
-        if (Input.Click is Segment2 click && HitTest(click.End) != HasFocus)
+        if (Input.Click is Segment2 click)
         {
-            HasFocus = m_replaceOnType = !HasFocus;
-            if (!HasFocus) FocusLost?.Invoke(this);
+            if (HitTest(click.End)) HasFocus = m_replaceOnType = true;
+            else if (HasFocus) { HasFocus = false; FocusLost?.Invoke(this); }
         }
         if (!HasFocus) return;
         string entered = Keyboard.AcquireEnteredText();
