@@ -948,6 +948,14 @@ namespace LanriZo.Modules
 			FurnitureDesignRecord record;
 			string applyReason;
 			bool ok;
+			long newFingerprint;
+			int newCount;
+			string fpReason;
+			// Whether the host table still matches the last published fingerprint before the apply;
+			// a host change the poll has not published yet (e.g. the host's own new design) must
+			// keep the old fingerprint so the next poll still diffs and broadcasts it.
+			bool baselineCurrent = m_port.TryCaptureHostFingerprint(out newFingerprint, out newCount, out fpReason)
+				&& newFingerprint == m_hostFingerprint && newCount == m_hostDesignCount;
 			try
 			{
 				ok = m_port.TryApplyHostDesignRequest(clientId, in request, out result, out record, out applyReason);
@@ -1004,13 +1012,11 @@ namespace LanriZo.Modules
 			// The result carries the host revision after this change, not whatever revision the
 			// port put into result.
 			result = new FurnitureDesignResultData(result.Sequence, true, string.Empty, result.DesignIndex, result.ContentHash, result.Duplicate, m_hostRevision, result.PickableSpawned);
-			long newFingerprint;
-			int newCount;
-			string fpReason;
 			// Refreshing the fingerprint after the apply keeps HostTick from republishing a change
-			// that was just broadcast. If capture fails, the old fingerprint stays and the next
-			// poll re-diffs; that is harmless because the record is already in m_lastHostRecords.
-			if (m_port.TryCaptureHostFingerprint(out newFingerprint, out newCount, out fpReason))
+			// that was just broadcast. If capture fails, or another change was pending, the old
+			// fingerprint stays and the next poll re-diffs; that is harmless because the record is
+			// already in m_lastHostRecords.
+			if (baselineCurrent && m_port.TryCaptureHostFingerprint(out newFingerprint, out newCount, out fpReason))
 			{
 				m_hostFingerprint = newFingerprint;
 				m_hostDesignCount = newCount;

@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.Linq;
+using LanriZo.Modules;
+using LanriZo.Net;
+using LanriZo.Protocol;
+using Xunit;
+using FurnitureDesignRecord = LanriZo.Furniture.FurnitureDesignRecord;
+using FurnitureSetRecord = LanriZo.Furniture.FurnitureSetRecord;
+
+namespace Tests.Modules;
+
+/// <summary>The host's furniture design table reaching a synced client.</summary>
+public sealed class FurnitureSyncModuleTests
+{
+    /// <summary>The host's design table: a client's request adds the next index.</summary>
+    private sealed class HostTable : IFurniturePort
+    {
+        public readonly SortedDictionary<int, FurnitureDesignRecord> Designs = new();
+
+        public void Add(string name) { int i = Designs.Count; Designs[i] = new FurnitureDesignRecord(i, 2, name, 0, -1, "", new int[8]); }
+        public bool TryCaptureHostFingerprint(out long fingerprint, out int count, out string reason)
+        {
+            fingerprint = 17; count = Designs.Count; reason = null!;
+            foreach (FurnitureDesignRecord r in Designs.Values) fingerprint = fingerprint * 31 + r.ContentHash;
+            return true;
+        }
+        public int CaptureHostDesigns(List<FurnitureDesignRecord> target, int max, out long fingerprint, out string reason)
+        {
+            target.Clear(); target.AddRange(Designs.Values);
+            TryCaptureHostFingerprint(out fingerprint, out _, out reason);
+            return target.Count;
+        }
+        public bool TryApplyHostDesignRequest(int clientId, in FurnitureDesignRequestData request, out FurnitureDesignResultData result, out FurnitureDesignRecord installed, out string reason)
+        {
+            Add(request.Name);
+            installed = Designs[Designs.Count - 1];
+            result = new FurnitureDesignResultData(request.Sequence, true, "", installed.Index, installed.ContentHash, false, 0, true);
+            reason = null!;
+            return true;
+        }
+        public void SetRequestSink(IFurnitureDesignRequestSink sink) { }
+        public void Pump() { }
+        public int BlockCount => 1024;
+        public bool IsClientReplica => false;
+        public bool IsWorldReady => true;
+        public int SessionSerial => 1;
+        public bool TryApplyClientLibrary(int clientId, IReadOnlyList<FurnitureDesignRecord> designs, IReadOnlyList<FurnitureSetRecord> sets, bool replaceSets, IReadOnlyList<int> deletedDesignCandidates, bool allowClientDelete, List<FurnitureDesignRecord> installed, List<int> removedDesigns, out string reason) { reason = null!; return true; }
+        public bool CaptureHostSets(List<FurnitureSetRecord> target, out string reason) { reason = null!; return true; }
+        public bool TryAdoptClientLibrary(List<FurnitureDesignRecord> target, out string reason) { reason = null!; return true; }
+        public bool TryCaptureClientLibrary(List<FurnitureDesignRecord> designs, List<FurnitureSetRecord> sets, out string reason) { reason = null!; return true; }
+        public bool ApplyHostSets(IReadOnlyList<FurnitureSetRecord> sets, out string reason) { reason = null!; return true; }
+        public void SetFurniturePolicy(bool allowImport, bool allowExport) { }
+        public bool TryInstallReplica(FurnitureDesignRecord record, out string reason) { reason = null!; return true; }
+        public bool TryRemoveReplica(int index, out string reason) { reason = null!; return true; }
+        public int EnsureReplicaIntegrity(IReadOnlyList<FurnitureDesignRecord> records, List<int> reinstalled) => 0;
+        public int SweepClientLibraryLeaks(IReadOnlyCollection<int> allowedIndices, List<int> removed) => 0;
+        public bool TryRefreshFurnitureInventory(out int slotCount, out string reason) { slotCount = 0; reason = null!; return true; }
+        public bool TryCaptureFurnitureInventory(List<int> indices, out string reason) { reason = null!; return true; }
+        public bool TryShowClientMessage(string text) => true;
+        public void Shutdown() { }
+        public string Describe() => "test";
+    }
+
+    [Fact]
+    public void HostsOwnDesignMadeJustBeforeAClientRequestStillReachesTheClient()
+    {
+        var net = new FakeNet();
+        net.Ports.Remove(typeof(IPeerBroadcastPort)); // the synced client is reached without a player list
+        var table = new HostTable();
+        double now = 1.0;
+        var module = new FurnitureSyncModule(table, clock: () => now);
+        module.Attach(net);
+        module.Tick(new ModuleTickContext(1, now, 0.016f, true, true));
+        net.Receive(1, MessageType.FurnitureDesignSyncRequest, new FurnitureDesignSyncRequest { Reason = "join" });
+
+        // The host's hammer makes a design; the client's own request lands before the next poll.
+        table.Add("HostChair");
+        net.Receive(1, MessageType.FurnitureDesignRequest, new FurnitureDesignRequest { Sequence = 1, Op = (FurnitureDesignOp)2, StartY = 70, BaseDesignIndex = 0, Name = "BobTable" });
+        now += 1.0;
+        module.Tick(new ModuleTickContext(2, now, 0.016f, true, true));
+
+        var sentNames = net.Sent.Where(s => s.ClientId == 1 && s.Type == MessageType.FurnitureDesignState)
+            .SelectMany(s => FurnitureDesignState.Parser.ParseFrom(s.Payload).Designs.Select(d => d.Name)).ToList();
+        Assert.Contains("BobTable", sentNames);
+        Assert.Contains("HostChair", sentNames);
+    }
+}
