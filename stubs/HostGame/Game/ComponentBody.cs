@@ -1,4 +1,4 @@
-// Stand-in for the host game's ComponentBody (members the mods call): a box-shaped body at the frame's position; no physics runs.
+// Stand-in for the host game's ComponentBody (members the mods call): a box-shaped body at the frame's position that its velocity moves (no gravity or collisions).
 using Engine;
 
 namespace Game;
@@ -36,10 +36,15 @@ public class ComponentBody : ComponentFrame, IUpdateable
     /// <summary>Shakes the view; nothing is drawn in the stand-in.</summary>
     public void ApplyShaking(float strength) { }
 
-    /// <summary>The impulses of the frame become velocity; the stand-in moves no body by itself.</summary>
+    /// <summary>How much of its velocity a body loses per second to ground drag.</summary>
+    public const float GroundDrag = 10f;
+
+    /// <summary>The impulses of the frame become velocity, the velocity moves the body, and ground drag slows it.</summary>
     public void Update(float dt)
     {
         Velocity += m_totalImpulse;
         m_totalImpulse = Vector3.Zero;
+        if (IsGroundDragEnabled) Velocity *= MathF.Max(0f, 1f - GroundDrag * dt);
+        Position += Velocity * dt;
     }
 }

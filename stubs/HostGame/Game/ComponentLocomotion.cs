@@ -24,7 +24,7 @@ public class ComponentLocomotion : Component, IUpdateable
 
     public UpdateOrder UpdateOrder => UpdateOrder.Default;
 
-    /// <summary>A living creature that is not a player turns a little and walks forward (a dead one lies still); a player's body moves only as its input and the mods set it.</summary>
+    /// <summary>A living creature that is not a player turns a little and walks forward (its body's velocity; a dead one lies still); a player's body moves only as its input and the mods set it.</summary>
     public void Update(float dt)
     {
         if (m_componentCreature == null || m_componentCreature is ComponentPlayer) return;
@@ -37,7 +37,6 @@ public class ComponentLocomotion : Component, IUpdateable
         body.Rotation = Quaternion.CreateFromAxisAngle(Vector3.UnitY, WanderTurnRate * dt) * body.Rotation;
         Vector3 forward = body.Matrix.Forward;
         body.Velocity = Vector3.Normalize(new Vector3(forward.X, 0f, forward.Z)) * WanderSpeed;
-        body.Position += body.Velocity * dt;
         LastWalkOrder = new Vector2(0f, 1f);
         LastTurnOrder = new Vector2(WanderTurnRate, 0f);
     }
