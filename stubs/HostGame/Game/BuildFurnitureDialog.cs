@@ -9,7 +9,7 @@ public class BuildFurnitureDialog : Dialog
     public const int MaxNameLength = 20;
 
     private readonly Action<bool> m_handler;
-    private readonly LabelWidget m_name;
+    private readonly TextBoxWidget m_name;
     private readonly ButtonWidget m_ok;
     private readonly ButtonWidget m_cancel;
 
@@ -20,7 +20,7 @@ public class BuildFurnitureDialog : Dialog
         m_handler = handler;
         var panel = new StackPanelWidget { Direction = LayoutDirection.Vertical, HorizontalAlignment = WidgetAlignment.Center, VerticalAlignment = WidgetAlignment.Center };
         panel.Children.Add(new LabelWidget { Name = "BuildFurnitureDialog.Title", Text = "Build Furniture", HorizontalAlignment = WidgetAlignment.Center });
-        m_name = new LabelWidget { Name = "BuildFurnitureDialog.NameBox", Text = design?.Name ?? "", HorizontalAlignment = WidgetAlignment.Center, Margin = new Engine.Vector2(0f, 10f) };
+        m_name = new TextBoxWidget { Name = "BuildFurnitureDialog.NameBox", Text = design?.Name ?? "", HasFocus = true, MaximumLength = MaxNameLength, HorizontalAlignment = WidgetAlignment.Center, Margin = new Engine.Vector2(0f, 10f) };
         panel.Children.Add(m_name);
         var buttons = new StackPanelWidget { Direction = LayoutDirection.Horizontal, HorizontalAlignment = WidgetAlignment.Center };
         m_ok = new BevelledButtonWidget { Name = "BuildFurnitureDialog.OkButton", Text = "OK", Size = new Engine.Vector2(200f, 60f), Margin = new Engine.Vector2(6f, 0f) };
@@ -34,13 +34,10 @@ public class BuildFurnitureDialog : Dialog
     public FurnitureDesign Design { get; }
     public FurnitureDesign SourceDesign { get; }
 
-    /// <summary>Typed text goes into the name box (up to the limit), BackSpace deletes; the name is the design's (and
-    /// the source design's, which it renames) at once. OK or Enter accepts, Cancel or Escape does not.</summary>
+    /// <summary>The name box's text is the design's name (and the source design's, which it renames) at once.
+    /// OK or Enter accepts, Cancel or Escape does not.</summary>
     public override void Update()
     {
-        string text = m_name.Text + Keyboard.AcquireEnteredText();
-        if (Input.LastKey == Key.BackSpace && text.Length > 0) text = text.Substring(0, text.Length - 1);
-        m_name.Text = text.Substring(0, Math.Min(text.Length, MaxNameLength));
         if (Design != null) Design.Name = m_name.Text;
         if (SourceDesign != null) SourceDesign.Name = m_name.Text;
         if (m_ok.IsClicked || Input.LastKey == Key.Enter) Dismiss(true);
