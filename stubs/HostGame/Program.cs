@@ -354,14 +354,19 @@ public static class Program
         Console.WriteLine($"place {p[0]} {p[1]} {p[2]}: {before} -> {terrain.Terrain.GetCellValue(p[0], p[1], p[2])}");
     }
 
+    /// <summary>The ray from the player's eyes (1.6 above the feet) to a point.</summary>
+    private static Ray3 EyeRay(ComponentPlayer player, Vector3 target)
+    {
+        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
+        return new Ray3(eye, Vector3.Normalize(target - eye));
+    }
+
     /// <summary>The player's miner uses its active item along the ray from the eyes (1.6 above the feet) to the cell's centre.</summary>
     private static void Use(int[] p)
     {
         ComponentPlayer player = RequirePlayer();
         if (player.ComponentMiner == null) throw new InvalidOperationException("the player has no ComponentMiner");
-        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
-        Vector3 target = new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f);
-        bool handled = player.ComponentMiner.Use(new Ray3(eye, Vector3.Normalize(target - eye)));
+        bool handled = player.ComponentMiner.Use(EyeRay(player, new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f)));
         Console.WriteLine($"use {p[0]} {p[1]} {p[2]}: " + (handled ? "handled" : "nothing handled it (active item " + player.ComponentMiner.ActiveBlockValue + ")"));
     }
 
@@ -369,8 +374,7 @@ public static class Program
     private static void Interact(int[] p)
     {
         ComponentPlayer player = RequirePlayer();
-        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
-        player.ComponentInput.NextInput.Interact = new Ray3(eye, Vector3.Normalize(new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f) - eye));
+        player.ComponentInput.NextInput.Interact = EyeRay(player, new Vector3(p[0] + 0.5f, p[1] + 0.5f, p[2] + 0.5f));
         Console.WriteLine($"interact {p[0]} {p[1]} {p[2]} next frame");
     }
 
@@ -401,8 +405,7 @@ public static class Program
     private static void Aim(float[] a)
     {
         ComponentPlayer player = RequirePlayer();
-        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
-        player.ComponentInput.HeldAim = new Ray3(eye, Vector3.Normalize(new Vector3(a[0], a[1], a[2]) - eye));
+        player.ComponentInput.HeldAim = EyeRay(player, new Vector3(a[0], a[1], a[2]));
         player.ComponentInput.HeldAimFrames = Math.Max(1, (int)a[3]);
         Console.WriteLine($"aim at {a[0]} {a[1]} {a[2]} for {player.ComponentInput.HeldAimFrames} frames, then release");
     }
@@ -411,8 +414,7 @@ public static class Program
     private static void Hit(float[] a)
     {
         ComponentPlayer player = RequirePlayer();
-        Vector3 eye = player.ComponentBody.Position + new Vector3(0f, 1.6f, 0f);
-        player.ComponentInput.NextInput.Hit = new Ray3(eye, Vector3.Normalize(new Vector3(a[0], a[1], a[2]) - eye));
+        player.ComponentInput.NextInput.Hit = EyeRay(player, new Vector3(a[0], a[1], a[2]));
         Console.WriteLine($"hit {a[0]} {a[1]} {a[2]} next frame");
     }
 
