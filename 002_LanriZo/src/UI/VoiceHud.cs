@@ -559,7 +559,7 @@ public sealed class VoiceHud
 
     private HudRect RectInGui(PanelRefs refs, string name)
     {
-        var widget = refs.Gui!.Children.Find<Widget>(name, true);
+        var widget = refs.Gui!.Children.Find<Widget>(name, false);
         // Hidden or collapsed widgets (1 px or less) count as absent, so the icon falls back
         // instead of lining up with a stale rectangle.
         if (widget == null || !widget.IsVisible || widget.ActualSize.X <= 1f || widget.ActualSize.Y <= 1f)
