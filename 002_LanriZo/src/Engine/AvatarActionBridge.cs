@@ -182,7 +182,9 @@ namespace LanriZo.Engine
             signals.TurnOrder = locomotion.LastTurnOrder;
 
             ComponentOnFire onFire = player.Entity.FindComponent<ComponentOnFire>();
-            signals.OnFire = onFire != null && onFire.IsOnFire;
+            // Only the host reports its player's fire: a client's fire is the host's, written from
+            // its vitals snapshot, and sent back it would light the avatar on the host again.
+            signals.OnFire = m_control != null && m_control.IsHosting && onFire != null && onFire.IsOnFire;
             // Hurt is true only on a capture where health dropped, so it acts as a one-shot flash
             // signal rather than a lasting state.
             signals.Hurt = player.ComponentHealth != null
