@@ -15,7 +15,7 @@ public sealed class FurnitureDesignTests : IDisposable
 {
     private readonly Project m_project = HostPeerWorld.Play();
 
-    public void Dispose() => Program.Stop();
+    public void Dispose() => HostPeerWorld.Stop();
 
     /// <summary>The host's own hammer opens the naming dialog; its OK stores the design, which the mod's host capture
     /// (what it sends to clients) lists under the typed name.</summary>

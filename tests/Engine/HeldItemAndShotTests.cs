@@ -1,40 +1,25 @@
-using System.Net;
-using System.Net.Sockets;
 using Engine;
 using Game;
 using GameEntitySystem;
 using LanriZo.Engine;
 using LanriZo.Net;
-using LanriZo.Plug;
 using SuAPI;
 using TemplatesDatabase;
 using Xunit;
 
 namespace Tests.Engine;
 
-/// <summary>Held item and inventory of a network avatar, a host's own shot, and a projectile's hit number on an avatar.</summary>
+/// <summary>Held item and inventory of a network avatar, the host's own shot captured for the clients, and a projectile's hit number on an avatar.</summary>
 [Collection("Host")]
 public class HeldItemAndShotTests
 {
-    private static string DataFolder()
-    {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        string data = Path.Combine(Path.GetTempPath(), "held-shot-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(data, "Mods"));
-        File.WriteAllText(Path.Combine(data, "Mods", "LanriZo.json"),
-            "{ \"PortRangeStart\": " + port + ", \"PortRangeCount\": 1, \"DiscoveryAddress\": \"127.0.0.1\", \"ServerDirectoryUrls\": \"\" }");
-        return data;
-    }
-
     /// <summary>An avatar the spawner builds in the opened world has the game's inventory, so a held item in a slot past 0 lands.</summary>
     [Fact]
     public void AvatarOfTheOpenWorld_TakesTheHeldItemOfItsSlot()
     {
-        Program.Start(Array.Empty<string>(), DataFolder(), "host");
+        HostPeerWorld.Play();
         try
         {
-            Program.Execute("play");
             var diagnostics = new EngineTestWorld.Diagnostics();
             var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
             Assert.True(spawner.TryCreate(1, "bob", "bob", null, true, out string failure), failure);
@@ -49,32 +34,32 @@ public class HeldItemAndShotTests
         }
         finally
         {
-            Program.Stop();
+            HostPeerWorld.Stop();
         }
     }
 
-    /// <summary>The host aims its loaded bow (through the mod's bow behaviour): the arrow flies from it and the bow is left unloaded.</summary>
+    /// <summary>The host aims its loaded bow: the arrow that flies is in the mod's capture of the host's projectiles (what it
+    /// sends to the clients), owned by the host's client id 0.</summary>
     [Fact]
-    public void HostAimsALoadedBow_TheArrowFlies()
+    public void HostAimsALoadedBow_TheCaptureHasTheHostsArrow()
     {
-        Program.Start(new[] { typeof(LanriZoMod).Assembly.Location }, DataFolder(), "host");
+        Project project = HostPeerWorld.Play();
         try
         {
-            Program.Execute("play");
-            ComponentPlayer player = GameManager.Project.FindSubsystem<SubsystemPlayers>().ComponentPlayers[0];
+            ComponentPlayer player = project.FindSubsystem<SubsystemPlayers>().ComponentPlayers[0];
             ComponentInventoryBase.AcquireItems(player.ComponentMiner.Inventory, Game.Terrain.MakeBlockValue(BowBlock.Index, 0, BowBlock.SetArrowType(0, ArrowBlock.ArrowType.WoodenArrow)), 1);
             Vector3 p = player.ComponentBody.Position;
             Program.Execute(FormattableString.Invariant($"aim {p.X + 10f} {p.Y + 6f} {p.Z} 15"));
             for (int i = 0; i < 17; i++) Program.RunFrame();
 
-            Projectile arrow = Assert.Single(GameManager.Project.FindSubsystem<SubsystemProjectiles>().Projectiles);
-            Assert.Equal(ArrowBlock.Index, Game.Terrain.ExtractContents(arrow.Value));
-            Assert.Same(player, arrow.Owner);
-            Assert.Equal(BowBlock.Index, player.ComponentMiner.ActiveBlockValue);
+            var captured = new List<ProjectileStateData>();
+            Assert.True(((SuSubsystemProjectiles)project.FindSubsystem<SubsystemProjectiles>()).Replica!.TryCaptureHostProjectiles(captured, out string reason), reason);
+            ProjectileStateData arrow = Assert.Single(captured);
+            Assert.Equal((ArrowBlock.Index, 0), (Game.Terrain.ExtractContents(arrow.Value), arrow.OwnerClientId));
         }
         finally
         {
-            Program.Stop();
+            HostPeerWorld.Stop();
         }
     }
 

@@ -1,44 +1,11 @@
-using System.Net;
-using System.Net.Sockets;
 using Engine;
 using Game;
 using GameEntitySystem;
 using LanriZo.Engine;
 using LanriZo.Net;
-using LanriZo.Plug;
 using Xunit;
 
 namespace Tests.Engine;
-
-/// <summary>The start with part 002 on one host peer, in the world of "play" (the player at 21.5, 67, 0.5).</summary>
-internal static class HostPeerWorld
-{
-    public static Project Play()
-    {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        string data = Path.Combine(Path.GetTempPath(), "job-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(data, "Mods"));
-        File.WriteAllText(Path.Combine(data, "Mods", "LanriZo.json"),
-            "{ \"PortRangeStart\": " + port + ", \"PortRangeCount\": 1, \"DiscoveryAddress\": \"127.0.0.1\", \"ServerDirectoryUrls\": \"\" }");
-        Program.Start(new[] { typeof(LanriZoMod).Assembly.Location }, data, "host");
-        Program.Execute("play");
-        Frames(5);
-        return GameManager.Project!;
-    }
-
-    /// <summary>Runs frames at about 60 a second until the condition holds (at most the given number).</summary>
-    public static bool Frames(int max, Func<bool>? until = null)
-    {
-        for (int i = 0; i < max; i++)
-        {
-            if (until != null && until()) return true;
-            Thread.Sleep(16);
-            Program.RunFrame();
-        }
-        return until?.Invoke() ?? true;
-    }
-}
 
 [Collection("Host")]
 public sealed class PistonAndFallingBlockTests : IDisposable
@@ -52,7 +19,7 @@ public sealed class PistonAndFallingBlockTests : IDisposable
         piston.Replica.HostPistonMoveStarted += m => m_starts.Add(m);
     }
 
-    public void Dispose() => Program.Stop();
+    public void Dispose() => HostPeerWorld.Stop();
 
     private int Cell(int x, int y, int z) => m_project.FindSubsystem<SubsystemTerrain>()!.Terrain.GetCellValue(x, y, z);
 

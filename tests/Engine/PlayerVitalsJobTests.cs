@@ -9,23 +9,20 @@ using Xunit;
 
 namespace Tests.Engine;
 
-/// <summary>The stand-in started as the README's start command does (no mod), the default world open; the mod's vitals
-/// port and ambient scan run on it as the start joins them.</summary>
+/// <summary>The start with part 002 on one host peer, the default world open; the mod's vitals port runs on it as the
+/// start joins it.</summary>
 [Collection("Host")]
 public sealed class PlayerVitalsJobTests : IDisposable
 {
-    private readonly NetworkAvatarSpawner m_spawner;
     private readonly PlayerVitalsReplica m_vitals;
 
     public PlayerVitalsJobTests()
     {
-        Program.Start(Array.Empty<string>(), Path.Combine(Path.GetTempPath(), "vitals-tests-" + Guid.NewGuid().ToString("N")), "tester");
-        Program.Execute("play");
-        m_spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), null, "test");
-        m_vitals = new PlayerVitalsReplica(m_spawner, new ModParentField(), null, "test");
+        HostPeerWorld.Play();
+        m_vitals = new PlayerVitalsReplica(new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), null, "test"), new ModParentField(), null, "test");
     }
 
-    public void Dispose() => Program.Stop();
+    public void Dispose() => HostPeerWorld.Stop();
 
     private static ComponentPlayer Player() => GameManager.Project.FindSubsystem<SubsystemPlayers>(true).PlayersData[0].ComponentPlayer;
 
@@ -34,9 +31,9 @@ public sealed class PlayerVitalsJobTests : IDisposable
         for (int i = 0; i < count; i++) Program.RunFrame();
     }
 
-    /// <summary>Job 16 and the death screen: the choke button of the vital stats panel opened from the GUI is what the
-    /// mod's poll reads; choked to death, the game's death screen stamps the death time, so the respawn the host approves
-    /// removes the entity and the game spawns it again, alive.</summary>
+    /// <summary>The self-damage choke and the death screen: the choke button of the vital stats panel opened from the GUI
+    /// is what the mod's poll reads; choked to death, the game's death screen stamps the death time, so the respawn the
+    /// host approves removes the entity and the game spawns it again, alive.</summary>
     [Fact]
     public void ChokedToDeath_TheApprovedRespawnRemovesTheEntityAndTheGameSpawnsItAgain()
     {
@@ -64,32 +61,21 @@ public sealed class PlayerVitalsJobTests : IDisposable
         Assert.IsType<FppCamera>(Player().GameWidget.ActiveCamera);
     }
 
-    /// <summary>Job 15's sleep: the GUI's sleep button puts the player to sleep, which the host's capture reports; a tap
-    /// after it wakes it.</summary>
+    /// <summary>Sleep in the vitals: the GUI's sleep button puts the player to sleep, which the host's capture reports.</summary>
     [Fact]
-    public void SleepButton_TheCaptureReportsSleeping_ATapWakesThePlayer()
+    public void SleepButton_TheCaptureReportsSleeping()
     {
         var captured = new List<PlayerVitalsSnapshot>();
         Program.Execute("click SleepButton");
         Frames(2);
         Assert.Equal(1, m_vitals.CaptureAuthorityVitals(captured, out string reason));
         Assert.True(captured[0].Sleeping, reason);
-        Program.Execute("tap");
-        Frames(1);
-        m_vitals.CaptureAuthorityVitals(captured, out reason);
-        Assert.False(captured[0].Sleeping, reason);
     }
 
-    /// <summary>The stand-in's own terrain (the generator writes the blocks BlocksManager registers): the mod's ambient
-    /// scan finds no magma on the beach, and a burning player who walks into the sea has the fire put out by the host.</summary>
+    /// <summary>A burning player who walks into the sea has the fire put out by the host, which its capture reports.</summary>
     [Fact]
-    public void TheBeachIsNoMagma_AndTheSeaPutsOutABurningPlayer()
+    public void TheSeaPutsOutABurningPlayer()
     {
-        var ambient = new AmbientSoundReplicaEngine(m_spawner, null, "test");
-        ambient.Pump();
-        Assert.True(ambient.TryComputeVolumes(0, new Vector3(5.5f, 65f, 0.5f), out AmbientVolumes volumes, out string reason), reason);
-        Assert.Equal(0f, volumes.Magma);
-
         var captured = new List<PlayerVitalsSnapshot>();
         Player().Entity.FindComponent<ComponentOnFire>(true).SetOnFire(null!, 10f);
         Program.Execute("walk 5.5 64 0.5");

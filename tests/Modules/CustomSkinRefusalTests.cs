@@ -39,8 +39,8 @@ public sealed class CustomSkinRefusalTests
         module.Attach(net);
         try
         {
-            net.Receive(1, (MessageType)94, Slots("Knight.scskin", System.Linq.Enumerable.Range(1, 32).Select(i => (byte)i).ToArray()));   // the created character
-            net.Receive(1, (MessageType)94, Slots("Bad.scskin", new byte[0]));        // a skin whose asset failed the check: no hash
+            net.Receive(1, MessageType.LocalPlayerSlots, Slots("Knight.scskin", System.Linq.Enumerable.Range(1, 32).Select(i => (byte)i).ToArray()));   // the created character
+            net.Receive(1, MessageType.LocalPlayerSlots, Slots("Bad.scskin", new byte[0]));        // a skin whose asset failed the check: no hash
 
             Assert.True(module.TryGetKnownProfile(new PlayerKey(1, 0), out PlayerProfileSnapshot profile));
             Assert.Equal("Knight.scskin", profile.Appearance.SkinName);

@@ -75,7 +75,7 @@ public sealed class FurnitureSyncModuleTests
 
         // The host's hammer makes a design; the client's own request lands before the next poll.
         table.Add("HostChair");
-        net.Receive(1, MessageType.FurnitureDesignRequest, new FurnitureDesignRequest { Sequence = 1, Op = (FurnitureDesignOp)2, StartY = 70, BaseDesignIndex = 0, Name = "BobTable" });
+        net.Receive(1, MessageType.FurnitureDesignRequest, new FurnitureDesignRequest { Sequence = 1, Op = FurnitureDesignOp.Rename, StartY = 70, BaseDesignIndex = 0, Name = "BobTable" });
         now += 1.0;
         module.Tick(new ModuleTickContext(2, now, 0.016f, true, true));
 

@@ -69,7 +69,7 @@ public sealed class HostRenameTests
 
             var roster = new LanriZo.Protocol.AvatarRoster();
             roster.Avatars.Add(PlayerProfileCodec.ToMessage(PlayerKey.Host, net.HostIdentity, Profile("Alicia"), true, true));
-            net.Receive(0, (MessageType)29, roster);            // the host's broadcast after its rename
+            net.Receive(0, MessageType.AvatarRoster, roster);            // the host's broadcast after its rename
             module.Tick(new ModuleTickContext(2, 2.0, 0.016f, false, true));
 
             Assert.True(module.TryGetKnownProfile(PlayerKey.Host, out PlayerProfileSnapshot renamed));

@@ -48,7 +48,7 @@ public sealed class PlayerStatsRejoinTests
         net.IsConnected = true; net.LocalClientId = -1; Tick();   // rejoins; the world is still downloading
         var snapshot = new StatsSnapshot { ClientId = 0, Identity = "bob-id", PlayerName = "Bob", Generation = 1, ChunkIndex = 0, ChunkCount = 1 };
         snapshot.Stats.Add(new PlayerStatEntry { Name = "BlocksDug", Value = "100" });
-        net.Receive(0, (MessageType)91, snapshot);   // the host's restore snapshot
+        net.Receive(0, MessageType.PlayerStatsSnapshot, snapshot);   // the host's restore snapshot
         Tick();
 
         net.LocalClientId = 7;                    // the new connection's id becomes known with the world

@@ -61,7 +61,7 @@ namespace LanriZo.Engine
 			m_ownerId = string.IsNullOrEmpty(ownerId) ? "mount-sync" : ownerId;
 		}
 
-		//<summary>Called once per frame: swaps the installed sink when the local player's GUI changes.</summary>
+		//<summary>Called once per frame: on a client swaps the installed sink when the local player's GUI changes; on the host registers the world's mounts and broadcasts its own player's riding.</summary>
 		public void Pump(bool clientReplica)
 		{
 			ModelProj project = GameManager.Project;

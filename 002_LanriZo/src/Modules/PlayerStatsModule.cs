@@ -1366,7 +1366,7 @@ namespace LanriZo.Modules
                 {
                     m_clientWasConnected = false;
                     m_sessionStale = true;
-                            Info("统计同步：连接已断开 → 停止上报，本机统计留在本机（重连后主机会重发本机身份的恢复快照）");
+                    Info("统计同步：连接已断开 → 停止上报，本机统计留在本机（重连后主机会重发本机身份的恢复快照）");
                 }
                 return;
             }

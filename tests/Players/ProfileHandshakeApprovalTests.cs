@@ -9,8 +9,9 @@ using Xunit;
 
 namespace Tests.Players;
 
-/// <summary>The host's join approval: a kicked (and banned) player's new connection goes back through the decider.</summary>
-public sealed class BanOnRejoinTests
+/// <summary>The host's join approval: the approval kept for the profile handshake is used up on its own connection, so
+/// the player's next connection goes back through the decider.</summary>
+public sealed class ProfileHandshakeApprovalTests
 {
     private sealed class EmptyWorld : ITerrainWorld
     {
@@ -77,7 +78,7 @@ public sealed class BanOnRejoinTests
         decider.Requests[0](true, "allow");
         Hello(1);                        // the re-hello after the character is created, on the same connection
 
-        Hello(2);                        // kicked (and banned), the player comes back on a new connection
+        Hello(2);                        // the player comes back on a new connection
         Assert.Equal(2, decider.Requests.Count);
     }
 }
