@@ -1,4 +1,4 @@
-// Stand-in for the host game's SubsystemPickables (members the mods call; private fields read by name): the items lying in the world; they move by their velocity and go when removed.
+// Stand-in for the host game's SubsystemPickables (members the mods call; private fields read by name): the items lying in the world; they fly by their velocity, fall, land on solid cells and go when removed.
 using Engine;
 using GameEntitySystem;
 
@@ -34,17 +34,26 @@ public class SubsystemPickables : Subsystem, IUpdateable
     /// <summary>A player whose feet are this close to a pickable picks it up (the stand-in's own distance).</summary>
     public const float PickupDistance = 1.5f;
 
-    /// <summary>Players close to a pickable take it into their inventory (what fits); moves unstuck pickables by their
-    /// velocity (or straight to FlyToPosition), splashes (once) those that get into water, and drops the removed ones (those fully picked up at once).</summary>
+    /// <summary>A new pickable is not picked up before it is this old (game time, seconds; the mod's host check of a client's pickup waits as long).</summary>
+    public const double PickupDelay = 0.5;
+
+    /// <summary>A flying pickable gains this downward speed per second (the stand-in's own number).</summary>
+    public const float FallAcceleration = 10f;
+
+    /// <summary>Players close to a pickable that is not new take it into their inventory (what fits); moves unstuck pickables by their
+    /// velocity as they fall (or straight to FlyToPosition), stops one that reaches a solid (not fluid) cell before it, splashes (once) those that get
+    /// into water, and drops the removed ones (those fully picked up at once).</summary>
     public virtual void Update(float dt)
     {
         IEnumerable<ComponentPlayer> players = (IEnumerable<ComponentPlayer>?)Project.FindSubsystem<SubsystemPlayers>()?.ComponentPlayers ?? Array.Empty<ComponentPlayer>();
+        double now = Project.FindSubsystem<SubsystemGameInfo>()?.TotalElapsedGameTime ?? 0.0;
+        Terrain? terrain = Project.FindSubsystem<SubsystemTerrain>()?.Terrain;
         foreach (Pickable pickable in m_pickables.ToList())
         {
             foreach (ComponentPlayer player in players)
             {
                 IInventory? inventory = player.ComponentMiner?.Inventory;
-                if (pickable.ToRemove || inventory == null || Vector3.Distance(player.ComponentBody.Position, pickable.Position) >= PickupDistance) continue;
+                if (pickable.ToRemove || inventory == null || now - pickable.CreationTime < PickupDelay || Vector3.Distance(player.ComponentBody.Position, pickable.Position) >= PickupDistance) continue;
                 pickable.Count = ComponentInventoryBase.AcquireItems(inventory, pickable.Value, pickable.Count);
                 if (pickable.Count == 0) pickable.ToRemove = true;
             }
@@ -55,7 +64,13 @@ public class SubsystemPickables : Subsystem, IUpdateable
                 continue;
             }
             if (pickable.FlyToPosition.HasValue) pickable.Position = pickable.FlyToPosition.Value;
-            else if (!pickable.StuckMatrix.HasValue) pickable.Position += pickable.Velocity * dt;
+            else if (!pickable.StuckMatrix.HasValue)
+            {
+                pickable.Velocity.Y -= FallAcceleration * dt;
+                Point3 next = Terrain.ToCell(pickable.Position + pickable.Velocity * dt);
+                if (terrain != null && Terrain.ExtractContents(terrain.GetCellValue(next.X, next.Y, next.Z)) is int contents && contents != 0 && BlocksManager.Blocks[contents] is not FluidBlock) pickable.Velocity = Vector3.Zero;
+                else pickable.Position += pickable.Velocity * dt;
+            }
             if (!pickable.SplashGenerated && SubsystemProjectiles.Splash(Project, pickable.Position)) pickable.SplashGenerated = true;
         }
     }
