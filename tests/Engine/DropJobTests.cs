@@ -14,7 +14,7 @@ public sealed class DropJobTests : IDisposable
 {
     private readonly Project m_project = HostPeerWorld.Play();
 
-    public void Dispose() => Program.Stop();
+    public void Dispose() => HostPeerWorld.Stop();
 
     /// <summary>A client's drop as the host runs it (the mod's engine, its avatar in the running world): the stack leaves the
     /// avatar's slot and is still lying there, published under the id the drop's result named, a second later.</summary>

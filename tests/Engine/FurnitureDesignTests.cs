@@ -25,7 +25,7 @@ public sealed class FurnitureDesignTests : IDisposable
         Program.Execute("pickable " + HammerBlock.Index + " 1 21.5 67 0.5");
         Program.Execute("place 23 70 0 3");
         Program.Execute("place 23 71 0 3");
-        HostPeerWorld.Frames(3);
+        HostPeerWorld.Frames(60, () => GameManager.Project!.FindSubsystem<SubsystemPlayers>()!.ComponentPlayers[0].ComponentMiner.ActiveBlockValue == HammerBlock.Index);
 
         Program.Execute("use 23 70 0");
         HostPeerWorld.Frames(1);

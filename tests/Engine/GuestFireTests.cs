@@ -14,13 +14,19 @@ namespace Tests.Engine;
 [Collection("Host")]
 public sealed class GuestFireTests : IDisposable
 {
+    private readonly string m_data = Path.Combine(Path.GetTempPath(), "guest-fire-tests-" + Guid.NewGuid().ToString("N"));
+
     public GuestFireTests()
     {
-        Program.Start(Array.Empty<string>(), Path.Combine(Path.GetTempPath(), "guest-fire-tests-" + Guid.NewGuid().ToString("N")), "bob");
+        Program.Start(Array.Empty<string>(), m_data, "bob");
         Program.Execute("play");
     }
 
-    public void Dispose() => Program.Stop();
+    public void Dispose()
+    {
+        Program.Stop();
+        Directory.Delete(m_data, true);
+    }
 
     /// <summary>A guest's fire is the host's snapshot written into its player; its signals must not send it back as its
     /// own, or the host lights the avatar again and the fire never ends. The host's own fire is still reported.</summary>
