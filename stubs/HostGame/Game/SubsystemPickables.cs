@@ -47,7 +47,6 @@ public class SubsystemPickables : Subsystem, IUpdateable
     {
         IEnumerable<ComponentPlayer> players = (IEnumerable<ComponentPlayer>?)Project.FindSubsystem<SubsystemPlayers>()?.ComponentPlayers ?? Array.Empty<ComponentPlayer>();
         double now = Project.FindSubsystem<SubsystemGameInfo>()?.TotalElapsedGameTime ?? 0.0;
-        Terrain? terrain = Project.FindSubsystem<SubsystemTerrain>()?.Terrain;
         foreach (Pickable pickable in m_pickables.ToList())
         {
             foreach (ComponentPlayer player in players)
@@ -67,8 +66,7 @@ public class SubsystemPickables : Subsystem, IUpdateable
             else if (!pickable.StuckMatrix.HasValue)
             {
                 pickable.Velocity.Y -= FallAcceleration * dt;
-                Point3 next = Terrain.ToCell(pickable.Position + pickable.Velocity * dt);
-                if (terrain != null && Terrain.ExtractContents(terrain.GetCellValue(next.X, next.Y, next.Z)) is int contents && contents != 0 && BlocksManager.Blocks[contents] is not FluidBlock) pickable.Velocity = Vector3.Zero;
+                if (SubsystemProjectiles.IsSolid(Project, pickable.Position + pickable.Velocity * dt)) pickable.Velocity = Vector3.Zero;
                 else pickable.Position += pickable.Velocity * dt;
             }
             if (!pickable.SplashGenerated && SubsystemProjectiles.Splash(Project, pickable.Position)) pickable.SplashGenerated = true;

@@ -56,6 +56,13 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
         return terrain != null && BlocksManager.Blocks[Terrain.ExtractContents(terrain.GetCellValue(Terrain.ToCell(position.X), Terrain.ToCell(position.Y), Terrain.ToCell(position.Z)))] is WaterBlock;
     }
 
+    /// <summary>In a solid (not air, not fluid) cell: what stops a projectile or a flying pickable.</summary>
+    internal static bool IsSolid(Project project, Vector3 position)
+    {
+        Terrain? terrain = project.FindSubsystem<SubsystemTerrain>()?.Terrain;
+        return terrain != null && Terrain.ExtractContents(terrain.GetCellValue(Terrain.ToCell(position.X), Terrain.ToCell(position.Y), Terrain.ToCell(position.Z))) is int contents && contents != 0 && BlocksManager.Blocks[contents] is not FluidBlock;
+    }
+
     /// <summary>In a water cell: a splash (particles and a sound) at that point; false elsewhere.</summary>
     internal static bool Splash(Project project, Vector3 position)
     {
@@ -73,7 +80,6 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
     /// solid (not fluid) cell stops before it. A stopped projectile does its ProjectileStoppedAction.</summary>
     public virtual void Update(float dt)
     {
-        Terrain? terrain = Project.FindSubsystem<SubsystemTerrain>()?.Terrain;
         List<ComponentBody> bodies = Project.FindSubsystem<SubsystemBodies>()?.Bodies.ToList() ?? new();
         foreach (Projectile projectile in m_projectiles.ToList())
         {
@@ -93,7 +99,7 @@ public class SubsystemProjectiles : Subsystem, IUpdateable
                 continue;
             }
             Vector3 next = projectile.Position + projectile.Velocity * dt;
-            if (terrain != null && Terrain.ExtractContents(terrain.GetCellValue(Terrain.ToCell(next).X, Terrain.ToCell(next).Y, Terrain.ToCell(next).Z)) is int contents && contents != 0 && BlocksManager.Blocks[contents] is not FluidBlock)
+            if (IsSolid(Project, next))
             {
                 Stop(projectile);
                 continue;
