@@ -193,8 +193,8 @@ public sealed class CreatureReplicaInterpolation
 				float distanceSquared = delta.LengthSquared();
 				if (distanceSquared > SnapDistanceMeters * SnapDistanceMeters)
 				{
-					// A snap goes to the raw authority position, not to the extrapolated target.
-					Place(state, state.Position, state.Rotation);
+					// A snap goes to the extrapolated target, not to the raw authority position.
+					Place(state, target, state.Rotation);
 					Snaps++;
 					snapEvents?.Add(new CreatureSnapEvent(key, MathUtils.Sqrt(distanceSquared)));
 				}
