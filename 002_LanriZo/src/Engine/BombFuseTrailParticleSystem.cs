@@ -46,14 +46,14 @@ public sealed class BombFuseTrailParticleSystem : ParticleSystem<BombFuseTrailPa
     }
 
     /// <summary>
-    /// Always returns false, so the system stays alive until the target is stopped, cleared or
-    /// removed.
+    /// Returns false while the target is live, and true once the trail is stopped, cleared or
+    /// removed, so the system is then dropped.
     /// </summary>
     public override bool Simulate(float dt)
     {
         if (m_isStopped || m_target is null || m_target.ToRemove)
         {
-            return false;
+            return true;
         }
 
         Vector3 trailOffset = m_target.TrailOffset;
