@@ -2162,7 +2162,7 @@ namespace LanriZo.Engine
                 {
                     // 创造飞行：按一阶低通把刚体速度引向远端位置，速度不超过飞行速度。
                     float followAmount = 1f - MathUtils.Pow(FlyFollowReference, frameTime);
-                    Vector3 velocity = (state.Position - body.Position) / frameTime * followAmount;
+                    Vector3 velocity = frameTime > 0f ? (state.Position - body.Position) / frameTime * followAmount : Vector3.Zero;
                     // The flying speed cap is the locomotion's own creative fly speed when it is
                     // positive, otherwise 16.
                     float maxFlySpeed = locomotion != null && locomotion.CreativeFlySpeed > 0f ? locomotion.CreativeFlySpeed : MaxFlyFollowingSpeed;
