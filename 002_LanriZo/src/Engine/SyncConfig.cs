@@ -364,9 +364,8 @@ namespace LanriZo.Engine
                 using (var writer = new StreamWriter(stream, new UTF8Encoding(false)))
                 {
                     writer.WriteLine("{");
-                    // Reconnect timings and trustclientcenter are not written, so a saved file
-                    // drops any hand-edited values for them, and they return to their defaults on
-                    // the next load.
+                    // Reconnect timings and trustclientcenter are written as well, so a saved file
+                    // keeps their current values for the next load.
                     writer.WriteLine("  \"portrangestart\": " + PortRangeStart + ",");
                     writer.WriteLine("  \"portrangecount\": " + PortRangeCount + ",");
                     // The room name is written as is. A quote inside it would end the value early
@@ -384,6 +383,9 @@ namespace LanriZo.Engine
                     writer.WriteLine("  \"voicevolume\": " + VoiceVolume.ToString("0.##", CultureInfo.InvariantCulture) + ",");
                     writer.WriteLine("  \"voicequality\": \"" + VoiceProfiles.Name(VoiceQuality) + "\",");
                     writer.WriteLine("  \"voicevadhangover\": " + VoiceVadHangoverMs + ",");
+                    writer.WriteLine("  \"trustclientcenter\": " + (TrustClientCenter ? "true" : "false") + ",");
+                    writer.WriteLine("  \"reconnectwindowms\": " + ReconnectWindowMs.ToString(CultureInfo.InvariantCulture) + ",");
+                    writer.WriteLine("  \"reconnectintervalms\": " + ReconnectIntervalMs.ToString(CultureInfo.InvariantCulture) + ",");
                     // The last entry has no trailing comma. The reader doesn't need this, but it
                     // keeps the file valid JSON.
                     writer.WriteLine("  \"verbose\": " + (VerboseLog ? "true" : "false"));
