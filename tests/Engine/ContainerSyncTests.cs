@@ -64,4 +64,25 @@ public class ContainerSyncTests : IDisposable
         Assert.Equal((3, 5), (host.GetSlotValue(0), host.GetSlotCount(0)));
         Assert.Equal(0, backpack.GetSlotCount(0));
     }
+
+    [Fact]
+    public void ChangeFirstSeenByAJoinerCaptureIsStillBroadcast()
+    {
+        m_terrain.Terrain.SetCellValueFast(4, 64, 4, ChestBlock.Index);
+        Assert.True(m_spawner.TryCreate(1, "bob", "bob", null!, false, out string reason), reason);
+        m_spawner.TryGet(1, out PlayerData bob);
+        bob.ComponentPlayer.ComponentBody.Position = new Vector3(4.5f, 64f, 2.5f);
+        var use = new BlockUseRequestData(1, 4, 64, 4, 4, ChestBlock.Index, (int)LanriZo.Protocol.BlockUseAction.Interact, 4.5f, 65.6f, 2.5f, 0f, -0.5f, 1f, true, 5f);
+        Assert.True(m_engine.TryExecuteUse(1, in use, out BlockUseHostOutcome opened, out reason), reason);
+
+        // The chest changes on the host, and a late joiner's capture reads it before the next poll.
+        ComponentChest host = m_blockEntities.GetBlockEntity(4, 64, 4).Entity.FindComponent<ComponentChest>(true);
+        host.AddSlotItems(0, 3, 5);
+        Assert.True(m_engine.TryCaptureContainerState(opened.State.Key, out _, out reason), reason);
+
+        var states = new List<ContainerStateData>();
+        Assert.Equal(1, m_engine.PollContainerStates(new[] { opened.State.Key }, states));
+        Assert.Equal(opened.State.Revision + 1, states[0].Revision);
+        Assert.Equal((3, 5), (states[0].Values[0], states[0].Counts[0]));
+    }
 }

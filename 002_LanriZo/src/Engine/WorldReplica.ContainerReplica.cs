@@ -2115,7 +2115,8 @@ namespace LanriZo.Engine
                 revision++;
             m_hostRevisions[key] = revision;
             var state = new ContainerStateData(key.X, key.Y, key.Z, key.Kind, revision, values, counts);
-            m_hostLastStates[key] = state;
+            if (advanceIfChanged || last == null)
+                m_hostLastStates[key] = state;
             return state;
         }
 
