@@ -99,4 +99,20 @@ public sealed class JournalSegmentTests : IDisposable
         Assert.Equal(1, recovery.TornBlocksDropped);
         Assert.Equal(4, recovery.LastSequence);
     }
+
+    [Fact]
+    public void EachSegmentInfoCountsOnlyItsOwnRecords()
+    {
+        JournalOptions options = Options();
+        options.SegmentBytes = 256; // two blocks of 4 records fill a segment
+        options.FlushIntervalMs = 60000; // one drain, at FlushAndWait, writes whole blocks
+        var journal = new StateChangeJournal(options);
+        using var writer = new JournalSegmentWriter(options, journal);
+        writer.Start();
+        for (int i = 0; i < 16; i++)
+            journal.Append(JournalCategory.Session, JournalEventCode.SessionJoined, JournalRole.Host, actorId: i, valueA: i * 10);
+        Assert.True(writer.FlushAndWait(5000));
+
+        Assert.Equal(new long[] { 8, 8 }, writer.Segments.Select(s => s.RecordCount));
+    }
 }

@@ -50,6 +50,8 @@ namespace LanriZo.Journal
         private long m_segmentFirstSequence;
         private int m_segmentIndex = 1;
         private long m_persistedRecords;
+        private long m_segmentRecordsBase;
+        private long m_drainedThrough;
         private long m_persistedBytes;
         private long m_blocksWritten;
         private long m_flushCount;
@@ -175,11 +177,32 @@ namespace LanriZo.Journal
             {
                 return true;
             }
-            // The drained event is reset before waking the thread, so only a drain that completes
-            // after this point releases the wait. Returns false on timeout.
-            m_drained.Reset();
-            m_wake.Set();
-            bool ok = m_drained.Wait(timeoutMs);
+            // Waits until a completed drain has covered every sequence published before this call.
+            // Returns false on timeout.
+            long target = m_journal.PublishedSequence;
+            int start = Environment.TickCount;
+            bool ok;
+            while (true)
+            {
+                m_drained.Reset();
+                if (Volatile.Read(ref m_drainedThrough) >= target)
+                {
+                    ok = true;
+                    break;
+                }
+                int remaining = timeoutMs < 0 ? Timeout.Infinite : timeoutMs - unchecked(Environment.TickCount - start);
+                if (timeoutMs >= 0 && remaining <= 0)
+                {
+                    ok = false;
+                    break;
+                }
+                m_wake.Set();
+                if (!m_drained.Wait(remaining))
+                {
+                    ok = Volatile.Read(ref m_drainedThrough) >= target;
+                    break;
+                }
+            }
             if (ok)
             {
                 WriteManifest();
@@ -219,6 +242,7 @@ namespace LanriZo.Journal
                     // report milliseconds.
                     m_lastFlushMs = JournalFilterClock.ElapsedMicros(begin);
                     m_flushCount++;
+                    Volatile.Write(ref m_drainedThrough, m_nextWriteSequence - 1);
                     m_drained.Set();
                 }
                 catch (Exception)
@@ -329,7 +353,8 @@ namespace LanriZo.Journal
             lock (m_gate)
             {
                 // 把刚写满的段收进 manifest，再开下一段，保证段信息不会因为程序异常而丢失
-                AddSegmentInfo(Path.GetFileName(m_currentPath), m_segmentFirstSequence, lastSequence, m_persistedRecords, m_currentBytes);
+                AddSegmentInfo(Path.GetFileName(m_currentPath), m_segmentFirstSequence, lastSequence, m_persistedRecords - m_segmentRecordsBase, m_currentBytes);
+                m_segmentRecordsBase = m_persistedRecords;
                 m_stream.Dispose();
                 m_segmentIndex++;
                 m_currentPath = Path.Combine(m_directory, SegmentName(m_segmentIndex));
@@ -589,7 +614,7 @@ namespace LanriZo.Journal
                     try
                     {
                         m_stream.Flush(m_options.FlushToDisk);
-                        AddSegmentInfo(Path.GetFileName(m_currentPath), m_segmentFirstSequence, m_nextWriteSequence - 1, m_persistedRecords, m_currentBytes);
+                        AddSegmentInfo(Path.GetFileName(m_currentPath), m_segmentFirstSequence, m_nextWriteSequence - 1, m_persistedRecords - m_segmentRecordsBase, m_currentBytes);
                     }
                     catch (IOException)
                     {
