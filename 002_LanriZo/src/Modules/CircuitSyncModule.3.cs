@@ -113,6 +113,8 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         if (!m_hostCircuitIndexInitialized)
         {
             m_chunks.Clear();
+            m_captureStatesByChunk.Clear();
+            m_captureErrorsByChunk.Clear();
             m_world.CopyLoadedChunks(m_chunks);
             if (m_chunks.Count > 0 &&
                 !m_world.TryCaptureChunksBestEffort(
@@ -899,6 +901,8 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         m_chunks.AddRange(m_clientTopologyDirtyChunks);
         m_probeScopeChunks = m_chunks.Count;
         m_probePendingStates = 0;
+        m_captureStatesByChunk.Clear();
+        m_captureErrorsByChunk.Clear();
         long captureStart = m_probe.Start();
         if (!m_world.TryCaptureChunksBestEffort(
             m_chunks,
