@@ -51,7 +51,7 @@ namespace LanriZo.Modules
 		public int[] PlayerInventoryValues { get; }
 		public int[] PlayerInventoryCounts { get; }
 
-		public static ContainerEditRequester Survival => default;
+		public static ContainerEditRequester Survival => new ContainerEditRequester(false, null, null, null);
 	}
 
 	public sealed class ContainerEditPlan
