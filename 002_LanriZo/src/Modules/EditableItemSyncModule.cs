@@ -195,10 +195,12 @@ namespace LanriZo.Modules
                 return;
             }
 
+            bool changed = m_hasKnown && fp != m_fingerprint;
             m_fingerprint = fp;
             m_hasKnown = true;
             // Revision is kept at least 1 so a joining client never sees revision 0.
             if (m_revision <= 0) m_revision = 1;
+            if (changed) { m_revision++; BroadcastFull(); }
             SendFullTo(clientId, "join");
         }
 
@@ -211,9 +213,11 @@ namespace LanriZo.Modules
                 return;
             }
 
+            bool changed = m_hasKnown && fp != m_fingerprint;
             m_fingerprint = fp;
             m_hasKnown = true;
             if (m_revision <= 0) m_revision = 1;
+            if (changed) { m_revision++; BroadcastFull(); }
             SendFullTo(context.ClientId, "request");
         }
 
@@ -244,6 +248,7 @@ namespace LanriZo.Modules
         {
             // Results are meant for clients only; the host ignores them.
             if (m_control.IsHosting) return;
+            if (message.Sequence != m_pendingSequence) return;
             // A rejection clears the pending slot, so a later accept for the same edit has nothing
             // to apply.
             if (!message.Accepted) { m_pendingSlot = -1; LogFailure("item-edit-rejected:" + message.Sequence, "物品编辑被主机拒绝：" + (message.Reason ?? string.Empty)); return; }
@@ -268,7 +273,14 @@ namespace LanriZo.Modules
             { SendItemEditResult(context.ClientId, message.Sequence, false, reason, -1, 0); LogFailure("item-host-rejected:" + ReasonCode(reason), reason); return; }
             SendItemEditResult(context.ClientId, message.Sequence, true, string.Empty, dataId, value);
             // After an accepted edit, every player gets the full state, not only the editor.
-            BroadcastFull();
+            if (m_bridge.TryCapture(m_capture, out long fp, out string captureReason))
+            {
+                m_fingerprint = fp;
+                m_hasKnown = true;
+                m_revision++;
+                BroadcastFull();
+            }
+            else LogFailure("edit-capture:" + ReasonCode(captureReason), "主机抓取物品内容失败：" + captureReason);
             string payloadText = canonical == null ? "" : System.Text.Encoding.UTF8.GetString(canonical);
             // Only the first 64 characters of the payload are logged.
             if (payloadText.Length > 64) payloadText = payloadText.Substring(0, 64);
