@@ -2024,6 +2024,8 @@ namespace LanriZo.Modules
             m_projectileKnown.Clear();
             m_pickableChunks.Clear();
             m_projectileChunks.Clear();
+            m_lastPickables.Clear();
+            m_lastProjectiles.Clear();
             m_pickableChunkOf.Clear();
             m_projectileChunkOf.Clear();
 
