@@ -184,6 +184,22 @@ public class ModuleHostTests
     }
 
     [Fact]
+    public void AttachFailureWithdrawsTheModulesCapabilities()
+    {
+        var host = new ModuleHost(null!);
+        var bad = new ThrowingAttach();
+        bad.Descriptor.ProvidesCapabilities = new[] { "player.avatars" };
+        host.Register(bad);
+        host.Register(new FakeModule("skin", requires: new[] { "player.avatars" }));
+
+        ModuleResolution resolution = host.Resolve();
+
+        Assert.False(host.HasCapability("player.avatars"));
+        Assert.Equal(ModuleState.Unavailable, host.GetState("skin"));
+        Assert.Equal(0, resolution.Active);
+    }
+
+    [Fact]
     public void MissingEssentialCapabilityIsReported()
     {
         var host = new ModuleHost(null!);

@@ -392,6 +392,13 @@ public sealed class ModuleHost : IDisposable
             if (!loadedBefore.Contains(entry))
             {
                 AttachEntry(entry);
+                if (entry.State == ModuleState.Faulted)
+                {
+                    // A failed Attach must not keep providing capabilities; resolve again so the
+                    // held module's dependents and the counts follow the reduced set.
+                    ModuleResolution rest = Compute();
+                    return new ModuleResolution(rest.Active, rest.Disabled, rest.Unavailable, rest.Faulted, rest.Attached + attached, rest.Detached + detached, rest.EssentialMissing);
+                }
                 attached++;
             }
             else if (entry.Degraded)
