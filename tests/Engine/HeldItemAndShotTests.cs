@@ -2,9 +2,12 @@ using Engine;
 using Game;
 using GameEntitySystem;
 using LanriZo.Engine;
+using LanriZo.Modules;
 using LanriZo.Net;
+using LanriZo.Protocol;
 using SuAPI;
 using TemplatesDatabase;
+using Tests.Modules;
 using Xunit;
 
 namespace Tests.Engine;
@@ -31,6 +34,36 @@ public class HeldItemAndShotTests
             IInventory inventory = bob.ComponentPlayer.ComponentMiner.Inventory;
             Assert.Equal(PlayerInventoryMath.NormalInventorySlots, inventory.SlotsCount);
             Assert.Equal((3, BowBlock.Index), (inventory.ActiveSlotIndex, inventory.GetSlotValue(3)));
+        }
+        finally
+        {
+            HostPeerWorld.Stop();
+        }
+    }
+
+    /// <summary>A client changes its inventory on two pulses in a row, the second sent before the host's answer to the
+    /// first came back: the host puts both changes into the client's avatar.</summary>
+    [Fact]
+    public void ClientChangesItsInventoryOnTwoPulsesInARow_TheHostAppliesBoth()
+    {
+        HostPeerWorld.Play();
+        try
+        {
+            var diagnostics = new EngineTestWorld.Diagnostics();
+            var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
+            Assert.True(spawner.TryCreate(1, "bob", "bob", null, true, out string failure), failure);
+            var net = new FakeNet();
+            var module = new PlayerActionModule(new AvatarActionBridge(spawner, new ModParentField(), null, null, diagnostics, "test"), null!, () => 1.0);
+            module.Attach(net);
+
+            net.Receive(1, MessageType.PlayerInventory, LanriZo.Protocol.Action.PlayerInventory.Parser.ParseFrom(PlayerInventoryCodec.Encode(
+                PlayerInventoryDelta.CreateDelta(1, 1, 1, 0, new[] { 3 }, new[] { BowBlock.Index }, new[] { 1 }))));
+            net.Receive(1, MessageType.PlayerInventory, LanriZo.Protocol.Action.PlayerInventory.Parser.ParseFrom(PlayerInventoryCodec.Encode(
+                PlayerInventoryDelta.CreateDelta(1, 2, 2, 0, new[] { 4 }, new[] { ArrowBlock.Index }, new[] { 5 }))));
+
+            Assert.True(spawner.TryGet(1, out PlayerData bob));
+            IInventory inventory = bob.ComponentPlayer.ComponentMiner.Inventory;
+            Assert.Equal((BowBlock.Index, ArrowBlock.Index, 5), (inventory.GetSlotValue(3), inventory.GetSlotValue(4), inventory.GetSlotCount(4)));
         }
         finally
         {

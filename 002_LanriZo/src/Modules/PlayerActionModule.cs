@@ -1401,10 +1401,10 @@ namespace LanriZo.Modules
         private PlayerInventoryDelta BuildAuthoritativeInventory(
             int clientId, int[] values, int[] counts, int activeSlot, int version, PlayerInventoryDelta requested)
         {
-            // The echo takes its own fresh revision, separate from the one just recorded as the
-            // client's high-water mark. Example: the client sends rev 5, the host stores 5, then
-            // the echo goes out as rev 6. The client's next upload must therefore beat 6.
-            int revision = NextHostRevision(m_clientInventoryRevisions, clientId);
+            // The echo reuses the revision just recorded as the client's high-water mark.
+            // Example: the client sends rev 5, the host stores 5, then the echo goes out as rev 5.
+            // The client's next upload must therefore beat 5.
+            int revision = requested.Revision;
             if (requested.Full)
             {
                 return PlayerInventoryDelta.CreateFull(clientId, revision, version, activeSlot, values, counts);
