@@ -100,6 +100,17 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
         string recordKey = m_spawner.TryGetRecordKey(incomingKey, out string boundRecordKey)
             ? boundRecordKey
             : PlayerIdentity.RecordKey(identity, profile.Name, incomingKey.Slot);
+        // recordKey → owner must be 1:1 (the roster is keyed by PlayerKey now,
+        // so a stale alias would silently be a second body — refuse loudly).
+        // The check runs before the record is written, so a rejected ownership clash never
+        // leaves a merged record saved.
+        if (m_recordKeyOwner.TryGetValue(recordKey, out PlayerKey owner) && owner.ClientId != sourceClientId)
+        {
+            m_rosterMismatch++;
+            reason = $"记录键已属于玩家键 {owner}";
+            ErrorOnce($"profile-record-owner:{incomingKey}", $"玩家键 {incomingKey} 的记录键 {PlayerIdentity.Describe(recordKey)} 已属于玩家键 {owner} → 拒绝这次资料（同一身份+槽位只能有一个角色）");
+            return ProfileSyncApplyOutcome.Rejected;
+        }
         // "recordOnly" is true when no record exists yet; the new record is built from the
         // reported profile instead of merging into an existing one.
         bool recordOnly = !m_records.TryGet(recordKey, out NetworkPlayerRecord existingRecord);
@@ -129,17 +140,6 @@ public sealed partial class PlayerAvatarModule : IMultiplayerModule, IAvatarTerr
             }
         }
 
-        // recordKey → owner must be 1:1 (the roster is keyed by PlayerKey now,
-        // so a stale alias would silently be a second body — refuse loudly).
-        if (m_recordKeyOwner.TryGetValue(recordKey, out PlayerKey owner) && owner.ClientId != sourceClientId)
-        {
-            // This check runs after the record was written, so a rejected ownership clash can
-            // still leave the merged record saved.
-            m_rosterMismatch++;
-            reason = $"记录键已属于玩家键 {owner}";
-            ErrorOnce($"profile-record-owner:{incomingKey}", $"玩家键 {incomingKey} 的记录键 {PlayerIdentity.Describe(recordKey)} 已属于玩家键 {owner} → 拒绝这次资料（同一身份+槽位只能有一个角色）");
-            return ProfileSyncApplyOutcome.Rejected;
-        }
         // Ownership is taken only once the owner check passed; the same connection may re-claim
         // its own record key under a different slot.
         m_recordKeyOwner[recordKey] = incomingKey;
