@@ -187,7 +187,7 @@ namespace LanriZo.Modules {
                     m_keptLocalStoreSignature = string.Empty;
                     m_profileStore?.Set(assigned, "host-record");
                     m_assignedProfileApplied++;
-                    Info("主机分配的本机角色资料：名字=" + assigned.Name + " · 性别=" + assigned.Appearance.Sex + " · 皮肤=" + assigned.Appearance.SkinName + " → 应用到本机角色（下载世界自带的角色不会冒充自己）");
+                    Info("主机分配的本机角色资料：名字=" + assigned.Name + " · 性别=" + assigned.Appearance?.Sex + " · 皮肤=" + assigned.Appearance?.SkinName + " → 应用到本机角色（下载世界自带的角色不会冒充自己）");
                 } else {
                     // 不重复 Set 主机分配快照 —— 本机资料存储可能刚被编辑玩家屏上报过新值
                     if (m_profileStore != null
