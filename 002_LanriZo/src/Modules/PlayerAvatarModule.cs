@@ -337,6 +337,8 @@ namespace LanriZo.Modules
             }
             this.m_recordKeyOwner[recordKey] = key;
             this.m_peerIdentities[clientId] = id;
+            // A pending grace entry for this clientId belongs to the earlier connection.
+            this.m_deferredLeaves.Remove(clientId);
             // Slot knowledge from any earlier connection with this clientId is reset. The peer
             // starts again as slot-unaware with zero announced slots.
             this.m_slotAwareClients.Remove(clientId);
