@@ -78,6 +78,7 @@ internal sealed class FakeNet : ITransportPort, ITransportControlPort, IMessageR
     public string ChannelStateText => "fake";
 
     public void RaiseJoined(int clientId, string name, string identity) => ClientJoined?.Invoke(clientId, name, identity, false);
+    public void RaiseLeft(int clientId, string reason) => ClientLeft?.Invoke(clientId, reason);
 
     /// <summary>Hands a frame from a peer to the registered handlers.</summary>
     public void Receive(int fromClientId, MessageType type, Google.Protobuf.IMessage message)

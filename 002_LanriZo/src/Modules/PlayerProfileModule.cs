@@ -727,20 +727,10 @@ namespace LanriZo.Modules
         private void OnClientLeft(int clientId, string reason)
         {
             if (!m_attached) return;
-            // Also prunes the revision ledger below, so a reconnecting client with the same id is
-            // not judged against the old one's numbering.
+            // A reconnecting client with the same id is not judged against the old one's numbering.
             m_hostBooks.RemoveClient(clientId);
-            // revision 账本按玩家键记录 —— 把这个 clientId 的玩家全部剪掉。
-            List<PlayerKey> stale = new List<PlayerKey>(4);
-            foreach (KeyValuePair<PlayerKey, uint> pair in m_hostRevisions)
-            {
-                if (pair.Key.ClientId == clientId) stale.Add(pair.Key);
-            }
-
-            for (int i = 0; i < stale.Count; i++)
-            {
-                m_hostRevisions.Remove(stale[i]);
-            }
+            // The broadcast revisions in m_hostRevisions are kept: remaining clients still hold the
+            // old ones under the same session, so a new client with this id must continue above them.
 
             Info("资料同步：clientId=" + clientId + " 离开（" + (reason ?? string.Empty) + "）→ 清掉它的 sequence/revision 账本");
         }
