@@ -451,6 +451,7 @@ namespace LanriZo.Modules
             if (!SendDeltaToAll(peer, changed, unlocked, out sendReason))
             {
                 Problem("host-delta:" + peer.RecordKey, "统计增量下发失败（基线不前进，下个轮询重发完整变化集）：" + sendReason);
+                peer.SentSnapshot = false;   // 新成就已进账本：下个轮询重发完整快照（含账本）
                 return;
             }
             peer.LastSent = self.Stats.Clone();
@@ -1380,7 +1381,7 @@ namespace LanriZo.Modules
             EnsureLocalStatsOwnership();
 
             // 还没恢复：按记录基线持续重试。
-            if (m_desiredSelf != null)
+            if (m_desiredSelf != null && m_selfRestoreReceived)
             {
                 TryApplySelfRestore("重试");
                 return;
