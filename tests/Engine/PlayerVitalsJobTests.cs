@@ -4,7 +4,9 @@ using LanriZo.Engine;
 using LanriZo.Modules;
 using LanriZo.Net;
 using LanriZo.Players;
+using LanriZo.Protocol;
 using SuAPI;
+using Tests.Modules;
 using Xunit;
 
 namespace Tests.Engine;
@@ -59,6 +61,42 @@ public sealed class PlayerVitalsJobTests : IDisposable
         Assert.NotSame(dead, Player());
         Assert.Equal(1f, Player().ComponentHealth.Health);
         Assert.IsType<FppCamera>(Player().GameWidget.ActiveCamera);
+    }
+
+    /// <summary>A client's food drops by less than the host's change step between two reports: once the drops add up past
+    /// that step, the reports the host sends the client carry a new revision, so the client applies the lower food.</summary>
+    [Fact]
+    public void FoodDroppingInStepsBelowTheChangeStep_ReachesTheClientWithANewRevision()
+    {
+        var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), null, "test");
+        Assert.True(spawner.TryCreate(1, "bob", "bob", null, true, out string failure), failure);
+        Assert.True(spawner.TryGet(1, out PlayerData bob));
+        var vitals = new PlayerVitalsReplica(spawner, new ModParentField(), null, "test");
+        var net = new FakeNet();
+        net.Ports[typeof(IPlayerVitalsPort)] = vitals;
+        net.Ports[typeof(IPlayerSleepPort)] = vitals;
+        double now = 10.0;
+        var module = new PlayerVitalsModule(() => now);
+        module.Attach(net);
+        module.Tick(new ModuleTickContext(0, now, 0.25f, true, true));   // starts hosting
+        net.RaiseJoined(1, "bob", "bob-id");
+
+        for (int i = 1; i <= 12; i++)
+        {
+            bob.ComponentPlayer.ComponentVitalStats.Food -= 0.0004f;
+            now += 0.25;
+            module.Tick(new ModuleTickContext(i, now, 0.25f, true, true));
+        }
+
+        var revisions = new List<uint>();
+        foreach ((int clientId, MessageType type, byte[] payload) in net.Sent)
+        {
+            if (clientId != 1 || type != MessageType.PlayerVitalsReport) continue;
+            Assert.True(PlayerVitalsCodec.TryDecodeReport(payload, out _, out List<PlayerVitalsSnapshot> entries, out string error), error);
+            revisions.AddRange(entries.Where(e => e.Key == new PlayerKey(1, 0)).Select(e => e.Revision));
+        }
+        Assert.True(revisions.Count > 1);
+        Assert.True(revisions[^1] > revisions[0], string.Join(",", revisions));
     }
 
     /// <summary>Sleep in the vitals: the GUI's sleep button puts the player to sleep, which the host's capture reports.</summary>

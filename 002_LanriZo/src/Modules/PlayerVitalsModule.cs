@@ -947,7 +947,6 @@ namespace LanriZo.Modules
                 }
                 // 无实质改变：仍以当前 revision 出现在本拍单中以满足心跳（客户端同 revision 幂等）。
                 var entry = authority.WithRevision(state.Revision);
-                state.LastSent = entry;
                 m_sendEntries.Add(entry);
                 m_sendEntryUrgent.Add(unthrottled);
             }
