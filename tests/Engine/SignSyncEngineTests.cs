@@ -1,7 +1,10 @@
 using Engine;
 using Game;
 using LanriZo.Engine;
+using LanriZo.Modules;
+using LanriZo.Protocol;
 using SuAPI;
+using Tests.Modules;
 using Xunit;
 
 namespace Tests.Engine;
@@ -32,5 +35,25 @@ public sealed class SignSyncEngineTests : IDisposable
         Assert.Equal(new[] { "Hello", "from", "alice", "" }, triggers[0].Lines);
         Assert.Equal(new Color(255, 0, 0).PackedValue, triggers[0].Colors[0]);
         Assert.Equal(0, engine.CaptureTriggers(triggers));
+    }
+
+    [Fact]
+    public void AJoiningClientDoesNotUploadItsOwnSignsBeforeTheHostSnapshotArrives()
+    {
+        var signs = new SubsystemSignBlockBehavior();
+        EngineTestWorld.Open(new SubsystemGameInfo(), new SubsystemTerrain(), signs);
+        signs.SetSignData(new Point3(2, 64, 1), new[] { "old", "", "", "" }, new[] { Color.Black, Color.Black, Color.Black, Color.Black }, "");
+        var fields = new ModParentField();
+        var engine = new SignSyncEngine(new NetworkAvatarSpawner(fields, new ModParentMethod(), new EngineTestWorld.Diagnostics(), "test"), fields, new EngineTestWorld.Diagnostics());
+        var net = new FakeNet { Hosting = false };
+        var module = new SignSyncModule(engine);
+        module.Attach(net);
+
+        double now = Time.RealTime;
+        module.Tick(new ModuleTickContext(1, now, 0.016f, false, true));
+        module.Tick(new ModuleTickContext(2, now + 0.6, 0.016f, false, true));
+
+        Assert.Contains(net.Sent, s => s.Type == MessageType.SignSyncRequest);
+        Assert.DoesNotContain(net.Sent, s => s.Type == MessageType.SignEditRequest);
     }
 }

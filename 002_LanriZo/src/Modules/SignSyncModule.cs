@@ -217,11 +217,10 @@ namespace LanriZo.Modules
                 var request = new SignSyncRequest { KnownRevision = m_revision, Reason = "join" };
                 if (m_transport.TrySend(MessageType.SignSyncRequest, request.ToByteArray()))
                 {
-                    // m_hasKnown is set once the request is sent, not when the reply arrives. This
-                    // stops a new request every poll. It is cleared again on disconnect or a new
-                    // session.
-                    m_hasKnown = true;
-                    m_nextEditMs = 0;
+                    // m_hasKnown is set only when a snapshot is applied in OnState. Until then the
+                    // request is repeated after the edit wait, rather than every poll. It is cleared
+                    // again on disconnect or a new session.
+                    m_nextEditMs = (long)(Time.RealTime * 1000.0) + EditRetryMs;
                     Log("客户端请求标牌全量同步");
                 }
                 return;
@@ -295,10 +294,13 @@ namespace LanriZo.Modules
                 LogFailure("join-capture:" + ReasonCode(reason), "新客户端加入时抓取标牌失败：" + reason);
                 return;
             }
-            // Serving a joiner also refreshes the host baseline, so the next HostTick does not
-            // rebroadcast the same table to everyone.
-            m_hostFingerprint = fingerprint;
-            m_hasKnown = true;
+            // Serving a joiner also refreshes the host baseline when no change is waiting for its
+            // broadcast, so the next HostTick does not rebroadcast the same table to everyone.
+            if (!m_hasKnown || fingerprint == m_hostFingerprint)
+            {
+                m_hostFingerprint = fingerprint;
+                m_hasKnown = true;
+            }
             // A revision of at least 1 is sent, so a client never receives revision 0 before the
             // first change broadcast.
             if (m_revision <= 0) m_revision = 1;
@@ -320,8 +322,11 @@ namespace LanriZo.Modules
                 LogFailure("sync-capture:" + ReasonCode(reason), "应答标牌同步时抓取失败：" + reason);
                 return;
             }
-            m_hostFingerprint = fingerprint;
-            m_hasKnown = true;
+            if (!m_hasKnown || fingerprint == m_hostFingerprint)
+            {
+                m_hostFingerprint = fingerprint;
+                m_hasKnown = true;
+            }
             if (m_revision <= 0) m_revision = 1;
             SignState state; string encodeReason;
             if (!SignCodec.TryEncodeState(m_revision, true, "request", m_capture, out state, out encodeReason)) return;
