@@ -170,17 +170,16 @@ namespace LanriZo.Modules
             // The world snapshot is invalidated before the table is captured, so the joiner's
             // record and spawn list reflect the same moment.
             m_worldInvalidator?.InvalidateWorldSnapshot("新客户端加入：刷新角色记录/复活点快照");
+            // The client is queued first, so a failed capture or send is retried on the next capture tick.
+            m_pendingFullSnapshotClients.Add(clientId);
             if (!CaptureHostTable(out string failure))
             {
                 NoteProblem("新客户端加入时抓复活点表失败（" + failure + "）→ 本次不发 full，等下一拍");
                 return;
             }
-            // The fresh capture is promoted to the published table, because the full snapshot is
-            // encoded from m_hostEntries.
-            ApplyCurrentHostTable();
-            // The client is queued first, so a failed send is retried on the next capture tick.
-            m_pendingFullSnapshotClients.Add(clientId);
-            TrySendFullSnapshotTo(clientId, rejoin ? "重连" : "加入");
+            // The publish path diffs against the published table and broadcasts any delta to the
+            // existing clients, then sends the queued full snapshot from the promoted table.
+            CaptureAndPublishHostTable();
         }
 
         private void HandleClientLeft(int clientId, string reason)
@@ -200,14 +199,6 @@ namespace LanriZo.Modules
                 return;
             }
 
-            // Any queued client gets a full snapshot of this tick's capture, before the diff below
-            // runs.
-            if (m_pendingFullSnapshotClients.Count > 0)
-            {
-                ApplyCurrentHostTable();
-                foreach (int clientId in new List<int>(m_pendingFullSnapshotClients))
-                    TrySendFullSnapshotTo(clientId, "全量快照重试");
-            }
             // The first time any player peer is present, one full snapshot goes to all peers, then
             // the flag stops it from being sent again.
             if (!m_hostSnapshotBroadcast && m_broadcast != null && m_broadcast.PlayerPeerCount > 0)
@@ -235,6 +226,13 @@ namespace LanriZo.Modules
             // The capture is promoted even when no delta goes out, so the next diff compares
             // against it.
             ApplyCurrentHostTable();
+            // Any queued client gets a full snapshot of this tick's capture, after the diff above
+            // runs.
+            if (m_pendingFullSnapshotClients.Count > 0)
+            {
+                foreach (int clientId in new List<int>(m_pendingFullSnapshotClients))
+                    TrySendFullSnapshotTo(clientId, "全量快照重试");
+            }
             if (delta.Count == 0 || m_broadcast == null) return;
 
             m_worldInvalidator?.InvalidateWorldSnapshot("在线角色复活点/角色集合变化");
