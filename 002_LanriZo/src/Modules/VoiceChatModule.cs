@@ -514,6 +514,10 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
             PumpCapture();
             PumpPlayback();
         }
+        else
+        {
+            EnsureCapture();
+        }
 
         // The host's own mic row mirrors local capture state.
         if (m_hosting && m_roster.TryGet(0, out var self) && self.MicEnabled != m_captureActive)
