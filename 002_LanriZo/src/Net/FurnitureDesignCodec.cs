@@ -220,9 +220,9 @@ public static class FurnitureDesignCodec
             }
             // Each source must lie within 15 cells of the start on every axis, so all sources fit
             // inside one maximum-resolution cube around the start.
-            if (Math.Abs(x - data.StartX) >= MaxResolution ||
-                Math.Abs(y - data.StartY) >= MaxResolution ||
-                Math.Abs(z - data.StartZ) >= MaxResolution)
+            if (Math.Abs((long)x - data.StartX) >= MaxResolution ||
+                Math.Abs((long)y - data.StartY) >= MaxResolution ||
+                Math.Abs((long)z - data.StartZ) >= MaxResolution)
             {
                 reason = "source-too-far:" + i.ToString(CultureInfo.InvariantCulture);
                 return false;
@@ -360,9 +360,9 @@ public static class FurnitureDesignCodec
                 return false;
             }
             // Checked before writing, so a bad count can never index past the end of restored.
-            if (pos + count > expected)
+            if (count > expected - pos)
             {
-                reason = "runs-overflow:" + (pos + count).ToString() + ">" + expected.ToString();
+                reason = "runs-overflow:" + ((long)pos + count).ToString() + ">" + expected.ToString();
                 return false;
             }
             int value = FurnitureDesignHash.StripLight(runValues[run]);
