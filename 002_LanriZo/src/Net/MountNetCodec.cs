@@ -62,9 +62,9 @@ public static class MountNetCodec
         global::Engine.Vector3 bodyPosition = new(message.BodyPosition.X, message.BodyPosition.Y, message.BodyPosition.Z);
         global::Engine.Quaternion bodyRotation = new(message.BodyRotation.X, message.BodyRotation.Y, message.BodyRotation.Z, message.BodyRotation.W);
         global::Engine.Vector2 look = new(message.LookAngles.X, message.LookAngles.Y);
-        // For the rotation, only the X and W components are checked for finiteness. Y and Z pass
-        // through unchecked.
-        if (!Finite(bodyPosition) || !float.IsFinite(bodyRotation.X) || !float.IsFinite(bodyRotation.W) ||
+        // For the rotation, all four components are checked for finiteness.
+        if (!Finite(bodyPosition) || !float.IsFinite(bodyRotation.X) || !float.IsFinite(bodyRotation.Y) ||
+            !float.IsFinite(bodyRotation.Z) || !float.IsFinite(bodyRotation.W) ||
             !float.IsFinite(look.X) || !float.IsFinite(look.Y))
         {
             reason = "pose-nonfinite";
