@@ -136,7 +136,7 @@ public sealed class PayloadReader
         int length = Int32();
         // Checks the declared length before decoding; a negative or oversized length from a
         // corrupt payload throws here rather than reading past the buffer.
-        if (length < 0 || m_position + length > m_bytes.Length) throw new InvalidOperationException("payload 截断");
+        if (length < 0 || length > m_bytes.Length - m_position) throw new InvalidOperationException("payload 截断");
         string value = Encoding.UTF8.GetString(m_bytes, m_position, length);
         m_position += length;
         return value;
@@ -158,7 +158,7 @@ public sealed class PayloadReader
     public byte[] Bytes()
     {
         int length = Int32();
-        if (length < 0 || m_position + length > m_bytes.Length) throw new InvalidOperationException("payload 截断");
+        if (length < 0 || length > m_bytes.Length - m_position) throw new InvalidOperationException("payload 截断");
         byte[] value = new byte[length];
         Buffer.BlockCopy(m_bytes, m_position, value, 0, length);
         m_position += length;
