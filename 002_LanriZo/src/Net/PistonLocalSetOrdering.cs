@@ -19,7 +19,11 @@ namespace LanriZo.Net
             if (hasLiveSet)
             {
                 // When a set is live, the end applies only if it names that set's start event;
-                // otherwise it belongs to an older move.
+                // an end naming a newer start has arrived before that start, any other belongs to an older move.
+                if (endStartEventId > liveStartEventId)
+                {
+                    return PistonEndDisposition.EndBeforeStart;
+                }
                 return liveStartEventId != endStartEventId
                     ? PistonEndDisposition.StaleEnd
                     : PistonEndDisposition.Apply;
