@@ -463,9 +463,9 @@ namespace LanriZo.Net
             {
                 PistonBlockData block = blocks[i];
                 global::Engine.Point3 offsetFromPiston = block.Offset;
-                if (Math.Abs(offsetFromPiston.X) > 9
-                    || Math.Abs(offsetFromPiston.Y) > 9
-                    || Math.Abs(offsetFromPiston.Z) > 9)
+                if (offsetFromPiston.X < -9 || offsetFromPiston.X > 9
+                    || offsetFromPiston.Y < -9 || offsetFromPiston.Y > 9
+                    || offsetFromPiston.Z < -9 || offsetFromPiston.Z > 9)
                 {
                     reason = "block-offset-" + offsetFromPiston.X + "," + offsetFromPiston.Y
                         + "," + offsetFromPiston.Z;
