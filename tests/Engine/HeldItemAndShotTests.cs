@@ -128,4 +128,16 @@ public class HeldItemAndShotTests
             EngineTestWorld.Close();
         }
     }
+
+    /// <summary>A player who only picks another active slot sends a delta with no slots; the receiver takes its active slot.</summary>
+    [Fact]
+    public void ActiveSlotChangeAlone_IsDecodedWithItsSlot()
+    {
+        var values = new int[PlayerInventoryMath.NormalInventorySlots];
+        var counts = new int[PlayerInventoryMath.NormalInventorySlots];
+        PlayerInventoryDelta delta = PlayerInventoryMath.BuildDelta(1, 2, 1, 4, values, counts, 3, values, counts);
+
+        Assert.True(PlayerInventoryCodec.TryDecode(PlayerInventoryCodec.Encode(delta), out PlayerInventoryDelta decoded, out string error), error);
+        Assert.Equal(4, decoded.ActiveSlotIndex);
+    }
 }

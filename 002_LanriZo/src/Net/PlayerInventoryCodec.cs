@@ -174,9 +174,9 @@ public static class PlayerInventoryCodec
             };
             return true;
         }
-        // Full updates are rejected as well when they have no slots, so an empty inventory cannot
-        // be sent as a full refresh.
-        if (message.Slots.Count == 0)
+        // Full updates are rejected when they have no slots, so an empty inventory cannot be sent
+        // as a full refresh. A delta with no slots still carries the active slot.
+        if (message.Slots.Count == 0 && message.Full)
         {
             error = "背包消息没有任何槽位（空增量没有意义，不应用）";
             return false;
