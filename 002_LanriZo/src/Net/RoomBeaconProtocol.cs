@@ -208,7 +208,9 @@ namespace LanriZo.Net
             {
                 try
                 {
-                    byte[] data = m_socket.Receive(ref remote);
+                    UdpClient socket = m_socket;
+                    if (socket == null) break;
+                    byte[] data = socket.Receive(ref remote);
                     if (!RoomBeaconCodec.IsProbe(data, data.Length)) continue;
 
                     RoomBeaconInfo info = (m_infoProvider != null ? m_infoProvider() : null) ?? new RoomBeaconInfo();
@@ -218,7 +220,7 @@ namespace LanriZo.Net
                     // [1515] 把探针里的 nonce 原样回送，让客户端能算 RTT。
                     long nonce = RoomBeaconCodec.ParseProbeNonce(data, data.Length);
                     byte[] reply = RoomBeaconCodec.EncodeReply(info, nonce);
-                    m_socket.Send(reply, reply.Length, remote);
+                    socket.Send(reply, reply.Length, remote);
                     ProbesAnswered++;
                 }
                 catch (SocketException) { if (!m_running) break; }
@@ -332,9 +334,11 @@ namespace LanriZo.Net
 
                 try
                 {
-                    if (m_socket.Available > 0)
+                    UdpClient socket = m_socket;
+                    if (socket == null) break;
+                    if (socket.Available > 0)
                     {
-                        byte[] data = m_socket.Receive(ref remote);
+                        byte[] data = socket.Receive(ref remote);
                         if (RoomBeaconCodec.TryDecodeReply(data, data.Length,
                             out RoomBeaconInfo info, out string addr))
                         {
