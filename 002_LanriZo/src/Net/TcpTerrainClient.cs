@@ -37,6 +37,7 @@ namespace LanriZo.Net
         private TcpClient m_tcp;
         private NetworkStream m_stream;
         private long m_sendSequence;
+        private int m_connectionGeneration;
         private volatile bool m_running;
         /// <summary>
         /// These two flags make sure each diagnostic open counter is decremented at most once,
@@ -139,6 +140,7 @@ namespace LanriZo.Net
             try
             {
                 // 重连前先关掉旧套接字，否则多次重试会泄漏连接
+                Interlocked.Increment(ref m_connectionGeneration);
                 CloseSocket();
                 if (m_connectionCounted)
                 {
@@ -395,13 +397,15 @@ namespace LanriZo.Net
             // The 16-byte header buffer is rented once per loop and reused for every frame, then
             // returned in finally.
             byte[] header = TransportDiagnostics.RentBuffer(16);
+            int generation = Volatile.Read(ref m_connectionGeneration);
+            NetworkStream stream = m_stream;
             try
             {
-                while (m_running)
+                while (m_running && generation == Volatile.Read(ref m_connectionGeneration))
                 {
-                    if (!await ReadExactAsync(m_stream, header, 16).ConfigureAwait(false))
+                    if (!await ReadExactAsync(stream, header, 16).ConfigureAwait(false))
                     {
-                        SetState(ChannelState.Failed, "对端关闭");
+                        if (generation == Volatile.Read(ref m_connectionGeneration)) { SetState(ChannelState.Failed, "对端关闭"); }
                         return;
                     }
                     int logicalLength;
@@ -419,11 +423,11 @@ namespace LanriZo.Net
                     bool payloadOk = true;
                     if (logicalLength > 0)
                     {
-                        payloadOk = await ReadExactAsync(m_stream, payload, logicalLength).ConfigureAwait(false);
+                        payloadOk = await ReadExactAsync(stream, payload, logicalLength).ConfigureAwait(false);
                     }
                     if (!payloadOk)
                     {
-                        SetState(ChannelState.Failed, "负载截断");
+                        if (generation == Volatile.Read(ref m_connectionGeneration)) { SetState(ChannelState.Failed, "负载截断"); }
                         return;
                     }
                     // Byte counts include the 16-byte header. For example, a 100-byte payload is
@@ -515,7 +519,7 @@ namespace LanriZo.Net
             {
                 // Disposing the socket to unblock ReadAsync also ends up here, so Dispose is
                 // followed by a Failed/exception-named transition only if state differs.
-                SetState(ChannelState.Failed, e.GetType().Name);
+                if (generation == Volatile.Read(ref m_connectionGeneration)) { SetState(ChannelState.Failed, e.GetType().Name); }
             }
             finally
             {
@@ -525,9 +529,11 @@ namespace LanriZo.Net
 
         private async Task SendLoopAsync()
         {
+            int generation = Volatile.Read(ref m_connectionGeneration);
+            NetworkStream stream = m_stream;
             try
             {
-                while (m_running)
+                while (m_running && generation == Volatile.Read(ref m_connectionGeneration))
                 {
                     SendFrame frame;
                     frame = default;
@@ -561,7 +567,7 @@ namespace LanriZo.Net
 
                     try
                     {
-                        await m_stream.WriteAsync(frame.Buffer, 0, frame.Length).ConfigureAwait(false);
+                        await stream.WriteAsync(frame.Buffer, 0, frame.Length).ConfigureAwait(false);
                         Stats.RecordSent(frame.Type, frame.Length);
                         lock (m_sendQueue)
                         {
@@ -586,7 +592,7 @@ namespace LanriZo.Net
             }
             catch (Exception e)
             {
-                SetState(ChannelState.Failed, e.GetType().Name);
+                if (generation == Volatile.Read(ref m_connectionGeneration)) { SetState(ChannelState.Failed, e.GetType().Name); }
             }
         }
 
