@@ -227,6 +227,8 @@ namespace LanriZo.Net
             bool accepted = false;
             string reason = string.Empty;
             SecondaryChannelKind kind = SecondaryChannelKind.Circuit;
+            // Held until the reply is written, so the send loop cannot write to this stream first.
+            await peer.WriteGate.WaitAsync().ConfigureAwait(false);
             try
             {
                 PT.CircuitAttach attach = PT.CircuitAttach.Parser.ParseFrom(payload ?? Array.Empty<byte>());
@@ -282,19 +284,18 @@ namespace LanriZo.Net
             }
             catch (Exception exception) { reason = "attach-malformed:" + exception.GetType().Name; }
 
-            byte[] attachedPayload = new PT.CircuitAttached
-            {
-                PrimaryClientId = primaryClientId,
-                Accepted = accepted,
-                Reason = reason,
-                ChannelKind = (uint)kind
-            }.ToByteArray();
-            byte[] frame = TerrainFrame.Encode(sequence, MessageType.CircuitAttached, attachedPayload);
             try
             {
+                byte[] attachedPayload = new PT.CircuitAttached
+                {
+                    PrimaryClientId = primaryClientId,
+                    Accepted = accepted,
+                    Reason = reason,
+                    ChannelKind = (uint)kind
+                }.ToByteArray();
+                byte[] frame = TerrainFrame.Encode(sequence, MessageType.CircuitAttached, attachedPayload);
                 // The reply is written straight to the stream, not through the send queue. The
-                // queue is still empty at this point, because side-channel sends need the map
-                // entry made just above.
+                // write gate taken above keeps the send loop from writing until this reply is done.
                 await peer.Stream.WriteAsync(frame, 0, frame.Length).ConfigureAwait(false);
                 peer.Stats.RecordSent(MessageType.CircuitAttached, frame.Length);
             }
@@ -302,6 +303,7 @@ namespace LanriZo.Net
             {
                 Fail(peer, "附属 TCP 握手回执发送失败:" + exception.GetType().Name); return false;
             }
+            finally { peer.WriteGate.Release(); }
             if (!accepted) { Fail(peer, "附属 TCP 握手拒绝:" + reason); return false; }
             // The attached event is queued only after the reply has been written successfully.
             if (kind == SecondaryChannelKind.Circuit) m_circuitCallbacks.Enqueue(() => CircuitPeerAttached?.Invoke(primaryClientId));
@@ -343,7 +345,9 @@ namespace LanriZo.Net
                     }
                     try
                     {
-                        await peer.Stream.WriteAsync(frame.Buffer, 0, frame.Length).ConfigureAwait(false);
+                        await peer.WriteGate.WaitAsync().ConfigureAwait(false);
+                        try { await peer.Stream.WriteAsync(frame.Buffer, 0, frame.Length).ConfigureAwait(false); }
+                        finally { peer.WriteGate.Release(); }
                         peer.Stats.RecordSent(frame.Type, frame.Length);
                         // This sets the completion that KickPrimaryClient waits on. The false in
                         // the finally block only takes effect when the write threw.
@@ -980,6 +984,7 @@ namespace LanriZo.Net
             /// </summary>
             public readonly Queue<SendFrame> SendQueue = new Queue<SendFrame>();
             public readonly SemaphoreSlim SendSignal = new SemaphoreSlim(0, int.MaxValue);
+            public readonly SemaphoreSlim WriteGate = new SemaphoreSlim(1, 1);
             /// <summary>
             /// Volatile because the I/O loops and the game thread read it without a lock. Once
             /// cleared it never becomes true again.
