@@ -187,4 +187,35 @@ public sealed class TerrainSyncTests
         Assert.True(pair.PumpUntil(() => refusal != null));
         Assert.False(pair.PumpUntil(pair.InLine, timeoutMs: 1000));
     }
+
+    /// <summary>Grants every single-chunk load; the contents arrive only when a test says so.</summary>
+    private sealed class SlowLoadWorld : ITerrainWorld
+    {
+        public readonly HashSet<ChunkKey> Loaded = new();
+        public bool HasContents(ChunkKey key) => Loaded.Contains(key);
+        public ChunkCellSource GetCellSource(ChunkKey key) => null;
+        public void ApplyCells(ChunkKey key, IReadOnlyList<CellEdit> edits) { }
+        public bool TryRequestSingleChunkLoad(ChunkKey key, out string reason) { reason = null; return true; }
+        public void ReleaseSingleChunkLoad(ChunkKey key) { }
+        public IEnumerable<ChunkKey> MemoryChunks => Loaded;
+        public IEnumerable<ChunkKey> LoadedChunks => Loaded;
+    }
+
+    [Fact]
+    public void LastOnDemandLoadRequestGetsItsBackoffBeforeTimingOut()
+    {
+        var world = new SlowLoadWorld();
+        var loads = new OnDemandChunkLoads(world, new OnDemandLoadOptions { MaxAttempts = 1, RetryBaseMs = 1000 });
+        var key = new ChunkKey(2, 3);
+        var served = new List<ChunkKey>();
+        var timedOut = new List<ChunkKey>();
+        Assert.True(loads.Request(key, "player", 0, out _)); // issues the one allowed request
+
+        loads.Tick(20, null, served, timedOut);
+        Assert.Empty(timedOut);
+
+        world.Loaded.Add(key);
+        loads.Tick(500, k => true, served, timedOut);
+        Assert.Equal(new[] { key }, served);
+    }
 }

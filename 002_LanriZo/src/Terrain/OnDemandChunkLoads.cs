@@ -455,9 +455,9 @@ namespace LanriZo.Terrain
 					continue;
 				}
 
-				// An active entry gives up when either the attempt limit or the total wait since
-				// the first request has been reached.
-				if (entry.Requests >= m_options.MaxAttempts ||
+				// An active entry gives up when either the attempt limit has been reached and its
+				// last backoff has passed, or the total wait since the first request has been reached.
+				if ((entry.Requests >= m_options.MaxAttempts && nowMs >= entry.NextRequestMs) ||
 					nowMs - entry.FirstRequestMs >= m_options.TotalTimeoutMs)
 				{
 					Timeout(entry, nowMs,
