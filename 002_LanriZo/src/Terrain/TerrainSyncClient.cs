@@ -2222,6 +2222,7 @@ namespace LanriZo.Terrain
                     // chunk no longer in memory counts as dropped.
                     if (!m_world.HasContents(entry.Key))
                     {
+                        m_footprintAwaitingVerdict.Remove(entry.Key);
                         // A memory-resident chunk can lose its contents transiently; re-verify it once
                         // content is back. Only a chunk no longer in memory is counted as dropped.
                         if (m_memoryChunks.Contains(entry.Key))
@@ -2264,6 +2265,7 @@ namespace LanriZo.Terrain
                             // Content still changing: do not report; re-verify the chunk later.
                             m_reportsDeferredNotStable++;
                             m_reportsDeferredNotStableLoggedReason = holdReason;
+                            m_footprintAwaitingVerdict.Remove(entry.Key);
                             // The entry leaves the batch but stays in the queue until the window
                             // is dequeued. i-- balances the removal.
                             m_reportBatch.RemoveAt(i);
@@ -2287,6 +2289,7 @@ namespace LanriZo.Terrain
                         {
                             // A zero hash is never reported; re-verify the chunk instead.
                             m_clientHashZero++;
+                            m_footprintAwaitingVerdict.Remove(entry.Key);
                             m_reportBatch.RemoveAt(i);
                             m_verifier.ForceUnverified(entry.Key);
                             QueueMemoryVerification(entry.Key);
