@@ -24,7 +24,6 @@ public sealed partial class TerrainSyncHost
             LeavesOnlyBytes = m_leavesOnlyBytes, LeavesZeroRunFallback = m_leavesZeroRunFallback,
             LeavesRecalcDeferred = m_leavesRecalcDeferred,
             LeavesTopLayerSkipped = m_leavesTopLayerSkipped, LeavesFixSendFailures = m_leavesFixSendFailures,
-            LeavesPendingMarks = CountPendingKindMarksLocked(),
             TopLayerFixSendFailures = m_topLayerFixSendFailures,
             TopLayerFixAttemptExceeded = m_topLayerFixAttemptExceeded,
             TopLayerFixSkippedNotTopLayer = m_topLayerFixSkippedNotTopLayer,
@@ -128,6 +127,7 @@ public sealed partial class TerrainSyncHost
             result.Clients.AddRange(clients);
             result.Interest.AddRange(interest);
             result.PendingMarks = m_pendingClients.Count;
+            result.LeavesPendingMarks = CountPendingKindMarksLocked();
             int totalPendingClients = 0;
             foreach (var pair in m_pendingClients) totalPendingClients += pair.Value.Count;
             result.PendingClients = totalPendingClients;
