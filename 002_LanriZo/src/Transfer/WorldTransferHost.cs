@@ -84,10 +84,11 @@ public sealed class WorldTransferHost {
     /// Returns false when packing yields no bytes, and then no other state is changed.
     /// </summary>
     public bool Prepare(string worldDirectory, string worldName, string directoryName, string sessionId, long baseSequence, int chunkBytes = 49152, int randomSeed = 0, IReadOnlyDictionary<string, long> randomStates = null) {
-        m_pak = WorldPack.Pack(worldDirectory, out int fileCount, out long worldBytes);
-        if (m_pak.Length == 0) {
+        byte[] pak = WorldPack.Pack(worldDirectory, out int fileCount, out long worldBytes);
+        if (pak.Length == 0) {
             return false;
         }
+        m_pak = pak;
         // Chunk size is clamped to 1024..61376; the client rejects anything above 61376. For
         // example 49152 bytes over a 100000-byte pak gives 3 chunks.
         m_chunkBytes = Math.Max(1024, Math.Min(chunkBytes, 61376));
