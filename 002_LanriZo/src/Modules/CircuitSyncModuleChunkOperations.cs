@@ -213,6 +213,8 @@ namespace LanriZo.Modules {
 
             m_chunks.Clear();
             m_chunks.AddRange(scope);
+            m_captureStatesByChunk.Clear();
+            m_captureErrorsByChunk.Clear();
             // If the whole capture fails, every requested chunk is queued for a full snapshot and
             // retried later instead of being sent partially.
             if (m_chunks.Count > 0
@@ -311,6 +313,8 @@ namespace LanriZo.Modules {
             foreach (ChunkKey chunk in terrainScope) {
                 m_chunks.Add(chunk);
             }
+            m_captureStatesByChunk.Clear();
+            m_captureErrorsByChunk.Clear();
             if (m_chunks.Count > 0
                 && !m_world.TryCaptureChunksBestEffort(
                     m_chunks,
