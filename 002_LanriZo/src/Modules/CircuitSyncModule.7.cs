@@ -67,6 +67,8 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         // circuits, so their cell values can be recorded below.
         m_chunks.Clear();
         m_chunks.AddRange(topologyScope);
+        m_captureStatesByChunk.Clear();
+        m_captureErrorsByChunk.Clear();
         if (m_chunks.Count > 0 && !m_world.TryCaptureChunksBestEffort(m_chunks, m_captureStatesByChunk, m_captureErrorsByChunk, out string captureError))
         {
             Warn("Client circuit scope baseline capture failed: " + captureError);
