@@ -643,7 +643,7 @@ namespace LanriZo.Engine
             m_parentField.ModifyParentField(miner, "m_digProgress",
                 MathUtils.Clamp(presentation.DigProgress, 0f, 1f), typeof(ComponentMiner));
             // m_digStartTime 取世界时钟 SubsystemTime.GameTime 减 1。
-            Project project = ((Component)miner).Project;
+            Project project = miner.Project;
             SubsystemTime subsystemTime = project == null
                 ? null : project.FindSubsystem<SubsystemTime>(false);
             if (subsystemTime == null)

@@ -960,7 +960,7 @@ namespace LanriZo.Engine
                 // linked design switch to painted versions together while the original designs
                 // stay unchanged for other cells.
                 var chain = baseDesign.CloneChain();
-                int? actionColor = request.PaintColor >= 0 ? request.PaintColor : (int?)null;
+                int? actionColor = request.PaintColor >= 0 ? request.PaintColor : null;
                 for (int i = 0; i < chain.Count; i++)
                     chain[i].Paint(actionColor);
                 result2 = behavior.TryAddDesignChain(chain[0], true);
@@ -1060,7 +1060,7 @@ namespace LanriZo.Engine
                 // just skips them, while the sound still plays.
                 if (particles != null && face >= 0 && face <= 5)
                 {
-                    int? paintColor = color >= 0 ? (int?)color : null;
+                    int? paintColor = color >= 0 ? color : null;
                     Color paint = SubsystemPalette.GetColor(terrain, paintColor);
                     PaintParticleSystem effect = new PaintParticleSystem(
                         terrain,

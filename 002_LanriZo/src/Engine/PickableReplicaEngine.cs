@@ -2469,7 +2469,7 @@ namespace LanriZo.Engine
                 m_replicasUpdated++;
                 return true;
             }
-            global::Engine.Matrix? stuckMatrix = state.HasStuckMatrix ? (global::Engine.Matrix?)CreateStuckMatrix(state.StuckPosition, state.StuckRotation) : null;
+            global::Engine.Matrix? stuckMatrix = state.HasStuckMatrix ? CreateStuckMatrix(state.StuckPosition, state.StuckRotation) : null;
             m_applyingNetworkPickable = true;
             Game.Pickable pickable;
             try
@@ -2530,7 +2530,7 @@ namespace LanriZo.Engine
             }
             pickable.Value = state.Value;
             pickable.Count = state.Count;
-            pickable.StuckMatrix = state.HasStuckMatrix ? (global::Engine.Matrix?)CreateStuckMatrix(state.StuckPosition, state.StuckRotation) : null;
+            pickable.StuckMatrix = state.HasStuckMatrix ? CreateStuckMatrix(state.StuckPosition, state.StuckRotation) : null;
         }
 
         public bool TryApplyProjectile(in ProjectileStateData state, out string reason)
@@ -2714,7 +2714,7 @@ namespace LanriZo.Engine
                     replica.PresentationVelocity = global::Engine.Vector3.Lerp(replica.PresentationVelocity, desiredVelocity, velocityBlend);
                     pickable.Velocity = replica.PresentationVelocity;
                 }
-                pickable.FlyToPosition = replica.TargetHasFlyTo ? (global::Engine.Vector3?)replica.TargetFlyTo : null;
+                pickable.FlyToPosition = replica.TargetHasFlyTo ? replica.TargetFlyTo : null;
             }
             if (stale == null)
             {

@@ -81,14 +81,14 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
 
     private PlayerVitalsSnapshot CaptureOne(PlayerKey key, ComponentPlayer player, float level)
     {
-        var health = ((ComponentCreature)player).ComponentHealth;
+        var health = player.ComponentHealth;
         var vital = player.ComponentVitalStats;
         var sleep = player.ComponentSleep;
-        var flu = ((Component)player).Entity.FindComponent<ComponentFlu>();
-        var sickness = ((Component)player).Entity.FindComponent<ComponentSickness>();
-        var onFire = ((Component)player).Entity.FindComponent<ComponentOnFire>();
-        var position = ((ComponentCreature)player).ComponentBody != null
-            ? ((ComponentCreature)player).ComponentBody.Position
+        var flu = player.Entity.FindComponent<ComponentFlu>();
+        var sickness = player.Entity.FindComponent<ComponentSickness>();
+        var onFire = player.Entity.FindComponent<ComponentOnFire>();
+        var position = player.ComponentBody != null
+            ? player.ComponentBody.Position
             : Vector3.Zero;
         var sleepState = CaptureSleepState(player, sleep);
 
@@ -205,7 +205,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
     {
         var applied = false;
 
-        var health = ((ComponentCreature)player).ComponentHealth;
+        var health = player.ComponentHealth;
         var vital = player.ComponentVitalStats;
         if (health != null)
         {
@@ -336,7 +336,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
 
     private void WriteConditions(ComponentPlayer player, in PlayerVitalsSnapshot snapshot)
     {
-        var flu = ((Component)player).Entity.FindComponent<ComponentFlu>();
+        var flu = player.Entity.FindComponent<ComponentFlu>();
         if (flu != null)
         {
             m_parentField.ModifyParentField(flu, "m_fluDuration", MathUtils.Max(snapshot.FluDuration, 0f), typeof(ComponentFlu));
@@ -344,14 +344,14 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
             m_conditionWrites++;
         }
 
-        var sickness = ((Component)player).Entity.FindComponent<ComponentSickness>();
+        var sickness = player.Entity.FindComponent<ComponentSickness>();
         if (sickness != null)
         {
             m_parentField.ModifyParentField(sickness, "m_sicknessDuration", MathUtils.Max(snapshot.SicknessDuration, 0f), typeof(ComponentSickness));
             m_conditionWrites++;
         }
 
-        var onFire = ((Component)player).Entity.FindComponent<ComponentOnFire>();
+        var onFire = player.Entity.FindComponent<ComponentOnFire>();
         if (onFire != null)
         {
             m_parentField.ModifyParentField(onFire, "m_fireDuration", MathUtils.Max(snapshot.FireDuration, 0f), typeof(ComponentOnFire));
@@ -417,7 +417,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
 
     /// <summary>当前游戏内时间（没有 Project 或 SubsystemGameInfo 时为 0）。</summary>
     private static double CurrentGameTime(ComponentPlayer player)
-        => ((Component)player).Project?.FindSubsystem<SubsystemGameInfo>(false)?.TotalElapsedGameTime ?? 0.0;
+        => player.Project?.FindSubsystem<SubsystemGameInfo>(false)?.TotalElapsedGameTime ?? 0.0;
 
     /// <summary>
     /// 把收到的本机角色睡眠状态记成影子，由 <see cref="RefreshSleepPresentation"/> 按本机游戏

@@ -170,7 +170,7 @@ namespace LanriZo.Engine
         {
             reason = null;
             ComponentVitalStats vitals = player.ComponentVitalStats;
-            ComponentHealth health = ((ComponentCreature)player).ComponentHealth;
+            ComponentHealth health = player.ComponentHealth;
             if (vitals == null || health == null)
             {
                 m_hudPresentationFailures++;
@@ -644,7 +644,7 @@ namespace LanriZo.Engine
             {
                 failures.Add("恢复 PlayerData 异常：" + ex.GetType().Name + " " + ex.Message);
             }
-            ComponentHealth componentHealth = ((ComponentCreature)player).ComponentHealth;
+            ComponentHealth componentHealth = player.ComponentHealth;
             if (componentHealth == null)
             {
                 failures.Add("缺少 ComponentHealth");
@@ -670,7 +670,7 @@ namespace LanriZo.Engine
                     failures.Add("清 ComponentHealth 异常：" + ex.GetType().Name + " " + ex.Message);
                 }
             }
-            ComponentCreatureModel model = ((ComponentCreature)player).ComponentCreatureModel;
+            ComponentCreatureModel model = player.ComponentCreatureModel;
             if (model == null)
             {
                 failures.Add("缺少 ComponentCreatureModel");

@@ -258,7 +258,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
         PlayerData data = player.PlayerData;
         bool readyForPlaying = data != null && data.IsReadyForPlaying;
         bool entityControlEnabled = gameWidget != null && gameWidget.ActiveCamera != null && gameWidget.ActiveCamera.IsEntityControlEnabled;
-        ((Game.Widget)gui.ControlsContainerWidget).IsVisible = readyForPlaying
+        gui.ControlsContainerWidget.IsVisible = readyForPlaying
             && entityControlEnabled
             && !frame.ControlsHidden;
         return true;

@@ -382,8 +382,8 @@ namespace LanriZo.Engine
             }
             // Floor rather than a plain cast so negative coordinates map to the right cell, e.g.
             // -0.5 goes to -1, not 0.
-            int cx = (int)Math.Floor((double)data.Position.X);
-            int cz = (int)Math.Floor((double)data.Position.Z);
+            int cx = (int)Math.Floor(data.Position.X);
+            int cz = (int)Math.Floor(data.Position.Z);
             TerrainChunk chunk = terrain.Terrain.GetChunkAtCell(cx, cz);
             // Chunks at or below InvalidContents4 have no usable contents yet, so no number is
             // drawn there.

@@ -131,7 +131,7 @@ public sealed class UiDropAttacher
 
             // The cast assumes GameWidget is a ContainerWidget; the lookup is not recursive and
             // only finds a direct child named "DragHost".
-            if (((ContainerWidget)gameWidget).Children.Find<DragHostWidget>("DragHost", false) is not { } dragHost)
+            if (gameWidget.Children.Find<DragHostWidget>("DragHost", false) is not { } dragHost)
             {
                 if (!m_missingDragHostLogged)
                 {
@@ -193,7 +193,7 @@ public sealed class UiDropAttacher
 
         // 关键：每个 InventorySlotWidget 都持有 m_dragHostWidget 字段指向原 DragHost，因此在整个 GameWidget 子树里查找。
         // 不改它，UI 拖拽会继续走无客户端管线的旧 DragHost。
-        foreach (var slot in ((ContainerWidget)gameWidget).AllChildren.OfType<InventorySlotWidget>())
+        foreach (var slot in gameWidget.AllChildren.OfType<InventorySlotWidget>())
         {
             try
             {

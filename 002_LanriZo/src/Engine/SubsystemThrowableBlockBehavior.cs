@@ -87,7 +87,7 @@ namespace LanriZo.Engine
             }
 
             var origin = componentMiner.ComponentCreature.ComponentCreatureModel.EyePosition;
-            var actualOrigin = origin + ((ComponentFrame)componentMiner.ComponentCreature.ComponentBody).Matrix.Right * 0.4f;
+            var actualOrigin = origin + componentMiner.ComponentCreature.ComponentBody.Matrix.Right * 0.4f;
             // The client only reports the intended cast parameters; speed and randomness are applied by the host.
             var data = new Net.ProjectileFireIntent(
                 1, value, slot, actualOrigin, Vector3.Normalize(aim.Direction), 0);

@@ -222,7 +222,7 @@ namespace LanriZo.Engine
                 }
                 // The sink is reassigned every frame, so the override set through
                 // SetUseInputSinkOverride takes effect without rebinding.
-                castInput.UseSink = m_useInputOverride ?? (IEntityUseInputSink)this;
+                castInput.UseSink = m_useInputOverride ?? this;
             }
             else
             {
@@ -280,7 +280,7 @@ namespace LanriZo.Engine
         {
             if (m_useInput == null)
                 return;
-            var sink = m_useInputOverride ?? (IEntityUseInputSink)this;
+            var sink = m_useInputOverride ?? this;
             // The sink is cleared only if it is still ours. A sink installed by someone else is
             // left untouched.
             if (ReferenceEquals(m_useInput.UseSink, sink))
