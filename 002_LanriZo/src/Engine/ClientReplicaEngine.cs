@@ -56,7 +56,7 @@ namespace LanriZo.Engine
             m_sessionSeed = seed;
         }
 
-        // ----- M2: reach -----
+        // ----- reach -----
 
         public float LocalReach { get { return EngineReach.LocalReach(); } }
 
@@ -81,7 +81,7 @@ namespace LanriZo.Engine
         }
 
 
-        // ----- M3: ServerChunkEngine view (§IClientEditPort) -----
+        // ----- IClientEditPort view -----
 
         public bool IsClientReplica { get { return m_bridge.ClientReplica; } }
 
