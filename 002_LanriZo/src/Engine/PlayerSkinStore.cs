@@ -692,8 +692,7 @@ public sealed class PlayerSkinStore : IPlayerSkinPort, ISkinMaterializer
             }
         }
 
-        var texture2D = Texture2D.Load(image, 1);
-        return texture2D;
+        return Texture2D.Load(image, 1);
     }
 
     /// <summary>
