@@ -35,7 +35,7 @@ namespace LanriZo.Engine
             {
                 return false;
             }
-            if (newContents == 261)
+            if (newContents == FallenLeavesBlock.Index)
             {
                 return true;
             }

@@ -214,7 +214,7 @@ namespace LanriZo.Engine {
                 // value, so the preview shows every unconfirmed click stacked. For example, two
                 // pending toggles on a lever leave it in its authoritative state. Only a lever
                 // whose contents are 141 is flipped; other contents are left unchanged.
-                if (operation.Kind == CircuitInteractionKind.SwitchToggle && contents == 141) desired = SwitchBlock.SetLeverState(desired, !SwitchBlock.GetLeverState(desired));
+                if (operation.Kind == CircuitInteractionKind.SwitchToggle && contents == SwitchBlock.Index) desired = SwitchBlock.SetLeverState(desired, !SwitchBlock.GetLeverState(desired));
                 else if (operation.Kind == CircuitInteractionKind.FurnitureSwitch) {
                     // 保存型要素の ReplaceState は保存・近接通知を行うため pending 中は触らない。
                 }

@@ -278,7 +278,7 @@ public sealed class FurnaceReplicaPresentation
         // Only contents value 65 counts as a lit furnace here. Any other value means the terrain
         // no longer agrees with the request, so no particle is built and the tracked set stays
         // unchanged.
-        if (value != 65)
+        if (value != LitFurnaceBlock.Index)
         {
             m_cellMismatch++;
             reason = "cell-not-lit:" + value;

@@ -3021,7 +3021,7 @@ namespace LanriZo.Engine
 
         private static int NormalizeCrossbowValue(int value)
         {
-            if (value == 0 || Game.Terrain.ExtractContents(value) != 200)
+            if (value == 0 || Game.Terrain.ExtractContents(value) != CrossbowBlock.Index)
             {
                 return value;
             }
@@ -3032,7 +3032,7 @@ namespace LanriZo.Engine
             {
                 return value;
             }
-            return Game.Terrain.MakeBlockValue(200, 0, CrossbowBlock.SetDraw(data, 15));
+            return Game.Terrain.MakeBlockValue(CrossbowBlock.Index, 0, CrossbowBlock.SetDraw(data, 15));
         }
 
         private void Log(string message)

@@ -2050,7 +2050,7 @@ namespace LanriZo.Engine
                 global::Engine.Vector3 velocity = body.Velocity + (direction + spread) * speed;
                 // The fired arrow is a fresh arrow value carrying only the arrow type. The bow's
                 // own data loses that type only if spawning worked.
-                int arrowValue = Game.Terrain.MakeBlockValue(192, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
+                int arrowValue = Game.Terrain.MakeBlockValue(ArrowBlock.Index, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
                 projectile = FireHostProjectile(arrowValue, origin, velocity, global::Engine.Vector3.Zero, player);
                 if (projectile != null)
                 {
@@ -2063,7 +2063,7 @@ namespace LanriZo.Engine
             // Wear grows with draw: 2 at full draw, 1 from draw 4 up, otherwise 0. It also applies
             // when there was no arrow.
             int wear = draw >= 15 ? 2 : (draw >= 4 ? 1 : 0);
-            int newValue = Game.Terrain.MakeBlockValue(191, 0, BowBlock.SetDraw(data, 0));
+            int newValue = Game.Terrain.MakeBlockValue(BowBlock.Index, 0, BowBlock.SetDraw(data, 0));
             // The bow is always reset to draw 0, even when nothing was fired. If the swap fails,
             // the projectile is withdrawn so the inventory and the world stay consistent.
             if (!TryReplaceHeldStack(inventory, slot, newValue, out reason))
@@ -2103,7 +2103,7 @@ namespace LanriZo.Engine
                 ComponentCreatureModel model = player.ComponentCreatureModel;
                 global::Engine.Vector3 origin = model.EyePosition + body.Matrix.Right * 0.3f - body.Matrix.Up * 0.2f;
                 global::Engine.Vector3 velocity = body.Velocity + 38f * direction;
-                int firedArrowValue = Game.Terrain.MakeBlockValue(192, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
+                int firedArrowValue = Game.Terrain.MakeBlockValue(ArrowBlock.Index, 0, ArrowBlock.SetArrowType(0, arrowType.Value));
                 projectile = FireHostProjectile(firedArrowValue, origin, velocity, global::Engine.Vector3.Zero, player);
                 if (projectile != null)
                 {
@@ -2113,7 +2113,7 @@ namespace LanriZo.Engine
                     data = CrossbowBlock.SetArrowType(data, null);
                 }
             }
-            int newValue = Game.Terrain.MakeBlockValue(200, 0, CrossbowBlock.SetDraw(data, 0));
+            int newValue = Game.Terrain.MakeBlockValue(CrossbowBlock.Index, 0, CrossbowBlock.SetDraw(data, 0));
             if (!TryReplaceHeldStack(inventory, slot, newValue, out reason))
             {
                 if (projectile != null)
@@ -2174,21 +2174,21 @@ namespace LanriZo.Engine
                     charged = true;
                     if (bulletType.GetValueOrDefault() == BulletBlock.BulletType.Buckshot)
                     {
-                        bulletValue = Game.Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
+                        bulletValue = Game.Terrain.MakeBlockValue(BulletBlock.Index, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
                         bulletCount = 8;
                         randomVelocity = new global::Engine.Vector3(0.04f, 0.04f, 0.25f);
                         speed = 80f;
                     }
                     else if (bulletType.GetValueOrDefault() == BulletBlock.BulletType.BuckshotBall)
                     {
-                        bulletValue = Game.Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
+                        bulletValue = Game.Terrain.MakeBlockValue(BulletBlock.Index, 0, BulletBlock.SetBulletType(0, BulletBlock.BulletType.BuckshotBall));
                         bulletCount = 1;
                         randomVelocity = new global::Engine.Vector3(0.06f, 0.06f, 0f);
                         speed = 60f;
                     }
                     else if (bulletType.HasValue)
                     {
-                        bulletValue = Game.Terrain.MakeBlockValue(214, 0, BulletBlock.SetBulletType(0, bulletType.Value));
+                        bulletValue = Game.Terrain.MakeBlockValue(BulletBlock.Index, 0, BulletBlock.SetBulletType(0, bulletType.Value));
                         bulletCount = 1;
                         speed = 120f;
                     }
@@ -2229,7 +2229,7 @@ namespace LanriZo.Engine
                 data = MusketBlock.SetLoadState(data, MusketBlock.LoadState.Empty);
             }
             data = MusketBlock.SetHammerState(data, false);
-            int newValue = Game.Terrain.MakeBlockValue(212, 0, data);
+            int newValue = Game.Terrain.MakeBlockValue(MusketBlock.Index, 0, data);
             // If the weapon cannot be swapped, every pellet spawned by this shot is withdrawn.
             if (!TryReplaceHeldStack(inventory, slot, newValue, out reason))
             {

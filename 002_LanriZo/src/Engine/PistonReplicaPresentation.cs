@@ -53,7 +53,7 @@ namespace LanriZo.Engine
       int value = terrain.Terrain.GetCellValue(pos.X, pos.Y, pos.Z);
       // Only content 237 counts as a piston here; any other block at the tag cell means the rod is
       // left alone.
-      if (Game.Terrain.ExtractContents(value) != 237)
+      if (Game.Terrain.ExtractContents(value) != PistonBlock.Index)
       {
         reason = "not-piston";
         return false;
@@ -98,7 +98,7 @@ namespace LanriZo.Engine
           // it faces the same way as the piston.
           set.SetBlock(
             forward * (minOffset - 1),
-            Game.Terrain.MakeBlockValue(238, 0, PistonHeadBlock.SetFace(PistonHeadBlock.SetIsShaft(PistonHeadBlock.SetMode(0, mode), true), face))
+            Game.Terrain.MakeBlockValue(PistonHeadBlock.Index, 0, PistonHeadBlock.SetFace(PistonHeadBlock.SetIsShaft(PistonHeadBlock.SetMode(0, mode), true), face))
           );
         }
       }

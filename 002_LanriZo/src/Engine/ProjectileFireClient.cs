@@ -123,7 +123,7 @@ namespace LanriZo.Engine
             int contents = Game.Terrain.ExtractContents(value);
             // Content id 191 is what this override treats as the bow; anything else goes to the
             // base class.
-            if (contents != 191)
+            if (contents != BowBlock.Index)
             {
                 return base.OnAim(aim, componentMiner, state);
             }
@@ -207,7 +207,7 @@ namespace LanriZo.Engine
             }
             int contents = Game.Terrain.ExtractContents(value);
             // Content id 200 is what this override treats as the crossbow.
-            if (contents != 200)
+            if (contents != CrossbowBlock.Index)
             {
                 return base.OnAim(aim, componentMiner, state);
             }
@@ -287,7 +287,7 @@ namespace LanriZo.Engine
             }
             int contents = Game.Terrain.ExtractContents(value);
             // Content id 212 is what this override treats as the musket.
-            if (contents != 212)
+            if (contents != MusketBlock.Index)
             {
                 return base.OnAim(aim, componentMiner, state);
             }

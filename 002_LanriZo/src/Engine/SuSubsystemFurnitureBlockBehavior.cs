@@ -107,7 +107,7 @@ public class SuSubsystemFurnitureBlockBehavior : SubsystemFurnitureBlockBehavior
     {
         designIndex = -1;
         // Contents 227 is the furniture block; any other contents is never counted as missing.
-        if (Game.Terrain.ExtractContents(value) != 227)
+        if (Game.Terrain.ExtractContents(value) != FurnitureBlock.Index)
         {
             return false;
         }
