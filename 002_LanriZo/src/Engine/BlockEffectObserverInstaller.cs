@@ -53,16 +53,16 @@ internal static class BlockEffectObserverInstaller
             {
                 // A null slot is treated as empty, so every contents value ends up with at least
                 // the observer.
-                SubsystemBlockBehavior[] array = behaviorsByContents[contents] ?? System.Array.Empty<SubsystemBlockBehavior>();
+                SubsystemBlockBehavior[] existing = behaviorsByContents[contents] ?? System.Array.Empty<SubsystemBlockBehavior>();
                 // Builds a new array instead of resizing in place, so callers holding the old
                 // array keep the old list. Example: a slot with 3 behaviors becomes 4, with the
                 // observer at index 3.
-                SubsystemBlockBehavior[] b = new SubsystemBlockBehavior[array.Length + 1];
-                System.Array.Copy(array, b, array.Length);
-                b[array.Length] = observer;
+                SubsystemBlockBehavior[] extended = new SubsystemBlockBehavior[existing.Length + 1];
+                System.Array.Copy(existing, extended, existing.Length);
+                extended[existing.Length] = observer;
                 // Calling this again appends a second observer to each slot, so each removal would
                 // be reported twice.
-                behaviorsByContents[contents] = b;
+                behaviorsByContents[contents] = extended;
             }
             ModLog.Info($"[ZalneRex][block-effect] block-removal observer installed: {behaviorsByContents.Length} 个 contents 的 behavior 表已追加观察器");
             return true;

@@ -132,20 +132,20 @@ internal sealed class ExplosionReplicaPresentation
         }
 
         // 4) 镜头抖动：按距离衰减。
-        SubsystemBodies bodies2 = project.FindSubsystem<SubsystemBodies>(false);
-        if (bodies2 != null && pressure > 0f)
+        SubsystemBodies bodies = project.FindSubsystem<SubsystemBodies>(false);
+        if (bodies != null && pressure > 0f)
         {
             // Strength falls off with distance: pressure 100 gives 50/(d/10+1), which is 25 at 10
             // units and reaches 0.01 only far out.
-            float dist2 = 5f * MathUtils.Sqrt(pressure);
+            float strength = 5f * MathUtils.Sqrt(pressure);
             float range = MathUtils.Max(1f * MathUtils.Sqrt(pressure), 0.1f);
-            foreach (ComponentBody cb in bodies2.Bodies)
+            foreach (ComponentBody cb in bodies.Bodies)
             {
                 float d = Vector3.Distance(cb.Position, explosion.Position);
-                float v = dist2 / (d / range + 1f);
-                if (v > 0.01f)
+                float shaking = strength / (d / range + 1f);
+                if (shaking > 0.01f)
                 {
-                    cb.ApplyShaking(v);
+                    cb.ApplyShaking(shaking);
                 }
             }
         }

@@ -651,7 +651,7 @@ namespace LanriZo.Engine
 
             FurnitureDesign newDesign;
             SubsystemGameInfo gameInfo;
-            FurnitureDesign? result2;
+            FurnitureDesign? storedDesign;
             bool reused;
             bool spawned;
             string spawnReason;
@@ -698,18 +698,18 @@ namespace LanriZo.Engine
             // TryAddDesign returns an existing design with the same content instead of the new
             // one. Reuse is detected by reference, and a null result means the design table has no
             // free slot.
-            result2 = behavior.TryAddDesign(newDesign);
-            if (result2 == null)
+            storedDesign = behavior.TryAddDesign(newDesign);
+            if (storedDesign == null)
             {
                 reason = "design-limit";
                 return Reject(request, reason, out result, out reason);
             }
 
-            reused = !object.ReferenceEquals(result2, newDesign);
+            reused = !object.ReferenceEquals(storedDesign, newDesign);
             // Protection is applied before any source cell is destroyed or an item is spawned, so
             // the design cannot be garbage collected while no block in the terrain refers to it
             // yet.
-            ProtectFromGarbageCollection(result2);
+            ProtectFromGarbageCollection(storedDesign);
             m_hostInstalled++;
             // Source cells are destroyed only after the design is stored. A failure on one cell is
             // logged and the rest are still destroyed; the request stays accepted.
@@ -738,12 +738,12 @@ namespace LanriZo.Engine
             }
 
             // 在主机上给创建者生成带新设计的家具物品。
-            spawned = TrySpawnFurnitureItem(player, miner, result2, out spawnReason);
+            spawned = TrySpawnFurnitureItem(player, miner, storedDesign, out spawnReason);
             if (!spawned)
             {
                 m_hostSpawnFailures++;
                 LogProblem("spawn:" + ReasonCode(spawnReason),
-                    "主机已保存家具设计 index=" + result2.Index.ToString() + "，但生成家具物品失败（"
+                    "主机已保存家具设计 index=" + storedDesign.Index.ToString() + "，但生成家具物品失败（"
                                                + spawnReason + "）→ 结果里如实标记 pickable_spawned=false");
             }
             else
@@ -782,16 +782,16 @@ namespace LanriZo.Engine
                 // item count: resolution 16 counts as 8, resolution 2 as 4.
                 if (miner.ComponentCreature?.PlayerStats != null)
                     miner.ComponentCreature.PlayerStats.FurnitureItemsMade +=
-                        MathUtils.Clamp(result2.Resolution, 4, 8);
+                        MathUtils.Clamp(storedDesign.Resolution, 4, 8);
             }
 
             // The result is built whether or not the item spawned; spawned=false only reports that
             // the item is missing, because the design is already stored on the host.
-            installed = ToRecord(result2, result2.Index);
-            result = new FurnitureDesignResultData(request.Sequence, true, string.Empty, result2.Index,
+            installed = ToRecord(storedDesign, storedDesign.Index);
+            result = new FurnitureDesignResultData(request.Sequence, true, string.Empty, storedDesign.Index,
                 installed.ContentHash, reused, 0, spawned);
             if (reused)
-                Log("主机复用了已存在的家具设计 index=" + result2.Index.ToString() + "（内容相同，未重复创建）");
+                Log("主机复用了已存在的家具设计 index=" + storedDesign.Index.ToString() + "（内容相同，未重复创建）");
             return true;
         }
 
@@ -953,7 +953,7 @@ namespace LanriZo.Engine
                 return Reject(request, reason, out result, out reason);
             }
 
-            FurnitureDesign? result2;
+            FurnitureDesign? paintedDesign;
             try
             {
                 // The whole linked chain is cloned and painted, so the terrain cell and every
@@ -963,7 +963,7 @@ namespace LanriZo.Engine
                 int? actionColor = request.PaintColor >= 0 ? request.PaintColor : null;
                 for (int i = 0; i < chain.Count; i++)
                     chain[i].Paint(actionColor);
-                result2 = behavior.TryAddDesignChain(chain[0], true);
+                paintedDesign = behavior.TryAddDesignChain(chain[0], true);
             }
             catch (Exception e)
             {
@@ -971,15 +971,15 @@ namespace LanriZo.Engine
                 return Reject(request, reason, out result, out reason);
             }
 
-            if (result2 == null)
+            if (paintedDesign == null)
             {
                 reason = "design-limit";
                 return Reject(request, reason, out result, out reason);
             }
 
             m_hostPaintApplied++;
-            int newData = FurnitureBlock.SetDesignIndex(targetData, result2.Index, result2.ShadowStrengthFactor,
-                result2.IsLightEmitter);
+            int newData = FurnitureBlock.SetDesignIndex(targetData, paintedDesign.Index, paintedDesign.ShadowStrengthFactor,
+                paintedDesign.IsLightEmitter);
             int newValue = Game.Terrain.ReplaceData(targetValue, newData);
             // If painting resolves to the same design and data, the cell is left unchanged and the
             // tool is not damaged, but the paint effect still plays.
@@ -1002,9 +1002,9 @@ namespace LanriZo.Engine
             // 主机侧补上上色音效与粒子。
             PlayPaintPresentation(terrain, player, x, y, z, request.Face, request.PaintColor);
 
-            installed = ToRecord(result2, result2.Index);
-            result = new FurnitureDesignResultData(request.Sequence, true, string.Empty, result2.Index,
-                installed.ContentHash, result2.Index == baseDesignIndex, 0, false);
+            installed = ToRecord(paintedDesign, paintedDesign.Index);
+            result = new FurnitureDesignResultData(request.Sequence, true, string.Empty, paintedDesign.Index,
+                installed.ContentHash, paintedDesign.Index == baseDesignIndex, 0, false);
             return true;
         }
 

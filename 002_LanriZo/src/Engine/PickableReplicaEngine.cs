@@ -2880,9 +2880,9 @@ namespace LanriZo.Engine
                 Game.Pickable picked = null;
                 float bestDistance = float.MaxValue;
                 global::Engine.Vector3 avatarFeet = ((snapshot.Player as ComponentCreature)?.ComponentBody)?.Position ?? global::Engine.Vector3.Zero;
-                for (int i2 = 0; i2 < m_windowRemovedPickables.Count; i2++)
+                for (int j = 0; j < m_windowRemovedPickables.Count; j++)
                 {
-                    Game.Pickable candidate = m_windowRemovedPickables[i2];
+                    Game.Pickable candidate = m_windowRemovedPickables[j];
                     float d = global::Engine.Vector3.DistanceSquared(candidate.Position, avatarFeet);
                     if (d < bestDistance)
                     {

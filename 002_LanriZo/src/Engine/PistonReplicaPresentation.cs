@@ -83,16 +83,16 @@ namespace LanriZo.Engine
       }
 
       Vector3 currentPosition = set.Position;
-      // The set's position and the piston cell are projected on the same axis, so distance - num
+      // The set's position and the piston cell are projected on the same axis, so distance - pistonDistance
       // is how far the set has moved out from the piston.
       float distance = currentPosition.X * forward.X + currentPosition.Y * forward.Y + currentPosition.Z * forward.Z;
-      float num = pos.X * forward.X + pos.Y * forward.Y + pos.Z * forward.Z;
-      if (distance > num)
+      float pistonDistance = pos.X * forward.X + pos.Y * forward.Y + pos.Z * forward.Z;
+      if (distance > pistonDistance)
       {
         // A shaft block goes one step behind the nearest block only once that block is more than
         // one cell out from the piston. With minOffset 0 and the set 1.5 cells out, 0 + 1.5 > 1,
         // so a shaft goes in at offset -1.
-        if (minOffset + distance - num > 1f)
+        if (minOffset + distance - pistonDistance > 1f)
         {
           // The shaft value is content 238 with the piston's mode and face plus the shaft flag, so
           // it faces the same way as the piston.
@@ -102,7 +102,7 @@ namespace LanriZo.Engine
           );
         }
       }
-      else if (distance < num && minOffset + distance - num <= 0f)
+      else if (distance < pistonDistance && minOffset + distance - pistonDistance <= 0f)
       {
         set.SetBlock(forward * minOffset, 0);
       }

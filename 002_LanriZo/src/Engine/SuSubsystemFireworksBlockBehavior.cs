@@ -44,7 +44,7 @@ namespace LanriZo.Engine
             }
 
             int data = Game.Terrain.ExtractData(projectile.Value);
-            float num = ((FireworksBlock.GetAltitude(data) == 0) ? 0.8f : 1.3f);
+            float burstDelay = ((FireworksBlock.GetAltitude(data) == 0) ? 0.8f : 1.3f);
             m_projectiles?.AddTrail(projectile, Vector3.Zero, new FireworksTrailParticleSystem());
             m_audio?.PlayRandomSound("Audio/FireworksWhoosh", 1f, m_random.Float(-0.2f, 0.2f), projectile.Position, 8f, true);
             m_noise?.MakeNoise(projectile.Position, 1f, 10f);
@@ -54,7 +54,7 @@ namespace LanriZo.Engine
                 return;
             }
 
-            m_time.QueueGameTimeDelayedExecution(m_time.GameTime + (double)num, () =>
+            m_time.QueueGameTimeDelayedExecution(m_time.GameTime + (double)burstDelay, () =>
             {
                 if (projectile.ToRemove)
                 {

@@ -444,20 +444,20 @@ namespace LanriZo.Engine
                 float interval2 = IntervalUtils.Interval(worldTime, timeOfDay.Midday);
                 float interval3 = IntervalUtils.Interval(worldTime, timeOfDay.Middusk);
                 float interval4 = IntervalUtils.Interval(worldTime, timeOfDay.Midnight);
-                // Exact float equality is sound here, because num is one of the four values passed
+                // Exact float equality is sound here, because shortest is one of the four values passed
                 // to Min.
-                float num = MathUtils.Min(interval, interval2, interval3, interval4);
-                if (interval == num)
+                float shortest = MathUtils.Min(interval, interval2, interval3, interval4);
+                if (interval == shortest)
                 {
                     timeOfDay.TimeOfDayOffset += interval;
                     outcome.TimeResult = WorldControlTimeResult.Dawn;
                 }
-                else if (interval2 == num)
+                else if (interval2 == shortest)
                 {
                     timeOfDay.TimeOfDayOffset += interval2;
                     outcome.TimeResult = WorldControlTimeResult.Noon;
                 }
-                else if (interval3 == num)
+                else if (interval3 == shortest)
                 {
                     timeOfDay.TimeOfDayOffset += interval3;
                     outcome.TimeResult = WorldControlTimeResult.Dusk;
