@@ -276,12 +276,12 @@ internal sealed class ExplosionReplicaHost
                 // 引擎模拟可能再往队列末尾追加连锁爆炸；记下它们，轮到时按连锁处理。
                 for (int d = queueBefore; d < queue.Count; d++)
                 {
-                    if (TryRead(queue[d], out int cx, out int cy, out int cz,
-                        out float cp, out bool ci, out bool cn))
+                    if (TryRead(queue[d], out int chainX, out int chainY, out int chainZ,
+                        out float chainPressure, out bool chainIncendiary, out bool chainNoSound))
                     {
                         // Entries that cannot be read are not recorded as chains; when their turn
                         // comes they go through block classification instead.
-                        AddPendingChain(cx, cy, cz, cp, ci, cn);
+                        AddPendingChain(chainX, chainY, chainZ, chainPressure, chainIncendiary, chainNoSound);
                     }
                 }
 

@@ -9,14 +9,14 @@ public sealed class SuCreatureSpawnSubsystem : SubsystemCreatureSpawn, IUpdateab
 
     void IUpdateable.Update(float dt)
     {
-        var w = Coordinator;
+        var coordinator = Coordinator;
         // Suppression only applies when a coordinator is set; otherwise native creature spawning
         // always runs.
-        if (w != null && w.SuppressNativeSpawning)
+        if (coordinator != null && coordinator.SuppressNativeSpawning)
             return;
         // A null coordinator gives a null scope; using skips disposal and base spawning still
         // runs.
-        using (w?.BeginRemoteSimulationViewScope())
+        using (coordinator?.BeginRemoteSimulationViewScope())
             base.Update(dt);
     }
 }

@@ -10,11 +10,11 @@ public sealed class SuSpawnSubsystem : SubsystemSpawn, IUpdateable
     void IUpdateable.Update(float dt)
     {
         // Read the property once so the suppression check and the scope use the same coordinator.
-        var w = Coordinator;
-        if (w != null && w.SuppressNativeSpawning)
+        var coordinator = Coordinator;
+        if (coordinator != null && coordinator.SuppressNativeSpawning)
             return;
         // With no coordinator the using gets null, so spawning runs unprotected.
-        using (w?.BeginRemoteDespawnProtectionScope())
+        using (coordinator?.BeginRemoteDespawnProtectionScope())
             base.Update(dt);
     }
 }
