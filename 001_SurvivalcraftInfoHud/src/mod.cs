@@ -161,7 +161,7 @@ internal sealed class InfoHudExtension : UpdateExtension<ComponentGui>
     {
         rockId = 0;
         // Clamped so the scan below stays inside the world's height range.
-        int surface = MathUtils.Clamp(y, 1, 254);
+        int startY = MathUtils.Clamp(y, 1, 254);
         int[] dx = { 0, -1, 1, 0, 0 };
         int[] dz = { 0, 0, 0, -1, 1 };
         // First checks the player's column and its four neighbours, each from the player's height
@@ -170,12 +170,12 @@ internal sealed class InfoHudExtension : UpdateExtension<ComponentGui>
         {
             for (int yy = 0; yy >= -2; yy--)
             {
-                int id = terrain.GetCellContents(x + dx[i], surface + yy, z + dz[i]);
+                int id = terrain.GetCellContents(x + dx[i], startY + yy, z + dz[i]);
                 if (IsRock(id)) { rockId = id; return RockName(id); }
             }
         }
         // Then scans down the player's own column for up to 20 cells, never going below y 1.
-        for (int yy = surface - 3; yy >= MathUtils.Max(1, surface - 20); yy--)
+        for (int yy = startY - 3; yy >= MathUtils.Max(1, startY - 20); yy--)
         {
             int id = terrain.GetCellContents(x, yy, z);
             if (IsRock(id)) { rockId = id; return RockName(id) + " (below)"; }
