@@ -1591,7 +1591,7 @@ public sealed class TerrainBridge : ITerrainWorld, IPackedTerrainWorld, ITopLaye
         }
         // The residency check runs before the inbox is drained, so frame handlers see this frame's
         // chunk events already dispatched.
-        Shot();
+        CheckResidency();
         // 单帧上限防止网络风暴把主线程卡死；剩余的留到下一帧消费。
         int budget = 256;
         while (budget-- > 0 && m_inbox.TryDequeue(out ReceivedFrame frame))
@@ -1608,7 +1608,7 @@ public sealed class TerrainBridge : ITerrainWorld, IPackedTerrainWorld, ITopLaye
     /// 所以存在性必须由我方从每帧的枚举结果推断出来。
     /// </para>
     /// </summary>
-    private void Shot()
+    private void CheckResidency()
     {
         long now = Environment.TickCount64;
         m_residency.BeginFrame(now);
