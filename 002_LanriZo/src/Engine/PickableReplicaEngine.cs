@@ -951,8 +951,8 @@ namespace LanriZo.Engine
             // AcquireItems returns what is left over. The pickable keeps that remainder, so a
             // partial pickup leaves the rest lying in the world.
             pickable.Count = ComponentInventoryBase.AcquireItems(inventory, pickable.Value, pickable.Count);
-            int accepted2 = requested - pickable.Count;
-            if (accepted2 <= 0)
+            int accepted = requested - pickable.Count;
+            if (accepted <= 0)
             {
                 reason = "acquire-refused";
                 return false;
@@ -2998,16 +2998,16 @@ namespace LanriZo.Engine
                 bool matchedReplica = false;
                 foreach (KeyValuePair<int, ClientPickableReplica> pair in m_clientPickables)
                 {
-                    Game.Pickable ours2 = pair.Value.Pickable;
-                    if (ours2 == null || ours2 == foreign)
+                    Game.Pickable replicaPickable = pair.Value.Pickable;
+                    if (replicaPickable == null || replicaPickable == foreign)
                     {
                         continue;
                     }
-                    if (Game.Terrain.ExtractContents(ours2.Value) != foreignContents)
+                    if (Game.Terrain.ExtractContents(replicaPickable.Value) != foreignContents)
                     {
                         continue;
                     }
-                    if (global::Engine.Vector3.DistanceSquared(ours2.Position, foreign.Position) > 9f)
+                    if (global::Engine.Vector3.DistanceSquared(replicaPickable.Position, foreign.Position) > 9f)
                     {
                         continue;
                     }
