@@ -9,7 +9,6 @@ using LanriZo.Modules;
 using LanriZo.Net;
 using LanriZo.Players;
 using EngineMathUtils = global::Engine.MathUtils;
-using EngineMath = System.Math;
 
 namespace LanriZo.Engine;
 
@@ -81,7 +80,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
             {
                 // Elapsed sleep is capped at 86400 seconds (24 hours); a start time of 0 or less,
                 // or a NaN, infinite or negative difference, leaves elapsed at 0.
-                elapsed = (float)EngineMath.Min(diff, 86400d);
+                elapsed = (float)Math.Min(diff, 86400d);
             }
         }
         state = new PlayerSleepAuthorityState(sleeping, incapacitated, allowManualWakeUp, startTime, elapsed);
@@ -552,7 +551,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
             {
                 // A difference under 0.001 counts as equal, so float noise does not trigger a
                 // rewrite every frame.
-                if (EngineMath.Abs(health.Health - authorityHealth) > 0.001f)
+                if (Math.Abs(health.Health - authorityHealth) > 0.001f)
                 {
                     WriteField(health, "<Health>k__BackingField", authorityHealth, typeof(ComponentHealth));
                     m_parentField.ModifyParentField(health, "m_lastHealth", authorityHealth, typeof(ComponentHealth));

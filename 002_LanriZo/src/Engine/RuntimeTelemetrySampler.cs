@@ -1,5 +1,5 @@
 using LanriZo.Protocol.Telemetry;
-using Done = System.Diagnostics.Process;
+using System.Diagnostics;
 
 namespace LanriZo.Engine;
 
@@ -93,7 +93,7 @@ public sealed class RuntimeTelemetrySampler
     {
         try
         {
-            using var process = Done.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
             return process.TotalProcessorTime.TotalSeconds;
         }
         catch (System.PlatformNotSupportedException) { return double.NaN; }
