@@ -159,7 +159,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
         // A clock difference that is NaN, infinite or negative becomes 0, and anything above a day
         // is capped. For example, a start at 1000 with a current time of 1250 gives 250.
         if (double.IsNaN(elapsed) || double.IsInfinity(elapsed) || elapsed < 0.0) elapsed = 0.0;
-        if (elapsed > 86400.0) elapsed = 86400.0;
+        if (elapsed > PlayerSleepLimits.MaxSleepElapsedSeconds) elapsed = PlayerSleepLimits.MaxSleepElapsedSeconds;
         return new PlayerSleepState(
             true, false,
             allowManualWake,
@@ -609,7 +609,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
         if (double.IsNaN(flowed) || double.IsInfinity(flowed) || flowed < 0.0) flowed = 0.0;
         var elapsed = state.ElapsedAtReport + flowed;
         if (double.IsNaN(elapsed) || double.IsInfinity(elapsed) || elapsed < 0.0) elapsed = 0.0;
-        if (elapsed > 86400.0) elapsed = 86400.0;
+        if (elapsed > PlayerSleepLimits.MaxSleepElapsedSeconds) elapsed = PlayerSleepLimits.MaxSleepElapsedSeconds;
         return (float)elapsed;
     }
 

@@ -80,7 +80,7 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
             {
                 // Elapsed sleep is capped at 86400 seconds (24 hours); a start time of 0 or less,
                 // or a NaN, infinite or negative difference, leaves elapsed at 0.
-                elapsed = (float)Math.Min(diff, 86400d);
+                elapsed = (float)Math.Min(diff, PlayerSleepLimits.MaxSleepElapsedSeconds);
             }
         }
         state = new PlayerSleepAuthorityState(sleeping, incapacitated, allowManualWakeUp, startTime, elapsed);
