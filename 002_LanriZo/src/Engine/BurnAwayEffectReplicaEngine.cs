@@ -243,7 +243,7 @@ public sealed class BurnAwayEffectReplicaEngine : IBurnAwayEffectPort, IBurnAway
         }
 
         SubsystemAudio? audio = m_project?.FindSubsystem<SubsystemAudio>(throwOnError: false);
-        int budget = 4;
+        int budget = BurnAwayEffectPolicy.MaxSoundsPerBatch;
         for (int i = 0; i < cells.Length && budget > 0; i++)
         {
             BurnAwayCellData cell = cells[i];
@@ -255,7 +255,7 @@ public sealed class BurnAwayEffectReplicaEngine : IBurnAwayEffectPort, IBurnAway
             Vector3 position = new(cell.X, cell.Y, cell.Z);
             // With no audio subsystem every sizzle counts as audible.
             bool outOfHearing = audio != null
-                && audio.CalculateListenerDistance(position) >= 16f;
+                && audio.CalculateListenerDistance(position) >= BurnAwayEffectPolicy.SoundDistance;
             if (outOfHearing)
             {
                 continue;
