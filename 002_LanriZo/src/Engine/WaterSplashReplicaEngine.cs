@@ -544,7 +544,7 @@ public sealed class WaterSplashReplicaEngine : IWaterSplashPort, IWaterSplashHos
                 if (sound)
                 {
                     // 把本端已播出的水花声登记到声音覆盖端口。
-                    SoundCover?.CoverPlayedSoundDirectory("Audio/Splashes", position, 1f, 6f, 1, "water-splash");
+                    SoundCover?.CoverPlayedSoundDirectory("Audio/Splashes", position, WaterSplashPolicy.SplashSoundVolume, WaterSplashPolicy.SplashSoundMinDistance, 1, "water-splash");
                 }
                 // The delegate is copied to a local so an unsubscribe between the null check and
                 // the call cannot cause a null invocation.
@@ -790,7 +790,7 @@ public sealed class WaterSplashReplicaEngine : IWaterSplashPort, IWaterSplashHos
                 {
                     // Pitch is random in [-0.2, 0.2] with volume 1 and range 6, the same volume
                     // and range the host registers with its sound cover.
-                    audio.PlayRandomSound("Audio/Splashes", 1f, m_random.Float(-0.2f, 0.2f), splash.Position, 6f, true);
+                    audio.PlayRandomSound("Audio/Splashes", WaterSplashPolicy.SplashSoundVolume, m_random.Float(WaterSplashPolicy.SplashSoundPitchMin, WaterSplashPolicy.SplashSoundPitchMax), splash.Position, WaterSplashPolicy.SplashSoundMinDistance, true);
                     sounds++;
                     m_soundsPlayed++;
                 }
