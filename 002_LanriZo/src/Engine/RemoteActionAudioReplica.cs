@@ -616,7 +616,7 @@ namespace LanriZo.Engine
                 return;
             }
             // Pitch is limited to [-2, 2] and volume to 4. Each clamp bumps m_globalClamped once.
-            float clampedPitch = MathUtils.Clamp(pitch, -2f, 2f);
+            float clampedPitch = MathUtils.Clamp(pitch, RemoteSoundPolicy.MinPitch, RemoteSoundPolicy.MaxPitch);
             if (clampedPitch != pitch)
             {
                 m_globalClamped++;
@@ -652,7 +652,7 @@ namespace LanriZo.Engine
             }
             // The volume-based distance is bounded to [2, 1024]. The larger of the delay and
             // volume estimates wins, so a quiet, undelayed sound still gets a distance.
-            float volumeDistance = RemoteSoundPolicy.InverseDistance(volume, 2f, 1024f);
+            float volumeDistance = RemoteSoundPolicy.InverseDistance(volume, DefaultMinDistance, 1024f);
             float reconstructedDistance = MathUtils.Max(delayDistance, volumeDistance);
             // A non-zero Pan marks a sound the engine played without a position. Its distance is
             // forced to 0 and it is sent as NonPositional.
@@ -1633,8 +1633,8 @@ namespace LanriZo.Engine
             // then passed through, clamped to [0, 4].
             if (d < AutoDelayEpsilon)
             {
-                volume = MathUtils.Clamp(capturedVolume, 0f, 4f);
-                minDistance = 2f;
+                volume = MathUtils.Clamp(capturedVolume, 0f, RemoteSoundPolicy.MaxVolume);
+                minDistance = DefaultMinDistance;
                 return;
             }
             // A captured volume of about 1 means the listener was inside the minDistance. So
@@ -1642,7 +1642,7 @@ namespace LanriZo.Engine
             if (capturedVolume >= 0.999f)
             {
                 volume = 1f;
-                minDistance = MathUtils.Max(d, 2f);
+                minDistance = MathUtils.Max(d, DefaultMinDistance);
                 if (minDistance > 1024f) { minDistance = 1024f; }
                 return;
             }
@@ -1662,10 +1662,10 @@ namespace LanriZo.Engine
             // In the fallback, the captured volume is divided by the engine's attenuation at d
             // with minDistance 2. An attenuation of 0.0001 or less leaves volume 1 so the division
             // cannot blow up.
-            float attenuation = audio.CalculateVolume(d, 2f, 2f);
+            float attenuation = audio.CalculateVolume(d, DefaultMinDistance, 2f);
             volume = attenuation > 0.0001f ? capturedVolume / attenuation : 1f;
-            volume = MathUtils.Clamp(volume, 0f, 4f);
-            minDistance = 2f;
+            volume = MathUtils.Clamp(volume, 0f, RemoteSoundPolicy.MaxVolume);
+            minDistance = DefaultMinDistance;
         }
 
         private float NearestListenerDistance(Vector3 position)
