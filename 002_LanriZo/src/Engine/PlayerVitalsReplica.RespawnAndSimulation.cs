@@ -160,7 +160,7 @@ public sealed partial class PlayerVitalsReplica : global::LanriZo.Modules.IPlaye
             this.StopLocalFireParticles(slot);
             // Authority health is set to full, expressed as 1 on a 0..1 scale, until the host
             // sends a snapshot.
-            this.m_localAuthorityHealth[slot] = 1f;
+            this.m_localAuthorityHealth[slot] = FullHealth;
             // The epoch only moves forward: Advance combines the slot's current epoch with the
             // request epoch, so a stale request cannot roll it back.
             this.m_localDeathEpoch[slot] = global::LanriZo.Net.PlayerRespawnEpoch.Advance(this.EpochOf(slot), @request.Epoch);

@@ -343,9 +343,9 @@ public sealed partial class PlayerVitalsReplica : IPlayerVitalsPort, IPlayerSlee
         {
             // Health, air and m_lastHealth are all set to 1 together so the engine sees no change
             // between last and current health and raises no heal or hurt event.
-            WriteField(health, "<Health>k__BackingField", 1f, typeof(ComponentHealth));
+            WriteField(health, "<Health>k__BackingField", FullHealth, typeof(ComponentHealth));
             m_parentField.ModifyParentField(health, "<Air>k__BackingField", 1f, typeof(ComponentHealth));
-            m_parentField.ModifyParentField(health, "m_lastHealth", 1f, typeof(ComponentHealth));
+            m_parentField.ModifyParentField(health, "m_lastHealth", FullHealth, typeof(ComponentHealth));
         }
         // Death markers are cleared after health is full, so no frame shows full health alongside
         // a death time.
