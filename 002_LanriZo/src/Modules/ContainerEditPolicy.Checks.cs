@@ -451,8 +451,8 @@ public static class ContainerEditPolicy
             }
             // The checks run in this order: exact offered value, then same contents as an offered
             // value, then an item already held in the requester's inventory, then existing
-            // container stock. The first check that matches decides the slot. Only the last two
-            // are bounded by totals.
+            // container stock. The first check that matches decides the slot. Only the last, the
+            // container stock, is bounded by totals.
             if (offered.Contains(dv))
                 continue; // 创造仓库提供的物品
             bool changed = desiredCounts[i] != baseCounts[i] || (desiredCounts[i] > 0 && desiredValues[i] != baseValues[i]);
