@@ -6,8 +6,8 @@ using LanriZo.Protocol;
 namespace LanriZo.Modules
 {
     /// <summary>
-    /// 多人聊天模块（P1）：主机权威的全体（None）频道文字聊天；近距离（Nearby）频道是预留元数据，P1 一律拒绝，
-    /// 不得偷偷变成全体聊天（交付定义）。
+    /// 多人聊天模块：主机权威的全体（None）频道文字聊天；近距离（Nearby）频道是预留元数据，一律拒绝，
+    /// 不得偷偷变成全体聊天。
     ///
     /// 设计：
     /// - 客户端发 <see cref="ChatSendRequest"/>（请求流程：客户端 → 主机），主机净化 → 限速 → 分配 message_id /
@@ -67,7 +67,7 @@ namespace LanriZo.Modules
         private long m_malformed;      // chatMalformed：解析失败 / 字段非法 / 本地编码失败
         private long m_rateLimited;    // chatRateLimited：限速 / 洪水拒绝（服务端 + 客户端本地双计）
         private long m_bubblesShown;   // chatBubblesShown：进入消息流（非重复）的条目数
-        // ---- P1 分项 ----
+        // ---- 分项 ----
         private long m_sendFailures;       // chatSendFailures：请求 / 消息编码失败或 TrySend 失败
         private long m_broadcastPeers;     // chatBroadcastPeers：广播扇出排队的 peer 数合计
         private long m_noRecipients;       // chatNoRecipients：accept 了消息但没排到任何 peer
@@ -591,7 +591,7 @@ namespace LanriZo.Modules
             // downgraded to All.
             if (request.Channel != ChatChannel.All)
             {
-                // nearby（近距离频道）是预留：P1 不支持，绝不偷偷变成全体聊天。
+                // nearby（近距离频道）是预留：不支持，绝不偷偷变成全体聊天。
                 RecordRejected(ChatRejectReason.ChatRejectUnsupportedChannel);
                 SendReject(context.ClientId, request.RequestId, ChatRejectReason.ChatRejectUnsupportedChannel,
                     "当前只支持全体频道（nearby 未启用）", 0);

@@ -15,7 +15,7 @@ using PlayerPlacement = LanriZo.Players.PlayerPlacement;
 
 namespace LanriZo.Modules {
     /// <summary>
-    /// 多人化身 / 玩家名册模块（Phase 3 多人模型重写版）。每个客户端加入一个玩家都作为一个
+    /// 多人化身 / 玩家名册模块。每个客户端加入一个玩家都作为一个
     /// 网络槽位显示成可见角色 —— 主机本身、其它联机客户端，都是引擎
     /// <c>Network/VersionN/PlayerName.PlayerRecord</c> 里的一条记录。
     ///
@@ -343,7 +343,7 @@ namespace LanriZo.Modules {
         }
 
         /// <summary>
-        /// Phase 2 本机角色归一化（客户端，下载世界加载后，每个世界成功一次）。
+        /// 本机角色归一化（客户端，下载世界加载后，每个世界成功一次）。
         /// 引擎自己创建的本机角色上限只有 SubsystemPlayers.MaxPlayers =4；下载世界里带来的
         /// 主机/远端角色副本会被客户端枚举成「本机角色」并上报到自己的槽位公告。
         ///

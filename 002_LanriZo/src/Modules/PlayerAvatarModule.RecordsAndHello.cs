@@ -363,7 +363,7 @@ namespace LanriZo.Modules
             m_knownRecordHashCache[PlayerIdentity.RecordKey(identity, name, slot)] = hash;
         }
 
-        // ---------------- 阶段 1：Hello 之后的外观同步 ----------------
+        // ---------------- Hello 之后的外观同步 ----------------
 
         /// <summary>
         /// 收到资料消息：主机按客户端资料处理；客户端记下记录哈希，再应用主机广播的资料。
@@ -415,7 +415,7 @@ namespace LanriZo.Modules
                     reason = "已应用到本机角色";
                     return ProfileSyncApplyOutcome.Applied;
                 }
-                // Phase 1 只把槽位 0 应用到本机角色
+                // 只把槽位 0 应用到本机角色
                 LogRateLimited("profile-self-slot:" + key, $"收到主机广播的本机槽位 {key.Slot} 资料（名字 {profile.Name}）→ Phase 1 只把槽位 0 应用到本机角色；其余本机角色保留本地 PlayerData 资料（per-slot 资料回写属于后续阶段）");
                 reason = $"本机槽位 {key.Slot} 只登记资料存储，不回写本机 PlayerData";
                 return ProfileSyncApplyOutcome.Unchanged;

@@ -32,7 +32,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private readonly SyncConfig m_config;
     private readonly TerrainSyncOptions m_options;
     private readonly TerrainBridge m_bridge = new();
-    // Phase H: the canonical payload layer — all message helpers dispatch through here.
+    // The canonical payload layer — all message helpers dispatch through here.
     private readonly MessageChannel m_messages;
     private readonly Port m_port;
     private readonly CircuitTransportPortImpl m_circuitPort;
@@ -42,7 +42,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private IJoinApprovalDecider? m_joinApproval;
     private readonly HashSet<int> m_clientsDownloadingWorld = new();
 
-    // Workstream G4: non-terrain channels are conditioned while any client is downloading.
+    // Non-terrain channels are conditioned while any client is downloading.
     private readonly BandwidthPortImpl m_bandwidthPort;
     /// <summary>
     /// Counts broadcasts dropped while paused over the whole session; it is reported when a
@@ -50,7 +50,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     /// </summary>
     private long m_pausedBroadcastDrops; // diagnostic (whole session), not per-tick
     private RuntimeSample? m_hostRuntimeSample;
-    // H1-7: the adapter supplies a live async-sampler snapshot.
+    // The adapter supplies a live async-sampler snapshot.
     private Func<List<ModuleTickSample>>? m_moduleTickMetricsProvider;
     private Func<CircuitSyncSample>? m_circuitTelemetryProvider;
     private Func<ClientCircuitSample>? m_clientCircuitTelemetryProvider;
@@ -106,10 +106,10 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     public IPlayerProfileHandshakePort ProfileHandshakePort => m_port;
     public IWorldTransferBandwidthPort WorldTransferBandwidthPort => m_bandwidthPort;
 
-    /// <summary>A2 join latency diagnostics: per-client change sequence.</summary>
+    /// <summary>Join latency diagnostics: per-client change sequence.</summary>
     private long m_clientChangeSequence;
 
-    /// <summary>Workstream G4: gate short-blocking NON-terrain sends on any live download (A8).</summary>
+    /// <summary>Gate short-blocking NON-terrain sends on any live download.</summary>
     private void SetClientDownloading(int clientId, bool downloading)
     {
         // Ids of zero or below are ignored here and by IsClientDownloading, so they can never
@@ -137,7 +137,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private static bool AllowedDuringWorldDownload(MessageType type)
         => type is MessageType.WorldBegin or MessageType.WorldChunk or MessageType.WorldEnd or MessageType.WorldMissing;
 
-    /// <summary>Workstream F2: the host's profile gate decides whether a Hello's proven
+    /// <summary>The host's profile gate decides whether a Hello's proven
     /// identity is genuine. Propagated to an existing host immediately.</summary>
     public void SetHelloProfileGate(IHelloProfileGate gate)
     {
@@ -148,7 +148,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
             m_host.ProfileGate = gate;
     }
 
-    /// <summary>Workstream F3: host approval policy for joins; propagated to a running host.</summary>
+    /// <summary>Host approval policy for joins; propagated to a running host.</summary>
     public void SetJoinApproval(IJoinApprovalDecider? decider)
     {
         // Null is accepted and is passed straight on to a running host.
@@ -157,7 +157,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
             m_host.JoinApproval = decider;
     }
 
-    /// <summary>Workstream F3: client-side refusal message (connection-thread; GameApp marshals).</summary>
+    /// <summary>Client-side refusal message (connection-thread; GameApp marshals).</summary>
     public event Action<string>? JoinRejected;
 
     /// <summary>Host side: a PendingApproval entry was aborted.</summary>
@@ -169,16 +169,16 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     /// <summary>Profile persistence (identity + stats + roster).</summary>
     public LocalPlayerProfileStore? ProfileStore => m_profileStore;
 
-    /// <summary>Phase H: the canonical registry of the transport's internal layer (MessageChannel).</summary>
+    /// <summary>The canonical registry of the transport's internal layer (MessageChannel).</summary>
     public MessageRegistry MessageRegistry => m_messages.Registry;
 
-    /// <summary>Phase H: canonical send port for plugin/adapter consumers.</summary>
+    /// <summary>Canonical send port for plugin/adapter consumers.</summary>
     public IMessageSender MessageSender => m_messages.Sender;
 
-    /// <summary>Phase H: canonical registration port for feature adapters.</summary>
+    /// <summary>Canonical registration port for feature adapters.</summary>
     public IMessageRegistryPort MessagePort => m_messages;
 
-    /// <summary>H1-7 adapter provider for live async module timing.</summary>
+    /// <summary>Adapter provider for live async module timing.</summary>
     public void SetModuleTickMetricsProvider(Func<List<ModuleTickSample>>? provider)
         => m_moduleTickMetricsProvider = provider;
 
@@ -195,7 +195,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
         // Every registration uses the same owner string, so these entries can be found and removed
         // as one group.
         var mine = m_messages.Registry;
-        // D3: player positions flow through the position channel.
+        // Player positions flow through the position channel.
         mine.Register(MessageType.InterestUpdate, InterestUpdate.Parser, new DelegateMessageHandler<InterestUpdate>(OnInterestMessage), ModuleMessageOwner);
         mine.Register(MessageType.PlayerPosition, PlayerPositions.Parser, new DelegateMessageHandler<PlayerPositions>(OnPlayerPosition), ModuleMessageOwner);
         mine.Register(MessageType.PlayerPositions, PlayerPositions.Parser, new DelegateMessageHandler<PlayerPositions>(OnPlayerPositions), ModuleMessageOwner);
@@ -209,7 +209,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
         m_messages.Problem += HandleMessageProblem;
     }
 
-    /// <summary>Workstream H: shared ownership string for the message types this module registers.</summary>
+    /// <summary>Shared ownership string for the message types this module registers.</summary>
     private const string ModuleMessageOwner = "terrain-sync-module";
 
     private void HandleMessageProblem(string message)
@@ -231,7 +231,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private readonly Dictionary<string, long> m_lastMessageProblemMs =
         new Dictionary<string, long>(StringComparer.Ordinal);
 
-    /// <summary>Workstream H: canonical payload send; routes terrain vs non-terrain
+    /// <summary>Canonical payload send; routes terrain vs non-terrain
     /// through the transport. Returns false if the peer cannot accept the message.</summary>
     private bool SendFromMessageLayer(int clientId, MessageType type, byte[] payload)
     {
@@ -271,7 +271,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
 
     private void OnInterestMessage(MessageContext context, InterestUpdate message)
     {
-        // A8 — P0-B: only registered player peers may report interest.
+        // Only registered player peers may report interest.
         if (m_server is null || !IsPlayerPeer(context.ClientId))
             return;
         // The radius is passed on exactly as reported; no clamping happens in this method.
@@ -457,7 +457,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
         // Verbose logging is read once from the config at construction; later changes to the
         // config are not seen.
         m_verbose = m_config.VerboseLog;
-        // Phase H: one payload layer for all message helpers.
+        // One payload layer for all message helpers.
         m_messages = new MessageChannel(new MessageRegistry(), SendFromMessageLayer, "terrain-sync");
         RegisterModuleMessages();
         // Marked hot-pluggable and non-essential, so the host can run without this module.
@@ -479,7 +479,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     /// <summary>Quiet diagnostics: follows SyncConfig.VerboseLog.</summary>
     private bool m_verbose;
 
-    // ---- snapshot (R10 monitor) ----
+    // ---- snapshot (monitor) ----
     private string m_wantHost = string.Empty;
     private string m_sessionId = string.Empty;
     /// <summary>Previous worldId is not a generation: multiple sessions can open the same world.</summary>
@@ -498,7 +498,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private ChunkKey m_lastCenter;
     private int m_lastRadius;
 
-    // Phase H (H4): interest-out telemetry exposed to the runtime monitor.
+    // Interest-out telemetry exposed to the runtime monitor.
     private int m_interestRadiusSent;
     private float m_interestVisibilitySent;
     private long m_interestRadiusChanges;
@@ -518,7 +518,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private long m_liveMapBuiltMs;
     private int m_liveMapSnapshotId;
 
-    // D3: conditionable player-position feed and diagnostics.
+    // Conditionable player-position feed and diagnostics.
     private double m_lastPositionPulseTime;
     private float m_positionPulseAccumulator;
     private int m_positionPulseIndex;
@@ -533,7 +533,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
     private long m_hostCellNoHost;
     private long m_lastHostCellNoHostLogMs;
 
-    // Workstream D: host-side animal cell feed state.
+    // Host-side animal cell feed state.
     private IHostCreatureCellSource? m_creatureCells;
     private long m_animalsInFeed;
     private long m_animalsTruncated;

@@ -25,7 +25,7 @@ namespace LanriZo.Net;
 /// <list type="bullet">
 ///   <item>不尝试远程还原 TerrainUpdater 编辑器（它需要本地方块实体才能 OpenContainer）；</item>
 ///   <item>不让客户端直接改 cell（不同方块的 contents/颜色/正面减伤会丢）；</item>
-///   <item>不引入 reach/权限/冷却——本里程碑只做正确性闭环，和等级/权限/公会解耦。</item>
+///   <item>不引入 reach/权限/冷却——只做正确性闭环，和等级/权限/公会解耦。</item>
 /// </list>
 /// </summary>
 public static class BlockUseCodec

@@ -591,7 +591,7 @@ namespace LanriZo.Terrain
                     // counts only span one residency.
                     session.TopLayerFixAttempts.Remove(key);
                     if (session.MemoryChunks.Add(key)) added++;
-                    // #149(v5.2)：块真在客户端内存集合里（引擎已分配）了 → 欠更新标记到此已证实结清。
+                    // 块真在客户端内存集合里（引擎已分配）了 → 欠更新标记到此已证实结清。
                     if (TryClearSettledPendingMarkLocked(session, key)) markCleared++;
                 }
                 else
@@ -683,7 +683,7 @@ namespace LanriZo.Terrain
             foreach (ChunkKey key in session.ClientChunkFullBuffer)
             {
                 session.MemoryChunks.Add(key);
-                // #149(v5.2)：整集上报同样等于"块真在客户端内存集合里"→ 收齐的整集里的欠更新标记到此结清。
+                // 整集上报同样等于"块真在客户端内存集合里"→ 收齐的整集里的欠更新标记到此结清。
                 if (TryClearSettledPendingMarkLocked(session, key)) cleared++;
             }
             session.ClientChunkFullSets++;

@@ -55,7 +55,7 @@ namespace LanriZo.Voice
         public long RecvBytesPerSecond { get; private set; }
         public long FormatRejected { get; private set; }
 
-        /// <summary>由客户端/测试注入当前语音档位（W0.6 B16/B18）；默认 Standard。</summary>
+        /// <summary>由客户端/测试注入当前语音档位；默认 Standard。</summary>
         public VoiceQuality Quality { get; private set; } = VoiceQuality.Standard;
 
         public void NoteCaptureFrame() { CaptureFrames++; }
@@ -168,7 +168,7 @@ namespace LanriZo.Voice
             sb.Append(" voicePlayed=").Append(Played);
             sb.Append(" voiceSilenceSkipped=").Append(SilenceSkipped);
             sb.Append(" voiceLateDropped=").Append(LateDropped);
-            // W0.6 B16/B18：档位 + 当前档单包字节数，HUD/Summary 可直接读
+            // 档位 + 当前档单包字节数，HUD/Summary 可直接读
             sb.Append(" voiceQuality=").Append(VoiceProfiles.Name(Quality));
             // Packet size comes from the current quality profile, not from the fixed CVSD payload
             // size.
@@ -186,7 +186,7 @@ namespace LanriZo.Voice
             return sb.ToString();
         }
 
-        /// <summary>HUD 详情版：在 <see cref="Describe"/> 基础上追加比特率与错误拆分计数（W0.6 B16）。</summary>
+        /// <summary>HUD 详情版：在 <see cref="Describe"/> 基础上追加比特率与错误拆分计数。</summary>
         public string DescribeDetail()
         {
             var sb = new StringBuilder(384);

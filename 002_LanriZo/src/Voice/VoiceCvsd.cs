@@ -2,7 +2,7 @@ using System;
 
 namespace LanriZo.Voice
 {
-    /// <summary>自适应 delta 码（W0.6 B17）：每样本 1 bit，40ms = 320 bit = 40 字节；帧头 3 字节 → 总 43 B。</summary>
+    /// <summary>自适应 delta 码：每样本 1 bit，40ms = 320 bit = 40 字节；帧头 3 字节 → 总 43 B。</summary>
     public static class VoiceCvsd
     {
         /// <summary>帧头：起始 Predictor(2 字节 LE int16) + Step/Code(1 字节)。</summary>

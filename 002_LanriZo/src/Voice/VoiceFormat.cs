@@ -60,7 +60,7 @@ namespace LanriZo.Voice
         public const int SummaryLogMs = 10000;
         public const int ProblemLogMs = 10000;
 
-        /// <summary>按档位返回单包编码字节数（W0.6 B17）。</summary>
+        /// <summary>按档位返回单包编码字节数。</summary>
         public static int EncodedBytes(VoiceQuality quality)
         {
             return VoiceProfiles.PayloadBytes(quality);
