@@ -136,11 +136,11 @@ namespace LanriZo.Modules
             m_records = records ?? throw new ArgumentNullException("records");
             m_profileStore = profileStore;
             m_skinPort = skinPort;
-            ModuleDescriptor a = new ModuleDescriptor("player-avatar", "联机角色");
-            a.RequiresCapabilities = new string[] { "transport", "world.transfer" };
-            a.ProvidesCapabilities = new string[] { "player.avatars" };
-            a.HotPluggable = true;
-            m_descriptor = a;
+            ModuleDescriptor descriptor = new ModuleDescriptor("player-avatar", "联机角色");
+            descriptor.RequiresCapabilities = new string[] { "transport", "world.transfer" };
+            descriptor.ProvidesCapabilities = new string[] { "player.avatars" };
+            descriptor.HotPluggable = true;
+            m_descriptor = descriptor;
         }
         public ModuleDescriptor Descriptor {
             get {
@@ -189,14 +189,14 @@ namespace LanriZo.Modules
             this.Info("联机角色模块就绪：主机按对端身份建客户端角色并把资料广播给所有客户端；客户端按主机广播的身份建主机与其他客户端的化身");
         }
         private void RegisterMessages() {
-            MessageRegistry a = this.m_messages.Registry;
+            MessageRegistry registry = this.m_messages.Registry;
             // Any handlers this module registered earlier are dropped first. A hot-plug re-attach
             // then does not register ids 27, 28, 29 and 94 twice.
-            a.UnregisterOwner(this.m_descriptor.Id);
-            a.Register<LanriZo.Protocol.PlayerProfile>(27, LanriZo.Protocol.PlayerProfile.Parser, new DelegateMessageHandler<LanriZo.Protocol.PlayerProfile>(this.OnPlayerProfileMessage), this.m_descriptor.Id);
-            a.Register<AvatarRemove>(28, AvatarRemove.Parser, new DelegateMessageHandler<AvatarRemove>(this.OnAvatarRemoveMessage), this.m_descriptor.Id);
-            a.Register<LanriZo.Protocol.AvatarRoster>(29, LanriZo.Protocol.AvatarRoster.Parser, new DelegateMessageHandler<LanriZo.Protocol.AvatarRoster>(this.OnAvatarRosterMessage), this.m_descriptor.Id);
-            a.Register<LocalPlayerSlots>(94, LocalPlayerSlots.Parser, new DelegateMessageHandler<LocalPlayerSlots>(this.OnLocalPlayerSlotsMessage), this.m_descriptor.Id);
+            registry.UnregisterOwner(this.m_descriptor.Id);
+            registry.Register<LanriZo.Protocol.PlayerProfile>(27, LanriZo.Protocol.PlayerProfile.Parser, new DelegateMessageHandler<LanriZo.Protocol.PlayerProfile>(this.OnPlayerProfileMessage), this.m_descriptor.Id);
+            registry.Register<AvatarRemove>(28, AvatarRemove.Parser, new DelegateMessageHandler<AvatarRemove>(this.OnAvatarRemoveMessage), this.m_descriptor.Id);
+            registry.Register<LanriZo.Protocol.AvatarRoster>(29, LanriZo.Protocol.AvatarRoster.Parser, new DelegateMessageHandler<LanriZo.Protocol.AvatarRoster>(this.OnAvatarRosterMessage), this.m_descriptor.Id);
+            registry.Register<LocalPlayerSlots>(94, LocalPlayerSlots.Parser, new DelegateMessageHandler<LocalPlayerSlots>(this.OnLocalPlayerSlotsMessage), this.m_descriptor.Id);
         }
         public void Tick(in ModuleTickContext tick) {
             if (!m_attached) {
@@ -204,10 +204,10 @@ namespace LanriZo.Modules
             }
             m_lastTickNow = tick.Now;
             ProcessDeferredLeaves();
-            Project a = GameManager.Project;
+            Project project = GameManager.Project;
             // A new Project invalidates every entity reference and signature cache from the old
             // world. Pending joins are kept and will be created in the new world.
-            if (!object.ReferenceEquals(a, this.m_project)) {
+            if (!object.ReferenceEquals(project, this.m_project)) {
                 if (this.m_project != null) {
                     this.Info("检测到 Project 更换：丢掉旧世界的联机角色引用（玩家端 " + this.m_spawner.Count.ToString() + " 个）；仍在挂起队列里的加入请求会照常在**新世界**里创建");
                     m_records.OnProjectChanged();
@@ -222,15 +222,15 @@ namespace LanriZo.Modules
                     this.m_localSlotsCount = 0;
                     this.m_hostSlotSignatures.Clear();
                 }
-                this.m_project = a;
-                string b = ((a != null) ? a.FindSubsystem<SubsystemGameInfo>(false) : null)?.DirectoryName ?? string.Empty;
+                this.m_project = project;
+                string directory = ((project != null) ? project.FindSubsystem<SubsystemGameInfo>(false) : null)?.DirectoryName ?? string.Empty;
                 // The directory comparison ignores case. A change of world clears the local
                 // profile cache, because profiles are kept per world.
-                if (!string.Equals(b, m_profileWorldDirectory, System.StringComparison.OrdinalIgnoreCase)) {
+                if (!string.Equals(directory, m_profileWorldDirectory, System.StringComparison.OrdinalIgnoreCase)) {
                     string prev = m_profileWorldDirectory;
-                    m_profileWorldDirectory = b;
+                    m_profileWorldDirectory = directory;
                     if (m_profileStore != null && m_profileStore.HasProfile) {
-                        this.Info("世界切换（\"" + (prev.Length == 0 ? "(无世界)" : prev) + "\" → \"" + (b.Length == 0 ? "(无世界)" : b) + "\"）→ 清空本机资料缓存：客户端角色按世界隔离，换世界不再沿用上一张图的名字/外观（要角色由新世界主机分配或重新创建）");
+                        this.Info("世界切换（\"" + (prev.Length == 0 ? "(无世界)" : prev) + "\" → \"" + (directory.Length == 0 ? "(无世界)" : directory) + "\"）→ 清空本机资料缓存：客户端角色按世界隔离，换世界不再沿用上一张图的名字/外观（要角色由新世界主机分配或重新创建）");
                         m_profileStore.Clear();
                     }
                 }
@@ -274,13 +274,13 @@ namespace LanriZo.Modules
                 HandleProfileRequired();
             }
             if (tick.IsHost) {
-                TickHost(a, tick.Now);
+                TickHost(project, tick.Now);
             }
             else {
-                TickClient(a);
+                TickClient(project);
             }
             // Remote presentations are updated only while a world is loaded.
-            if ((object)a != null) {
+            if ((object)project != null) {
                 m_spawner.UpdateRemotePresentations(tick.DeltaTime);
             }
         }
@@ -291,10 +291,10 @@ namespace LanriZo.Modules
             if ((object)project == null) {
                 return;
             }
-            SubsystemGameInfo a = project.FindSubsystem<SubsystemGameInfo>(false);
+            SubsystemGameInfo gameInfo = project.FindSubsystem<SubsystemGameInfo>(false);
             // Records are loaded for the current world directory before any avatar is created from
             // them.
-            this.m_records.EnsureLoaded(a?.DirectoryName, true);
+            this.m_records.EnsureLoaded(gameInfo?.DirectoryName, true);
             this.CreatePendingHostAvatars(now);
             this.m_spawner.ApplyTerrainUpdateLocations(true);
             this.RefreshHostRecords(now);
