@@ -82,7 +82,7 @@ namespace LanriZo.Modules
                         if (actual != expected.Hash)
                         {
                             m_clientCheckpointMismatches++;
-                            int localStep = m_world.TryGetClock(out int step2, out _, out _, out _, out _) ? step2 : -1;
+                            int localStep = m_world.TryGetClock(out int clockStep, out _, out _, out _, out _) ? clockStep : -1;
                             m_lastCheckpointMismatch =
                                 "chunk=" + chunk +
                                 " checkpointStep=" + step +

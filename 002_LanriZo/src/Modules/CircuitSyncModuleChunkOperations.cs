@@ -376,12 +376,12 @@ namespace LanriZo.Modules {
                 } else if (!m_hostTopologyTerrainSequences.ContainsKey(chunk)) {
                     m_hostTopologyTerrainSequences[chunk] = 0L;
                 }
-                List<Protocol.Circuit.CircuitElementState> states2;
-                if (isCircuit && m_captureStatesByChunk.TryGetValue(chunk, out states2)) {
+                List<Protocol.Circuit.CircuitElementState> states;
+                if (isCircuit && m_captureStatesByChunk.TryGetValue(chunk, out states)) {
                     // Gameplay's shared cell-value index is the semantic proof.
                     // A physical fluid/switch rewrite can preserve element types
                     // and chunk ownership while changing the same hash value.
-                    CaptureCircuitCellValues(chunk, states2, m_hostCircuitCellValues);
+                    CaptureCircuitCellValues(chunk, states, m_hostCircuitCellValues);
                 }
                 if (isCircuit != wasCircuit) {
                     m_hostTopologyChangedChunks.Add(chunk);

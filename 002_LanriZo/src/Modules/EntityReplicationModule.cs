@@ -2819,10 +2819,10 @@ namespace LanriZo.Modules
             // If the host no longer tracks the pickable, a minimal REMOVE is still sent to any
             // users known to hold it.
             var fallback = new PickableStateData(pickableId, 2, 0, outcome.RemainingCount, Vector3.Zero, Vector3.Zero, false, Vector3.Zero, Quaternion.Identity, false, Vector3.Zero, collectorClientId);
-            m_pickableKnown.TryGetValue(pickableId, out var mask2);
-            if (mask2 != 0)
+            m_pickableKnown.TryGetValue(pickableId, out var fallbackMask);
+            if (fallbackMask != 0)
             {
-                EnqueuePickable(fallback, 2, mask2);
+                EnqueuePickable(fallback, 2, fallbackMask);
             }
         }
 

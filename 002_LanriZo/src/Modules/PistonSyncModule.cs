@@ -645,8 +645,8 @@ namespace LanriZo.Modules
                     m_recvMoves++;
                 }
 
-                string error2;
-                PistonPresentOutcome outcome = m_port.Present(start.EventId, in move, out error2);
+                string presentError;
+                PistonPresentOutcome outcome = m_port.Present(start.EventId, in move, out presentError);
                 switch (outcome)
                 {
                     case PistonPresentOutcome.Presented:
@@ -679,8 +679,8 @@ namespace LanriZo.Modules
                         LogProblem("present-no-player", "本机玩家 / 身体还没就绪 → 跳过 " + move.Describe() + "（累计 skippedNoPlayer=" + m_skippedNoPlayer + " / collapsingSkippedNoPlayer=" + m_collapsingSkippedNoPlayer + "）");
                         break;
                     default:
-                        if (isCollapsing) { m_collapsingPresentFailed++; LogProblem("present-failed-collapsing:" + error2, "塌落表现失败 " + move.Describe() + "（" + error2 + "）→ 这次没有画面（累计 collapsingPresentFailed=" + m_collapsingPresentFailed + "）"); }
-                        else { m_presentFailed++; LogProblem("present-failed:" + error2, "活塞表现失败 " + move.Describe() + "（" + error2 + "）→ 这次没有画面（明确计数，不静默）"); }
+                        if (isCollapsing) { m_collapsingPresentFailed++; LogProblem("present-failed-collapsing:" + presentError, "塌落表现失败 " + move.Describe() + "（" + presentError + "）→ 这次没有画面（累计 collapsingPresentFailed=" + m_collapsingPresentFailed + "）"); }
+                        else { m_presentFailed++; LogProblem("present-failed:" + presentError, "活塞表现失败 " + move.Describe() + "（" + presentError + "）→ 这次没有画面（明确计数，不静默）"); }
                         break;
                 }
             }
@@ -733,13 +733,13 @@ namespace LanriZo.Modules
                 {
                     m_collapsingEndRecv++;
                 }
-                string error2;
+                string cancelError;
                 bool found;
-                if (!m_port.Cancel(in move, out found, out error2))
+                if (!m_port.Cancel(in move, out found, out cancelError))
                 {
                     if (isCollapsing) { m_collapsingPresentFailed++; }
                     else { m_presentFailed++; }
-                    LogProblem("cancel-failed:" + error2, "移除本地运动动画失败 " + move.Describe() + "（" + error2 + "）→ 本地对象可能残留（明确计数，不静默）");
+                    LogProblem("cancel-failed:" + cancelError, "移除本地运动动画失败 " + move.Describe() + "（" + cancelError + "）→ 本地对象可能残留（明确计数，不静默）");
                     continue;
                 }
 

@@ -226,10 +226,10 @@ namespace LanriZo.Modules
             decision.Profile = recordProfile;
             if (IsFiniteVector(record.Position))
             {
-                var spawn2 = IsFiniteVector(record.SpawnPosition) && record.SpawnPosition != Vector3.Zero ? record.SpawnPosition : record.Position;
+                var spawn = IsFiniteVector(record.SpawnPosition) && record.SpawnPosition != Vector3.Zero ? record.SpawnPosition : record.Position;
                 decision.HasPlacement = true;
                 decision.Position = new PlayerPlacement(record.Position.X, record.Position.Y, record.Position.Z);
-                decision.SpawnPosition = new PlayerPlacement(spawn2.X, spawn2.Y, spawn2.Z);
+                decision.SpawnPosition = new PlayerPlacement(spawn.X, spawn.Y, spawn.Z);
             }
             decision.Reason = "按客户端 Hello.profile 新建角色记录（首次加入）";
             Info($"身份 {PlayerIdentity.Describe(key)} 首次加入 → 用 Hello.profile 建角色记录（名字 {record.Name} · 性别 {record.PlayerClass} · 皮肤 {record.SkinName}）");

@@ -180,29 +180,29 @@ namespace LanriZo.Net
 				error = "未知的模式 " + (int)decoded.Mode + "（只有 0=增量 / 1=整集）";
 				return false;
 			}
-			var message2 = new ClientChunkSetMessage
+			var parsed = new ClientChunkSetMessage
 			{
 				Mode = decoded.Mode == ChunkSetMode.FullSet ? ClientChunkSetMode.FullSet : ClientChunkSetMode.Delta,
 			};
 			// 整集分片携带 `(FullSetId, PartIndex, PartCount)`，三元组必须自洽（FullSetId > 0、PartCount ≤ MaxFullSetParts、下标在内）。
-			if (message2.Mode == ClientChunkSetMode.FullSet)
+			if (parsed.Mode == ClientChunkSetMode.FullSet)
 			{
-				message2.FullSetId = decoded.FullSetId;
-				message2.PartIndex = decoded.PartIndex;
-				message2.PartCount = decoded.PartCount;
-				if (message2.FullSetId <= 0)
+				parsed.FullSetId = decoded.FullSetId;
+				parsed.PartIndex = decoded.PartIndex;
+				parsed.PartCount = decoded.PartCount;
+				if (parsed.FullSetId <= 0)
 				{
-					error = "整集序号 " + message2.FullSetId + " 非法（必须 > 0）";
+					error = "整集序号 " + parsed.FullSetId + " 非法（必须 > 0）";
 					return false;
 				}
-				if (message2.PartCount < 1 || message2.PartCount > MaxFullSetParts)
+				if (parsed.PartCount < 1 || parsed.PartCount > MaxFullSetParts)
 				{
-					error = "整集分片数 " + message2.PartCount + " 超出 1.." + MaxFullSetParts + "（超上限的载荷整条拒绝）";
+					error = "整集分片数 " + parsed.PartCount + " 超出 1.." + MaxFullSetParts + "（超上限的载荷整条拒绝）";
 					return false;
 				}
-				if (message2.PartIndex < 0 || message2.PartIndex >= message2.PartCount)
+				if (parsed.PartIndex < 0 || parsed.PartIndex >= parsed.PartCount)
 				{
-					error = "分片下标 " + message2.PartIndex + " 不在 0.." + (message2.PartCount - 1) + " 内";
+					error = "分片下标 " + parsed.PartIndex + " 不在 0.." + (parsed.PartCount - 1) + " 内";
 					return false;
 				}
 			}
@@ -219,14 +219,14 @@ namespace LanriZo.Net
 				var e = decoded.Entries[i];
 				// Any loaded=false entry rejects the whole part, and no partial message is
 				// returned.
-				if (message2.Mode == ClientChunkSetMode.FullSet && !e.Loaded)
+				if (parsed.Mode == ClientChunkSetMode.FullSet && !e.Loaded)
 				{
 					error = "整集分片第 " + (i + 1) + " 条条目是 loaded=0（整集只描述**当前存在**的区块）";
 					return false;
 				}
-				message2.Entries.Add(new ClientChunkEntry(e.X, e.Z, e.Loaded));
+				parsed.Entries.Add(new ClientChunkEntry(e.X, e.Z, e.Loaded));
 			}
-			message = message2;
+			message = parsed;
 			return true;
 		}
 	}

@@ -341,23 +341,23 @@ namespace LanriZo.Terrain
 
             // 2) 旧连接仍在握手期时，先用 HelloAck.kicked 通知它直接退出，避免它进重连窗口。
             string reason = "Same identity reconnected on a new connection.";
-            State? superseded2 = null;
+            State? supersededState = null;
             lock (m_gate)
             {
-                m_clients.TryGetValue(supersededClientId, out superseded2);
+                m_clients.TryGetValue(supersededClientId, out supersededState);
             }
-            bool handshakeOwned = superseded2 != null
-                && (superseded2.ApprovalPending
-                    || superseded2.ApprovalHeld
-                    || superseded2.PendingHello != null
-                    || superseded2.Session == null);
+            bool handshakeOwned = supersededState != null
+                && (supersededState.ApprovalPending
+                    || supersededState.ApprovalHeld
+                    || supersededState.PendingHello != null
+                    || supersededState.Session == null);
             if (handshakeOwned)
             {
                 try
                 {
                     lock (m_gate)
                     {
-                        SendKickedLocked(superseded2!, reason);
+                        SendKickedLocked(supersededState!, reason);
                     }
                     SessionTrace?.Invoke(
                         "同身份接管：旧连接 clientId=" + supersededClientId
