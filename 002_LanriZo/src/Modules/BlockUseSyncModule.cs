@@ -689,11 +689,10 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
             return;
         }
 
-        var outcome2 = outcome;
         m_useAccepted++;
         // A null outcome is treated like a native interaction. The engine has already written the
         // host's inventory itself, so only the acknowledgement is sent.
-        if (outcome2 is null || outcome2.Kind == BlockUseTargetKind.Native)
+        if (outcome is null || outcome.Kind == BlockUseTargetKind.Native)
         {
             // 主机执行引擎自己的交互：本机库存由引擎自己写，客户端什么都不补。
             var okNative = new BlockUseResultData(data.Sequence, true, string.Empty,
@@ -702,16 +701,16 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
             return;
         }
 
-        var state = outcome2.State;
+        var state = outcome.State;
         // If the returned state's key does not match the requested coordinates and kind, the
         // request is refused. A panel is never opened from a mismatched state.
-        if (state is null || !state.Key.Equals(new ContainerKey(data.X, data.Y, data.Z, outcome2.ContainerKind)))
+        if (state is null || !state.Key.Equals(new ContainerKey(data.X, data.Y, data.Z, outcome.ContainerKind)))
         {
             m_useRejected++;
             LogProblem("use-state-missing",
                 $"主机接受了 clientId={clientId} 的容器使用 {data.Describe()} 但没有拿到权威库存状态 → 按拒绝回执（客户端不打开面板）");
             var missing = new BlockUseResultData(data.Sequence, false, "container-state-unavailable",
-                data.Action, outcome2.ContainerKind, data.X, data.Y, data.Z);
+                data.Action, outcome.ContainerKind, data.X, data.Y, data.Z);
             SendUseResult(clientId, in missing);
             return;
         }
@@ -725,7 +724,7 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
             LogProblem("open-limit",
                 $"主机的容器打开记录已达上限 {MaxOpenContainers}（clientId={clientId}）→ 拒绝打开（客户端不会显示半同步面板）");
             var full = new BlockUseResultData(data.Sequence, false, "open-container-limit",
-                data.Action, outcome2.ContainerKind, data.X, data.Y, data.Z);
+                data.Action, outcome.ContainerKind, data.X, data.Y, data.Z);
             SendUseResult(clientId, in full);
             return;
         }
@@ -736,7 +735,7 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
         {
             m_useRejected++;
             var sendFail = new BlockUseResultData(data.Sequence, false, "container-state-send-failed",
-                data.Action, outcome2.ContainerKind, data.X, data.Y, data.Z);
+                data.Action, outcome.ContainerKind, data.X, data.Y, data.Z);
             SendUseResult(clientId, in sendFail);
             return;
         }
@@ -754,7 +753,7 @@ public sealed class BlockUseSyncModule : IMultiplayerModule, IZalneRexMessageMod
         }
 
         var okBurn = new BlockUseResultData(data.Sequence, true, string.Empty,
-            data.Action, outcome2.ContainerKind, data.X, data.Y, data.Z);
+            data.Action, outcome.ContainerKind, data.X, data.Y, data.Z);
         SendUseResult(clientId, in okBurn);
     }
 

@@ -299,8 +299,7 @@ public sealed class WorldTransferModule : IMultiplayerModule, IZalneRexMessageMo
             if (!stale.Aborted && stale.Started && !stale.EndSent) return false;
             m_sends.Remove(clientId);
         }
-        var st = new SendState { ClientId = clientId, ClientName = $"clientId={clientId}" };
-        m_sends[clientId] = st;
+        m_sends[clientId] = new SendState { ClientId = clientId, ClientName = $"clientId={clientId}" };
         m_sendQueue.Add(clientId);
         m_completedTransferIds.Remove(clientId);
         Log($"世界传输：clientId={clientId} 重新排队整图（{why}）"
@@ -334,8 +333,7 @@ public sealed class WorldTransferModule : IMultiplayerModule, IZalneRexMessageMo
             return;
         }
         if (existing != null) RemoveSend(clientId, "同一客户端再次握手，重新开始整图发送");
-        var st = new SendState { ClientId = clientId, ClientName = name };
-        m_sends[clientId] = st;
+        m_sends[clientId] = new SendState { ClientId = clientId, ClientName = name };
         m_sendQueue.Add(clientId);   // 每个客户端只发一次整图，按队列顺序串行
         string queueNote = (m_activeSendClientId > 0 && m_activeSendClientId != clientId)
             ? $"（当前正在向 clientId={m_activeSendClientId} 发送世界：{ProgressText()}。它排在第 {m_sendQueue.Count} 位，等那一条发完立即开始 —— 绝不取消/复位前一条传输，前一条也不会把它挡掉）"

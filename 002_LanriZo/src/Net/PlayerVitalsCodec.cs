@@ -25,8 +25,7 @@ public static class PlayerVitalsCodec
             error = "上报 sequence = 0（必须 > 0）";
             return null;
         }
-        int total = entries != null ? entries.Count : 0;
-        int count = total;
+        int count = entries != null ? entries.Count : 0;
         // Entries past the first 24 are dropped silently rather than failing, so the caller must
         // check dropped; a null list encodes as an empty report with count zero.
         if (count > 24)
@@ -161,8 +160,7 @@ public static class PlayerVitalsCodec
             error = "表现事件 sequence = 0（必须 > 0）";
             return null;
         }
-        int total = entries != null ? entries.Count : 0;
-        int count = total;
+        int count = entries != null ? entries.Count : 0;
         // Effect batches are capped at 16, not the 24 used for reports and vital events.
         if (count > 16)
         {

@@ -301,7 +301,7 @@ public static class PlayerPositionCodec
 
     private static PositionProto.PlayerPosition ToMessage(PlayerKey key, in PlayerPositionSnapshot s)
     {
-        PositionProto.PlayerPosition entry = new PositionProto.PlayerPosition
+        return new PositionProto.PlayerPosition
         {
             ClientId = key.ClientId,
             Slot = (uint)key.Slot,
@@ -324,7 +324,6 @@ public static class PlayerPositionCodec
             IsGrounded = s.IsGrounded,
             LadderValue = s.LadderValue,
         };
-        return entry;
     }
 }
 

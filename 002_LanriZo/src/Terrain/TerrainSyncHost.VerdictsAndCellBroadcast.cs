@@ -55,8 +55,7 @@ namespace LanriZo.Terrain
                     if (reverifiedRefusal)
                     {
                         m_staleVerdictRefreshed++;
-                        long now = Environment.TickCount64;
-                        watch.LastLogMs = now;
+                        watch.LastLogMs = Environment.TickCount64;
                         NoteStaleVerdictTransition(state, session, key, "重新裁决通过（红 → 蓝 ReVerified）：客户端这次报的摘要与主机一致；为它要过 " + watch.Requests.ToString() + " 次新鲜摘要（原因：" + watch.LastReason + "）—— 累计重判 " + m_staleVerdictRefreshed.ToString() + " 块", false);
                     }
                 }
