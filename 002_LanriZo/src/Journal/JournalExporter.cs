@@ -79,7 +79,7 @@ namespace LanriZo.Journal
                     // Role and Severity are boxed, so the enum names are written rather than their
                     // numbers. Category and code go through JournalNames, so a combined category
                     // shows as names joined by '|'.
-                    line.Append(r.Sequence).Append('\t').Append(r.TimestampMs).Append('\t').Append(JournalNames.CategoryName(r.Category)).Append('\t').Append(JournalNames.CodeName(r.Code)).Append('\t').Append((object)r.Role).Append('\t').Append((object)r.Severity).Append('\t').Append(r.ActorId).Append('\t').Append(r.ValueA).Append('\t').Append(r.ValueB).Append('\t').Append(r.ValueC).Append('\t');
+                    line.Append(r.Sequence).Append('\t').Append(r.TimestampMs).Append('\t').Append(JournalNames.CategoryName(r.Category)).Append('\t').Append(JournalNames.CodeName(r.Code)).Append('\t').Append(r.Role).Append('\t').Append(r.Severity).Append('\t').Append(r.ActorId).Append('\t').Append(r.ValueA).Append('\t').Append(r.ValueB).Append('\t').Append(r.ValueC).Append('\t');
                     string payload;
                     if (journal.TryGetPayload(in r, out payload))
                     {

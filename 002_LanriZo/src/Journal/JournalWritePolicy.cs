@@ -155,7 +155,7 @@ namespace LanriZo.Journal
 
             // For example, 131,072 records at 1,000 records per second stay in the ring for about
             // 131 seconds.
-            return (double)Capacity / recordsPerSecond;
+            return Capacity / recordsPerSecond;
         }
 
         /// <summary>该预设下的期望块频率（块/秒）。</summary>

@@ -228,7 +228,7 @@ namespace LanriZo.Modules
                 NoteProblem("世界信息抓取失败（主机还没进世界？）→ 本拍不发送（不伪造时间/天气）");
                 return;
             }
-            snapshot.ServerTick = (int)Math.Min((long)int.MaxValue, m_frame);
+            snapshot.ServerTick = (int)Math.Min(int.MaxValue, m_frame);
             snapshot.WorldTimeRevision = ++m_worldInfoRevision;
             byte[] payload = WorldInfoCodec.Encode(snapshot);
             int queued = m_broadcast.BroadcastToPlayers(MessageType.WorldInfo, payload);
@@ -255,7 +255,7 @@ namespace LanriZo.Modules
             WorldInfoSnapshot snapshot;
             if (!m_worldInfo.TryCaptureHost(out snapshot) || snapshot == null)
                 return;    // 主机没进世界——不发快照
-            snapshot.ServerTick = (int)Math.Min((long)int.MaxValue, m_frame);
+            snapshot.ServerTick = (int)Math.Min(int.MaxValue, m_frame);
             snapshot.WorldTimeRevision = ++m_worldInfoRevision;
             if (!m_transport.TrySendTo(clientId, MessageType.WorldInfo, WorldInfoCodec.Encode(snapshot)))
                 // 队列背压/发送失败：下一周期 2Hz 广播会兜底，但先记录。

@@ -414,7 +414,7 @@ namespace LanriZo.Modules
 
 		private static long HashSets(IReadOnlyList<FurnitureSetRecord> sets)
 		{
-			long hash = unchecked((long)1469598103934665603L);
+			long hash = 1469598103934665603L;
 			if (sets != null)
 			{
 				for (int i = 0; i < sets.Count; i++)
@@ -1385,7 +1385,7 @@ namespace LanriZo.Modules
 	{
 		// Same offset basis as HashSets, so an empty library and an empty set list give the same
 		// starting value.
-		long hash = unchecked((long)1469598103934665603L);
+		long hash = 1469598103934665603L;
 		// 指纹覆盖设计索引 + 内容哈希，以及集合名 / 来源。
 		for (int i = 0; i < designs.Count; i++)
 		{

@@ -280,7 +280,7 @@ namespace LanriZo.Modules
                 TickClient(project);
             }
             // Remote presentations are updated only while a world is loaded.
-            if ((object)project != null) {
+            if (project != null) {
                 m_spawner.UpdateRemotePresentations(tick.DeltaTime);
             }
         }
@@ -288,7 +288,7 @@ namespace LanriZo.Modules
         /// 主机侧每帧：保证每个挂起的客户端都有角色；刷新并持久化角色记录
         /// </summary>
         private void TickHost(Project project, double now) {
-            if ((object)project == null) {
+            if (project == null) {
                 return;
             }
             SubsystemGameInfo gameInfo = project.FindSubsystem<SubsystemGameInfo>(false);

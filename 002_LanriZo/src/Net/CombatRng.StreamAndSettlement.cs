@@ -74,7 +74,7 @@ namespace LanriZo.Net
             // Each attack owns SlotsPerAttack consecutive generator states, so index 3 starts at
             // state offset 12. The multiplication assumes index stays far below long.MaxValue / 4;
             // the sync codec caps received indices at 10,000,000.
-            var slots = (ulong)((long)index * SlotsPerAttack);
+            var slots = (ulong)(index * SlotsPerAttack);
             var state = CombatRng.StateAdvance(Seed, slots);
             return new CombatRng(state);
         }

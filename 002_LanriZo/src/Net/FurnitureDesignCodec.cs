@@ -412,7 +412,7 @@ public static class FurnitureDesignCodec
             reason = "record-null";
             return false;
         }
-        if (message.InteractionMode > (uint)MaxInteractionMode)
+        if (message.InteractionMode > MaxInteractionMode)
         {
             reason = "interaction-mode:" + message.InteractionMode.ToString();
             return false;

@@ -3605,7 +3605,7 @@ namespace LanriZo.Terrain
         {
             int shift = Math.Min(Math.Max(attempt - 1, 0), 16);
             long backoff = (long)Math.Max(1, baseMs) << shift;
-            return Math.Max(1L, Math.Min(backoff, (long)Math.Max(1, maxMs)));
+            return Math.Max(1L, Math.Min(backoff, Math.Max(1, maxMs)));
         }
 
         private void ResetMismatchRetry(ChunkKey key)

@@ -383,9 +383,9 @@ namespace LanriZo.Terrain
             // The verdict goes from 3 to 4 and stays at 4. Any other value, including a missing
             // entry read as 0, becomes 2.
             if (session.Verdicts.TryGetValue(key, out byte state) && state == 3)
-                session.Verdicts[key] = (byte)4;
+                session.Verdicts[key] = 4;
             else if (state != 4)
-                session.Verdicts[key] = (byte)2;
+                session.Verdicts[key] = 2;
         }
 
         private void ClearMutationClientLocked(PlayerSessionRecord session, ChunkKey key)

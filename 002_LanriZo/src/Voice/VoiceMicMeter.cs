@@ -63,7 +63,7 @@ namespace LanriZo.Voice
             // log10(0) 是 -∞，按 1 计
             int mean = meanAbs < 1 ? 1 : meanAbs;
             // Full-scale mean 32768 gives 0 dB; a mean of 1 gives about -90.3 dBFS.
-            return 20.0 * Math.Log10((double)mean / FullScaleMean);
+            return 20.0 * Math.Log10(mean / FullScaleMean);
         }
 
         /// <summary>反向：<c>meanAbs</c> = <c>32768 · 10^(dBFS/20)</c>（测试辅助）。</summary>
