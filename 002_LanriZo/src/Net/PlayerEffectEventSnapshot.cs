@@ -115,10 +115,10 @@ namespace LanriZo.Net
                 return false;
             }
 
-            if (Sound.Length > 64)
+            if (Sound.Length > PlayerVitalsLimits.MaxEffectSoundLength)
             {
                 reason = "玩家键 " + Key + " 的表现事件音效名长度 " + Sound.Length
-                    + " 超过上限 " + 64;
+                    + " 超过上限 " + PlayerVitalsLimits.MaxEffectSoundLength;
                 return false;
             }
 

@@ -92,10 +92,10 @@ namespace LanriZo.Net
                 return false;
             }
 
-            if (CauseOfDeath.Length > 64)
+            if (CauseOfDeath.Length > PlayerVitalsLimits.MaxCauseLength)
             {
                 reason = "玩家键 " + Key + " 的死因长度 " + CauseOfDeath.Length
-                    + " 超过上限 " + 64;
+                    + " 超过上限 " + PlayerVitalsLimits.MaxCauseLength;
                 return false;
             }
 

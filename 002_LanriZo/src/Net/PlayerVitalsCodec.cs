@@ -28,10 +28,10 @@ public static class PlayerVitalsCodec
         int count = entries != null ? entries.Count : 0;
         // Entries past the first 24 are dropped silently rather than failing, so the caller must
         // check dropped; a null list encodes as an empty report with count zero.
-        if (count > 24)
+        if (count > PlayerVitalsLimits.MaxReportEntries)
         {
-            dropped = count - 24;
-            count = 24;
+            dropped = count - PlayerVitalsLimits.MaxReportEntries;
+            count = PlayerVitalsLimits.MaxReportEntries;
         }
         var message = new PlayerVitalsReport { Sequence = sequence };
         for (int i = 0; i < count; i++)
@@ -49,7 +49,7 @@ public static class PlayerVitalsCodec
         // The size check runs after encoding because the byte count is only known then; trimming
         // to 24 entries does not by itself keep the payload under 8192 bytes.
         byte[] bytes = message.ToByteArray();
-        if (bytes.Length > 8192)
+        if (bytes.Length > PlayerVitalsLimits.MaxPayloadBytes)
         {
             error = $"上报编码后 {bytes.Length} 字节超过上限 8192";
             return null;
@@ -90,7 +90,7 @@ public static class PlayerVitalsCodec
         }
         // Decode rejects an oversize batch outright instead of trimming it, unlike the encoders,
         // so a peer that skips trimming has its whole message refused.
-        if (message.Entries.Count > 24)
+        if (message.Entries.Count > PlayerVitalsLimits.MaxReportEntries)
         {
             error = $"上报条数 {message.Entries.Count} 超过上限 24";
             return false;
@@ -140,7 +140,7 @@ public static class PlayerVitalsCodec
             message.Entries.Add(ToMessage(in evt));
         }
         byte[] bytes = message.ToByteArray();
-        if (bytes.Length > 8192)
+        if (bytes.Length > PlayerVitalsLimits.MaxPayloadBytes)
         {
             error = $"事件编码后 {bytes.Length} 字节超过上限 8192";
             return null;
@@ -162,10 +162,10 @@ public static class PlayerVitalsCodec
         }
         int count = entries != null ? entries.Count : 0;
         // Effect batches are capped at 16, not the 24 used for reports and vital events.
-        if (count > 16)
+        if (count > PlayerVitalsLimits.MaxEffectEntries)
         {
-            dropped = count - 16;
-            count = 16;
+            dropped = count - PlayerVitalsLimits.MaxEffectEntries;
+            count = PlayerVitalsLimits.MaxEffectEntries;
         }
         var message = new PlayerEffectEvents { Sequence = sequence };
         for (int i = 0; i < count; i++)
@@ -186,7 +186,7 @@ public static class PlayerVitalsCodec
             message.Entries.Add(ToMessage(in evt, wireKind));
         }
         byte[] bytes = message.ToByteArray();
-        if (bytes.Length > 8192)
+        if (bytes.Length > PlayerVitalsLimits.MaxPayloadBytes)
         {
             error = $"表现事件编码后 {bytes.Length} 字节超过上限 8192";
             return null;
@@ -224,7 +224,7 @@ public static class PlayerVitalsCodec
             error = "表现事件 sequence = 0（必须 > 0）";
             return false;
         }
-        if (message.Entries.Count > 16)
+        if (message.Entries.Count > PlayerVitalsLimits.MaxEffectEntries)
         {
             error = $"表现事件条数 {message.Entries.Count} 超过上限 16";
             return false;
@@ -307,7 +307,7 @@ public static class PlayerVitalsCodec
         }
         // The length limit is checked before ParseFrom, so an oversized buffer is never handed to
         // the parser.
-        if (payload.Length > 8192)
+        if (payload.Length > PlayerVitalsLimits.MaxPayloadBytes)
         {
             error = $"载荷 {payload.Length} 字节超过上限 8192";
             return false;

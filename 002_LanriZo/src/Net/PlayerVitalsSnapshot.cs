@@ -334,15 +334,15 @@ namespace LanriZo.Net
             // Target temperature is the only signed range, -100..100, and it is compared directly
             // instead of through InRange.
             if (TargetTemperature < -100f || TargetTemperature > 100f) { return Fail("target_temperature", TargetTemperature, "-100..100", out reason); }
-            if (!InRange(FluDuration, 0f, 3600f)) { return Fail("flu_duration", FluDuration, "0.." + 3600f, out reason); }
-            if (!InRange(FluOnset, 0f, 3600f)) { return Fail("flu_onset", FluOnset, "0.." + 3600f, out reason); }
-            if (!InRange(SicknessDuration, 0f, 3600f)) { return Fail("sickness_duration", SicknessDuration, "0.." + 3600f, out reason); }
-            if (!InRange(FireDuration, 0f, 3600f)) { return Fail("fire_duration", FireDuration, "0.." + 3600f, out reason); }
-            if (!InRange(Level, 0f, 1000f)) { return Fail("level", Level, "0.." + 1000f, out reason); }
+            if (!InRange(FluDuration, 0f, PlayerVitalsLimits.MaxConditionSeconds)) { return Fail("flu_duration", FluDuration, "0.." + PlayerVitalsLimits.MaxConditionSeconds, out reason); }
+            if (!InRange(FluOnset, 0f, PlayerVitalsLimits.MaxConditionSeconds)) { return Fail("flu_onset", FluOnset, "0.." + PlayerVitalsLimits.MaxConditionSeconds, out reason); }
+            if (!InRange(SicknessDuration, 0f, PlayerVitalsLimits.MaxConditionSeconds)) { return Fail("sickness_duration", SicknessDuration, "0.." + PlayerVitalsLimits.MaxConditionSeconds, out reason); }
+            if (!InRange(FireDuration, 0f, PlayerVitalsLimits.MaxConditionSeconds)) { return Fail("fire_duration", FireDuration, "0.." + PlayerVitalsLimits.MaxConditionSeconds, out reason); }
+            if (!InRange(Level, 0f, PlayerVitalsLimits.MaxLevel)) { return Fail("level", Level, "0.." + PlayerVitalsLimits.MaxLevel, out reason); }
             if (!InRange(FreezeProgress, 0f, 1f)) { return Fail("freeze_progress", FreezeProgress, "0..1", out reason); }
-            if (FreezeStage > 4)
+            if (FreezeStage > PlayerVitalsLimits.MaxFreezeStage)
             {
-                reason = "玩家键 " + Key + " 的 freeze_stage = " + FreezeStage + " 越界（合法 0.." + 4 + "）";
+                reason = "玩家键 " + Key + " 的 freeze_stage = " + FreezeStage + " 越界（合法 0.." + PlayerVitalsLimits.MaxFreezeStage + "）";
                 return false;
             }
 
@@ -390,10 +390,10 @@ namespace LanriZo.Net
                 return false;
             }
 
-            if (CauseOfDeath.Length > 64)
+            if (CauseOfDeath.Length > PlayerVitalsLimits.MaxCauseLength)
             {
                 reason = "玩家键 " + Key + " 的死因长度 " + CauseOfDeath.Length
-                    + " 超过上限 " + 64;
+                    + " 超过上限 " + PlayerVitalsLimits.MaxCauseLength;
                 return false;
             }
 
@@ -401,10 +401,10 @@ namespace LanriZo.Net
             // always hold an array.
             if (m_satiation != null)
             {
-                if (m_satiation.Length > 32)
+                if (m_satiation.Length > PlayerVitalsLimits.MaxSatiationEntries)
                 {
                     reason = "玩家键 " + Key + " 的 satiation 条数 " + m_satiation.Length
-                        + " 超过上限 " + 32;
+                        + " 超过上限 " + PlayerVitalsLimits.MaxSatiationEntries;
                     return false;
                 }
 
