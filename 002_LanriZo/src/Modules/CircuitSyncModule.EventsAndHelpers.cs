@@ -300,7 +300,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         m_clientStaleScopeReuseActive = staleMapReuse;
         m_chunks.Clear(); m_chunks.AddRange(m_clientCircuitScope);
         bool ready = (m_clientScopeAcknowledged || staleMapReuse) && m_clientScopeRequested &&
-            m_chunks.Count <= 512 && !m_clientFullScopeSnapshotPending;
+            m_chunks.Count <= MaximumInterestChunks && !m_clientFullScopeSnapshotPending;
         if (!ready) m_clientSimulationBlockReason = m_clientFullScopeSnapshotPending ? "waiting-full-scope-snapshot" : "scope-not-ready:" + ((m_clientScopeAcknowledged || staleMapReuse) ? m_chunks.Count.ToString() : "unacknowledged");
         // A scoped chunk that needs a topology snapshot blocks the simulation unless a full
         // snapshot for it is already pending.

@@ -275,7 +275,7 @@ namespace LanriZo.Modules
             // A negative rtt is accepted only while the transport itself has no measurement yet.
             // Once a measurement exists, a missing client value is refused instead of being
             // treated as zero.
-            if ((roundTripMs < 0 && m_transport.LastRoundTripMs >= 0) || roundTripMs > 200)
+            if ((roundTripMs < 0 && m_transport.LastRoundTripMs >= 0) || roundTripMs > MaximumCircuitRttMs)
             {
                 SendOperationResult(
                     clientId,
@@ -635,7 +635,7 @@ namespace LanriZo.Modules
                 int count = m_transport.CopyClientChunkScope(peerId, m_chunks);
                 // A peer whose scope copy fails (negative count) or exceeds 512 chunks is skipped
                 // entirely.
-                if (count < 0 || count > 512)
+                if (count < 0 || count > MaximumInterestChunks)
                 {
                     continue;
                 }

@@ -176,9 +176,9 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
             m_transport.CopyClientChunkScope(peerId, m_chunks);
             // A peer watching more than 512 chunks gets nothing this round, not even a clock, and
             // no scope slot is used for it.
-            if (m_chunks.Count > 512)
+            if (m_chunks.Count > MaximumInterestChunks)
             {
-                Warn($"Client {peerId} circuit interest exceeds {512} chunks; synchronization is rejected.");
+                Warn($"Client {peerId} circuit interest exceeds {MaximumInterestChunks} chunks; synchronization is rejected.");
                 continue;
             }
             // Chunks the peer no longer watches are dropped from its pending terrain set.
@@ -280,7 +280,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         bool shouldComputeHashes = nowMs >= m_nextHostHashMs;
         if (shouldComputeHashes)
         {
-            m_nextHostHashMs = nowMs + 200;
+            m_nextHostHashMs = nowMs + HashIntervalMs;
             m_hostCheckpointHashes.Clear();
             foreach (var capture in m_captureStatesByChunk)
             {

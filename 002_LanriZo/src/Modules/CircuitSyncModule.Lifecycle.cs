@@ -181,7 +181,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         if (m_transport.IsHosting && m_world.IsReady && nowMs >= m_nextSyncMs)
         {
             HostSync(nowMs);
-            m_nextSyncMs = nowMs + 50;
+            m_nextSyncMs = nowMs + SyncIntervalMs;
         }
 
         // The scope is checked every 250 ms. A new request goes out only when no scope snapshot is
@@ -190,10 +190,10 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
         // check at or after 12000 ms.
         if (m_transport.IsClient && m_transport.IsClientCircuitAttached && m_world.IsReady && m_epoch != 0 && nowMs >= m_nextClientScopeRefreshMs)
         {
-            m_nextClientScopeRefreshMs = nowMs + 250;
+            m_nextClientScopeRefreshMs = nowMs + ClientScopeRefreshIntervalMs;
             started = m_probe.Start();
             bool scopeRequestTimedOut = m_clientScopeRequested && !m_clientScopeResponseReceived &&
-                                        nowMs - m_clientScopeRequestSentMs >= 2000;
+                                        nowMs - m_clientScopeRequestSentMs >= ClientScopeRequestTimeoutMs;
             if (m_pendingScopeSnapshot == null && (!m_clientScopeRequested || ClientScopeChanged() || scopeRequestTimedOut))
                 RequestClientScope(nowMs);
             RecordProbe("scope-check", started);

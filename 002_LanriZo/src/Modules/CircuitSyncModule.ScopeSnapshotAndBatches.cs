@@ -172,7 +172,7 @@ public sealed partial class CircuitSyncModule : IMultiplayerModule
             // If a full-scope snapshot set can already be formed, the next request waits 5000 ms;
             // otherwise it waits 2000 ms. For example, at now=10000 that gives 15000 or 12000.
             m_nextClientFullScopeSnapshotRequestMs = TryGetClientFullScopeSnapshotSet(out _, out _, out _)
-                ? now + 5000
+                ? now + ClientFullScopeSnapshotRefreshMs
                 : now + 2000;
         }
 

@@ -105,7 +105,7 @@ m_chunks.Clear();
 int count=m_world.CopyLoadedChunks(m_chunks);
 // The request protocol allows at most 512 chunks. A negative count from the world also skips the
 // request.
-if(count<0||m_chunks.Count>512){
+if(count<0||m_chunks.Count>MaximumInterestChunks){
 Warn("Client loaded circuit scope exceeds the protocol limit.");
 return;}
 CircuitSnapshotRequest request=new CircuitSnapshotRequest{Epoch=m_epoch,
@@ -130,7 +130,7 @@ bool ClientScopeChanged(){
 m_chunks.Clear();
 int count=m_world.CopyLoadedChunks(m_chunks);
 // An invalid or over-limit scope is reported as changed, so the caller re-evaluates.
-if(count<0||count>512)return true;
+if(count<0||count>MaximumInterestChunks)return true;
 return m_clientRequestedScope.Count!=m_chunks.Count||
 !m_clientRequestedScope.SetEquals(m_chunks);}
 void RequestChunkSnapshot(ChunkKey chunk,bool hashMismatch=false){
@@ -177,7 +177,7 @@ m_clientCircuitScope.Count==0)return;
 // Waits until the host has acknowledged the scope request. Requesting earlier would name chunks
 // the host may not yet treat as in scope.
 if(!m_clientScopeAcknowledged||!m_clientScopeRequested)return;
-m_nextClientFullScopeSnapshotRequestMs=nowMs+5000;
+m_nextClientFullScopeSnapshotRequestMs=nowMs+ClientFullScopeSnapshotRefreshMs;
 CircuitSnapshotRequest request=new CircuitSnapshotRequest{Epoch=m_epoch,
 RequestId=NextSnapshotId(),ReplaceScope=false};
 // Chunks are sorted by X, then Z, so the request content does not depend on hash-set order.
@@ -190,7 +190,7 @@ Warn("Latest full circuit scope snapshot request could not be queued.");}
 /// The limit is twice the scope size, clamped to 16..512. For example, 3 chunks give 16, 100 give
 /// 200, and 400 give 512.
 /// </summary>
-int PendingSnapshotLimit=>Math.Min(512,Math.Max(16,m_clientCircuitScope.Count*2));
+int PendingSnapshotLimit=>Math.Min(MaximumPendingSnapshots,Math.Max(16,m_clientCircuitScope.Count*2));
 /// <summary>
 /// Versions are ordered by timeline generation first, then host step, then snapshot id. A newer
 /// timeline always outranks any step in an older one.
@@ -268,7 +268,7 @@ waitReason=null;
 return true;}
 return false;}
 static bool IsSnapshotExpired(SnapshotAssembly assembly,long nowMs)=>
-nowMs-assembly.CreatedMs>=10000;
+nowMs-assembly.CreatedMs>=SnapshotTimeoutMs;
 /// <summary>
 /// Rebuilds the client circuit state at most once per second, for up to 5 attempts per chunk. After
 /// that it only warns, and only once for each distinct wait reason.
@@ -279,8 +279,8 @@ ElementRecoveryState recovery)){
 recovery=new ElementRecoveryState();
 m_clientElementRecovery.Add(chunk,recovery);}
 if(nowMs<recovery.NextAttemptMs)return;
-recovery.NextAttemptMs=nowMs+1000;
-if(recovery.Attempts>=5){
+recovery.NextAttemptMs=nowMs+ClientElementRecoveryIntervalMs;
+if(recovery.Attempts>=ClientElementRecoveryMaxAttempts){
 if(!string.Equals(m_lastWarnedElementNotReady,waitReason,
 StringComparison.Ordinal)){
 m_lastWarnedElementNotReady=waitReason;
