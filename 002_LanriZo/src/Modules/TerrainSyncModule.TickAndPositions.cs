@@ -456,7 +456,7 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
         var pulses = 0;
         // One pulse is 1/32 s, which is 31.25 ms. A 100 ms frame gives 3 pulses and leaves 6.25 ms
         // for the next frame.
-        while (m_positionPulseAccumulator >= PositionPulseDuration && pulses < 4)
+        while (m_positionPulseAccumulator >= PositionPulseDuration && pulses < MaxPositionPulsesPerFrame)
         {
             m_positionPulseAccumulator -= PositionPulseDuration;
             pulses++;

@@ -398,16 +398,16 @@ namespace LanriZo.Net
 		public float Alpha(double nowSeconds)
 		{
 			var age = Age(nowSeconds);
-			if (age <= 7.0)
+			if (age <= ChatFeed.FadeStartSeconds)
 			{
 				return 1f;
 			}
-			if (age >= 8.0)
+			if (age >= ChatFeed.LifetimeSeconds)
 			{
 				return 0f;
 			}
 			// Linear between 7 and 8 seconds, e.g. age 7.25 gives alpha 0.75.
-			return (float)Math.Max(0.0, Math.Min(1.0, (8.0 - age) / (8.0 - 7.0)));
+			return (float)Math.Max(0.0, Math.Min(1.0, (ChatFeed.LifetimeSeconds - age) / (ChatFeed.LifetimeSeconds - ChatFeed.FadeStartSeconds)));
 		}
 	}
 

@@ -59,7 +59,7 @@ public sealed class ChunkResidencyTracker
     /// A negative grace is clamped to 0, which excludes a not-ready chunk from the wire set on its
     /// first observation.
     /// </summary>
-    public ChunkResidencyTracker(int graceMs=30000)=>m_graceMs=graceMs<0?0:graceMs;
+    public ChunkResidencyTracker(int graceMs=DefaultGraceMs)=>m_graceMs=graceMs<0?0:graceMs;
     public int GraceMs=>m_graceMs;
     public int MemoryCount=>m_memory.Count;
     public int ResidentCount=>m_resident.Count;

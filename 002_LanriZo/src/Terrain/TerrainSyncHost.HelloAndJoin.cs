@@ -108,7 +108,7 @@ namespace LanriZo.Terrain
                     {
                         state.ApprovalPending = true;
                         state.PendingHello = hello;
-                        state.ApprovalDeadlineMs = Environment.TickCount64 + 120000L;
+                        state.ApprovalDeadlineMs = Environment.TickCount64 + JoinApprovalTimeoutMs;
                         int cid = state.Id;
                         string nm = state.Name;
                         string id = state.Identity;
@@ -180,7 +180,7 @@ namespace LanriZo.Terrain
                             if (holdIdentity.Length > 0)
                             {
                                 m_profileHandshakeApprovals[holdIdentity] =
-                                    Environment.TickCount64 + 120000L;
+                                    Environment.TickCount64 + ProfileHandshakeApprovalMs;
                             }
                         }
                     }
