@@ -262,7 +262,7 @@ namespace LanriZo.Net
             }
             // Payloads larger than 2048 bytes are refused before parsing, so an oversized buffer
             // is never handed to the protobuf parser.
-            if (payload.Length > 2048)
+            if (payload.Length > MeleeLimits.MaxPayloadBytes)
             {
                 reason = "melee-request-too-long-" + payload.Length;
                 return false;
@@ -281,7 +281,7 @@ namespace LanriZo.Net
             // Sequence numbers start at 1, and 0 is reserved as unset. The top value,
             // long.MaxValue, is also refused, which leaves room for a caller to add one without
             // overflowing.
-            if (data.Sequence <= 0 || data.Sequence > long.MaxValue - 1)
+            if (data.Sequence <= 0 || data.Sequence > MeleeLimits.MaxSequence)
             {
                 reason = "melee-request-sequence-" + data.Sequence;
                 return false;
@@ -300,16 +300,16 @@ namespace LanriZo.Net
             }
             // The attack index shares its 10,000,000 ceiling with the result's attack and stream
             // indices, so a request that passes here produces indices a result can echo.
-            if (data.AttackIndex < 0 || data.AttackIndex > 10_000_000)
+            if (data.AttackIndex < 0 || data.AttackIndex > MeleeLimits.MaxAttackIndex)
             {
                 reason = "melee-request-attack-index-" + data.AttackIndex;
                 return false;
             }
             if (!TryValidateTarget(data.Target, "melee-request", out reason)) return false;
             if (!IsFinite(data.EyePosition) ||
-                Math.Abs(data.EyePosition.X) > 100_000 ||
-                Math.Abs(data.EyePosition.Y) > 100_000 ||
-                Math.Abs(data.EyePosition.Z) > 100_000)
+                Math.Abs(data.EyePosition.X) > MeleeLimits.MaxCoordinate ||
+                Math.Abs(data.EyePosition.Y) > MeleeLimits.MaxCoordinate ||
+                Math.Abs(data.EyePosition.Z) > MeleeLimits.MaxCoordinate)
             {
                 reason = "melee-request-eye";
                 return false;
@@ -318,7 +318,7 @@ namespace LanriZo.Net
             // to 1e6. This keeps Normalize away from near-zero and huge inputs. The same bounds
             // are used when decoding and when validating results.
             float look2 = data.LookDirection.LengthSquared();
-            if (!IsFinite(data.LookDirection) || look2 < 1e-6f || look2 > 1e12f)
+            if (!IsFinite(data.LookDirection) || look2 < MeleeLimits.MinDirectionLengthSquared || look2 > MeleeLimits.MaxDirectionLengthSquared)
             {
                 reason = "melee-request-direction";
                 return false;
@@ -458,7 +458,7 @@ namespace LanriZo.Net
                 reason = "melee-result-empty";
                 return false;
             }
-            if (payload.Length > 2048)
+            if (payload.Length > MeleeLimits.MaxPayloadBytes)
             {
                 reason = "melee-result-too-long-" + payload.Length;
                 return false;
@@ -472,7 +472,7 @@ namespace LanriZo.Net
         private static bool TryValidate(in MeleeAttackResultData data, out string reason)
         {
             reason = null;
-            if (data.Sequence <= 0 || data.Sequence > long.MaxValue - 1)
+            if (data.Sequence <= 0 || data.Sequence > MeleeLimits.MaxSequence)
             {
                 reason = "melee-result-sequence-" + data.Sequence;
                 return false;
@@ -483,7 +483,7 @@ namespace LanriZo.Net
                 return false;
             }
             if (data.AttackerClientId < 0 ||
-                data.AttackerClientId > 1_000_000)
+                data.AttackerClientId > MeleeLimits.MaxClientId)
             {
                 reason = "melee-result-attacker-client-" + data.AttackerClientId;
                 return false;
@@ -539,7 +539,7 @@ namespace LanriZo.Net
                 return false;
             }
 
-            if (!float.IsFinite(data.Damage) || data.Damage < 0 || data.Damage > 100_000f)
+            if (!float.IsFinite(data.Damage) || data.Damage < 0 || data.Damage > MeleeLimits.MaxScalar)
             {
                 reason = "melee-result-damage";
                 return false;
@@ -556,7 +556,7 @@ namespace LanriZo.Net
                 reason = "melee-result-health-drop";
                 return false;
             }
-            if (!float.IsFinite(data.MeasuredDistance) || data.MeasuredDistance < 0f || data.MeasuredDistance > 100_000f)
+            if (!float.IsFinite(data.MeasuredDistance) || data.MeasuredDistance < 0f || data.MeasuredDistance > MeleeLimits.MaxScalar)
             {
                 reason = "melee-result-measured";
                 return false;
@@ -580,14 +580,14 @@ namespace LanriZo.Net
                 reason = "melee-result-host-engine-reach";
                 return false;
             }
-            if (data.AttackIndex < 0 || data.AttackIndex > 10_000_000)
+            if (data.AttackIndex < 0 || data.AttackIndex > MeleeLimits.MaxAttackIndex)
             {
                 reason = "melee-result-attack-index-" + data.AttackIndex;
                 return false;
             }
             // A value of -1 is allowed and is the constructor default. It marks a result that
             // carries no stream position.
-            if (data.StreamIndex < -1 || data.StreamIndex > 10_000_000)
+            if (data.StreamIndex < -1 || data.StreamIndex > MeleeLimits.MaxAttackIndex)
             {
                 reason = "melee-result-stream-index-" + data.StreamIndex;
                 return false;
@@ -630,15 +630,15 @@ namespace LanriZo.Net
                 }
             }
             if (!float.IsFinite(data.Position.X) ||
-                Math.Abs(data.Position.X) > 100_000 ||
-                Math.Abs(data.Position.Y) > 100_000 ||
-                Math.Abs(data.Position.Z) > 100_000)
+                Math.Abs(data.Position.X) > MeleeLimits.MaxCoordinate ||
+                Math.Abs(data.Position.Y) > MeleeLimits.MaxCoordinate ||
+                Math.Abs(data.Position.Z) > MeleeLimits.MaxCoordinate)
             {
                 reason = "melee-result-position";
                 return false;
             }
             float len2 = data.Direction.LengthSquared();
-            if (!IsFinite(data.Direction) || len2 < 1e-6f || len2 > 1e12f)
+            if (!IsFinite(data.Direction) || len2 < MeleeLimits.MinDirectionLengthSquared || len2 > MeleeLimits.MaxDirectionLengthSquared)
             {
                 reason = "melee-result-direction";
                 return false;
@@ -682,7 +682,7 @@ namespace LanriZo.Net
                         return false;
                     }
                     if (target.ClientId < 0 ||
-                        target.ClientId > 1_000_000)
+                        target.ClientId > MeleeLimits.MaxClientId)
                     {
                         reason = prefix + "-avatar-client-" + target.ClientId;
                         return false;
@@ -745,7 +745,7 @@ namespace LanriZo.Net
             var raw = new Vector3(message.X, message.Y, message.Z);
             if (!IsFinite(raw)) return false;
             float len2 = raw.LengthSquared();
-            if (len2 < 1e-6f || len2 > 1e12f) return false;
+            if (len2 < MeleeLimits.MinDirectionLengthSquared || len2 > MeleeLimits.MaxDirectionLengthSquared) return false;
             direction = Vector3.Normalize(raw);
             return true;
         }
