@@ -2591,7 +2591,7 @@ namespace LanriZo.Modules
             {
                 m_respawnRetryArmed++;
                 Info(string.Format("玩家键 {0} 的复活请求被主机以 cooldown 拒绝 → 已重新允许一次点击（{1} ms 后，最早 {2} ms）：{3}",
-                    result.Key, 2000, retryDelay, retryDenial));
+                    result.Key, PlayerRespawnRules.RetryAfterRejectMs, retryDelay, retryDenial));
             }
             else if (!string.IsNullOrEmpty(retryDenial))
             {

@@ -141,7 +141,7 @@ namespace LanriZo.Net
                 // A press sample more than 50 ms after the last sample counts as a new press even
                 // without a release, so dropped release frames do not lock the gate. Example: last
                 // sample at 1000, press at 1060 gives 60 > 50, a new press.
-                held = nowMs - entry.LastInputMs <= 50;
+                held = nowMs - entry.LastInputMs <= PlayerRespawnRules.SamePressWindowMs;
             }
             entry.LastInputMs = hasTime ? nowMs : 0;
             if (held) return false;
@@ -183,7 +183,7 @@ namespace LanriZo.Net
                 return PlayerRespawnGateAction.SuppressedResolved;
             }
             // Example: a death at 10000 blocks taps until 11500.
-            if (nowMs - entry.DeathAtMs < 1500)
+            if (nowMs - entry.DeathAtMs < PlayerRespawnRules.TapGuardMs)
             {
                 reason = "pre-guard";
                 return PlayerRespawnGateAction.SuppressedEarly;
@@ -296,7 +296,7 @@ namespace LanriZo.Net
             entry.RequestSequence = 0;
             entry.TimedOut = false;
             // Example: a cooldown rejection handled at 30000 allows the next tap at 32000.
-            entry.RetryNotBeforeMs = nowMs + 2000;
+            entry.RetryNotBeforeMs = nowMs + PlayerRespawnRules.RetryAfterRejectMs;
             retryAtMs = entry.RetryNotBeforeMs;
             reason = "主机以 cooldown 拒绝 → 2000 ms 后允许再点一次";
             return true;
