@@ -167,9 +167,9 @@ namespace LanriZo.Modules
             m_wasConnected = false;
             m_attached = true;
             Log("远程声音中继就绪：主机 = 远端动作窗口 + 每帧全局捕获（≤"
-                + 16 + " 条/消息，"
-                + 30 + " 条/秒/端，"
-                + 48f.ToString("F0") + " m）；客户端 = 解码 / 重放保护 / 去重 / 限速 / 距离裁剪 / 本机回声过滤后只播放");
+                + RemoteSoundPolicy.MaxHostSoundsPerMessage + " 条/消息，"
+                + RemoteSoundPolicy.MaxHostSoundsPerSecondPerPeer + " 条/秒/端，"
+                + RemoteSoundPolicy.MaxRelayDistance.ToString("F0") + " m）；客户端 = 解码 / 重放保护 / 去重 / 限速 / 距离裁剪 / 本机回声过滤后只播放");
         }
 
         public void Register(MessageRegistry registry)
@@ -364,9 +364,9 @@ namespace LanriZo.Modules
                 // after capture begins, not right away.
                 m_lastHostRoundMs = nowMs;
                 Log("全局主机声音中继：开始连续捕获（每 "
-                    + 100 + " ms 一轮，每端 ≤"
-                    + 30 + " 条/秒，"
-                    + 48f.ToString("F0") + " m）");
+                    + RemoteSoundPolicy.HostBatchIntervalMs + " ms 一轮，每端 ≤"
+                    + RemoteSoundPolicy.MaxHostSoundsPerSecondPerPeer + " 条/秒，"
+                    + RemoteSoundPolicy.MaxRelayDistance.ToString("F0") + " m）");
             }
             else
             {
@@ -430,7 +430,7 @@ namespace LanriZo.Modules
             ReportSchedulerProblems();
             // Capture is drained every tick, but sending happens at most once per 100 ms. Clips
             // accumulate in m_hostRelay in between.
-            if (nowMs - m_lastHostRoundMs < 100)
+            if (nowMs - m_lastHostRoundMs < RemoteSoundPolicy.HostBatchIntervalMs)
             {
                 return;
             }
@@ -498,13 +498,13 @@ namespace LanriZo.Modules
             long noPeers = m_hostRelay.DroppedNoPeers;
             if (cap > m_lastReportedSchedulerCap)
             {
-                LogProblem("host-cap", "全局声音待发队列达到上限 " + 256 + " → 丢弃最旧 " + (cap - m_lastReportedSchedulerCap) + " 条（累计 " + cap + "）");
+                LogProblem("host-cap", "全局声音待发队列达到上限 " + RemoteSoundPolicy.MaxPendingHostSounds + " → 丢弃最旧 " + (cap - m_lastReportedSchedulerCap) + " 条（累计 " + cap + "）");
                 m_lastReportedSchedulerCap = cap;
             }
             if (expired > m_lastReportedSchedulerExpired)
             {
                 m_audioExpired += expired - m_lastReportedSchedulerExpired;
-                LogProblem("host-expired", "有 " + (expired - m_lastReportedSchedulerExpired) + " 条全局声音在 " + 2000 + " ms 内没能发出（对端限速 / 断线） → 明确丢弃（累计 " + expired + "）");
+                LogProblem("host-expired", "有 " + (expired - m_lastReportedSchedulerExpired) + " 条全局声音在 " + RemoteSoundPolicy.HostPendingRetentionMs + " ms 内没能发出（对端限速 / 断线） → 明确丢弃（累计 " + expired + "）");
                 m_lastReportedSchedulerExpired = expired;
             }
             // Each report of grown no-peer drops counts one round, while the dropped sounds
