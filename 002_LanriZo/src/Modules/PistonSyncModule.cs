@@ -373,7 +373,7 @@ namespace LanriZo.Modules
             if (!m_pendingStarts.TryAdd(in move))
             {
                 m_pendingDropped++;
-                LogProblem("pending-full", "移动组运动待发送队列已满（上限 " + 64 + "）→ 丢弃 " + move.Describe() + "（累计 " + m_pendingDropped + " 条，明确计数不静默）");
+                LogProblem("pending-full", "移动组运动待发送队列已满（上限 " + PistonMovePolicy.MaxPendingMoves + "）→ 丢弃 " + move.Describe() + "（累计 " + m_pendingDropped + " 条，明确计数不静默）");
             }
         }
 
@@ -400,10 +400,10 @@ namespace LanriZo.Modules
             }
             m_sentStartIds.Remove(end.Key);
 
-            if (m_pendingEnds.Count >= 64)
+            if (m_pendingEnds.Count >= PistonMovePolicy.MaxPendingMoves)
             {
                 m_pendingDropped++;
-                LogProblem("pending-end-full", "移动组结束待发送队列已满（上限 " + 64 + "）→ 丢弃 " + end.Describe() + "（累计 " + m_pendingDropped + " 条，明确计数不静默）");
+                LogProblem("pending-end-full", "移动组结束待发送队列已满（上限 " + PistonMovePolicy.MaxPendingMoves + "）→ 丢弃 " + end.Describe() + "（累计 " + m_pendingDropped + " 条，明确计数不静默）");
                 return;
             }
             m_pendingEnds.Add(new PistonMoveEndData(end.Kind, end.X, end.Y, end.Z, end.Completed, end.Reason, startEventId));
@@ -415,7 +415,7 @@ namespace LanriZo.Modules
             // ---------------- 开始
             while (m_pendingStarts.Count > 0)
             {
-                PistonMoveData[] batch = m_pendingStarts.Take(16);
+                PistonMoveData[] batch = m_pendingStarts.Take(PistonMovePolicy.MaxMovesPerMessage);
                 if (batch.Length == 0)
                 {
                     break;
@@ -470,7 +470,7 @@ namespace LanriZo.Modules
             // ---------------- 结束
             while (m_pendingEnds.Count > 0)
             {
-                int take = Math.Min(m_pendingEnds.Count, 16);
+                int take = Math.Min(m_pendingEnds.Count, PistonMovePolicy.MaxMovesPerMessage);
                 var batch = new PistonMoveEndData[take];
                 for (int i = 0; i < take; i++)
                 {
@@ -662,8 +662,8 @@ namespace LanriZo.Modules
                         else { m_applied++; m_skippedDistance++; }
                         break;
                     case PistonPresentOutcome.SkippedCap:
-                        if (isCollapsing) { m_collapsingApplied++; m_collapsingSkippedCap++; LogProblem("present-cap-collapsing", "本地表现集合已达上限 " + 64 + " → 跳过塌落 " + move.Describe() + "（累计 collapsingSkippedCap=" + m_collapsingSkippedCap + "）"); }
-                        else { m_applied++; m_skippedCap++; LogProblem("present-cap", "本地活塞表现集合已达上限 " + 64 + " → 跳过 " + move.Describe() + "（累计 skippedCap=" + m_skippedCap + "）"); }
+                        if (isCollapsing) { m_collapsingApplied++; m_collapsingSkippedCap++; LogProblem("present-cap-collapsing", "本地表现集合已达上限 " + PistonMovePolicy.MaxConcurrentLocalMoves + " → 跳过塌落 " + move.Describe() + "（累计 collapsingSkippedCap=" + m_collapsingSkippedCap + "）"); }
+                        else { m_applied++; m_skippedCap++; LogProblem("present-cap", "本地活塞表现集合已达上限 " + PistonMovePolicy.MaxConcurrentLocalMoves + " → 跳过 " + move.Describe() + "（累计 skippedCap=" + m_skippedCap + "）"); }
                         break;
                     case PistonPresentOutcome.SkippedChunk:
                         if (isCollapsing) { m_collapsingApplied++; m_collapsingSkippedChunk++; LogProblem("present-chunk-collapsing", "塌落列所在区块未加载 / 内容未定稿 → 跳过 " + move.Describe() + "（累计 collapsingSkippedChunk=" + m_collapsingSkippedChunk + "）"); }

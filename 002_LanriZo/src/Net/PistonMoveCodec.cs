@@ -99,7 +99,7 @@ namespace LanriZo.Net
             if (message.ServerTick < 0) { reason = "server-tick-negative"; return false; }
             int count = message.Moves.Count;
             if (count == 0) { reason = "moves-empty"; return false; }
-            if (count > 16) { reason = "moves-count-" + count; return false; }
+            if (count > PistonMovePolicy.MaxMovesPerMessage) { reason = "moves-count-" + count; return false; }
 
             var moves = new PistonMoveData[count];
             // Duplicate cells are checked before decoding, so two moves on one cell are rejected
@@ -190,7 +190,7 @@ namespace LanriZo.Net
                 reason = "moves-empty";
                 return false;
             }
-            if (batch.Moves.Length > 16)
+            if (batch.Moves.Length > PistonMovePolicy.MaxMovesPerMessage)
             {
                 reason = "moves-count-" + batch.Moves.Length;
                 return false;
@@ -266,7 +266,7 @@ namespace LanriZo.Net
             if (message.ServerTick < 0) { reason = "server-tick-negative"; return false; }
             int count = message.Moves.Count;
             if (count == 0) { reason = "moves-empty"; return false; }
-            if (count > 16) { reason = "moves-count-" + count; return false; }
+            if (count > PistonMovePolicy.MaxMovesPerMessage) { reason = "moves-count-" + count; return false; }
 
             var moves = new PistonMoveEndData[count];
             var seen = new HashSet<global::Engine.Point3>();
@@ -315,7 +315,7 @@ namespace LanriZo.Net
                 reason = "moves-empty";
                 return false;
             }
-            if (batch.Moves.Length > 16)
+            if (batch.Moves.Length > PistonMovePolicy.MaxMovesPerMessage)
             {
                 reason = "moves-count-" + batch.Moves.Length;
                 return false;
@@ -378,7 +378,7 @@ namespace LanriZo.Net
             }
             // The piston cell must hold contents 237. Mode and face are then derived from its data
             // and must match the fields sent with the move.
-            if (PistonMovePolicy.ContentsOf(move.PistonValue) != 237)
+            if (PistonMovePolicy.ContentsOf(move.PistonValue) != PistonMovePolicy.PistonContents)
             {
                 reason = "piston-contents-" + PistonMovePolicy.ContentsOf(move.PistonValue);
                 return false;
@@ -407,7 +407,7 @@ namespace LanriZo.Net
                 reason = "speed-" + move.Speed;
                 return false;
             }
-            if (!IsFinite(move.Acceleration) || Math.Abs(move.Acceleration) > 32f)
+            if (!IsFinite(move.Acceleration) || Math.Abs(move.Acceleration) > PistonMovePolicy.MaxAcceleration)
             {
                 reason = "acceleration-" + move.Acceleration;
                 return false;
@@ -439,14 +439,14 @@ namespace LanriZo.Net
             global::Engine.Vector3 delta = move.Target - move.Start;
             float along = global::Engine.Vector3.Dot(delta, new global::Engine.Vector3(offset.X, offset.Y, offset.Z));
             global::Engine.Vector3 residual = delta - new global::Engine.Vector3(offset.X, offset.Y, offset.Z) * along;
-            if (residual.Length() > 0.01f)
+            if (residual.Length() > PistonMovePolicy.DirectionEpsilon)
             {
                 reason = "not-along-face";
                 return false;
             }
             // Travel must be non-zero and at most about 9 cells, which matches the ±9 bound on
             // block offsets below.
-            if (Math.Abs(along) < 0.001f || Math.Abs(along) > 9.01f)
+            if (Math.Abs(along) < 0.001f || Math.Abs(along) > PistonMovePolicy.MaxMoveDistance)
             {
                 reason = "distance-" + along;
                 return false;
@@ -513,7 +513,7 @@ namespace LanriZo.Net
                 }
                 // Contents 238 is the head. Its face and mode must match the piston, and at least
                 // one head is required.
-                if (contents == 238)
+                if (contents == PistonMovePolicy.PistonHeadContents)
                 {
                     int id = PistonMovePolicy.DataOf(block.Value);
                     int headMode = PistonMovePolicy.HeadModeOfData(id);
@@ -562,7 +562,7 @@ namespace LanriZo.Net
                 reason = "speed-" + move.Speed;
                 return false;
             }
-            if (!IsFinite(move.Acceleration) || Math.Abs(move.Acceleration) > 32f)
+            if (!IsFinite(move.Acceleration) || Math.Abs(move.Acceleration) > PistonMovePolicy.MaxAcceleration)
             {
                 reason = "acceleration-" + move.Acceleration;
                 return false;

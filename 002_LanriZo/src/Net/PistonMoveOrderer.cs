@@ -113,7 +113,7 @@ namespace LanriZo.Net
                 return true;
             }
             // New keys beyond 64 pending moves are dropped and counted; they are not queued.
-            if (m_moves.Count >= 64)
+            if (m_moves.Count >= PistonMovePolicy.MaxPendingMoves)
             {
                 Dropped++;
                 return false;
@@ -171,14 +171,14 @@ namespace LanriZo.Net
         public static float ClientViewLimit(float visibilityRange)
         {
             // Never less than 48: the range is raised to 32 first, then 16 is added as a margin.
-            return System.Math.Max(32f, visibilityRange) + 16f;
+            return System.Math.Max(PistonMovePolicy.MinViewDistance, visibilityRange) + PistonMovePolicy.PresentationMargin;
         }
 
         public static float PeerRangeLimit(int radiusChunks)
         {
             // Chunks count as 16 units each, with at least 4 chunks and a 16-unit margin. Example:
             // radius 2 gives 4*16+16 = 80.
-            return System.Math.Max(4, radiusChunks) * 16f + 16f;
+            return System.Math.Max(PistonMovePolicy.MinPeerRadiusChunks, radiusChunks) * 16f + PistonMovePolicy.PresentationMargin;
         }
 
         public static bool IsWithinClientView(in PistonMoveData move,
@@ -212,7 +212,7 @@ namespace LanriZo.Net
         {
             // Allows three times the estimate plus 2 s. Since the estimate is at most 30000 ms,
             // the watchdog never exceeds 92000 ms.
-            return EstimateDurationMs(move) * 3 + 2000;
+            return EstimateDurationMs(move) * 3 + PistonMovePolicy.WatchdogSlackMs;
         }
     }
 }
