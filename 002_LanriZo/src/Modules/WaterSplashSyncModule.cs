@@ -130,7 +130,7 @@ public sealed class WaterSplashSyncModule : IMultiplayerModule, IZalneRexMessage
         m_captureEnabled = false;
         m_wasConnected = false;
         m_attached = true;
-        Log($"水花表现同步就绪：主机 = 两个子系统外壳的 Update 窗口内捕获粒子差集，按客户端距离（{48f:F0} m）分批下发（≤{16} 个/事件，{20} 事件/秒）；" +
+        Log($"水花表现同步就绪：主机 = 两个子系统外壳的 Update 窗口内捕获粒子差集，按客户端距离（{WaterSplashPolicy.MaxRelayDistance:F0} m）分批下发（≤{WaterSplashPolicy.MaxSplashesPerEvent} 个/事件，{WaterSplashPolicy.MaxEventsPerSecond} 事件/秒）；" +
             "客户端 = 解码 / 去重 / 限速 / 距离裁剪后重建同一粒子系统与声音");
     }
 
@@ -264,10 +264,10 @@ public sealed class WaterSplashSyncModule : IMultiplayerModule, IZalneRexMessage
             return;
         }
         // Caps the queue at 256 by dropping the oldest splash, keeping the newest effects.
-        if (m_pending.Count >= 256)
+        if (m_pending.Count >= WaterSplashPolicy.MaxPendingSplashes)
         {
             m_pendingOverflow++;
-            LogProblem("pending-overflow", "主机待发水花超过上限 " + 256 + " → 丢弃最早的水花（累计 splashPendingOverflow=" + m_pendingOverflow + "）");
+            LogProblem("pending-overflow", "主机待发水花超过上限 " + WaterSplashPolicy.MaxPendingSplashes + " → 丢弃最早的水花（累计 splashPendingOverflow=" + m_pendingOverflow + "）");
             m_pending.RemoveAt(0);
         }
         m_pending.Add(splash);
@@ -290,7 +290,7 @@ public sealed class WaterSplashSyncModule : IMultiplayerModule, IZalneRexMessage
         }
         // At most 16 per event, and the rest waits for later ticks. For example, 40 pending
         // splashes go out as 16, 16 and 8 over three ticks if the limiter allows.
-        var take = Math.Min(m_pending.Count, 16);
+        var take = Math.Min(m_pending.Count, WaterSplashPolicy.MaxSplashesPerEvent);
         var splashes = new WaterSplashData[take];
         for (var i = 0; i < take; i++)
             splashes[i] = m_pending[i];

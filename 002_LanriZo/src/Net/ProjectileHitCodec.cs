@@ -56,7 +56,7 @@ namespace LanriZo.Net
             { reason = "velocity-" + reason; return false; }
             // Damage must lie in (0, 10000]. Zero and negatives are rejected, 10000 is accepted,
             // 10000.001 is not.
-            if (!IsFinite(message.Damage) || message.Damage <= 0f || message.Damage > 10000f)
+            if (!IsFinite(message.Damage) || message.Damage <= 0f || message.Damage > ProjectileHitPolicy.MaxDamage)
             { reason = "damage-" + message.Damage.ToString("F3"); return false; }
             data = new ProjectileHitData(message.ServerTick, message.EventId, pos,
                                          dir, vel, message.Damage);
@@ -83,7 +83,7 @@ namespace LanriZo.Net
             if (!IsFinite(data.Direction) || data.Direction.LengthSquared() <= 0.000001f)
             { reason = "direction"; return false; }
             if (!IsFinite(data.Velocity)) { reason = "velocity"; return false; }
-            if (!IsFinite(data.Damage) || data.Damage <= 0f || data.Damage > 10000f)
+            if (!IsFinite(data.Damage) || data.Damage <= 0f || data.Damage > ProjectileHitPolicy.MaxDamage)
             { reason = "damage-" + data.Damage.ToString("F3"); return false; }
             reason = null;
             return true;

@@ -75,7 +75,7 @@ namespace LanriZo.Net
                 reason = "splash-empty";
                 return false;
             }
-            if (count > 16)
+            if (count > WaterSplashPolicy.MaxSplashesPerEvent)
             {
                 reason = "splash-count-" + count;
                 return false;
@@ -145,7 +145,7 @@ namespace LanriZo.Net
                 reason = "splash-empty";
                 return false;
             }
-            if (data.Splashes.Length > 16)
+            if (data.Splashes.Length > WaterSplashPolicy.MaxSplashesPerEvent)
             {
                 reason = "splash-count-" + data.Splashes.Length;
                 return false;
