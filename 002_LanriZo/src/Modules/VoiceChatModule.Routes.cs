@@ -276,7 +276,7 @@ public sealed partial class VoiceChatModule
         // The payload is copied out of the ByteString before decoding. The decoded PCM lives in
         // the shared scratch buffer.
         var data = message.Data.ToByteArray();
-        var ok = VoiceCodec.TryDecode(quality, data, 0, data.Length, m_decodeScratch, 0, 320, out reason);
+        var ok = VoiceCodec.TryDecode(quality, data, 0, data.Length, m_decodeScratch, 0, VoiceFormat.PacketSamples, out reason);
         pcm = m_decodeScratch;
         return ok;
     }
@@ -311,13 +311,13 @@ public sealed partial class VoiceChatModule
             stream.Jitter.Restart(); // fresh talk spurt: stale backlog cannot block new audio
         }
 
-        var result = stream.Jitter.Enqueue(message.Sequence, pcm, 0, 320, m_nowMs);
+        var result = stream.Jitter.Enqueue(message.Sequence, pcm, 0, VoiceFormat.PacketSamples, m_nowMs);
         switch (result)
         {
             case VoiceJitterResult.Queued:
                 stream.LastPacketMs = m_nowMs;
                 // Level is the mean absolute amplitude of the just-queued packet.
-                stream.Level = ComputeLevel(pcm, 320);
+                stream.Level = ComputeLevel(pcm, VoiceFormat.PacketSamples);
                 break;
             case VoiceJitterResult.Late:
                 m_counters.NoteLateDropped();

@@ -205,7 +205,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
     /// <summary>
     /// One 20 ms frame: 160 samples at 8 kHz.
     /// </summary>
-    private readonly short[] m_frameScratch = new short[160];
+    private readonly short[] m_frameScratch = new short[VoiceFormat.FrameSamples];
     /// <summary>
     /// Two frames (40 ms) of pre-roll, replayed when speech starts so the first syllable is not
     /// clipped.
@@ -215,12 +215,12 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
     /// Sized for the largest encoded packet. SendPacket rejects any encode whose length differs
     /// from the profile's expected size.
     /// </summary>
-    private readonly byte[] m_encodeBuffer = new byte[163];
+    private readonly byte[] m_encodeBuffer = new byte[VoiceFormat.MaxEncodedBytes];
     /// <summary>
     /// One decoded packet is 320 samples, or 40 ms. TryDecode returns this shared buffer, so
     /// callers must consume it before the next decode.
     /// </summary>
-    private readonly short[] m_decodeScratch = new short[320];
+    private readonly short[] m_decodeScratch = new short[VoiceFormat.PacketSamples];
 
     private readonly IVoiceAudioPort m_audio;
     private readonly VoiceOptions m_options;
@@ -348,7 +348,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
             ModLog.Info($"[ZalneRex][voice] playback context unavailable at attach (no multiplayer session): {m_audio.Describe()}");
         }
 
-        ModLog.Info($"[ZalneRex][voice] Ready: {m_options.Describe()} · {8000} Hz mono16 · "
+        ModLog.Info($"[ZalneRex][voice] Ready: {m_options.Describe()} · {VoiceFormat.SampleRate} Hz mono16 · "
             + $"{VoiceProfiles.Describe(m_options.Quality)} · {m_audio.Describe()}");
     }
 
@@ -828,7 +828,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
             m_rosterDirty = true;
         }
 
-        ModLog.Info($"[ZalneRex][voice] Capture started ({8000} Hz mono16，VAD 挂起 {m_options.VadHangoverFrames * 20} ms，档位 {VoiceProfiles.Name(m_options.Quality)}）");
+        ModLog.Info($"[ZalneRex][voice] Capture started ({VoiceFormat.SampleRate} Hz mono16，VAD 挂起 {m_options.VadHangoverFrames * VoiceFormat.VadFrameMs} ms，档位 {VoiceProfiles.Name(m_options.Quality)}）");
         SendVoiceState(force: true);
     }
 
@@ -875,11 +875,11 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
         }
 
         // Bound per-tick work: the ring holds at most one second of frames.
-        while (m_captureRingCount >= 160)
+        while (m_captureRingCount >= VoiceFormat.FrameSamples)
         {
-            Array.Copy(m_captureRing, 0, m_frameScratch, 0, 160);
-            Array.Copy(m_captureRing, 160, m_captureRing, 0, m_captureRingCount - 160);
-            m_captureRingCount -= 160;
+            Array.Copy(m_captureRing, 0, m_frameScratch, 0, VoiceFormat.FrameSamples);
+            Array.Copy(m_captureRing, VoiceFormat.FrameSamples, m_captureRing, 0, m_captureRingCount - VoiceFormat.FrameSamples);
+            m_captureRingCount -= VoiceFormat.FrameSamples;
             m_counters.NoteCaptureFrame();
             ProcessCapturedFrame();
         }
@@ -889,7 +889,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
     {
         // Classified on every frame, even when gated, so the hangover state and mic level stay
         // current.
-        var cls = m_vad.Classify(m_frameScratch, 0, 160);
+        var cls = m_vad.Classify(m_frameScratch, 0, VoiceFormat.FrameSamples);
         m_micLevel = m_vad.LastLevel;
         // Push only while the local mic is visibly live. Push-to-talk/VAD gates below still
         // own sending and channel state; this is a display-state guard only.
@@ -942,7 +942,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
             m_counters.NoteStartTalk();
             for (var i = 0; i < m_preRollCount; i++)
             {
-                PushFrame(m_preRoll, i * 160);
+                PushFrame(m_preRoll, i * VoiceFormat.FrameSamples);
             }
 
             m_preRollCount = 0;
@@ -955,13 +955,13 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
     {
         // With the buffer full, the older frame is dropped and the newer one shifted into slot 0.
         // The buffer keeps the last two frames.
-        if (m_preRollCount >= 2)
+        if (m_preRollCount >= VoiceFormat.VadPreRollFrames)
         {
-            Array.Copy(m_preRoll, 160, m_preRoll, 0, 160);
+            Array.Copy(m_preRoll, VoiceFormat.FrameSamples, m_preRoll, 0, VoiceFormat.FrameSamples);
             m_preRollCount = 1;
         }
 
-        Array.Copy(m_frameScratch, 0, m_preRoll, m_preRollCount * 160, 160);
+        Array.Copy(m_frameScratch, 0, m_preRoll, m_preRollCount * VoiceFormat.FrameSamples, VoiceFormat.FrameSamples);
         m_preRollCount++;
     }
 
@@ -969,7 +969,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
     {
         // The packetizer signals a full 320-sample packet after two frames. Its buffer is sent and
         // then reset.
-        if (m_packetizer.Push(pcm, offset, 160))
+        if (m_packetizer.Push(pcm, offset, VoiceFormat.FrameSamples))
         {
             SendPacket(m_packetizer.Buffer, m_packetStartPending, talkEnd: false);
             // Only the first packet of a talk spurt carries TALK_START.
@@ -1021,7 +1021,7 @@ public sealed partial class VoiceChatModule : IMultiplayerModule, IZalneRexMessa
                 quality,
                 pcm,
                 0,
-                320,
+                VoiceFormat.PacketSamples,
                 m_encodeBuffer,
                 0,
                 out var written,

@@ -312,7 +312,7 @@ namespace LanriZo.Voice
         public float PlaybackVolume = 1f;
         public bool RelayEnabled = true;
         public VoiceQuality Quality = VoiceProfiles.Default;
-        public int VadHangoverMs = 160;
+        public int VadHangoverMs = VoiceFormat.VadHangoverDefaultMs;
 
         /// <summary>
         /// Conversion is done by VoiceFormat; Describe multiplies the frame count back by 20 ms, so
