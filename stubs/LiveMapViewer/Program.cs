@@ -52,7 +52,7 @@ public static class Program
         terrain.TerrainAttachCompleted += (ok, reason) => { attached = ok; Console.WriteLine("viewer: terrain channel " + (ok ? "attached" : "refused: " + reason)); };
         if (!terrain.ConnectTerrain(ack.ClientId, ack.TerrainTicket.ToByteArray())) { Console.WriteLine("viewer: terrain channel failed (" + terrain.CircuitAttachReason + ")"); return 1; }
         DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-        while (attached == null && DateTime.UtcNow < deadline) { terrain.PumpCircuitEvents(); Thread.Sleep(20); }
+        while (attached == null && DateTime.UtcNow < deadline) { terrain.PumpEvents(); Thread.Sleep(20); }
         if (attached != true) return 1;
 
         for (int request = 1; request <= requests; request++)
@@ -63,7 +63,7 @@ public static class Program
             deadline = DateTime.UtcNow.AddSeconds(5);
             while ((batches < 0 || received < batches) && DateTime.UtcNow < deadline)
             {
-                terrain.PumpCircuitEvents();
+                terrain.PumpEvents();
                 if (!frames.TryTake(out ReceivedFrame frame, 50)) continue;
                 if (frame.Type == MessageType.LiveMapTelemetry) PrintTelemetry(LiveTelemetry.Parser.ParseFrom(frame.Payload));
                 else if (frame.Type == MessageType.MapState && LiveMapCodec.TryDecodeBatch(frame.Payload, out LiveMapBatch batch))

@@ -35,12 +35,12 @@ public sealed class LiveMapRequestTests
             bool attached = false;
             terrain.TerrainAttachCompleted += (ok, _) => attached = ok;
             Assert.True(terrain.ConnectTerrain(ack!.ClientId, ack.TerrainTicket.ToByteArray()));
-            Assert.True(HostPeerWorld.Frames(300, () => { terrain.PumpCircuitEvents(); return attached; }));
+            Assert.True(HostPeerWorld.Frames(300, () => { terrain.PumpEvents(); return attached; }));
             terrain.TrySendTerrain(MessageType.MapRequest, LiveMapCodec.EncodeRequest(1, false, false, 0, 0));
             var batches = new List<LiveMapBatch>();
             Assert.True(HostPeerWorld.Frames(300, () =>
             {
-                terrain.PumpCircuitEvents();
+                terrain.PumpEvents();
                 while (frames.TryDequeue(out ReceivedFrame f))
                     if (f.Type == MessageType.MapState && LiveMapCodec.TryDecodeBatch(f.Payload, out LiveMapBatch batch)) batches.Add(batch);
                 return batches.Count > 0 && batches.Count == batches[0].BatchCount;

@@ -53,9 +53,9 @@ public sealed partial class TerrainSyncModule : IMultiplayerModule, IChunkReveri
         WireShell();
         m_bridge.Pump(m_shell);
         m_server?.PumpCircuitEvents();
-        m_circuitClient?.PumpCircuitEvents();
+        m_circuitClient?.PumpEvents();
         m_server?.PumpTerrainEvents();
-        m_terrainClient?.PumpCircuitEvents();
+        m_terrainClient?.PumpEvents();
 
         bool reconnectHolding = m_reconnectWindowUntilMs != 0;
         bool clientStarted = m_client != null || reconnectHolding;

@@ -52,9 +52,9 @@ namespace LanriZo.Net
         private string m_circuitAttachReason = string.Empty;
         /// <summary>
         /// Attach results and secondary-channel frames are queued here from the receive loop. They
-        /// reach subscribers only when PumpCircuitEvents runs, on the caller's thread.
+        /// reach subscribers only when PumpEvents runs, on the caller's thread.
         /// </summary>
-        private readonly ConcurrentQueue<Action> m_circuitCallbacks = new ConcurrentQueue<Action>();
+        private readonly ConcurrentQueue<Action> m_callbacks = new ConcurrentQueue<Action>();
 
         public TcpTerrainClient(string host, int port, int queueCapacity = 256)
             : this(queueCapacity)
@@ -368,10 +368,10 @@ namespace LanriZo.Net
         /// Runs all queued attach and frame callbacks on the calling thread. Handlers enqueued
         /// while it runs are processed in the same call.
         /// </summary>
-        public void PumpCircuitEvents()
+        public void PumpEvents()
         {
             Action next;
-            while (m_circuitCallbacks.TryDequeue(out next))
+            while (m_callbacks.TryDequeue(out next))
             {
                 next();
             }
@@ -467,11 +467,11 @@ namespace LanriZo.Net
                             string attachReason = m_circuitAttachReason;
                             if (m_secondaryKind == SecondaryChannelKind.Terrain)
                             {
-                                m_circuitCallbacks.Enqueue(() => TerrainAttachCompleted?.Invoke(accepted, attachReason));
+                                m_callbacks.Enqueue(() => TerrainAttachCompleted?.Invoke(accepted, attachReason));
                             }
                             else
                             {
-                                m_circuitCallbacks.Enqueue(() => CircuitAttachCompleted?.Invoke(accepted, attachReason));
+                                m_callbacks.Enqueue(() => CircuitAttachCompleted?.Invoke(accepted, attachReason));
                             }
                             if (!attached.Accepted)
                             {
@@ -490,15 +490,15 @@ namespace LanriZo.Net
                             return;
                         }
                         // Frames from the secondary channel are queued, not raised directly, so
-                        // handlers run on the thread that calls PumpCircuitEvents.
+                        // handlers run on the thread that calls PumpEvents.
                         ReceivedFrame received = new ReceivedFrame(0, seq, type, payload);
                         if (m_secondaryKind == SecondaryChannelKind.Terrain)
                         {
-                            m_circuitCallbacks.Enqueue(() => TerrainFrameReceived?.Invoke(received));
+                            m_callbacks.Enqueue(() => TerrainFrameReceived?.Invoke(received));
                         }
                         else
                         {
-                            m_circuitCallbacks.Enqueue(() => CircuitFrameReceived?.Invoke(received));
+                            m_callbacks.Enqueue(() => CircuitFrameReceived?.Invoke(received));
                         }
                     }
                     else
