@@ -71,6 +71,35 @@ public class HeldItemAndShotTests
         }
     }
 
+    /// <summary>A joining client gets the host's held item before it has built the host's avatar: once the avatar is
+    /// built, it holds that item.</summary>
+    [Fact]
+    public void HeldItemArrivesBeforeTheAvatar_TheAvatarTakesItOnceBuilt()
+    {
+        HostPeerWorld.Play();
+        try
+        {
+            var diagnostics = new EngineTestWorld.Diagnostics();
+            var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
+            var net = new FakeNet { Hosting = false, LocalClientId = 1 };
+            var module = new PlayerActionModule(new AvatarActionBridge(spawner, new ModParentField(), null, null, diagnostics, "test"), null!, () => 1.0);
+            module.Attach(net);
+
+            net.Receive(0, MessageType.PlayerEquipment, LanriZo.Protocol.Action.PlayerEquipment.Parser.ParseFrom(PlayerEquipmentCodec.Encode(
+                0, new PlayerHeldItemSnapshot(1, 1, 0, 0, 3, 5, HeldItemAimKind.None, false))));
+            Assert.True(spawner.TryCreate(0, "alice", "alice", null, false, out string failure), failure);
+            module.Tick(new ModuleTickContext(1, 1.0, 0.016f, false, true));
+
+            Assert.True(spawner.TryGet(0, out PlayerData alice));
+            IInventory inventory = alice.ComponentPlayer.ComponentMiner.Inventory;
+            Assert.Equal((3, 5), (inventory.GetSlotValue(0), inventory.GetSlotCount(0)));
+        }
+        finally
+        {
+            HostPeerWorld.Stop();
+        }
+    }
+
     /// <summary>The host aims its loaded bow: the arrow that flies is in the mod's capture of the host's projectiles (what it
     /// sends to the clients), owned by the host's client id 0.</summary>
     [Fact]

@@ -304,6 +304,8 @@ namespace LanriZo.Modules
                         PumpKeyframeRequest(tick.Now);
                     }
                 }
+                // 化身建好之前到达的手持物（加入/重连时主机的追帧）在化身建好后补应用。
+                PumpPendingHeldItems();
             }
             else
             {
@@ -499,6 +501,33 @@ namespace LanriZo.Modules
                 {
                     SendKeyframeTo(peer.Key, "化身已建好");
                 }
+            }
+        }
+
+        /// <summary>客户端：化身建好之前存下的手持物，化身建好的那一拍补应用（每个化身最多一次）。</summary>
+        private void PumpPendingHeldItems()
+        {
+            if (m_clientHeldItems.Count == 0)
+            {
+                return;
+            }
+            m_presentationScratch.Clear();
+            m_presentationScratch.AddRange(m_clientHeldItems.Keys);
+            foreach (int clientId in m_presentationScratch)
+            {
+                if (!m_port.HasAvatar(clientId))
+                {
+                    continue;
+                }
+                PlayerHeldItemSnapshot item = m_clientHeldItems[clientId];
+                m_clientHeldItems.Remove(clientId);
+                if (!m_port.TryApplyHeldItem(clientId, in item, out string applyError))
+                {
+                    NoteProblem("应用 clientId=" + clientId + " 的手持物失败：" + applyError);
+                    continue;
+                }
+                m_adapter.ApplyHeldItem(clientId, in item, out _);
+                m_equipmentApplied++;
             }
         }
 
@@ -814,9 +843,12 @@ namespace LanriZo.Modules
                 if (!m_port.HasAvatar(claimedClientId))
                 {
                     m_equipmentDropped++;
+                    // 客户端侧这张表只存化身还没建好时到达的手持物：追帧只发一次，手持物不变就没有"下一次变化"。
+                    m_clientHeldItems[claimedClientId] = item;
                     LogRateLimited("equipment-no-avatar:" + claimedClientId, "收到 clientId=" + claimedClientId + " 的手持物，但本机还没有它的化身 → 本次不应用（化身建好后的下一次变化会重新到达）");
                     return;
                 }
+                m_clientHeldItems.Remove(claimedClientId);
                 if (!m_port.TryApplyHeldItem(claimedClientId, in item, out string applyError))
                 {
                     m_equipmentDropped++;
