@@ -62,11 +62,22 @@ public class ComponentFurnace : ComponentInventoryBase, IUpdateable
             terrain.ChangeCell(p.X, p.Y, p.Z, Terrain.ReplaceContents(value, contents));
     }
 
-    /// <summary>Three slots unless the template's values say otherwise.</summary>
+    /// <summary>Three slots unless the template's values say otherwise; a saved furnace's fire, heat and smelting progress.</summary>
     protected override void Load(ValuesDictionary valuesDictionary)
     {
         if (!valuesDictionary.ContainsKey("SlotsCount")) valuesDictionary.SetValue("SlotsCount", 3);
         base.Load(valuesDictionary);
+        m_fireTimeRemaining = valuesDictionary.GetValue("FireTimeRemaining", 0f);
+        m_heatLevel = m_fuelHeatLevel = valuesDictionary.GetValue("HeatLevel", 0f);
+        m_smeltingProgress = valuesDictionary.GetValue("SmeltingProgress", 0f);
         m_blockEntity = Entity.FindComponent<ComponentBlockEntity>();
+    }
+
+    protected override void Save(ValuesDictionary valuesDictionary)
+    {
+        base.Save(valuesDictionary);
+        valuesDictionary.SetValue("FireTimeRemaining", m_fireTimeRemaining);
+        valuesDictionary.SetValue("HeatLevel", m_heatLevel);
+        valuesDictionary.SetValue("SmeltingProgress", m_smeltingProgress);
     }
 }

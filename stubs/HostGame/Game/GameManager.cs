@@ -1,5 +1,5 @@
 // Stand-in for the host game's GameManager (members the mods call): the open world (Project), its loading from and saving to the world folder.
-// A world folder holds Project.xml (each subsystem's saved values) and Cells.txt (changed cells, see SubsystemTerrain).
+// A world folder holds Project.xml (each subsystem's saved values, and each block entity's template name and components' saved values) and Cells.txt (changed cells, see SubsystemTerrain).
 using System.Globalization;
 using System.Xml.Linq;
 using Engine;
@@ -146,7 +146,7 @@ public static class GameManager
         return result;
     }
 
-    /// <summary>Opens a world: its subsystems, a player for the active user when it has none (the default class, Male, in its built-in skin), the terrain around the players, and the player entities.</summary>
+    /// <summary>Opens a world: its subsystems, its saved block entities, a player for the active user when it has none (the default class, Male, in its built-in skin), the terrain around the players, and the player entities.</summary>
     public static void LoadProject(WorldInfo worldInfo)
     {
         DisposeProject();
@@ -159,6 +159,11 @@ public static class GameManager
         List<(Subsystem Subsystem, ValuesDictionary Values)> subsystems = CreateSubsystems(worldInfo.DirectoryName);
         subsystems.First(s => s.Subsystem is SubsystemGameInfo).Values.SetValue("DirectoryName", worldInfo.DirectoryName);
         project.LoadSubsystems(subsystems);
+        foreach (var (template, values) in ReadEntities(worldInfo.DirectoryName))
+        {
+            Entity entity = DatabaseManager.CreateEntity(project, template, values, false);
+            if (entity != null) project.AddEntity(entity);
+        }
 
         var players = project.FindSubsystem<SubsystemPlayers>(true);
         var terrain = project.FindSubsystem<SubsystemTerrain>(true);
@@ -176,12 +181,14 @@ public static class GameManager
         WorldInfo = worldInfo;
     }
 
-    /// <summary>Saves every subsystem's values to the world folder.</summary>
+    /// <summary>Saves every subsystem's values and the project's block entities (chests, furnaces…) to the world folder.</summary>
     public static void SaveProject(bool waitForCompletion, bool showErrorDialog)
     {
         if (Project == null) return;
         var sections = Project.SaveSubsystems().Select(s => (SectionName(s.Subsystem.GetType()), s.Values)).ToList();
-        WriteProjectFile(WorldInfo.DirectoryName, sections);
+        var entities = Project.Entities.Where(e => e.FindComponent<ComponentBlockEntity>() != null && e.ValuesDictionary.DatabaseObject != null)
+            .Select(e => (e.ValuesDictionary.DatabaseObject!.Name, Project.SaveEntity(e))).ToList();
+        WriteProjectFile(WorldInfo.DirectoryName, sections, entities);
         WorldInfo.LastSaveTime = DateTime.UtcNow;
     }
 
@@ -213,7 +220,15 @@ public static class GameManager
         return element == null ? new ValuesDictionary() : ValuesFromXml(element);
     }
 
-    internal static void WriteProjectFile(string directoryName, IEnumerable<(string Name, ValuesDictionary Values)> sections)
+    /// <summary>The saved entities: each one's template name and its components' values.</summary>
+    private static List<(string Template, ValuesDictionary Values)> ReadEntities(string directoryName)
+    {
+        string path = Storage.CombinePaths(directoryName, ProjectFileName);
+        if (!Storage.FileExists(path)) return new();
+        return XElement.Parse(Storage.ReadAllText(path)).Elements("Entity").Select(e => ((string)e.Attribute("Name")!, ValuesFromXml(e))).ToList();
+    }
+
+    internal static void WriteProjectFile(string directoryName, IEnumerable<(string Name, ValuesDictionary Values)> sections, IEnumerable<(string Template, ValuesDictionary Values)>? entities = null)
     {
         var root = new XElement("Project");
         foreach (var (name, values) in sections)
@@ -221,6 +236,13 @@ public static class GameManager
             XElement element = ValuesToXml(values);
             element.Name = "Subsystem";
             element.SetAttributeValue("Name", name);
+            root.Add(element);
+        }
+        foreach (var (template, values) in entities ?? Enumerable.Empty<(string, ValuesDictionary)>())
+        {
+            XElement element = ValuesToXml(values);
+            element.Name = "Entity";
+            element.SetAttributeValue("Name", template);
             root.Add(element);
         }
         Storage.WriteAllText(Storage.CombinePaths(directoryName, ProjectFileName), root.ToString());

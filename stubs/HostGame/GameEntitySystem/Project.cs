@@ -59,14 +59,28 @@ public class Project : IDisposable
         foreach (Type type in componentTypes)
         {
             var component = (Component)Activator.CreateInstance(type)!;
-            string name = type.Name.StartsWith("Component", StringComparison.Ordinal) ? type.Name.Substring(9) : type.Name;
-            component.ValuesDictionary = values.GetValue<ValuesDictionary>(name, new ValuesDictionary());
+            component.ValuesDictionary = values.GetValue<ValuesDictionary>(ComponentName(type), new ValuesDictionary());
             entity.AddComponent(component);
             created.Add(component);
         }
         foreach (Component component in created) component.CallLoad(component.ValuesDictionary);
         return entity;
     }
+
+    /// <summary>Asks each component of the entity to save into its own values, named as CreateEntity reads them (a component that saves nothing is left out).</summary>
+    public ValuesDictionary SaveEntity(Entity entity)
+    {
+        var values = new ValuesDictionary();
+        foreach (Component component in entity.Components)
+        {
+            var componentValues = new ValuesDictionary();
+            component.CallSave(componentValues);
+            if (componentValues.Count > 0) values.SetValue(ComponentName(component.GetType()), componentValues);
+        }
+        return values;
+    }
+
+    private static string ComponentName(Type type) => type.Name.StartsWith("Component", StringComparison.Ordinal) ? type.Name.Substring(9) : type.Name;
 
     public void AddEntity(Entity entity)
     {
