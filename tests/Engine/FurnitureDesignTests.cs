@@ -71,4 +71,33 @@ public sealed class FurnitureDesignTests : IDisposable
         Assert.Equal((stored.Index, true), (result.DesignIndex, result.Duplicate));
         Assert.Equal(3, stored.TerrainUseCount);
     }
+
+    /// <summary>A client's library upload that names as deleted a design three cells hold and a design it uploaded
+    /// that no cell holds: the held one stays with its use count, the other is removed.</summary>
+    [Fact]
+    public void DeletedLibraryDesignStaysWhileCellsHoldIt()
+    {
+        var diagnostics = new EngineTestWorld.Diagnostics();
+        var spawner = new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), diagnostics, "test");
+        var engine = new FurnitureReplicaEngine(spawner, new ModParentField(), diagnostics, "test", new InteractionReachGate(InteractionReachGate.DefaultServerMaxMeters));
+        engine.Pump();
+        SubsystemTerrain terrain = m_project.FindSubsystem<SubsystemTerrain>()!;
+        SubsystemFurnitureBlockBehavior furniture = m_project.FindSubsystem<SubsystemFurnitureBlockBehavior>()!;
+        var design = new FurnitureDesign(terrain);
+        design.SetValues(2, new[] { 3, 3, 0, 0, 0, 0, 0, 0 });
+        FurnitureDesign held = furniture.TryAddDesign(design);
+        int value = Game.Terrain.MakeBlockValue(FurnitureBlock.Index, 0, FurnitureBlock.SetDesignIndex(0, held.Index, 0, false));
+        for (int x = 23; x <= 25; x++) terrain.ChangeCell(x, 69, 1, value);
+        var installed = new List<FurnitureDesignRecord>();
+        Assert.True(engine.TryApplyClientLibrary(1, new[] { new FurnitureDesignRecord(5, 2, "Stool", 0, -1, string.Empty, new[] { 3, 0, 0, 0, 0, 0, 0, 0 }) },
+            Array.Empty<FurnitureSetRecord>(), false, Array.Empty<int>(), true, installed, null, out string reason), reason);
+        int uploaded = Assert.Single(installed).Index;
+
+        var removed = new List<int>();
+        Assert.True(engine.TryApplyClientLibrary(1, Array.Empty<FurnitureDesignRecord>(), Array.Empty<FurnitureSetRecord>(), false,
+            new[] { held.Index, uploaded }, true, null, removed, out reason), reason);
+
+        Assert.Equal((held, 3), (furniture.GetDesign(held.Index), held.TerrainUseCount));
+        Assert.Equal(new[] { uploaded }, removed);
+    }
 }

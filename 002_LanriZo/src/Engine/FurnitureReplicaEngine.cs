@@ -172,6 +172,9 @@ namespace LanriZo.Engine
         /// </summary>
         private readonly Dictionary<int, int> m_replicaLinks = new Dictionary<int, int>();
 
+        /// <summary>ProtectFromGarbageCollection 把计数从 0 置 1 的设计；删除候选只撤回这个 1，方块引用的计数不动。</summary>
+        private readonly HashSet<FurnitureDesign> m_gcProtected = new HashSet<FurnitureDesign>();
+
         /// <summary>上色音效的音高随机源。</summary>
         private readonly global::Engine.Random m_random = new global::Engine.Random();
 
@@ -252,6 +255,7 @@ namespace LanriZo.Engine
                 m_bucketShellMissingLogged = false;
                 m_blockShellMissingLogged = false;
                 m_replicaLinks.Clear();
+                m_gcProtected.Clear();
             }
 
             if (m_project == null)
@@ -1574,15 +1578,17 @@ namespace LanriZo.Engine
                 {
                     int index = deletedDesignCandidates[i];
                     FurnitureDesign? design = m_behavior.GetDesign(index);
-                    // Only designs in no set are deletion candidates. Setting the use count to 0
-                    // and then collecting removes the design only if no terrain cell keeps a
-                    // reference to it.
+                    // Only designs in no set are deletion candidates. Taking back the 1 that
+                    // ProtectFromGarbageCollection added and then collecting removes the design
+                    // only if no terrain cell keeps a reference to it.
                     if (design == null || design.FurnitureSet != null)
                         continue;
                     try
                     {
-                        m_parentField.ModifyParentField(design, "m_terrainUseCount", 0,
-                            typeof(FurnitureDesign));
+                        if (m_gcProtected.Remove(design))
+                            m_parentField.ModifyParentField(design, "m_terrainUseCount",
+                                m_parentField.GetParentField<int>(design, "m_terrainUseCount", typeof(FurnitureDesign)) - 1,
+                                typeof(FurnitureDesign));
                     }
                     catch (Exception e)
                     {
@@ -2008,7 +2014,7 @@ namespace LanriZo.Engine
         }
 
         /// <summary>
-        ///     保护设计不被原生 GarbageCollectDesigns 清掉：m_terrainUseCount 为 0 时置 1，使设计在没有方块引用时也保留；已有方块引用的计数不动。
+        ///     保护设计不被原生 GarbageCollectDesigns 清掉：m_terrainUseCount 为 0 时置 1 并记下，使设计在没有方块引用时也保留；已有方块引用的计数不动。
         /// </summary>
         private void ProtectFromGarbageCollection(FurnitureDesign? design)
         {
@@ -2017,7 +2023,10 @@ namespace LanriZo.Engine
             try
             {
                 if (m_parentField.GetParentField<int>(design, "m_terrainUseCount", typeof(FurnitureDesign)) < 1)
+                {
                     m_parentField.ModifyParentField(design, "m_terrainUseCount", 1, typeof(FurnitureDesign));
+                    m_gcProtected.Add(design);
+                }
             }
             catch (Exception e)
             {
