@@ -87,4 +87,18 @@ public class EditableSyncTests : IDisposable
         Assert.True(bridge.TryApplyAuthoritativeItem(1, dataId, value, mine, 0, out reason), reason);
         Assert.Equal((value, 2), (mine.GetSlotValue(0), mine.GetSlotCount(0)));
     }
+
+    [Fact]
+    public void ReapplyAfterAWorldChangeDoesNotBringTheOldWorldsTable()
+    {
+        var bridge = new EditableItemBridge(m_spawner);
+        Assert.True(bridge.TryApply(new[] { new EditableItemBridge.ItemEntry(1, 5, Table("7777")) }, out string? reason), reason);
+
+        // Another world opens; the first call into the bridge asks to put item 5 back.
+        var truth = new SuSubsystemTruthTableCircuitBlockBehavior();
+        EngineTestWorld.Open(new SubsystemGameInfo(), new SubsystemTerrain(), new SubsystemPlayers(), truth, new SuSubsystemMemoryBankBlockBehavior(), new SubsystemGameWidgets(), new SubsystemUpdate());
+
+        Assert.False(bridge.TryReapplyCachedItem(1, 5));
+        Assert.Null(truth.GetItemData(5));
+    }
 }

@@ -137,8 +137,8 @@ namespace LanriZo.Engine
             // Valid ids are 0 through 999 here. Other methods reject 0 as well and treat it as
             // having no assigned item data.
             if (dataId < 0 || dataId >= 1000) return false;
-            if (!m_itemDataCache.TryGetValue(CacheKey(kind, dataId), out byte[]? data)) return false;
             Pump();
+            if (!m_itemDataCache.TryGetValue(CacheKey(kind, dataId), out byte[]? data)) return false;
             if (m_truth == null || m_memory == null) return false;
             try
             {
