@@ -401,16 +401,23 @@ namespace LanriZo.Engine
                 return;
             }
             // The host checks the step about to run, CircuitStep + 1, before the gate and before
-            // stepping.
-            if (!CircuitSimulationPauseSignal.BeforeHostCircuitStep(CircuitStep + 1))
+            // stepping. The base is fed at most one step's time (0.01) per call, up to the 0.1 it
+            // takes per frame, so every step of the frame is checked before it runs.
+            float left = Math.Min(dt, 0.1f);
+            do
             {
-                return;
+                if (!CircuitSimulationPauseSignal.BeforeHostCircuitStep(CircuitStep + 1))
+                {
+                    return;
+                }
+                if (!ReplicaGates.Allow(SubsystemTerrain, ReplicaMutationSource.Electricity))
+                {
+                    return;
+                }
+                base.Update(Math.Min(left, 0.01f));
+                left -= 0.01f;
             }
-            if (!ReplicaGates.Allow(SubsystemTerrain, ReplicaMutationSource.Electricity))
-            {
-                return;
-            }
-            base.Update(dt);
+            while (left > 0f);
         }
 
         /// <summary>
