@@ -559,11 +559,10 @@ namespace LanriZo.Modules
 
         private void HandleHostClientJoined(int clientId, string name, string identity)
         {
-            // The send target is updated for every joining peer, including debug peers, before the
-            // player check.
-            m_hostClientId = clientId;
             // 仅玩家端入口继续分发；调试端不触发。
             if (!IsPlayerPeer(clientId)) { return; }
+            // 默认发送目标只跟随加入的玩家端；调试端不会成为它。
+            m_hostClientId = clientId;
             bool rejoin = m_host != null && m_host.WasRejoin(clientId);
             Log("player-peer-joined clientId=" + clientId + " name=" + (name ?? string.Empty)
                 + " mode=" + (rejoin ? "rejoin" : "first-join"));
