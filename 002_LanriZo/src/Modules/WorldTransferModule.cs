@@ -103,7 +103,7 @@ public sealed class WorldTransferModule : IMultiplayerModule, IZalneRexMessageMo
             Log($"世界接收完成：{m_client.Received}/{m_client.Total} 片 · {m_client.Assembled?.Length ?? 0} B");
             Install();
         }
-        else Log("世界接收未完成：" + (m_client.Error ?? string.Empty) + " → 已请求缺片重发");
+        else Log("世界接收未完成：" + (m_client.Error ?? string.Empty) + (message.Ok ? " → 已请求缺片重发" : string.Empty));
     }
 
     // —— 当前状态（供其它组件只读查询）。

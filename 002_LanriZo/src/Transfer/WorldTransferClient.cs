@@ -114,6 +114,12 @@ public sealed class WorldTransferClient {
         if (m_receiver == null || message == null || message.TransferId != m_transferId) {
             return false;
         }
+        // 主机标记传输失败：按取消处理（不再讨补发），只留下主机给的原因。
+        if (!message.Ok) {
+            Reset();
+            Error = "主机传输失败：" + message.Reason;
+            return false;
+        }
         m_endReceived = true;
         // 收齐后立刻完成；缺失时由 RequestMissing 按节流发 WorldMissing，主机按清单补发。
         if (Assembled == null) {
