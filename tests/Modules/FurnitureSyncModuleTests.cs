@@ -84,4 +84,28 @@ public sealed class FurnitureSyncModuleTests
         Assert.Contains("BobTable", sentNames);
         Assert.Contains("HostChair", sentNames);
     }
+
+    [Fact]
+    public void NewDesignUploadedAsNonImportIsRefusedWhileTheHostDisallowsImport()
+    {
+        var net = new FakeNet();
+        var table = new HostTable();
+        table.Add("HostChair");
+        double now = 1.0;
+        var module = new FurnitureSyncModule(table, allowFurnitureImport: () => false, clock: () => now);
+        module.Attach(net);
+        module.Tick(new ModuleTickContext(1, now, 0.016f, true, true));
+
+        // Moving the host's design into a set is no import; a design the host never sent is one, whatever the flag says.
+        var regroup = new FurnitureLibraryRequest { Sequence = 1, ReplaceSets = true, IsImport = false };
+        regroup.Designs.Add(FurnitureDesignCodec.ToProto(new FurnitureDesignRecord(0, 2, "HostChair", 0, -1, "Chairs", new int[8])));
+        net.Receive(1, MessageType.FurnitureLibraryRequest, regroup);
+        var smuggled = new FurnitureLibraryRequest { Sequence = 2, ReplaceSets = true, IsImport = false };
+        smuggled.Designs.Add(FurnitureDesignCodec.ToProto(new FurnitureDesignRecord(5, 2, "PackSofa", 0, -1, "", new int[8])));
+        net.Receive(1, MessageType.FurnitureLibraryRequest, smuggled);
+
+        var results = net.Sent.Where(s => s.ClientId == 1 && s.Type == MessageType.FurnitureLibraryResult)
+            .Select(s => FurnitureLibraryResult.Parser.ParseFrom(s.Payload)).ToList();
+        Assert.Equal(new[] { (1L, true, ""), (2L, false, "import-disabled") }, results.Select(r => (r.Sequence, r.Accepted, r.Reason)));
+    }
 }

@@ -605,6 +605,7 @@ namespace LanriZo.Modules
 			}
 			List<FurnitureDesignRecord> designs = new List<FurnitureDesignRecord>(message.Designs.Count);
 			List<FurnitureSetRecord> sets = new List<FurnitureSetRecord>(message.Sets.Count);
+			bool isImport = message.IsImport;
 			for (int i = 0; i < message.Designs.Count; i++)
 			{
 				FurnitureDesignRecord r;
@@ -616,6 +617,9 @@ namespace LanriZo.Modules
 					return;
 				}
 				designs.Add(r);
+				// 导入由主机按已下发的设计表判定（同客户端规则：只改集合归属不算导入），不信客户端标记。
+				FurnitureDesignRecord known;
+				if (!m_lastHostRecords.TryGetValue(r.Index, out known) || !known.SameDesignExceptSet(r)) isImport = true;
 			}
 			for (int i = 0; i < message.Sets.Count; i++)
 			{
@@ -638,7 +642,7 @@ namespace LanriZo.Modules
 			}
 			// Import is refused unless the host callback exists and returns true. A missing policy
 			// callback means import is disabled.
-			if (message.IsImport && !(m_allowFurnitureImport != null && m_allowFurnitureImport()))
+			if (isImport && !(m_allowFurnitureImport != null && m_allowFurnitureImport()))
 			{ m_designRejected++; LogProblem("import-disabled", "主机设置不允许客户端导入家具（clientId=" + clientId + "）→ 拒绝本次导入"); SendLibraryResult(clientId, message.Sequence, false, "import-disabled", 0, 0); return; }
 			List<FurnitureDesignRecord> installed = new List<FurnitureDesignRecord>(designs.Count);
 			List<int> removed = new List<int>(candidates.Count);
