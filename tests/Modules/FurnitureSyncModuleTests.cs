@@ -108,4 +108,27 @@ public sealed class FurnitureSyncModuleTests
             .Select(s => FurnitureLibraryResult.Parser.ParseFrom(s.Payload)).ToList();
         Assert.Equal(new[] { (1L, true, ""), (2L, false, "import-disabled") }, results.Select(r => (r.Sequence, r.Accepted, r.Reason)));
     }
+
+    [Fact]
+    public void HostDesignMadeJustBeforeAnotherClientsFullSyncStillReachesTheSyncedClient()
+    {
+        var net = new FakeNet();
+        net.Ports.Remove(typeof(IPeerBroadcastPort)); // the synced client is reached without a player list
+        var table = new HostTable();
+        double now = 1.0;
+        var module = new FurnitureSyncModule(table, clock: () => now);
+        module.Attach(net);
+        module.Tick(new ModuleTickContext(1, now, 0.016f, true, true));
+        net.Receive(1, MessageType.FurnitureDesignSyncRequest, new FurnitureDesignSyncRequest { Reason = "join" });
+
+        // The host's hammer makes a design; a second client joins before the next poll.
+        table.Add("HostChair");
+        net.Receive(2, MessageType.FurnitureDesignSyncRequest, new FurnitureDesignSyncRequest { Reason = "join" });
+        now += 1.0;
+        module.Tick(new ModuleTickContext(2, now, 0.016f, true, true));
+
+        var sentNames = net.Sent.Where(s => s.ClientId == 1 && s.Type == MessageType.FurnitureDesignState)
+            .SelectMany(s => FurnitureDesignState.Parser.ParseFrom(s.Payload).Designs.Select(d => d.Name)).ToList();
+        Assert.Contains("HostChair", sentNames);
+    }
 }

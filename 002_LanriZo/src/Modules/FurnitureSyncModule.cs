@@ -770,6 +770,8 @@ namespace LanriZo.Modules
 			m_designSyncRequests++;
 			if (!m_hostBaselineValid)
 				{ LogProblem("sync-before-baseline", "clientId=" + clientId + " 请求全量家具设计表，但主机的设计表基线还没建立 → 本拍不回（客户端会重试）"); return; }
+				// 全量快照会改写差量基线：轮询还没广播的主机变化先按差量发给已同步客户端，免得被快照吞掉。
+				PublishHostDesignChanges((long)(m_clock() * 1000.0), "sync-request");
 				SendFullSnapshot(clientId, message.Reason ?? "sync-request");
 		}
 
