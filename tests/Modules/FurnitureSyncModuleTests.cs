@@ -16,6 +16,7 @@ public sealed class FurnitureSyncModuleTests
     private sealed class HostTable : IFurniturePort
     {
         public readonly SortedDictionary<int, FurnitureDesignRecord> Designs = new();
+        public bool Client;
 
         public void Add(string name) { int i = Designs.Count; Designs[i] = new FurnitureDesignRecord(i, 2, name, 0, -1, "", new int[8]); }
         public bool TryCaptureHostFingerprint(out long fingerprint, out int count, out string reason)
@@ -41,7 +42,7 @@ public sealed class FurnitureSyncModuleTests
         public void SetRequestSink(IFurnitureDesignRequestSink sink) { }
         public void Pump() { }
         public int BlockCount => 1024;
-        public bool IsClientReplica => false;
+        public bool IsClientReplica => Client;
         public bool IsWorldReady => true;
         public int SessionSerial => 1;
         public bool TryApplyClientLibrary(int clientId, IReadOnlyList<FurnitureDesignRecord> designs, IReadOnlyList<FurnitureSetRecord> sets, bool replaceSets, IReadOnlyList<int> deletedDesignCandidates, bool allowClientDelete, List<FurnitureDesignRecord> installed, List<int> removedDesigns, out string reason) { reason = null!; return true; }
@@ -130,5 +131,26 @@ public sealed class FurnitureSyncModuleTests
         var sentNames = net.Sent.Where(s => s.ClientId == 1 && s.Type == MessageType.FurnitureDesignState)
             .SelectMany(s => FurnitureDesignState.Parser.ParseFrom(s.Payload).Designs.Select(d => d.Name)).ToList();
         Assert.Contains("HostChair", sentNames);
+    }
+
+    [Fact]
+    public void SyncedClientAsksForAFullSyncWhenTheHostsContentTableNamesADesignItLacks()
+    {
+        var net = new FakeNet { Hosting = false, LocalClientId = 3 };
+        var module = new FurnitureSyncModule(new HostTable { Client = true }, clock: () => 1.0);
+        module.Attach(net);
+        module.Tick(new ModuleTickContext(1, 1.0, 0.016f, true, true));
+        net.Receive(0, MessageType.FurnitureDesignState, new FurnitureDesignState { Revision = 1, Full = true });
+        net.Receive(0, MessageType.FurnitureContentState, new FurnitureContentState { Revision = 1, Full = true });
+        Assert.True(module.IsSynced);
+
+        // A later content table lists a design whose state never reached this client.
+        var content = new FurnitureContentState { Revision = 2 };
+        content.DesignIndices.Add(0);
+        content.DesignHashes.Add(new FurnitureDesignRecord(0, 2, "HostChair", 0, -1, "", new int[8]).ContentHash);
+        net.Receive(0, MessageType.FurnitureContentState, content);
+        module.Tick(new ModuleTickContext(2, 1.1, 0.016f, true, true));
+
+        Assert.Equal(2, net.Sent.Count(s => s.Type == MessageType.FurnitureDesignSyncRequest));
     }
 }

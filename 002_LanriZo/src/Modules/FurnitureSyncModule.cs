@@ -1267,6 +1267,8 @@ namespace LanriZo.Modules
 			m_contentMissing += rec.Missing;
 			if (rec.Missing > 0)
 			{
+				// 已同步的客户端也退回未同步：ClientTick 只在未同步时请求全量。
+				m_clientSynced = false;
 				m_nextSyncRequestMs = 0L;
 				LogProblem("content-missing:" + rec.Missing, "主机内容表有 " + rec.Missing + " 条设计不在客户端副本表（或内容哈希不符）→ 请求全量同步（不显示缺失设计）");
 			}
