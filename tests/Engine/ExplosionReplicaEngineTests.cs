@@ -53,4 +53,23 @@ public class ExplosionReplicaEngineTests : IDisposable
         Assert.Equal(0, damage.ClientId);
         Assert.True(damage.Damage > 0f && damage.HealthAfter < 1f, damage.Damage + " " + damage.HealthAfter);
     }
+
+    /// <summary>A client presents a blast of radius 10 (far more than 800 cells): the capped particle cells cover the
+    /// centre and both sides of the sphere, not a slab at its negative edge.</summary>
+    [Fact]
+    public void LargeBlastParticlesCoverTheWholeSphereUnderTheCap()
+    {
+        var particles = new SubsystemParticles();
+        EngineTestWorld.Open(new SubsystemGameInfo(), particles);
+        var engine = new ExplosionReplicaEngine(new NetworkAvatarSpawner(new ModParentField(), new ModParentMethod(), new EngineTestWorld.Diagnostics(), "test"),
+            new ModParentField(), new ModParentMethod(), new EngineTestWorld.Diagnostics(), "test", new InteractionReachGate(16f));
+
+        Assert.True(engine.Present(new ExplosionEventData(1, 1, new Vector3(0.5f, 64.5f, 0.5f), 5, 10f, 0, false, 500f, false), out string reason), reason);
+
+        var systems = new ModParentField().GetParentField<Dictionary<ParticleSystemBase, bool>>(particles, "m_particleSystems", typeof(SubsystemParticles));
+        IReadOnlyDictionary<Point3, float> cells = Assert.Single(systems.Keys.OfType<ExplosionParticleSystem>()).Cells;
+        Assert.InRange(cells.Count, 600, 800);
+        Assert.Contains(cells.Keys, p => MathUtils.Abs(p.X) <= 1 && MathUtils.Abs(p.Y - 64) <= 1 && MathUtils.Abs(p.Z) <= 1);
+        Assert.Contains(cells.Keys, p => p.X >= 8);
+    }
 }

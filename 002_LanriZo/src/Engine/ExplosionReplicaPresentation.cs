@@ -77,6 +77,9 @@ internal sealed class ExplosionReplicaPresentation
         int cx0 = Game.Terrain.ToCell(explosion.Position.X);
         int cy0 = Game.Terrain.ToCell(explosion.Position.Y);
         int cz0 = Game.Terrain.ToCell(explosion.Position.Z);
+        // 球内格数（约 4π/3·r³，取 4.4 略偏大）超过上限时按比例等距抽取，使粒子均匀铺满整个球，而不是在负向边缘截成一片。
+        float keep = MathUtils.Min(1f, MaxParticleCells / (4.4f * r * r * r));
+        float kept = 0f;
         // The cap is tested in every loop level, so at most 800 cells are set even when the radius
         // is large.
         for (int dx = -rInt; dx <= rInt && cellCount < MaxParticleCells; dx++)
@@ -90,6 +93,13 @@ internal sealed class ExplosionReplicaPresentation
                     {
                         continue;
                     }
+
+                    kept += keep;
+                    if (kept < 1f)
+                    {
+                        continue;
+                    }
+                    kept -= 1f;
 
                     // Lifetime falls from 1 at the centre towards 0.2 at the edge; for example r=4
                     // and distance 2 gives 1-2/5=0.6, then 0.2+0.48=0.68.
