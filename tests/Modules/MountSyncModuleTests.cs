@@ -148,4 +148,26 @@ public class MountSyncModuleTests : IDisposable
         client.Net.Receive(0, MessageType.MountState, state);
         Assert.Same(replica, hostAvatar.ComponentRider.Mount?.Entity);
     }
+
+    /// <summary>A client gets another client's mounting before it has built that client's avatar: its own player does not
+    /// mount for it; its own mounting (its transport id) still mounts its player.</summary>
+    [Fact]
+    public void AnotherClientsMountingBeforeItsAvatarDoesNotMountTheLocalPlayer()
+    {
+        Peer client = MakePeer(false);
+        client.Net.LocalClientId = 1;
+        ComponentPlayer player = client.AddPlayer(new Vector3(0f, 64f, 0f));
+        Entity replica = client.AddReplica(7, new Vector3(1f, 64f, 0f));
+        client.Engine.AvatarRiderResolver = _ => null!;
+        client.Engine.IsLocalRider = id => id == client.Net.LocalClientId;
+
+        client.Net.Receive(0, MessageType.MountState, MountState.Parser.ParseFrom(LanriZo.Net.MountNetCodec.EncodeState(
+            new LanriZo.Net.MountStateData(2, 1, 1, 1, 7, new Vector3(1f, 64f, 0f), Quaternion.Identity))));
+        Assert.Null(player.ComponentRider.Mount);
+
+        client.Net.Receive(0, MessageType.MountState, MountState.Parser.ParseFrom(LanriZo.Net.MountNetCodec.EncodeState(
+            new LanriZo.Net.MountStateData(1, 1, 2, 1, 7, new Vector3(1f, 64f, 0f), Quaternion.Identity))));
+        Assert.Same(replica, player.ComponentRider.Mount?.Entity);
+    }
+
 }

@@ -236,9 +236,9 @@ namespace LanriZo.Engine
 
 			SubsystemPlayers players = project.FindSubsystem<SubsystemPlayers>(false);
 			ComponentPlayer rider = ResolveAvatarRider(state.RiderClientId);
-			// Fallback if not found in the registry: the local player.
+			// Fallback if not found in the registry and the rider is this peer's own client id: the local player.
 			bool isLocal = false;
-			if (rider == null && players != null)
+			if (rider == null && players != null && IsLocalRider?.Invoke(state.RiderClientId) == true)
 			{
 				foreach (ComponentPlayer candidate in players.ComponentPlayers)
 				{
@@ -318,6 +318,8 @@ namespace LanriZo.Engine
 
 		//<summary>Resolves a client's riding avatar (own player or a remote client's avatar replica).</summary>
 		public Func<int, ComponentPlayer> AvatarRiderResolver { get; set; }
+		//<summary>Whether a client id is this peer's own (the host's 0, or a client's transport id).</summary>
+		public Func<int, bool> IsLocalRider { get; set; }
 		public Func<Entity, int> HostKeyResolver { get; set; }
 
 		//<summary>Host executes an admitted mount/dismount request for the given avatar.</summary>

@@ -213,6 +213,7 @@ namespace LanriZo.Plug
             containers.SetUseInputSinkOverride(circuitInput);
             circuitInput.Fallback = containers;
             mounts.AvatarRiderResolver = id => spawner.TryGet(id, out Game.PlayerData playerData) ? playerData.ComponentPlayer : null;
+            mounts.IsLocalRider = actions.IsLocalSlot;
             mounts.HostKeyResolver = entity => creatures.TryGetHostCreatureKey(entity, out int key) ? key : 0;
             worldFiles.BeforeExport = () => m_records.SaveIfDirty();
             clientReplica.SetRangeResolver(m_terrain.TryGetClientRange);
