@@ -272,6 +272,9 @@ public static class Program
         Keyboard.PressKey(key);
         WidgetInput input = ScreensManager.RootWidget.Input;
         input.LastKey = key;
+        // BackSpace and Enter also arrive as their control character in the last-typed-character slot.
+        if (key == Key.BackSpace) input.LastChar = '\b';
+        else if (key == Key.Enter) input.LastChar = '\r';
         if (key == Key.Escape) { input.Back = true; input.Cancel = true; }
         Console.WriteLine("key " + key);
     }
