@@ -96,6 +96,25 @@ public sealed class UiTests
     }
 
     [Fact]
+    public void ChatBox_BackSpaceAndEnter_WorkWhenTheyAlsoArriveAsTypedCharacters()
+    {
+        var dialog = new MultiplayerChatDialog(new ChatModule());
+        Widget box = ChatBox(dialog);
+        Keyboard.EnterText("abc");
+        box.Input.LastKey = Key.BackSpace;
+        box.Update();
+        box.Input.LastChar = '\b';
+        box.Input.LastKey = Key.BackSpace;
+        box.Update();
+        Assert.Equal("a", dialog.InputText);
+
+        box.Input.LastChar = '\r';
+        box.Input.LastKey = Key.Enter;
+        box.Update();
+        Assert.NotEmpty(dialog.Children.Find<LabelWidget>("LanriZoChatStatus").Text);
+    }
+
+    [Fact]
     public void ChatBox_StopsAt200Units_WithoutSplittingAPair()
     {
         var dialog = new MultiplayerChatDialog(new ChatModule());

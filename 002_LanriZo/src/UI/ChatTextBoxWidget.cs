@@ -149,7 +149,7 @@ namespace LanriZo.UI
             if (!string.IsNullOrEmpty(entered))
             {
                 this.InsertPrintable(entered);
-                input.Clear();
+                input.LastChar = null;
             }
 
             if (input.LastChar.HasValue)
@@ -162,7 +162,7 @@ namespace LanriZo.UI
                     this.Insert(typed.ToString());
                 }
 
-                input.Clear();
+                input.LastChar = null;
             }
 
             if (input.LastKey.HasValue)
