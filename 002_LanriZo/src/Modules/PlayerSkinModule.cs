@@ -1293,12 +1293,13 @@ namespace LanriZo.Modules;
                 return;
             }
 
-            // The host-side peer identity from the join handshake wins; the identity carried in
-            // the chunk is used only when the peer joined with an empty one.
+            // The host-side peer identity from the join handshake wins; a peer that joined with an
+            // empty one may not name an identity in the chunk (that would be another player's record).
             string ownerIdentity = peer.Identity;
-            if (ownerIdentity.Length == 0)
+            if (ownerIdentity.Length == 0 && identity.Length > 0)
             {
-                ownerIdentity = identity;
+                Reject(senderClientId, SkinAssetRejectReason.NotAllowed, "clientId=" + senderClientId + " 以空身份加入却冒领上传身份", senderClientId, true, false, skinName, sha256, ownerIdentity, slot);
+                return;
             }
 
             // Transfer key is "sender:slot:transferId", so two slots or two transfers from one
