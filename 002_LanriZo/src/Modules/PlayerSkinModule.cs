@@ -573,6 +573,11 @@ namespace LanriZo.Modules;
             }
             m_lastLocalPollMs = nowMs;
 
+            if (m_records == null || m_skin == null)
+            {
+                return;
+            }
+
             if (!m_records.TryCaptureLocalProfile(out var profile, out var captureReason))
             {
                 ErrorOnce("skin-local-profile-client", "客户端本机资料取不到（" + captureReason + "）→ 本帧不上传皮肤资源");
@@ -1915,6 +1920,10 @@ namespace LanriZo.Modules;
             // A rejoining client gets a fresh MISSING state: drop any "clientId:..." keys left
             // from its earlier connection so MISSING notices can be sent again.
             m_missingSent.RemoveWhere(key => key.StartsWith(clientId + ":", StringComparison.Ordinal));
+            if (m_records == null)
+            {
+                return;
+            }
 
             // 主机自己的自定义皮肤。
             if (m_hostSkinHash.Length > 0 && m_skin != null)
