@@ -1,6 +1,7 @@
 using Game;
 using LanriZo.Engine;
 using LanriZo.Protocol.Circuit;
+using LanriZo.Terrain;
 using SuAPI;
 using Xunit;
 
@@ -43,5 +44,27 @@ public sealed class CircuitWorldEngineTests : IDisposable
         world.RefreshClientDisplayElements();
 
         Assert.Equal(1f, m_fields.GetParentField<float>(client.Lamp, "m_voltage", typeof(LedElectricElement)));
+    }
+
+    /// <summary>A host frame long enough for several circuit steps: each step that runs first passes the host gate.</summary>
+    [Fact]
+    public void HostFrameOfSeveralStepsPassesEachStepThroughTheHostGate()
+    {
+        GameEntitySystem.Project project = HostPeerWorld.Play();
+        try
+        {
+            var electricity = project.FindSubsystem<SubsystemElectricity>()!;
+            var gated = new HashSet<int>();
+            CircuitSimulationPauseSignal.SetHostStepBoundary(step => gated.Add(step) || true);
+            int before = electricity.CircuitStep;
+            ((IUpdateable)electricity).Update(0.05f);
+
+            Assert.True(electricity.CircuitStep - before >= 2);
+            Assert.Subset(gated, Enumerable.Range(before + 1, electricity.CircuitStep - before).ToHashSet());
+        }
+        finally
+        {
+            HostPeerWorld.Stop();
+        }
     }
 }

@@ -104,14 +104,14 @@ public class SubsystemElectricity : Subsystem, IUpdateable
         electricElement.OnRemoved();
     }
 
-    /// <summary>Brings the elements up to date with the blocks, then runs one circuit step when the time allows
-    /// (at most one per update: the mods' host gate passes each step before the update that runs it).</summary>
+    /// <summary>Brings the elements up to date with the blocks, then runs a circuit step for each step's time that
+    /// has built up (at most 0.1 s of it per update).</summary>
     public void Update(float dt)
     {
         FrameStartCircuitStep = CircuitStep;
         UpdateElectricElements();
         m_remainingSimulationTime = MathF.Min(m_remainingSimulationTime + dt, 0.1f);
-        if (m_remainingSimulationTime >= CircuitStepDuration)
+        while (m_remainingSimulationTime >= CircuitStepDuration)
         {
             SimulateStep();
             m_remainingSimulationTime -= CircuitStepDuration;
